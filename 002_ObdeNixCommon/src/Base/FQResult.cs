@@ -1,0 +1,32 @@
+using ObdeNix.Common.Base;
+namespace ObdeNix.Common.Base
+{
+    public class FQResult
+    {
+        public FQResult()
+        {
+        }
+
+        public FQResult(RESULT_ENUM result, object data)
+        {
+            Result = result;
+            Data = data;
+        }
+
+        public FQResult(string errorMsg, RESULT_ENUM result = RESULT_ENUM.RS_FAIL)
+        {
+            Result = result;
+            Data = errorMsg;
+        }
+
+        public FQResult(object data)
+        {
+            Result = RESULT_ENUM.RS_OK;
+            Data = data;
+        }
+
+        public RESULT_ENUM Result { get; set; } = RESULT_ENUM.RS_FAIL;
+
+        public object Data { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ObdeNix.Common.Base
+{
+    public enum HTTP_AUTH_TYPE
+    {
+        NONE,
+        BASIC,
+        BEARER,
+        BEARER_REFRESH
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace SQLServer2MongoDb.Services
+{
+    /// <summary>
+    /// Per-row and before/after sync hooks; any delegate may be left null, so callers check before
+    /// invoking.
+    /// </summary>
+    public class MemoryOptimizationCallback
+    {
+        public Func<bool, bool, bool> beforeSync;
+        public Action<int> afterSync;
+        public Action<SQLServer2MongoDb.QueryServiceInfomation.RowInfo> syncItem;
+        public Action<SQLServer2MongoDb.QueryServiceInfomation.RowInfo> releaseItem;
+        public bool hasDataSync = false;
+        public bool HasCallBeforeSync = false;
+    }
+}
