@@ -46,7 +46,7 @@ namespace ObdeNix.LicenseKey.Regedit
         {
             var result = Api.SendPostRequest(myArguments.ActivationAPIUrl, new { myArguments.Key }, null, 10000).Result;
 
-            if (result != RESULT_ENUM.SUCCESS)
+            if (result != RESULT_ENUM.RS_OK)
             {
                 MessageBox.Show(StringResources.Find("NOT_FOUND_KEY"),
                              StringResources.Find("INFOMATION"),

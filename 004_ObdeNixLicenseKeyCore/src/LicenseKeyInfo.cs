@@ -29,7 +29,8 @@ namespace ObdeNix.LicenseKey.Core
 	public enum APP_TYPE_ENUM
 	{
 		NONE,
-		ALPR = 1
+		ALPR = 1,
+		OBDENIX_CROSS_SYNC
 	}
 	public class LicenseKeyInfo
 	{

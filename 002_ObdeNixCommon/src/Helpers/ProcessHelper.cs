@@ -5,7 +5,7 @@ using System.Reflection;
 
 namespace ObdeNix.Common.Helpers
 {
-    public class ProcessHelper
+    public partial class ProcessHelper
     {
         public static void KillCurrentProcess()
         {

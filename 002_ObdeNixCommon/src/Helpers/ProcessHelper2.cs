@@ -3,13 +3,13 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 
-namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
+namespace ObdeNix.Common.Helpers
 {
     /// <summary>
     /// Finds and stops server processes by executable name and folder, so copies of the same
     /// program running from other folders are left alone.
     /// </summary>
-    class ProcessHelper2
+    public partial class ProcessHelper
     {
         public static void RunApplication(string appNamePath, string workingPath, string args, bool killIfAppExist = false, bool checkAppRunning = true)
         {
