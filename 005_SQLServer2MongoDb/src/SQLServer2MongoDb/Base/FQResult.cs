@@ -1,3 +1,5 @@
+using ObdeNix.Common.Base;
+
 namespace SQLServer2MongoDb.Base
 {
     /// <summary>

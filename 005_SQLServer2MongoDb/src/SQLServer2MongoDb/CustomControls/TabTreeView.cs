@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Linq;
 using ObdeNix.CrossSync.Settings;
-using ObdeNix.CrossSync.CustomControls;
 using System.Collections.ObjectModel;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Base;

@@ -1,9 +1,6 @@
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
-using ObdeNix.CrossSync.Def;
-using ObdeNix.CrossSync.Exceptions;
 using ObdeNix.CrossSync.Helpers;
-using ObdeNix.CrossSync.Licensing;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using ObdeNix.LicenseKey.Core;
@@ -19,9 +16,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using static ObdeNix.CrossSync.Def.Enum;
 using static SQLServer2MongoDb.Database.MongoDbHelper;
-using SQLServer2MongoDb.Helpper.ExportExcel;
 
 namespace SQLServer2MongoDb.Database
 {

@@ -9,7 +9,7 @@ using SQLServer2MongoDb.ViewModels;
 using System.Windows;
 using SQLServer2MongoDb.Database;
 using System.Linq;
-using static SQLServer2MongoDb.QueryServiceInfomation;
+using static SQLServer2MongoDb.Services.QueryServiceInfomation;
 using System.Dynamic;
 
 namespace SQLServer2MongoDb.Models

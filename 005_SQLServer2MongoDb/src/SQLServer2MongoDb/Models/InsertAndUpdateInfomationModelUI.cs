@@ -10,7 +10,6 @@ using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.Windows;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Views.Query;
-using ObdeNix.CrossSync.Utils;
 using ObdeNix.CrossSync.Windows;
 using Newtonsoft.Json;
 
@@ -736,15 +735,15 @@ namespace SQLServer2MongoDb.Models
 
                 IsExportFile = (_mappingModel != null && _mappingModel.MongoConnectionInfo != null &&
                     (
-                        _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.Json ||
-                        _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.CSVFiles ||
-                        _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.TSVFiles ||
+                        _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.JSON ||
+                        _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.CSV ||
+                        _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.CSV ||
                         _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.Excel
                     )
                 );
 
                 IsMongoDbSrc = (_mappingModel != null && _mappingModel.MongoConnectionInfo != null
-                    && _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDb
+                    && _mappingModel.MongoConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB
                 );
 
                 FieldList.Clear();
@@ -790,9 +789,9 @@ namespace SQLServer2MongoDb.Models
 
                 // CSV, Json and TSV sources always get [NONE], whatever selection was restored
                 // above.
-                if (_mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSVFiles
-                    || _mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Json
-                    || _mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.TSVFiles
+                if (_mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV
+                    || _mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.JSON
+                    || _mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV
                 )
                 {
                     OrderColumnSelected = OrderColumns.Where(x => x.Index == -1 && x.SQLColumnName == "[NONE]").FirstOrDefault();

@@ -13,13 +13,11 @@ using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Services;
-using SQLServer2MongoDb.Properties;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Views;
 using SQLServer2MongoDb.Views.Query;
 using SQLServer2MongoDb.Windows;
-using SQLServer2MongoDb.Class;
 using ObdeNix.CrossSync.Windows;
 using MongoDB.Bson;
 using SQLServer2MongoDb.Models;
@@ -271,12 +269,12 @@ namespace SQLServer2MongoDb.Models
             var lastCol = MappingColumnInfos != null && MappingColumnInfos.Count > 0 ? MappingColumnInfos[MappingColumnInfos.Count - 1] : null;
             bool isCsv = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV;
             bool isExcel = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Excel;
-            bool isAllowSortField = isCsv || isExcel || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Json;
+            bool isAllowSortField = isCsv || isExcel || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.JSON;
             int dataIndex = isAllowSortField ? (MappingColumnInfos.Count > 0 ? MappingColumnInfos.Max(x => x.DataIndex) + 1 : 0) : -1;
 
             var newCol = new MappingColumnInfo(MongoDbCollectionFields, this, null);
             newCol.AddNew(lastCol != null ? lastCol.Index + 1 : 1, dataIndex);
-            if (_sqlConnectionInfo.Delimiter == (int)FileDelimiterType.FloppyBitce2 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
+            if (_sqlConnectionInfo.Delimiter == (int)DelimiterTypeEnum.FloppyBitce2 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 newCol.VByteSize = true;
             }
@@ -347,7 +345,7 @@ namespace SQLServer2MongoDb.Models
             // fields are added, so TotalColumn ends up equal to the final count.
             if ((_sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV
                     || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Excel
-                    || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Json
+                    || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.JSON
                 ) && _sqlConnectionInfo.NoFileHeader)
             {
                 _sqlConnectionInfo.TotalColumn = MappingColumnInfos.Count;
@@ -372,7 +370,7 @@ namespace SQLServer2MongoDb.Models
             var lastCol = MappingColumnInfos != null && MappingColumnInfos.Count > 0 ? MappingColumnInfos[MappingColumnInfos.Count - 1] : null;
             bool isCsv = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV;
             bool isExcel = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Excel;
-            bool isAllowSortField = isCsv || isExcel || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Json;
+            bool isAllowSortField = isCsv || isExcel || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.JSON;
             int dataIndex = isAllowSortField ? (MappingColumnInfos.Count > 0 ? MappingColumnInfos.Max(x => x.DataIndex) + 1 : 0) : -1;
 
             var newCol = new MappingColumnInfo(MongoDbCollectionFields, this, null);
@@ -388,7 +386,7 @@ namespace SQLServer2MongoDb.Models
             {
                 newCol.SQLColumnDataType = "datetime";
             }
-            if (_sqlConnectionInfo.Delimiter == (int)FileDelimiterType.FloppyBitce2 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
+            if (_sqlConnectionInfo.Delimiter == (int)DelimiterTypeEnum.FloppyBitce2 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 newCol.VByteSize = true;
             }
@@ -431,7 +429,7 @@ namespace SQLServer2MongoDb.Models
                 }
                 bool isCsv = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV;
                 bool isExcel = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Excel;
-                bool isAllowSortField = isCsv || isExcel || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Json;
+                bool isAllowSortField = isCsv || isExcel || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.JSON;
                 foreach (var column in win.MappingColumnInfos)
                 {
                     var existColumn = MappingColumnInfos.Find(x => !x.IsCustomColumn && !x.IsDuplicateColumn && !x.IsJoinColumn && x.SQLColumnName == column.SQLColumnName);
@@ -451,7 +449,7 @@ namespace SQLServer2MongoDb.Models
                     else
                     {
                         var col = column.Clone(null, this, MongoDbCollectionFields);
-                        if (_sqlConnectionInfo.Delimiter == (int)FileDelimiterType.FloppyBitce2 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
+                        if (_sqlConnectionInfo.Delimiter == (int)DelimiterTypeEnum.FloppyBitce2 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
                         {
                             col.VByteSize = true;
                         }
@@ -746,7 +744,7 @@ namespace SQLServer2MongoDb.Models
                     // Only normal queries take new columns without a prompt. Other query types
                     // show a count of the new columns, posted to the UI thread because this runs
                     // on a worker task.
-                    if (newColumnCount > 0 && _query.Query.QueryType != QueryTypeEnum.Normal)
+                    if (newColumnCount > 0 && _query.Query.QueryType != QueryTypeEnum.Main)
                     {
                         Util.Util.DispatcherBeginInvoke(() =>
                         {
@@ -766,13 +764,13 @@ namespace SQLServer2MongoDb.Models
             {
                 return MappingColumnInfos;
             }
-            if (_query.IsUpdateMode && MappingColumnInfos.Count > 0 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Json
+            if (_query.IsUpdateMode && MappingColumnInfos.Count > 0 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.JSON
                 && _sqlConnectionInfo.DatabaseName == _lastSqlConnectionInfo.DatabaseName
                 )
             {
                 return MappingColumnInfos;
             }
-            if (_query.IsUpdateMode && MappingColumnInfos.Count > 0 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.ApiServer)
+            if (_query.IsUpdateMode && MappingColumnInfos.Count > 0 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 return MappingColumnInfos;
             }
@@ -806,7 +804,7 @@ namespace SQLServer2MongoDb.Models
             {
                 if (_mongoConnectionInfo.ServerType == (int)ServerTypeEnum.CSV
                         || _mongoConnectionInfo.ServerType == (int)ServerTypeEnum.Excel
-                        || _mongoConnectionInfo.ServerType == (int)ServerTypeEnum.Json
+                        || _mongoConnectionInfo.ServerType == (int)ServerTypeEnum.JSON
                         )
                 {
                     LoadMongoDbCollectionFieldsFromSQL(dataTable);
@@ -942,15 +940,15 @@ namespace SQLServer2MongoDb.Models
         {
             try
             {
-                IsApiServerType = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.ApiServer;
+                IsApiServerType = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.API;
                 IsMongoDbServerType = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB;
                 AllowAddNewField = IsApiServerType || IsMongoDbServerType
                     || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV
-                    || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Json
+                    || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.JSON
                     ;
                 AllowChangeDataIndex = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV
                     || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Excel
-                    || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Json
+                    || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.JSON
                     ;
                 AllowMakeJoinColumn = _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL
                     || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer
@@ -960,7 +958,7 @@ namespace SQLServer2MongoDb.Models
                 // Excel, which is otherwise left out.
                 if (_sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV
                         || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Excel
-                        || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.Json
+                        || _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.JSON
                     )
                 {
                     if (_sqlConnectionInfo.NoFileHeader)
@@ -1021,7 +1019,7 @@ namespace SQLServer2MongoDb.Models
                             _sqlConnectionInfo.NoFileHeader ? _sqlConnectionInfo.TotalColumn : -1,
                             true
                             );
-                    case (int)ServerTypeEnum.Json:
+                    case (int)ServerTypeEnum.JSON:
                         if (_query.IsUpdateMode
                             && _lastSqlConnectionInfo.DatabaseName == _sqlConnectionInfo.DatabaseName
                             && _lastSqlConnectionInfo.StartRowIndex == _sqlConnectionInfo.StartRowIndex
@@ -1042,7 +1040,7 @@ namespace SQLServer2MongoDb.Models
                             _sqlConnectionInfo.StartRowIndex,
                             _sqlConnectionInfo.NoFileHeader ? _sqlConnectionInfo.TotalColumn : -1, _sqlConnectionInfo.JPath,
                             true);
-                    case (int)ServerTypeEnum.ApiServer:
+                    case (int)ServerTypeEnum.API:
                         // In update mode API and MongoDB sources are never read again, so the
                         // saved mapping stands.
                         if (_query.IsUpdateMode)

@@ -1,5 +1,4 @@
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Base.Utils;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
@@ -259,7 +258,7 @@ namespace SQLServer2MongoDb.Models
         /// </summary>
         public void CalcNextProcessTime(DateTime dateTime, Guid queryId)
 		{
-            if (this.OccursFrequencyType == FrequencyOccursFrequencyTypeEnum.Once)
+            if (this.OccursFrequencyType == OccursFrequencyTypeEnum.OccursOnceAt)
             {
                 switch (this.FrequencyType)
                 {

@@ -10,8 +10,8 @@ namespace SQLServer2MongoDb.Services
     {
         public Func<bool, bool, bool> beforeSync;
         public Action<int> afterSync;
-        public Action<SQLServer2MongoDb.QueryServiceInfomation.RowInfo> syncItem;
-        public Action<SQLServer2MongoDb.QueryServiceInfomation.RowInfo> releaseItem;
+        public Action<QueryServiceInfomation.RowInfo> syncItem;
+        public Action<QueryServiceInfomation.RowInfo> releaseItem;
         public bool hasDataSync = false;
         public bool HasCallBeforeSync = false;
     }

@@ -41,7 +41,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     return;
                 }
-                if (query.Query.QueryType == QueryTypeEnum.Batch && query.Query.Schedule.Enable)
+                if (query.Query.QueryType == QueryTypeEnum.Main && query.Query.Schedule.Enable)
                 {
                     AutoRun(query, false, true, true);
                 }
@@ -78,7 +78,7 @@ namespace SQLServer2MongoDb.Services
 
             foreach (var query in queries)
             {
-                if (query.Query.QueryType == QueryTypeEnum.Batch && query.Query.Schedule.Enable)
+                if (query.Query.QueryType == QueryTypeEnum.Main && query.Query.Schedule.Enable)
                 {
                     AutoRun(query, false, true);
                 }
@@ -241,11 +241,11 @@ namespace SQLServer2MongoDb.Services
                 CSharpScriptEngine.ClearQueryConverter(query);
             }
 
-            if (query.Query.QueryType == QueryTypeEnum.Batch && query.Query.Schedule.Enable)
+            if (query.Query.QueryType == QueryTypeEnum.Main && query.Query.Schedule.Enable)
             {
                 AutoRun(query, isChangeSchedule);
             }
-            else if (query.Query.QueryType == QueryTypeEnum.Batch && !query.Query.Schedule.Enable)
+            else if (query.Query.QueryType == QueryTypeEnum.Main && !query.Query.Schedule.Enable)
             {
                 StopAutoRun(query);
             }

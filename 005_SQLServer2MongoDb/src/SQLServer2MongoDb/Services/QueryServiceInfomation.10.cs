@@ -32,7 +32,7 @@ namespace SQLServer2MongoDb.Services {
 
             // Only on SQL Server does a filter starting with SELECT replace the whole generated
             // query instead of being merged into it.
-            bool hasSqlQueryCustom = _query.SQLConnectionInfo.ServerType == DBServerType.SQLServer
+            bool hasSqlQueryCustom = _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer
                 && !string.IsNullOrEmpty(customQueryFilter)
                 && customQueryFilter.TrimStart().StartsWith("SELECT", StringComparison.OrdinalIgnoreCase);
 
@@ -228,15 +228,15 @@ namespace SQLServer2MongoDb.Services {
                 }
                 _columnDataManager = new ColumnDataManager(_query, selectColumnNames);
 
-                if (_query.SQLConnectionInfo.ServerType == DBServerType.SQLServer) {
+                if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer) {
                     dataRows = SQLServerHelper.GetData<RowInfo>(this, _query.SQLConnectionInfo, whereQUery, callback,
                         (System.Data.SqlClient.SqlDataReader reader, int rowIndex) => RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager),
                         limit, dicQueryParams);
-                } else if (_query.SQLConnectionInfo.ServerType == DBServerType.MySQL) {
+                } else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL) {
                     dataRows = MySQLHelper.GetData<RowInfo>(this, _query.SQLConnectionInfo, whereQUery, callback,
                         (MySql.Data.MySqlClient.MySqlDataReader reader, int rowIndex) => RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager),
                         limit, dicQueryParams);
-                } else if (_query.SQLConnectionInfo.ServerType == DBServerType.Oracle) {
+                } else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle) {
 
                     dataRows = OracleServerHelper.GetData<RowInfo>(this, _query.SQLConnectionInfo, whereQUery, callback,
                         (Oracle.DataAccess.Client.OracleDataReader reader, int rowIndex) => RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager),

@@ -1,13 +1,7 @@
 using CsvHelper;
-using ObdeNix.CrossSync.Exceptions;
 using ObdeNix.CrossSync.Models;
-using ObdeNix.CrossSync.SQLServer2MongoDbModels;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Database.CustomDatabase.Implements;
-using SQLServer2MongoDb.Database.DatabaseConnections;
-using SQLServer2MongoDb.Forms;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Properties;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Views;

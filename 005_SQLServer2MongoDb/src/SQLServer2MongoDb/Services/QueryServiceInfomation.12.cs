@@ -6,7 +6,6 @@ namespace SQLServer2MongoDb.Services
     using SQLServer2MongoDb.Base.Enum;
     using SQLServer2MongoDb.Database;
     using SQLServer2MongoDb.Models;
-    using SQLServer2MongoDb.Templates;
     using SQLServer2MongoDb.Util;
     using SQLServer2MongoDb.ViewModels;
     using SQLServer2MongoDb.Windows;

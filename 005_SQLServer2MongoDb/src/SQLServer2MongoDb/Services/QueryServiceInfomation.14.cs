@@ -1,7 +1,6 @@
 using SQLServer2MongoDb.Base;
-using SQLServer2MongoDb.Base.Extensions;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Base.Global;
+using static SQLServer2MongoDb.Base.Global;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
 using MongoDB.Bson;
@@ -250,14 +249,14 @@ namespace SQLServer2MongoDb.Services
             _columnDataManager = new ColumnDataManager(_query, selectColumnNames);
 
             List<RowInfo> sqlRowDatas = null;
-            if (_query.SQLConnectionInfo.ServerType == DataServerTypeEnum.SQLServer) {
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer) {
                 sqlRowDatas = Database.SQLServerHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, parameters,
                     (SqlDataReader reader, int rowIndex) =>
                     {
                         return RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager);
                     }, limit);
             }
-            else if (_query.SQLConnectionInfo.ServerType == DataServerTypeEnum.MySQL)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
             {
                 sqlRowDatas = Database.MySQLHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, parameters,
                     (MySqlDataReader reader, int rowIndex) =>
@@ -265,7 +264,7 @@ namespace SQLServer2MongoDb.Services
                         return RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager);
                     }, limit);
             }
-            else if (_query.SQLConnectionInfo.ServerType == DataServerTypeEnum.Oracle)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 sqlRowDatas = Database.OracleServerHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, parameters,
                     (OracleDataReader reader, int rowIndex) =>
@@ -404,7 +403,7 @@ namespace SQLServer2MongoDb.Services
             {
                 if (column.IsChecked
                     && column.EnableConverter
-                    && column.ConverterFunction.ReferencesType != ReferencesTypeEnum.None
+                    && column.ConverterFunction.ReferencesType != ReferencesTypeEnum.OneToOne
                     && column.ConverterFunction.Type == ConvertFieldValueTypeEnum.SubQuery
                     && column.ConverterFunction.SubQueryId != Guid.Empty)
                 {

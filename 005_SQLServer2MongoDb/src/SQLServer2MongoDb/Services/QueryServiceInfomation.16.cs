@@ -1,10 +1,8 @@
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Base.Ultis;
-using SQLServer2MongoDb.CSWriter;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.CSharpScriptEngine;
+using static SQLServer2MongoDb.Util.CSharpScriptEngine;
 using SQLServer2MongoDb.ViewModels;
 using MongoDB.Bson;
 using MongoDB.Driver;

@@ -2,35 +2,13 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using ObdeNix.CrossSync;
-using ObdeNix.CrossSync.Base;
-using ObdeNix.CrossSync.Classes;
-using ObdeNix.CrossSync.Common;
-using ObdeNix.CrossSync.DataObj;
-using ObdeNix.CrossSync.DataObj.Common;
-using ObdeNix.CrossSync.DataObj.DBCloud;
-using ObdeNix.CrossSync.DataObj.SaaSyncData;
-using ObdeNix.CrossSync.Html5.Services;
-using ObdeNix.CrossSync.Manages;
 using ObdeNix.CrossSync.Models;
-using ObdeNix.CrossSync.Models.ER;
-using ObdeNix.CrossSync.Models.TableMapping;
-using ObdeNix.CrossSync.Security;
 using ObdeNix.CrossSync.Services;
-using ObdeNix.CrossSync.Services.LogListener;
-using ObdeNix.CrossSync.Services.Trigger;
-using ObdeNix.CrossSync.Util;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Core;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.SFtpManagement.Models;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.Compression;
-using SQLServer2MongoDb.Util.MainApply;
 using SQLServer2MongoDb.ViewModels;
-using SqlServer2MySQL;
-using SqlServer2MySQL.Migration;
-using SqlServer2MySQL.Util;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -492,7 +470,7 @@ namespace SQLServer2MongoDb.Services
 								}
 						}
 
-						private void UpdateDataIntegrity(ObdeNix.CrossSync.Base.MongoDataValueCls data, DestDataServer mongoDb)
+						private void UpdateDataIntegrity(MongoDataValueCls data, DestDataServer mongoDb)
 						{
 								int serverType = this._query.MongoDBConnectionInfo.ServerType;
 								// Destination types 0, 5 and 6 are handled; any other type leaves

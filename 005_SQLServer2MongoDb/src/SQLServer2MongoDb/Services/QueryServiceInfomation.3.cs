@@ -1,17 +1,13 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
-using ObdeNix.CrossSync.Database;
 using ObdeNix.CrossSync.Models;
 using ObdeNix.CrossSync.Services;
-using ObdeNix.CrossSync.Util;
 using Oracle.DataAccess.Client;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Exceptions;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Parser;
-using SQLServer2MongoDb.Ultilities;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
 using System;
@@ -39,7 +35,7 @@ namespace SQLServer2MongoDb.Services
         {
             switch (_query.MongoDBConnectionInfo.ServerType)
             {
-                case DBServerTypes.MongoDb:
+                case (int)ServerTypeEnum.MongoDB:
                     {
                         MongoDbCollection mongoDbCollection = mongoDb._mongoDbCollection;
                         Dictionary<string, object> queryFilter = _query.Query.DataIntegrity.GetQueryFilter(true);
@@ -54,7 +50,7 @@ namespace SQLServer2MongoDb.Services
                         if (mongoDataSet.Count == 0) return null;
                         return mongoDataSet;
                     }
-                case DBServerTypes.SQLServerDb:
+                case (int)ServerTypeEnum.SQLServer:
                     {
                         Dictionary<string, object> queryFilter = _query.Query.DataIntegrity.GetQueryFilter(1);
                         List<string> mappingCheckedField = _query.Query.DataIntegrity.GetSelectFields(_query);
@@ -135,7 +131,7 @@ namespace SQLServer2MongoDb.Services
                         if (mongoDataSet.Count == 0) return null;
                         return mongoDataSet;
                     }
-                case DBServerTypes.MySqlDb:
+                case (int)ServerTypeEnum.MySQL:
                     {
                         Dictionary<string, object> queryFilter = _query.Query.DataIntegrity.GetQueryFilter(1);
                         List<string> mappingCheckedField = _query.Query.DataIntegrity.GetSelectFields(_query);
@@ -321,17 +317,17 @@ namespace SQLServer2MongoDb.Services
         /// </summary>
         private List<Dictionary<string, object>> GetDeleteSQLDataValue(Dictionary<string, object> selectColumns, CustomQueryFilter customFilter = null)
         {
-            if (this._query.SQLConnectionInfo.ServerType == DBServerTypes.Excel)
+            if (this._query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
             {
                 List<RowInfo> rows = ReadExcelFileData(this, customFilter, null, true);
                 return ParseCSVExcelDeleteData(rows, selectColumns);
             }
-            else if (this._query.SQLConnectionInfo.ServerType == DBServerTypes.Csv)
+            else if (this._query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 List<RowInfo> rows = ReadCSVFileData(this, customFilter, null, true, false);
                 return ParseCSVExcelDeleteData(rows, selectColumns);
             }
-            else if (this._query.SQLConnectionInfo.ServerType == DBServerTypes.JSON)
+            else if (this._query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.JSON)
             {
                 List<RowInfo> rows = ReadJSONFileData(this, customFilter, null, true, false);
                 return ParseJSONExcelDeleteData(rows, selectColumns);
@@ -347,11 +343,11 @@ namespace SQLServer2MongoDb.Services
             query = query.Substring(0, query.Length - 1);
             query += " FROM " + this._query.SQLConnectionInfo.TableName;
             List<Dictionary<string, object>> rowSelectColumns = null;
-            if (this._query.SQLConnectionInfo.ServerType == DBServerTypes.SQLServerDb)
+            if (this._query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
             {
                 rowSelectColumns = SQLServerHelper.GetData(this, this._query.SQLConnectionInfo, query, null, (da, r) => ParseDeleteSQLDataValue(da, selectColumns));
             }
-            else if (this._query.SQLConnectionInfo.ServerType == DBServerTypes.MySqlDb)
+            else if (this._query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
             {
                 rowSelectColumns = MySQLHelper.GetData(this, this._query.SQLConnectionInfo, query, null, (da, r) => ParseDeleteMySQLDataValue(da, selectColumns));
             }
@@ -661,7 +657,7 @@ namespace SQLServer2MongoDb.Services
                     if (queryViewModel == null) return;
                     // Sub-queries of Sync type are neither marked nor walked, so their own
                     // sub-queries keep their state.
-                    if (queryViewModel.Query.QueryType != QueryTypeEnum.Sync)
+                    if (queryViewModel.Query.QueryType != QueryTypeEnum.Main)
                     {
                         queryViewModel.IsSyncing = isSyncing;
                         foreach (MappingColumnInfo item in queryViewModel.MappingInfo.MappingColumnInfos)
@@ -724,19 +720,19 @@ namespace SQLServer2MongoDb.Services
         {
             switch (_query.MongoDBConnectionInfo.ServerType)
             {
-                case DBServerTypes.MongoDb:
+                case (int)ServerTypeEnum.MongoDB:
                     return SaveToMongo(row, destDataServer);
-                case DBServerTypes.SQLServerDb:
+                case (int)ServerTypeEnum.SQLServer:
                     return SaveToSQLServer(row, destDataServer);
-                case DBServerTypes.MySqlDb:
+                case (int)ServerTypeEnum.MySQL:
                     return SaveToMySqLServer(row, destDataServer);
-                case DBServerTypes.Csv:
+                case (int)ServerTypeEnum.CSV:
                     return SaveToExportCSVData(row, destDataServer);
-                case DBServerTypes.Excel:
+                case (int)ServerTypeEnum.Excel:
                     return SaveToExportExcelData(row, destDataServer);
-                case DBServerTypes.JSON:
+                case (int)ServerTypeEnum.JSON:
                     return SaveToExportJSONData(row, destDataServer);
-                case DBServerTypes.Api:
+                case (int)ServerTypeEnum.API:
                     return SaveToApi(row, destDataServer);
                 default:
                     _query.AddLog(LogItem.Error("Destination Data Server is not support!"));
@@ -794,7 +790,7 @@ namespace SQLServer2MongoDb.Services
                 // Keeps the current value as the old value for the next comparison.
                 columnData.OldMongoDataValue = columnData.MongoDataValue;
             }
-            if (this._query.Query.QueryType == QueryTypeEnum.Sync && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
+            if (this._query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
             {
                 object oldLastOrderValue = _query.LastOrderValue;
                 // For Sync queries with an order column, the last order value moves forward with
@@ -853,7 +849,7 @@ namespace SQLServer2MongoDb.Services
                 if (!columnData.D.IsChecked) continue;
                 columnData.OldMongoDataValue = columnData.MongoDataValue;
             }
-            if (this._query.Query.QueryType == QueryTypeEnum.Sync && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
+            if (this._query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
             {
                 object oldLastOrderValue = _query.LastOrderValue;
                 // The last order value moves forward per saved row, with the previous value passed

@@ -3,9 +3,7 @@ using MongoDB.Driver;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Custom;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.Database.DbFile;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Services;
 using SQLServer2MongoDb.Settings;
@@ -85,7 +83,7 @@ namespace SQLServer2MongoDb.Services
         }
       }
       //Luu thong tin last order column:
-      if (_query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
+      if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
       {
         var beforeOrderValue = _query.LastOrderValue;
         _query.LastOrderValue = sqlDataRow.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -143,7 +141,7 @@ namespace SQLServer2MongoDb.Services
           }
         }
         //Luu thong tin last order column:
-        if (_query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+        if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
         {
           var beforeOrderValue = _query.LastOrderValue;
           _query.LastOrderValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -254,7 +252,7 @@ namespace SQLServer2MongoDb.Services
 
 
         //Luu thong tin last order column:
-        if (_query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+        if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
         {
           var beforeOrderValue = _query.LastOrderValue;
           _query.LastOrderValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -313,7 +311,7 @@ namespace SQLServer2MongoDb.Services
         if (row.IsError)
           throw new Exception($"SaveToMongo: row id = {(_query.InsertAndUpdateInfo.IsNoneOrderColumn ? "" : row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName))}, error = {row.ErrorMsg}");
         //Neu chi insert thi lam luon
-        if (_query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !row.HasUpdateField)
+        if (_query.Query.QueryType == QueryTypeEnum.Main && !row.HasUpdateField)
         {
           if (destDataServer.IsMultiThread)
           {
@@ -359,7 +357,7 @@ namespace SQLServer2MongoDb.Services
           }
 
           //Luu thong tin last order column:
-          if (_query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+          if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
           {
             // Inside a batch the order value is only held here. LastOrderValue is assigned when
             // the batch is flushed, so the resume point does not move ahead of rows still waiting
@@ -401,14 +399,14 @@ namespace SQLServer2MongoDb.Services
           }
           _saveRows.Add(destDataServer._mongoDbCollection.CreateUpdateOnModel(row, keys, QueryV));
           //Luu thong tin last order column:
-          if (_query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+          if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
           {
             _lastOrderMultipleValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
           }
           if (_saveRows.Count >= _query.InsertAndUpdateInfo.NumDataSave) //Ghi du lieu mongo theo block
           {
             //Luu thong tin last order column:
-            if (_lastOrderMultipleValue != null && _query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+            if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
             {
               var beforeOrderValue = _query.LastOrderValue;
               _query.LastOrderValue = _lastOrderMultipleValue;
@@ -459,7 +457,7 @@ namespace SQLServer2MongoDb.Services
     private void SaveToMultiDataToMongo(DestDataServer destDataServer)
     {
       //Luu thong tin last order column:
-      if (_lastOrderMultipleValue != null && _query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+      if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
       {
         var beforeOrderValue = _query.LastOrderValue;
         _query.LastOrderValue = _lastOrderMultipleValue;
@@ -479,7 +477,7 @@ namespace SQLServer2MongoDb.Services
     private void SaveToMultiDataToMongoSync(DestDataServer destDataServer)
     {
       //Luu thong tin last order column:
-      if (_lastOrderMultipleValue != null && _query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+      if (_lastOrderMultipleValue != null && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
       {
         var beforeOrderValue = _query.LastOrderValue;
         _query.LastOrderValue = _lastOrderMultipleValue;
@@ -558,7 +556,7 @@ namespace SQLServer2MongoDb.Services
           }
         }
         //Luu thong tin last order column:
-        if (_query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+        if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
         {
           var beforeOrderValue = _query.LastOrderValue;
           _query.LastOrderValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -664,7 +662,7 @@ namespace SQLServer2MongoDb.Services
           }
         }
         //Luu thong tin last order column:
-        if (_query.Query.QueryType == DB_QUERY_TYPE.QUERY_SQL && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
+        if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
         {
           var beforeOrderValue = _query.LastOrderValue;
           _query.LastOrderValue = row.GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);

@@ -13,7 +13,6 @@ namespace SQLServer2MongoDb.Services
 {
     public partial class QueryServiceInfomation
     {
-        private QueryViewModel _query;
         /// <summary>
         /// Builds the destination condition for one row as SQL text with parameters, a MongoDB
         /// filter or pipeline, or an API body. Throws ArgumentException on an empty template, an

@@ -1,6 +1,5 @@
 using MongoDB.Bson;
 using MongoDB.Driver;
-using ObdeNix.CrossSync.DataCheck;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;

@@ -313,7 +313,7 @@ namespace SQLServer2MongoDb.Services
         {
             // A custom key on an API destination counts as having insert/update columns even when
             // no mapping is ticked.
-            if (_query.InsertAndUpdateInfo.UseCustomKey && _query.MongoDBConnectionInfo.ServerType == DatabaseType.LooklikeAPI)
+            if (_query.InsertAndUpdateInfo.UseCustomKey && _query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 return true;
             }
@@ -340,13 +340,13 @@ namespace SQLServer2MongoDb.Services
             // leaves the trigger data untouched.
             switch (_query.MongoDBConnectionInfo.ServerType)
             {
-                case DatabaseType.MongoDb:
+                case (int)ServerTypeEnum.MongoDB:
                     connection = MongoDbHelper.GetMongoConnectionString(_query.MongoDBConnectionInfo);
                     break;
-                case DatabaseType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     connection = SQLServerHelper.GetSqlConnectionString(_query.MongoDBConnectionInfo);
                     break;
-                case DatabaseType.MySQL:
+                case (int)ServerTypeEnum.MySQL:
                     connection = MySQLHelper.GetSqlConnectionString(_query.MongoDBConnectionInfo);
                     break;
             }
@@ -369,23 +369,23 @@ namespace SQLServer2MongoDb.Services
         void GetSrcConnectionString()
         {
             string connection = null;
-            if (_query.SQLConnectionInfo.ServerType == DatabaseType.SQLServer)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer)
             {
                 connection = SQLServerHelper.GetSqlConnectionString(_query.SQLConnectionInfo);
             }
-            else if (_query.SQLConnectionInfo.ServerType == DatabaseType.MySQL)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
             {
                 connection = MySQLHelper.GetSqlConnectionString(_query.SQLConnectionInfo);
             }
-            else if (_query.SQLConnectionInfo.ServerType == DatabaseType.Oracle)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 connection = OracleServerHelper.GetConnectionString(_query.SQLConnectionInfo);
             }
-            else if (_query.SQLConnectionInfo.ServerType == DatabaseType.MongoDb)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 connection = MongoDbHelper.GetMongoConnectionString(_query.SQLConnectionInfo);
             }
-            else if (_query.SQLConnectionInfo.ServerType == DatabaseType.LooklikeAPI)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 // An API source gets a formatted URL instead of a connection string; trigger data
                 // is created even though the method then returns early.
@@ -425,39 +425,39 @@ namespace SQLServer2MongoDb.Services
             }
             switch (_query.SQLConnectionInfo.ServerType)
             {
-                case DatabaseType.BinaryFile:
-                case DatabaseType.CsvFile:
-                case DatabaseType.ExcelFile:
+                case (int)ServerTypeEnum.JSON:
+                case (int)ServerTypeEnum.CSV:
+                case (int)ServerTypeEnum.Excel:
                     // File sources always take the current file path, even when SrcConnection is
                     // already set, so each synced file replaces the last; the other source types
                     // are set once and kept.
                     _extParam.SrcConnection = _syncingFilePath;
                     break;
-                case DatabaseType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     if (_extParam.SrcConnection == null)
                     {
                         _extParam.SrcConnection = SQLServerHelper.GetSqlConnectionString(_query.SQLConnectionInfo);
                     }
                     break;
-                case DatabaseType.MySQL:
+                case (int)ServerTypeEnum.MySQL:
                     if (_extParam.SrcConnection == null)
                     {
                         _extParam.SrcConnection = MySQLHelper.GetSqlConnectionString(_query.SQLConnectionInfo);
                     }
                     break;
-                case DatabaseType.Oracle:
+                case (int)ServerTypeEnum.Oracle:
                     if (_extParam.SrcConnection == null)
                     {
                         _extParam.SrcConnection = OracleServerHelper.GetConnectionString(_query.SQLConnectionInfo);
                     }
                     break;
-                case DatabaseType.MongoDb:
+                case (int)ServerTypeEnum.MongoDB:
                     if (_extParam.SrcConnection == null)
                     {
                         _extParam.SrcConnection = MongoDbHelper.GetMongoConnectionString(_query.SQLConnectionInfo);
                     }
                     break;
-                case DatabaseType.LooklikeAPI:
+                case (int)ServerTypeEnum.API:
                     if (_extParam.SrcConnection == null)
                     {
                         // Precedence is the filter's custom query, then the filter's ApiUrl, then
@@ -469,25 +469,25 @@ namespace SQLServer2MongoDb.Services
             }
             switch (_query.MongoDBConnectionInfo.ServerType)
             {
-                case DatabaseType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     if (_extParam.DestConnection == null)
                     {
                         _extParam.DestConnection = SQLServerHelper.GetSqlConnectionString(_query.MongoDBConnectionInfo);
                     }
                     break;
-                case DatabaseType.MySQL:
+                case (int)ServerTypeEnum.MySQL:
                     if (_extParam.DestConnection == null)
                     {
                         _extParam.DestConnection = MySQLHelper.GetSqlConnectionString(_query.MongoDBConnectionInfo);
                     }
                     break;
-                case DatabaseType.MongoDb:
+                case (int)ServerTypeEnum.MongoDB:
                     if (_extParam.DestConnection == null)
                     {
                         _extParam.DestConnection = MongoDbHelper.GetMongoConnectionString(_query.MongoDBConnectionInfo);
                     }
                     break;
-                case DatabaseType.LooklikeAPI:
+                case (int)ServerTypeEnum.API:
                     if (_extParam.DestConnection == null)
                     {
                         _extParam.DestConnection = _query.MongoDBConnectionInfo.ConnectionString;
@@ -500,9 +500,9 @@ namespace SQLServer2MongoDb.Services
                         }
                     }
                     break;
-                case DatabaseType.CsvFile:
-                case DatabaseType.ExcelFile:
-                case DatabaseType.BinaryFile:
+                case (int)ServerTypeEnum.CSV:
+                case (int)ServerTypeEnum.Excel:
+                case (int)ServerTypeEnum.JSON:
                     // File destinations take the export path only once a destination server
                     // exists.
                     if (_extParam.DestConnection == null && _destDataServer != null)

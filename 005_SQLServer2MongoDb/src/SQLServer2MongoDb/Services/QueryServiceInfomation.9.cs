@@ -64,11 +64,11 @@ namespace SQLServer2MongoDb.Services
         
         private List<RowInfo> FastExport(CustomQueryFilter customQueryFilter)
         {
-            if(_query.SQLConnectionInfo.ServerType == Util.SupportType.MongoDB)
+            if(_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 FastExportMongoDB(customQueryFilter);
             }
-            else if(_query.SQLConnectionInfo.ServerType == Util.SupportType.OracleServer)
+            else if(_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 FastExportOracle(customQueryFilter);
             }
@@ -619,23 +619,23 @@ namespace SQLServer2MongoDb.Services
                 return new List<RowInfo>();
             }
 
-            if (_query.SQLConnectionInfo.ServerType == Util.SupportType.ExcelServer)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
             {
                 return ReadExcelFileData(this, customFilter, callback, false);
             }
-            else if (_query.SQLConnectionInfo.ServerType == Util.SupportType.CSVServer)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 return ReadCSVFileData(this, customFilter, callback, false, true);
             }
-            else if (_query.SQLConnectionInfo.ServerType == Util.SupportType.JSONServer)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.JSON)
             {
                 return ReadJSONFileData(this, customFilter, callback, false, true);
             }
-            else if (_query.SQLConnectionInfo.ServerType == Util.SupportType.API)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 return GetAPIData(customFilter, callback);
             }
-            else if (_query.SQLConnectionInfo.ServerType == Util.SupportType.MongoDB)
+            else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 return GetMongoDbDataNotYetSync(customFilter, callback);
             }

@@ -7,13 +7,9 @@ using System.Text.RegularExpressions;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using SQLServer2MongoDb.Database;
-using SQLServer2MongoDb.DataProvider;
 using SQLServer2MongoDb.Exceptions;
-using SQLServer2MongoDb.Mappings;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Scripts;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.View;
 using SQLServer2MongoDb.ViewModels;
 using ObdeNix.CrossSync.Models;
 

@@ -1,6 +1,5 @@
 using SQLServer2MongoDb.Base;
 using System.Windows;
-using SQLServer2MongoDb.Views.MainContent;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.Base.Enum;
@@ -12,11 +11,8 @@ using MongoDB.Bson;
 using System.Windows.Forms;
 using SQLServer2MongoDb.Views.Setting;
 using SQLServer2MongoDb.Views.Query;
-using SQLServer2MongoDb.Views.Widget;
-using SQLServer2MongoDb.Views.Results;
 using SQLServer2MongoDb.Services;
 using SQLServer2MongoDb.Converters;
-using SQLServer2MongoDb.Windows.EditorWindows;
 
 namespace SQLServer2MongoDb.ViewModels
 {

@@ -17,12 +17,10 @@ using MongoDB.Driver;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Services;
 using SQLServer2MongoDb.Windows;
-using SQLServer2MongoDb.Views.Results;
 using SQLServer2MongoDb.Views.Setting;
 using SQLServer2MongoDb.Views.Query;
 using ObdeNix.CrossSync.Windows;
 using System.IO.Compression;
-using SQLServer2MongoDb.Properties;
 using ObdeNix.CrossSync.Settings;
 using ObdeNix.CrossSync.Models;
 

@@ -402,7 +402,7 @@ namespace SQLServer2MongoDb.ViewModels
             get
             {
                 int type = MongoDBConnectionInfo.ServerType;
-                if (Query.IsMainQuery && (type == WriteServerType.MongoDB || type == WriteServerType.SqlServer || type == WriteServerType.MySQL))
+                if (Query.IsMainQuery && (type == (int)ServerTypeEnum.MongoDB || type == (int)ServerTypeEnum.SQLServer || type == (int)ServerTypeEnum.MySQL))
                 {
                     return true;
                 }
@@ -469,7 +469,7 @@ namespace SQLServer2MongoDb.ViewModels
         /// </summary>
         public async void Finish()
         {
-            if (SQLConnectionInfo.ServerType == WriteServerType.SqlServer || SQLConnectionInfo.ServerType == WriteServerType.MySQL || SQLConnectionInfo.ServerType == WriteServerType.Oracle)
+            if (SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer || SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL || SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 if (string.IsNullOrEmpty(SQLConnectionInfo.ServerName))
                 {
@@ -477,7 +477,7 @@ namespace SQLServer2MongoDb.ViewModels
                     return;
                 }
             }
-            else if(SQLConnectionInfo.ServerType == WriteServerType.API)
+            else if(SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
 
             }
@@ -493,7 +493,7 @@ namespace SQLServer2MongoDb.ViewModels
             // Database sources cannot use file or API settings, so those are reset to their
             // defaults. Any list of synced files is dropped and saved, so switching back to a file
             // source later starts with no synced files.
-            if (SQLConnectionInfo.ServerType == WriteServerType.SqlServer || SQLConnectionInfo.ServerType == WriteServerType.MySQL || SQLConnectionInfo.ServerType == WriteServerType.Oracle)
+            if (SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer || SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL || SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 //reset data sync file
                 SQLConnectionInfo.IsFolderSync = false;
@@ -521,7 +521,7 @@ namespace SQLServer2MongoDb.ViewModels
                     AppSetting.Instance.SaveDetailQuery(Query.Id);
                 }
             }
-            else if(SQLConnectionInfo.ServerType != WriteServerType.API)
+            else if(SQLConnectionInfo.ServerType != (int)ServerTypeEnum.API)
             {
                 SQLConnectionInfo.ApiGetTokenAddress = "";
                 SQLConnectionInfo.CustomApiHeaderList = null;
@@ -1783,28 +1783,28 @@ namespace SQLServer2MongoDb.ViewModels
         /// </summary>
         private bool CheckVisibleFastExport()
         {
-            return (SQLConnectionInfo != null && (SQLConnectionInfo.ServerType == WriteServerType.MongoDB || SQLConnectionInfo.ServerType == WriteServerType.Oracle));
+            return (SQLConnectionInfo != null && (SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB || SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle));
         }
 
         public static string GetServerTypeName(int type)
         {
             switch (type)
             {
-                case WriteServerType.SqlServer:
+                case (int)ServerTypeEnum.SQLServer:
                     return "SQL";
-                case WriteServerType.MySQL:
+                case (int)ServerTypeEnum.MySQL:
                     return "MySQL";
-                case WriteServerType.Oracle:
+                case (int)ServerTypeEnum.Oracle:
                     return "Oracle";
-                case WriteServerType.Excel:
+                case (int)ServerTypeEnum.Excel:
                     return "Excel";
-                case WriteServerType.CSV:
+                case (int)ServerTypeEnum.CSV:
                     return "CSV";
-                case WriteServerType.JSON:
+                case (int)ServerTypeEnum.JSON:
                     return "JSON";
-                case WriteServerType.API:
+                case (int)ServerTypeEnum.API:
                     return "API";
-                case WriteServerType.MongoDB:
+                case (int)ServerTypeEnum.MongoDB:
                     return "MongoDB";
                 default:
                     return "None";

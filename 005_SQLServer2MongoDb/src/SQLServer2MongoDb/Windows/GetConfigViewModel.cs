@@ -203,7 +203,7 @@ namespace SQLServer2MongoDb.Windows
                 // position in QueryList that CopyConfig relies on. For example, with queries
                 // [Migrate, Other, Migrate] the rows get indexes 1 and 3.
                 count++;
-                if (q.Query.QueryType == ProcessTypeEnum.Migrate)
+                if (q.Query.QueryType == QueryTypeEnum.Main)
                 {
                     ConfigQueryList.Add(new ConfigQuery(q, count, ConfigChoose));
                 }

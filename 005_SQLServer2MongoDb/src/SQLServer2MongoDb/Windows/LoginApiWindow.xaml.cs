@@ -94,7 +94,7 @@ namespace SQLServer2MongoDb.Windows
             });
 
             loginBtn.IsEnabled = true;
-            if (msg.Result == FQResultCode.Success)
+            if (msg.Result == ObdeNix.Common.Base.RESULT_ENUM.RS_OK)
             {
                 var response = JsonConvert.DeserializeObject<LoginResponse>(msg.Data.ToString());
                 // A success code without a token keeps the window open and shows the raw reply.

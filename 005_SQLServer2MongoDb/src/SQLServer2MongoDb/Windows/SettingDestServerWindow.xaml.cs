@@ -4,6 +4,7 @@ using ObdeNix.CrossSync.Helpers;
 using ObdeNix.CrossSync.Models;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
+using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Views.Query;
 using System.Windows;
 using System.Windows.Controls;

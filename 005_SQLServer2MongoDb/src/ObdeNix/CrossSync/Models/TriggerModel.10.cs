@@ -1,11 +1,9 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Base.Utils;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Models.TableSchema;
 using SQLServer2MongoDb.Services;
-using SQLServer2MongoDb.Services.QueryServiceInfomation;
+using static SQLServer2MongoDb.Services.QueryServiceInfomation;
 using SQLServer2MongoDb.Util;
 using System;
 using System.Collections.Generic;

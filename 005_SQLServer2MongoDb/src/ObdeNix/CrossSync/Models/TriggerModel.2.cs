@@ -7,20 +7,15 @@ using System.IO;
 using System.Xml.Serialization;
 using MongoDB.Driver.Linq;
 using Newtonsoft.Json;
-using SQLServer2MongoDb.Base.Connection;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Services;
-using SQLServer2MongoDb.Base.Global;
+using static SQLServer2MongoDb.Base.Global;
 using System.Linq;
 using System.Threading;
-using ObdeNix.CrossSync.Db.Mongo;
-using ObdeNix.CrossSync.Db.Oracle;
-using SQLServer2MongoDb.Db;
 using ObdeNix.CrossSync.Helpers;
-using ObdeNix.CrossSync.Cloud;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using somary = System.Collections.Generic.Dictionary<string, object>;
@@ -30,8 +25,6 @@ namespace ObdeNix.CrossSync.Models
 {
     public partial class TriggerModel : BaseModel
 	{
-		public ObservableCollection<TriggerModel.TriggerInfoModel> Triggers { get; set; }
-
 		/// <summary>
 		/// Runs every enabled SyncFolder trigger, in list order. ExecuteTriggerCSharpScript gets no
 		/// allData here.
@@ -44,7 +37,7 @@ namespace ObdeNix.CrossSync.Models
 			}
 
 			foreach (TriggerInfoModel t in Triggers) {
-				if (t.IsEnable && t.TriggerTime == TriggerTimeEnum.SyncFolder) {
+				if (t.IsEnable && t.TriggerTime == (byte)TriggerTimeEnum.SyncFolder) {
 					query.AddLog(LogItem.Normal($"----- Execute trigger sync folder: {t.TriggerName}"));
 					switch (t.TriggerType) {
 						case TriggerTypeEnum.API:
@@ -92,7 +85,7 @@ namespace ObdeNix.CrossSync.Models
 			}
 
 			foreach (TriggerInfoModel t in Triggers) {
-				if (t.IsEnable && t.TriggerTime == TriggerTimeEnum.After) {
+				if (t.IsEnable && t.TriggerTime == (byte)TriggerTimeEnum.AfterQueryFinished) {
 					query.AddLog(LogItem.Normal($"----- Execute trigger query finished: {t.TriggerName}"));
 					switch (t.TriggerType) {
 						case TriggerTypeEnum.API:
@@ -575,7 +568,7 @@ namespace ObdeNix.CrossSync.Models
                 customQueryFilter.Files = cq.Files;
                 customQueryFilter.AddFileNameField = cq.AddFileNameField;
                 customQueryFilter.LimitFile = cq.LimitFile;
-                customQueryFilter.SyncToFiles = SyncToFilesEnum.SyncFileOnly;
+                customQueryFilter.SyncToFiles = 0;
             }
             else if (rsp != null && !(rsp is IList) && rsp.ToString().Contains("aabbccttg"))
             {

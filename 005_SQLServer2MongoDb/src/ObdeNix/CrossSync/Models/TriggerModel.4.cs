@@ -7,7 +7,6 @@ using System.Threading;
 
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Repositories;
 using SQLServer2MongoDb.Services;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;

@@ -206,7 +206,7 @@ namespace ObdeNix.CrossSync.Models
                 {
                     // Only error-time triggers force the query to stop. Other trigger times just
                     // rethrow.
-                    if (trigger.TriggerTime == (int)TriggerTimeEnum.SourceError || trigger.TriggerTime == (int)TriggerTimeEnum.Failed)
+                    if (trigger.TriggerTime == (int)TriggerTimeEnum.GetSyncDataError || trigger.TriggerTime == (int)TriggerTimeEnum.AllError)
                     {
                         query.ForceStop = true;
                     }
@@ -282,7 +282,7 @@ namespace ObdeNix.CrossSync.Models
 
                 if (trigger.StopIfError)
                 {
-                    if (trigger.TriggerTime == (int)TriggerTimeEnum.SourceError || trigger.TriggerTime == (int)TriggerTimeEnum.Failed)
+                    if (trigger.TriggerTime == (int)TriggerTimeEnum.GetSyncDataError || trigger.TriggerTime == (int)TriggerTimeEnum.AllError)
                     {
                         query.ForceStop = true;
                     }
@@ -332,15 +332,15 @@ namespace ObdeNix.CrossSync.Models
                 // A returned list replaces the page data only for AfterEachPage scripts that
                 // reference data.items. Other result types are matched against the trigger time in
                 // the branches below, and the first match wins.
-                if (trigger.TriggerTime == (int)TriggerTimeEnum.AfterEachPage && trigger.TriggerCSharpScript.Content.Contains("data.items") && prepoDatas[0] != null && ((dynamic)prepoDatas[0]).items != null && result != null && result is List<object>)
+                if (trigger.TriggerTime == (int)TriggerTimeEnum.AfterSyncing && trigger.TriggerCSharpScript.Content.Contains("data.items") && prepoDatas[0] != null && ((dynamic)prepoDatas[0]).items != null && result != null && result is List<object>)
                 {
                     UpdateAllData(queryService, allData, result);
                 }
-                else if (trigger.TriggerTime == (int)TriggerTimeEnum.SourceError && prepoDatas[0] != null && result != null && result is ExpandoObject)
+                else if (trigger.TriggerTime == (int)TriggerTimeEnum.GetSyncDataError && prepoDatas[0] != null && result != null && result is ExpandoObject)
                 {
                     UpdateRowInfo(rowInfo, result);
                 }
-                else if (trigger.TriggerTime == (int)TriggerTimeEnum.Failed && prepoDatas[0] != null && result != null && result is ExpandoObject)
+                else if (trigger.TriggerTime == (int)TriggerTimeEnum.AllError && prepoDatas[0] != null && result != null && result is ExpandoObject)
                 {
                     UpdateRowInfo(rowInfo, result);
                 }
@@ -614,7 +614,7 @@ namespace ObdeNix.CrossSync.Models
                 // ForceStop, because they already run on an error path.
                 if (trigger.StopIfError || isNeedStop)
                 {
-                    if (trigger.TriggerTime == (int)TriggerTimeEnum.SourceError || trigger.TriggerTime == (int)TriggerTimeEnum.Failed)
+                    if (trigger.TriggerTime == (int)TriggerTimeEnum.GetSyncDataError || trigger.TriggerTime == (int)TriggerTimeEnum.AllError)
                     {
                         query.ForceStop = true;
                     }

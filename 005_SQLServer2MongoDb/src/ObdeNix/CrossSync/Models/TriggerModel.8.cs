@@ -689,11 +689,11 @@ namespace ObdeNix.CrossSync.Models
                     {
                         if (!rowDic.ContainsKey("items"))
                         {
-                            rowDic.Add("items", GetRows(queryService, allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterEveryItemSync));
+                            rowDic.Add("items", GetRows(queryService, allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterSyncing));
                         }
                         else
                         {
-                            rowDic["items"] = GetRows(queryService, allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterEveryItemSync);
+                            rowDic["items"] = GetRows(queryService, allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterSyncing);
                         }
                     }
                 }
@@ -703,11 +703,11 @@ namespace ObdeNix.CrossSync.Models
                     {
                         if (!rowDic.ContainsKey("items"))
                         {
-                            rowDic.Add("items", GetRows(queryService, allData as List<SimpleColumnData[]>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterEveryItemSync));
+                            rowDic.Add("items", GetRows(queryService, allData as List<SimpleColumnData[]>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterSyncing));
                         }
                         else
                         {
-                            rowDic["items"] = GetRows(queryService, allData as List<SimpleColumnData[]>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterEveryItemSync);
+                            rowDic["items"] = GetRows(queryService, allData as List<SimpleColumnData[]>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterSyncing);
                         }
                     }
                 }

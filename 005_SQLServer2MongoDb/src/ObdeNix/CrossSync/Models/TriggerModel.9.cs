@@ -172,11 +172,11 @@ namespace ObdeNix.CrossSync.Trigger_CSharpScript {
                 {
                     if (!paramDic.ContainsKey("items"))
                     {
-                        paramDic.Add("items", GetRows(queryService, allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == TriggerTime.BeforeSave));
+                        paramDic.Add("items", GetRows(queryService, allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterSyncing));
                     }
                     else
                     {
-                        paramDic["items"] = GetRows(queryService, allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == TriggerTime.BeforeSave);
+                        paramDic["items"] = GetRows(queryService, allData as List<QueryServiceInfomation.RowInfo>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterSyncing);
                     }
                 }
                 // The second shape of row data gets the same treatment. At most one of these two
@@ -186,11 +186,11 @@ namespace ObdeNix.CrossSync.Trigger_CSharpScript {
                 {
                     if (!paramDic.ContainsKey("items"))
                     {
-                        paramDic.Add("items", GetRows(queryService, allData as List<SimpleColumnData[]>, trigger.TriggerTime == TriggerTime.BeforeSave));
+                        paramDic.Add("items", GetRows(queryService, allData as List<SimpleColumnData[]>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterSyncing));
                     }
                     else
                     {
-                        paramDic["items"] = GetRows(queryService, allData as List<SimpleColumnData[]>, trigger.TriggerTime == TriggerTime.BeforeSave);
+                        paramDic["items"] = GetRows(queryService, allData as List<SimpleColumnData[]>, trigger.TriggerTime == (byte)TriggerTimeEnum.AfterSyncing);
                     }
                 }
                 // CustomBody and CustomQuery are written last, so they replace same-named keys

@@ -12,7 +12,7 @@ using ObdeNix.CrossSync.AI.Context;
 using ObdeNix.CrossSync.AI.Contracts;
 using ObdeNix.CrossSync.AI.Discovery;
 using SQLServer2MongoDb.ViewModels;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 
 namespace ObdeNix.CrossSync.ViewModels
 {

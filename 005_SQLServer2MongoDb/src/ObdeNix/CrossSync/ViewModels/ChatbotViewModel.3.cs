@@ -8,7 +8,6 @@ using ObdeNix.CrossSync.AI.Apply;
 using ObdeNix.CrossSync.AI.Chat;
 using ObdeNix.CrossSync.AI.Context;
 using ObdeNix.CrossSync.AI.Contracts;
-using ObdeNix.CrossSync.AI.Analysis;
 using ObdeNix.CrossSync.AI.Providers;
 using SQLServer2MongoDb.ViewModels;
 

@@ -12,7 +12,7 @@ using ObdeNix.CrossSync.AI.Discovery;
 using ObdeNix.CrossSync.AI.Models;
 using ObdeNix.CrossSync.AI.Rag;
 using ObdeNix.CrossSync.AI.Security;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 using SQLServer2MongoDb.Windows;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.ViewModels;

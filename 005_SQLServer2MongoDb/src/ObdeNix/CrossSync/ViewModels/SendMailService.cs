@@ -75,7 +75,7 @@ namespace ObdeNix.CrossSync.ViewModels
                 SmtpClient client = new SmtpClient();
                 client.Port = (int)mailSetting.port;
                 client.Host = mailSetting.smpt;
-                if (mailSetting.security == ObdeNix.Data.SendMailTriggerSecurityEnum.SSL)
+                if (mailSetting.security == (int)SQLServer2MongoDb.Base.Enum.SendMailTriggerSecurityEnum.SSL)
                     client.EnableSsl = true;
                 // Timeout is in milliseconds, so a send gives up after 20 seconds.
                 client.Timeout = 20000;

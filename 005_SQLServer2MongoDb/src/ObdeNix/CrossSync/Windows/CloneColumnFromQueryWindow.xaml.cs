@@ -1,4 +1,3 @@
-using ObdeNix.CrossSync.Converters;
 using ObdeNix.CrossSync.Models;
 using SQLServer2MongoDb.ViewModels;
 using System;

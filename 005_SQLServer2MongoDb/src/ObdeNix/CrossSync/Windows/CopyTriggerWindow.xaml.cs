@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using SQLServer2MongoDb.ViewModels;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 namespace ObdeNix.CrossSync.Windows
 {
     /// <summary>
@@ -83,7 +83,7 @@ namespace ObdeNix.CrossSync.Windows
             foreach (var name in displayQueryList)
             {
                 // Only aggregate-type queries are listed as trigger sources.
-                if (name.Query.QueryType == QueryType.T_AggregateType)
+                if (name.Query.QueryType == QueryTypeEnum.Main)
                 {
                     _queryList.Add(new QueryInfo(name.Query.Id, name.Query.Name));
                 }

@@ -1,5 +1,4 @@
 using SQLServer2MongoDb.ViewModels;
-using SQLServer2MongoDb.ViewModels.Admin;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

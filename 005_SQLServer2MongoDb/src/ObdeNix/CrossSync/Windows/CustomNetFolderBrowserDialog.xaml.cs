@@ -23,7 +23,7 @@ namespace ObdeNix.CrossSync.Windows
     {
         private CustomNetFolderBrowserDialogViewModel _viewModel;
 
-        public CustomNetFolderBrowserDialog(ExportLocationEnum exportLocation, string address, string username, string password)
+        public CustomNetFolderBrowserDialog(ExportLocationTypeEnum exportLocation, string address, string username, string password)
         {
             InitializeComponent();
             // Credentials and address are held for the whole dialog and sent with every root and
@@ -102,7 +102,7 @@ namespace ObdeNix.CrossSync.Windows
 
         private class CustomNetFolderBrowserDialogViewModel : BaseViewModel
         {
-            private ExportLocationEnum _exportLocation = ExportLocationEnum.API;
+            private ExportLocationTypeEnum _exportLocation = ExportLocationTypeEnum.UploadToAPI;
             private string _address = null;
             private string _username = null;
             private string _password = null;
@@ -139,7 +139,7 @@ namespace ObdeNix.CrossSync.Windows
 
             public ObservableCollection<BrowserTreeViewItem> TreeViewItems { get; set; } = new ObservableCollection<BrowserTreeViewItem>();
 
-            public CustomNetFolderBrowserDialogViewModel(ExportLocationEnum exportLocation, string address, string username, string password)
+            public CustomNetFolderBrowserDialogViewModel(ExportLocationTypeEnum exportLocation, string address, string username, string password)
             {
                 _exportLocation = exportLocation;
                 _address = address;
@@ -151,10 +151,10 @@ namespace ObdeNix.CrossSync.Windows
             {
                 switch (_exportLocation)
                 {
-                    case ExportLocationEnum.API:
+                    case ExportLocationTypeEnum.UploadToAPI:
                         LoadAPI();
                         break;
-                    case ExportLocationEnum.FTP:
+                    case ExportLocationTypeEnum.SaveToFTP:
                         LoadFTP();
                         break;
                 }
@@ -168,10 +168,10 @@ namespace ObdeNix.CrossSync.Windows
             {
                 switch (_exportLocation)
                 {
-                    case ExportLocationEnum.API:
+                    case ExportLocationTypeEnum.UploadToAPI:
                         await LoadAPI(selectedItem);
                         break;
-                    case ExportLocationEnum.FTP:
+                    case ExportLocationTypeEnum.SaveToFTP:
                         await LoadFTP(selectedItem);
                         break;
                 }
@@ -251,7 +251,7 @@ namespace ObdeNix.CrossSync.Windows
                     // The root request runs on the UI thread, so the window waits for it during
                     // Loaded.
                     var result = HttpController.SendPostRequest(null, _address, body, null, 5000);
-                    if (result.Result == SQLServer2MongoDb.Base.Enum.FQResultEnm.Success)
+                    if (result.Result == ObdeNix.Common.Base.RESULT_ENUM.RS_OK)
                     {
                         try
                         {
@@ -384,7 +384,7 @@ namespace ObdeNix.CrossSync.Windows
                     {
                         return HttpController.SendPostRequest(null, _address, body, null, 5000);
                     });
-                    if (result.Result == SQLServer2MongoDb.Base.Enum.FQResultEnm.Success)
+                    if (result.Result == ObdeNix.Common.Base.RESULT_ENUM.RS_OK)
                     {
                         try
                         {

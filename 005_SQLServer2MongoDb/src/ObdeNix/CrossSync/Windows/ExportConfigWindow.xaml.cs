@@ -1,6 +1,6 @@
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Base.Global;
+using static SQLServer2MongoDb.Base.Global;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;

@@ -2,7 +2,6 @@ using ICSharpCode.AvalonEdit.CodeCompletion;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.Views.LookupTable;
 using SQLServer2MongoDb.Views.Query;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

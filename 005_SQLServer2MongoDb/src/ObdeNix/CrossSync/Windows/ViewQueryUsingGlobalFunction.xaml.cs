@@ -1,6 +1,5 @@
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Base.Global;
-using SQLServer2MongoDb.Managers;
+using static SQLServer2MongoDb.Base.Global;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.ViewModels;
 using System;

@@ -239,9 +239,9 @@ namespace ObdeNix.CrossSync.AI.Apply
             try { var json=Newtonsoft.Json.Linq.JObject.Parse(content); foreach(var kv in json.Properties()) headers.Add(CustomApiHeaderModel.Make(kv.Value.ToString(),kv.Name,null)); return headers; }
             catch(Newtonsoft.Json.JsonException) { foreach(var line in content.Split(new[] {'\n',';'},StringSplitOptions.RemoveEmptyEntries)) { var separator=line.IndexOf(':'); if(separator>0) headers.Add(CustomApiHeaderModel.Make(line.Substring(separator+1).Trim(),line.Substring(0,separator).Trim(),null)); } return headers; }
         }
-        private static System.Collections.ObjectModel.ObservableCollection<Models.AttachmentFile> ParseAttachments(string content)
+        private static System.Collections.ObjectModel.ObservableCollection<ObdeNix.CrossSync.Models.AttachmentFile> ParseAttachments(string content)
         {
-            var files=new System.Collections.ObjectModel.ObservableCollection<Models.AttachmentFile>();
+            var files=new System.Collections.ObjectModel.ObservableCollection<ObdeNix.CrossSync.Models.AttachmentFile>();
             if(string.IsNullOrWhiteSpace(content)) return files;
             var paths=new List<string>();
             // A JSON string array is read first; any other text is split by newline, semicolon or

@@ -4,7 +4,7 @@ using ObdeNix.CrossSync.AI.Context;
 using ObdeNix.CrossSync.AI.Contracts;
 using ObdeNix.CrossSync.AI.Chat;
 using ObdeNix.CrossSync.AI.Providers;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Util;

@@ -618,7 +618,7 @@ namespace ObdeNix.CrossSync.AI.Apply
         {
             // Only CrossInformation queries get run-after candidates. Other query types get no
             // candidate line at all, not even the all-zero [NONE] entry.
-            if (target.Query.QueryType != QueryTypeEnum.CrossInformation)
+            if (target.Query.QueryType != QueryTypeEnum.Main)
             {
                 return;
             }

@@ -256,7 +256,7 @@ namespace ObdeNix.CrossSync.AI.Chat
             result.Append("; occurrence=" + schedule.OccursFrequencyType);
             // A one-time occurrence shows only its time; recurring ones show the interval and the
             // start and end window.
-            if (schedule.OccursFrequencyType == OccursFrequencyTypeEnum.Once)
+            if (schedule.OccursFrequencyType == OccursFrequencyTypeEnum.OccursOnceAt)
                 result.Append("; onceAt=" + FormatScheduleTime(schedule.OccursOnceAt));
             else
                 result.Append("; everyMinutes=" + schedule.OccursEveryMinute +

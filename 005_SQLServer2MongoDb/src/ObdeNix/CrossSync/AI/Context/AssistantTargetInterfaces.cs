@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 using SQLServer2MongoDb.Models;
 
 namespace ObdeNix.CrossSync.AI.Context

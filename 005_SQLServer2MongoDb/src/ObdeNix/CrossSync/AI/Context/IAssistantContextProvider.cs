@@ -1,5 +1,5 @@
 using System;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 using SQLServer2MongoDb.ViewModels;
 
 namespace ObdeNix.CrossSync.AI.Context

@@ -1,7 +1,7 @@
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using ObdeNix.CrossSync.Helpers;
 using ObdeNix.CrossSync.Models;
-using ObdeNix.CrossSync.Models.TriggerModel;
+using static ObdeNix.CrossSync.Models.TriggerModel;
 using ObdeNix.CrossSync.ViewModels;
 using ObdeNix.CrossSync.Windows;
 using SQLServer2MongoDb.Base.Enum;

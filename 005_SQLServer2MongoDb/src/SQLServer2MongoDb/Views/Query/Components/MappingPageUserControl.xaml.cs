@@ -817,7 +817,7 @@ namespace SQLServer2MongoDb.Views.Query.Components
             // Applies only to Excel sources whose text is not a number. Letter names are turned
             // into DataIndex, and text that doesn't convert, including lowercase, is left
             // unchanged.
-            if (mappingModel.SQLConnectionInfo.ServerType == ServerTypes.Excel && !int.TryParse(textBox.Text.Trim(), out var index))
+            if (mappingModel.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel && !int.TryParse(textBox.Text.Trim(), out var index))
             {
                 index = ExcelColumnNameToIndex(textBox.Text.Trim());
                 if (index != -1)

@@ -1,3 +1,4 @@
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
 using System.Windows.Controls;
@@ -55,7 +56,7 @@ namespace SQLServer2MongoDb.Views.Query.Components
 
                 // Picks the tree that matches the server type; any type other than MongoDB or
                 // MySQL uses tableTreeView.
-                TreeView treeView = mappingModel.ServerType == (int)SQLServerType.MongoDB ? collectionTreeView : mappingModel.ServerType == (int)SQLServerType.MySQL ? mySQLTableTreeView : tableTreeView;
+                TreeView treeView = mappingModel.ServerType == (int)ServerTypeEnum.MongoDB ? collectionTreeView : mappingModel.ServerType == (int)ServerTypeEnum.MySQL ? mySQLTableTreeView : tableTreeView;
                 // ContainerFromItem returns null for items with no generated container, such as
                 // collapsed or virtualized ones; then nothing is selected and the position is not
                 // advanced.
