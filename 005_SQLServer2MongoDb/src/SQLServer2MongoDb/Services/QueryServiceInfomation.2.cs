@@ -72,7 +72,7 @@ namespace SQLServer2MongoDb.Services
 												// Create from the run that built it.
 												if (iDictionary != null && iDictionary.ContainsKey("__saveStatus"))
 												{
-													iDictionary["__saveStatus"] = ObdeNix.CrossSync.DataObj.SaveStatusEnum.Update;
+													iDictionary["__saveStatus"] = SaveStatusEnum.Update;
 												}
 												columnInfo.SubQueryMongoData = this._lastRunSubQueryDyData;
 										}
@@ -90,8 +90,8 @@ namespace SQLServer2MongoDb.Services
 																columnInfo.SubQueryMongoData = new System.Collections.Generic.List<object>();
 																foreach (QueryServiceInfomation.RowInfo current2 in sourceRowInfo.SubRowInfos)
 																{
-																		ObdeNix.CrossSync.DataObj.SaveStatusEnum saveStatus = this.SaveToDestDataServer(current2, destDataServer);
-																		if (saveStatus != ObdeNix.CrossSync.DataObj.SaveStatusEnum.Create && saveStatus != ObdeNix.CrossSync.DataObj.SaveStatusEnum.Update)
+																		SaveStatusEnum saveStatus = this.SaveToDestDataServer(current2, destDataServer);
+																		if (saveStatus != SaveStatusEnum.Insert && saveStatus != SaveStatusEnum.Update)
 																		{
 																				flag = true;
 																		}
@@ -100,8 +100,8 @@ namespace SQLServer2MongoDb.Services
 														}
 														else
 														{
-																ObdeNix.CrossSync.DataObj.SaveStatusEnum saveStatus2 = this.SaveToDestDataServer(sourceRowInfo, destDataServer);
-																if (saveStatus2 != ObdeNix.CrossSync.DataObj.SaveStatusEnum.Create && saveStatus2 != ObdeNix.CrossSync.DataObj.SaveStatusEnum.Update)
+																SaveStatusEnum saveStatus2 = this.SaveToDestDataServer(sourceRowInfo, destDataServer);
+																if (saveStatus2 != SaveStatusEnum.Insert && saveStatus2 != SaveStatusEnum.Update)
 																{
 																		flag = true;
 																}
