@@ -7,6 +7,7 @@ using ObdeNix.CrossSync.Settings;
 using System.Collections.ObjectModel;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Base.Enum;
 
 namespace SQLServer2MongoDb.CustomControls
 {
@@ -161,22 +162,14 @@ namespace SQLServer2MongoDb.CustomControls
         {
             switch (query.SQLConnectionInfo.ServerType)
             {
-                case Enumerations.ServerType.Azure:
-                    return "A";
-                case Enumerations.ServerType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     return "C";
-                case Enumerations.ServerType.MySqlServer:
+                case (int)ServerTypeEnum.MySQL:
                     return "J";
-                case Enumerations.ServerType.PostgreSqlServer:
-                    return "Y";
-                case Enumerations.ServerType.MariaDbServer:
-                    return "E";
-                case Enumerations.ServerType.Oracle:
+                case (int)ServerTypeEnum.Oracle:
                     return "O";
-                case Enumerations.ServerType.MongoDB:
+                case (int)ServerTypeEnum.MongoDB:
                     return "S";
-                case Enumerations.ServerType.Access:
-                    return "M";
                 default:
                     return "Q";
             }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Database;
 using MongoDB.Bson;

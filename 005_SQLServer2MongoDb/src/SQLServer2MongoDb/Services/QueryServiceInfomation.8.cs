@@ -1,6 +1,7 @@
 using MongoDB.Bson;
 using Newtonsoft.Json;
 using ObdeNix.CrossSync.Models;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;

@@ -4,6 +4,7 @@ namespace SQLServer2MongoDb.Services
     using global::MongoDB.Driver;
     using Newtonsoft.Json;
     using ObdeNix.CrossSync.Models;
+    using SQLServer2MongoDb.Base.Enum;
     using SQLServer2MongoDb.ViewModels;
     using System;
     using System.Collections.Generic;

@@ -4,6 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.ViewModels;
 using static ObdeNix.CrossSync.Models.TriggerModel;
 namespace ObdeNix.CrossSync.Windows

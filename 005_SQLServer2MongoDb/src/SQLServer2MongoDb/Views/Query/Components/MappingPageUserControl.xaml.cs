@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
 
 namespace SQLServer2MongoDb.Views.Query.Components
