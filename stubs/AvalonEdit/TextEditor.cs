@@ -146,8 +146,12 @@ namespace ICSharpCode.AvalonEdit
 
         private void ShowLineNumbersIfOn()
         {
+            if (!ShowLineNumbers || _numbers == null)
+            {
+                return;
+            }
             int lines = _document?.LineCount ?? 1;
-            if (!ShowLineNumbers || _numbers == null || lines == _linesShown)
+            if (lines == _linesShown)
             {
                 return;
             }
