@@ -7,6 +7,8 @@ namespace ObdeNix.Common.Base
     {
         public bool success { get; set; }
         public object message { get; set; }
+        public int processingTime { get; set; }
+        public string plateImgId { get; set; }
         public APIResponse() { }
 
         /// <summary>
@@ -22,6 +24,14 @@ namespace ObdeNix.Common.Base
         {
             this.success = _success;
             this.message = _message;
+        }
+
+        public APIResponse(bool _success, object _message, int _processingTime, string _plateImgId)
+        {
+            this.success = _success;
+            this.message = _message;
+            this.processingTime = _processingTime;
+            this.plateImgId = _plateImgId;
         }
     }
 }

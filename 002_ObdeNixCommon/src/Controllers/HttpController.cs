@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Cache;
+using System.Net.Security;
 using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
@@ -12,7 +13,7 @@ namespace ObdeNix.Common.Controllers
 {
     public class HttpController
     {
-        private static FQResult DoWebRequest(string address, string method, HTTP_CONTENT_TYPE contentType, HTTP_CONTENT_ENCODING contentEncoding, object body = null, string authHeader = null, int requestTimeout = 10000)
+        private static FQResult DoWebRequest(string address, string method, HTTP_CONTENT_TYPE contentType, HTTP_CONTENT_ENCODING contentEncoding, object body = null, string authHeader = null, int requestTimeout = 10000, bool addUserAgent = false)
         {
             FQResult result = new FQResult();
             Encoding encoding = null;
@@ -34,8 +35,14 @@ namespace ObdeNix.Common.Controllers
             {
                 HttpWebRequest req = (HttpWebRequest)WebRequest.Create(address);
 
+                if (addUserAgent == true)
+                {
+                    req.UserAgent = "Mozilla/5.0 (Windows NT 10.0; Win64; x64; rv:104.0; obdenix-vms-app) Gecko/20100101 Firefox/104.0";
+                }
+
                 req.Method = method;
                 req.Credentials = CredentialCache.DefaultCredentials;
+                ServicePointManager.ServerCertificateValidationCallback = (sender, httpCertificate, httpChain, httpSslPolicyErrors) => httpSslPolicyErrors == SslPolicyErrors.None;
 
                 if (authHeader != null)
                 {
@@ -148,9 +155,9 @@ namespace ObdeNix.Common.Controllers
             return m_StrDProps.ToString();
         }
 
-        public static FQResult SendPostRequest(string address, object body = null, string authHeader = null, int requestTimeout = 10000)
+        public static FQResult SendPostRequest(string address, object body = null, string authHeader = null, int requestTimeout = 10000, bool addUserAgent = false)
         {
-            return HttpController.DoWebRequest(address, "POST", HTTP_CONTENT_TYPE.JSON, HTTP_CONTENT_ENCODING.UTF8, body, authHeader, requestTimeout);
+            return HttpController.DoWebRequest(address, "POST", HTTP_CONTENT_TYPE.JSON, HTTP_CONTENT_ENCODING.UTF8, body, authHeader, requestTimeout, addUserAgent);
         }
         public static FQResult SendPostRequestWithContentType(string address, HTTP_CONTENT_TYPE contentType, HTTP_CONTENT_ENCODING encoding, object body = null, string authHeader = null, int requestTimeout = 10000)
         {

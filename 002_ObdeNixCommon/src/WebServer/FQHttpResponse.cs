@@ -3,7 +3,7 @@ using System;
 using System.Net;
 using System.Text;
 
-namespace SQLServer2MongoDb.WebServer
+namespace ObdeNix.Common.WebServer
 {
     /// <summary>
     /// Carries a response as raw body bytes plus header values. Any property a constructor or
