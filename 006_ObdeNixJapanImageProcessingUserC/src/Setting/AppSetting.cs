@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using Newtonsoft.Json;
 using System.Windows.Forms;
@@ -12,6 +13,9 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls.Setting
     {
         public bool AllowSaveDebugImage { get; set; } = true;
         public bool AllowBadPlateVerify { get; set; } = true;
+        // Download addresses of the model files (Global.DownloadModels); the model server's
+        // address is set here.
+        public List<string> ModelDownloadUrls { get; set; } = new List<string>();
 
     }
 

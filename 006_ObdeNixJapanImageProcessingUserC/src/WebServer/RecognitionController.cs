@@ -1,3 +1,5 @@
+using ObdeNix.Common.Base;
+using ObdeNix.Common.WebServer;
 using ObdeNix.Japan.ImageProcessing.UserControls.Setting;
 using System;
 using System.Collections.Generic;

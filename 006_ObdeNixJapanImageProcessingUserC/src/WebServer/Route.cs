@@ -1,5 +1,6 @@
 namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
 {
+    using ObdeNix.Common.WebServer;
     using System;
     using System.Net;
 

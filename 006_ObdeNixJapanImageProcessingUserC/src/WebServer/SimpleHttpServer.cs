@@ -1,5 +1,8 @@
 namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
 {
+    using ObdeNix.Common.Base;
+    using ObdeNix.Common.Controllers;
+    using ObdeNix.Common.WebServer;
     using System;
     using System.IO;
     using System.Net;
@@ -95,7 +98,7 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
 
         private bool IsPortRunning()
         {
-            FQResult result = HTTPController.SendGetRequest(this.GetWebServerAddress(), null, null, 3000);
+            FQResult result = HttpController.SendGetRequest(this.GetWebServerAddress(), null, null, 3000);
             if(result.Result == RESULT_ENUM.RS_OK)
             {
                 return true;

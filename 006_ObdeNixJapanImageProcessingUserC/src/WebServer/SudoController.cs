@@ -1,3 +1,4 @@
+using ObdeNix.Common.WebServer;
 using ObdeNix.Japan.ImageProcessing.UserControls.Base;
 using System.Net;
 
