@@ -1,4 +1,5 @@
 using ObdeNix.CrossSync.Settings;
+using ObdeNix.Common.WebServer;
 using System;
 using System.IO;
 using System.Net;
