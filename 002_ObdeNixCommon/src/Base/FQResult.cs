@@ -1,4 +1,5 @@
 using ObdeNix.Common.Base;
+using System.Net;
 namespace ObdeNix.Common.Base
 {
     public class FQResult
@@ -28,5 +29,10 @@ namespace ObdeNix.Common.Base
         public RESULT_ENUM Result { get; set; } = RESULT_ENUM.RS_FAIL;
 
         public object Data { get; set; }
+
+        /// <summary>
+        /// Set only on the WebException and TimeoutException paths of 003's HTTPController.
+        /// </summary>
+        public WebExceptionStatus Status { get; set; }
     }
 }

@@ -1,5 +1,7 @@
 using Newtonsoft.Json;
+using ObdeNix.Common.Base;
 using ObdeNix.Japan.ImageProcessing.MultiServerManager.Setting;
+using ObdeNix.Japan.ImageProcessing.UserControls.Setting;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -259,42 +261,6 @@ namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
             }
 
             return sb.ToString();
-        }
-    }
-
-    public class FQResult
-    {
-        /// <summary>
-        /// Defaults to RS_FAIL, so a result that is never assigned reads as a failure.
-        /// </summary>
-        public RESULT_ENUM Result { set; get; } = RESULT_ENUM.RS_FAIL;
-
-        public object Data { set; get; }
-
-        /// <summary>
-        /// Set only on the WebException and TimeoutException paths.
-        /// </summary>
-        public WebExceptionStatus Status { set; get; }
-
-        public FQResult() { }
-
-        public FQResult(RESULT_ENUM result, object data)
-        {
-            Result = result; Data = data;
-        }
-
-        /// <summary>
-        /// A string argument binds to this overload rather than the object one, so it gives RS_FAIL
-        /// by default, not RS_OK.
-        /// </summary>
-        public FQResult(string errorMsg, RESULT_ENUM result = RESULT_ENUM.RS_FAIL)
-        {
-            Result = result; Data = errorMsg;
-        }
-
-        public FQResult(object data)
-        {
-            Result = RESULT_ENUM.RS_OK; Data = data;
         }
     }
 }

@@ -1,3 +1,4 @@
+using ObdeNix.Common.Helpers;
 using System;
 using System.Threading.Tasks;
 
@@ -47,7 +48,7 @@ namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
             workingPath = workingPath.Substring(0, workingPath.Length - 1);
 
             string arguments = $@"--pname ""{processName}"" --name ""OBDENIX JP Image Processing"" --pipe ""{_supervisorNamedPipeServerId}"" --dir ""{workingPath}""";
-            ProcessHelper2.RunApplication(PROCESS_NAME, AppDomain.CurrentDomain.BaseDirectory, arguments, false, true);
+            ProcessHelper.RunApplication(PROCESS_NAME, AppDomain.CurrentDomain.BaseDirectory, arguments, false, true);
         }
 
         /// <summary>
@@ -70,9 +71,9 @@ namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
 
             try
             {
-                if (ProcessHelper2.IsProcessRunning(PROCESS_NAME, AppDomain.CurrentDomain.BaseDirectory, false))
+                if (ProcessHelper.IsProcessRunning(PROCESS_NAME, AppDomain.CurrentDomain.BaseDirectory, false))
                 {
-                    ProcessHelper2.KillProcess(PROCESS_NAME, AppDomain.CurrentDomain.BaseDirectory, true);
+                    ProcessHelper.KillProcess(PROCESS_NAME, AppDomain.CurrentDomain.BaseDirectory, true);
                 }
             }
             catch { }
