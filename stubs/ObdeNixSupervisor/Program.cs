@@ -17,13 +17,18 @@ namespace ObdeNixSupervisor
                 if (args[i] == "--pipe") pipe = args[i + 1];
             }
             Console.WriteLine("Supervisor stand-in started: " + string.Join(" | ", args));
+            var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
             while (true)
             {
-                using (var server = new NamedPipeServerStream(pipe, PipeDirection.InOut))
+                server.WaitForConnection();
+                // The next instance listens before this client is served, so a caller that
+                // connects meanwhile waits in line instead of being dropped.
+                var client = server;
+                server = new NamedPipeServerStream(pipe, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
+                using (client)
                 {
-                    server.WaitForConnection();
-                    var reader = new StreamReader(server);
-                    var writer = new StreamWriter(server) { AutoFlush = true };
+                    var reader = new StreamReader(client);
+                    var writer = new StreamWriter(client) { AutoFlush = true };
                     string line;
                     while ((line = reader.ReadLine()) != null)
                     {
