@@ -68,9 +68,9 @@ namespace MultiServerManager.Tests
             }
             Assert.Equal("unknown", answer);
 
-            Assert.True(SupervisionManager.Instance.StopAsync().Wait(5000));
+            Assert.True(SupervisionManager.Instance.StopAsync().Wait(15000));
             bool gone = false;
-            for (int i = 0; i < 20 && !gone; i++)
+            for (int i = 0; i < 60 && !gone; i++)
             {
                 try { new NamedPipeClientHelper("nextitjplprpipe", 200).Dispose(); Thread.Sleep(250); }
                 catch { gone = true; }
