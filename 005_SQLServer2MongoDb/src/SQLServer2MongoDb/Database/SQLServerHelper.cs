@@ -490,7 +490,7 @@ namespace SQLServer2MongoDb.Database
                             }
                             else
                             {
-                                queryService.QueryV.UpdateQueryStatusText(string.Format("Parse data {0}...", count), ignoreIfRunning: false, showToolStripSpinning: false);
+                                queryService.QueryV.UpdateQueryStatusText(string.Format("Parse data {0}...", count));
                                 list.Add(format(reader, count + 1));
                             }
 
@@ -500,9 +500,7 @@ namespace SQLServer2MongoDb.Database
                         // When no row was read, beforeSync is still called once, with false for
                         // both flags, so the callback always gets one beforeSync per run.
                         if (!isBegin && callback != null)
-                            callback.beforeSync(
-                                isFoundAnyData: false,
-                                readyToSync: false);
+                            callback.beforeSync(false, false);
                         // afterSync gets the number of rows handled. It also runs after a cancel
                         // or a stop, but not when the read throws.
                         if (callback != null)

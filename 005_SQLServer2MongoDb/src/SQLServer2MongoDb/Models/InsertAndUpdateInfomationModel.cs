@@ -126,5 +126,13 @@ namespace SQLServer2MongoDb.Models
                 OnPropertyChanged("AutoAddToQuery");
             }
         }
+
+        /// <summary>
+        /// Rows are found in the destination by CustomDestinationQuery (a query with the source
+        /// columns as parameters) instead of by the key fields.
+        /// </summary>
+        public bool UseCustomKey { get; set; }
+
+        public string CustomDestinationQuery { get; set; }
     }
 }

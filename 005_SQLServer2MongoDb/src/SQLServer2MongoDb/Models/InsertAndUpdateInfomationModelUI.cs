@@ -648,6 +648,8 @@ namespace SQLServer2MongoDb.Models
             IsOrderByStartDay = src.IsOrderByStartDay;
             IsCurrentDate = src.IsCurrentDate;
             AutoAddToQuery = src.AutoAddToQuery;
+            UseCustomKey = src.UseCustomKey;
+            CustomDestinationQuery = src.CustomDestinationQuery;
             CustomOrderQuery = src.CustomOrderQuery;
             IsVisibleCustomOrderQuery = src.IsVisibleCustomOrderQuery;
             CustomWhereQuery = src.CustomWhereQuery;

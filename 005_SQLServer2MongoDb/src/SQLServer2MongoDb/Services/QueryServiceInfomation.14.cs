@@ -250,27 +250,27 @@ namespace SQLServer2MongoDb.Services
 
             List<RowInfo> sqlRowDatas = null;
             if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer) {
-                sqlRowDatas = Database.SQLServerHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, parameters,
+                sqlRowDatas = Database.SQLServerHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, null,
                     (SqlDataReader reader, int rowIndex) =>
                     {
                         return RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager);
-                    }, limit);
+                    }, limit, parameters);
             }
             else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
             {
-                sqlRowDatas = Database.MySQLHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, parameters,
+                sqlRowDatas = Database.MySQLHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, null,
                     (MySqlDataReader reader, int rowIndex) =>
                     {
                         return RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager);
-                    }, limit);
+                    }, limit, parameters);
             }
             else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
-                sqlRowDatas = Database.OracleServerHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, parameters,
+                sqlRowDatas = Database.OracleServerHelper.GetData(parentQuery, _query.SQLConnectionInfo, sql, null,
                     (OracleDataReader reader, int rowIndex) =>
                     {
                         return RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager);
-                    }, limit); 
+                    }, limit, parameters); 
             }
             if (sqlRowDatas == null || sqlRowDatas.Count == 0)
             {
@@ -344,7 +344,7 @@ namespace SQLServer2MongoDb.Services
         /// is the key's last row in query order, and its SubRowInfos hold that row first, then the
         /// earlier ones in reverse. Example keys A1,B1,A2 give [B(B1), A(A2,A1)].
         /// </summary>
-        private List<RowInfo> GroupSqlRowData(List<RowInfo> rowInfos, int limit, QueryServiceInfomation pquery, bool isChild, MappingColumnInfo pColumnInfo)
+        private List<RowInfo> GroupSqlRowData(List<RowInfo> rowInfos, int limit, QueryServiceInfomation pquery, bool isChild = false, MappingColumnInfo pColumnInfo = null)
         {
             GetReferencesOneToManyConvert(pquery._query, isChild, out var foreignColName1, out var foreignColName2);
             if (foreignColName1 != null)
@@ -508,7 +508,7 @@ namespace SQLServer2MongoDb.Services
             {
                 if (columnInfo.ConverterFunction.Type == ConvertFieldValueTypeEnum.SubQuery && !columnInfo.IsCustomColumn)
                 {
-                    QueryViewModel subQuery = LayoutViewModel.FindQueryById(columnInfo.ConverterFunction.SubQueryId);
+                    QueryViewModel subQuery = Global.LayoutViewModel.FindQueryById(columnInfo.ConverterFunction.SubQueryId);
                     if (subQuery == null)
                         throw new Exception("Not found sub/data query for converter column " + columnInfo.SelectedFieldItemText);
 

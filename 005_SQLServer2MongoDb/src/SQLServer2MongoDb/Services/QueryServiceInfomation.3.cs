@@ -436,7 +436,7 @@ namespace SQLServer2MongoDb.Services
 
         private void RunQueryAfter()
         {
-            foreach (QueryViewModel queryItem in LayoutViewModel.QueryTabs)
+            foreach (QueryViewModel queryItem in Global.LayoutViewModel.QueryTabs)
             {
                 if (!queryItem.IsSyncing)
                 {
@@ -473,7 +473,7 @@ namespace SQLServer2MongoDb.Services
             {
                 if (QueryService.Instance.WaitGroupQuerysFinished.Contains(_query.Query.GroupId))
                     return;// da ton tai 1 thread dang choj sync xong roi
-                foreach (QueryViewModel queryItem in LayoutViewModel.QueryTabs)
+                foreach (QueryViewModel queryItem in Global.LayoutViewModel.QueryTabs)
                 {
                     // The finishing query is never its own follower.
                     if (queryItem.Query.Id == _query.Query.Id) continue;
@@ -524,7 +524,7 @@ namespace SQLServer2MongoDb.Services
                     {
                         foreach (Guid rQueryId in runQueryListAfterGroupFinished)
                         {
-                            QueryViewModel rQuery = LayoutViewModel.FindQueryById(rQueryId);
+                            QueryViewModel rQuery = Global.LayoutViewModel.FindQueryById(rQueryId);
                             if (rQuery == null) continue;
                             // The dependency is checked again when the group finishes, so a query
                             // re-pointed to something else during the wait is not started.
@@ -554,7 +554,7 @@ namespace SQLServer2MongoDb.Services
 
         private bool HasQueryOnGroupRunning(string groupId)
         {
-            foreach (QueryViewModel queryItem in LayoutViewModel.QueryTabs)
+            foreach (QueryViewModel queryItem in Global.LayoutViewModel.QueryTabs)
             {
                 if (queryItem.IsSyncing && queryItem.Query.GroupId == groupId)
                 {
@@ -621,7 +621,7 @@ namespace SQLServer2MongoDb.Services
                 Guid runSubQueryId = column.ConverterFunction.SubQueryId;
                 if (column.ConverterFunction.SubQueryId != Guid.Empty)
                 {
-                    QueryViewModel queryViewModel = LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
+                    QueryViewModel queryViewModel = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
                     if (queryViewModel == null) return;
                     QueryService.Instance.Reset(queryViewModel);
 
@@ -653,7 +653,7 @@ namespace SQLServer2MongoDb.Services
                 Guid runSubQueryId = column.ConverterFunction.SubQueryId;
                 if (column.ConverterFunction.SubQueryId != Guid.Empty)
                 {
-                    QueryViewModel queryViewModel = LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
+                    QueryViewModel queryViewModel = Global.LayoutViewModel.FindQueryById(column.ConverterFunction.SubQueryId);
                     if (queryViewModel == null) return;
                     // Sub-queries of Sync type are neither marked nor walked, so their own
                     // sub-queries keep their state.

@@ -282,7 +282,7 @@ namespace SQLServer2MongoDb.Services
                 }
                 // The script gets the Mongo collection when there is one, else the destination
                 // server's source Mongo connection, else null.
-                return CSharpScriptEngine.ExcuteInValidFun(typeof(CSharpScriptEngine), this._mongoDbCollection == null ? this._destDataServer != null ? this._destDataServer._srcMongoDbConnection : null : this._mongoDbCollection, _extParam, this._query, mappingInfo, columnData.MongoDataValue, sqlDataRow.SQLServerRowData, dicSqlData, this);
+                return CSharpScriptEngine.ExcuteInValidFun(this._mongoDbCollection == null ? this._destDataServer != null ? this._destDataServer._srcMongoDbConnection : null : this._mongoDbCollection, _extParam, this._query, mappingInfo, columnData.MongoDataValue, sqlDataRow.SQLServerRowData, dicSqlData, this);
             }
             else
             {
@@ -307,7 +307,7 @@ namespace SQLServer2MongoDb.Services
                     dicSqlData.Add(d.D.SelectedFieldItemText, (d.MongoDataValue == null || d.D.IsCustomColumn) ? d.OldMongoDataValue : d.MongoDataValue);
                 }
             }
-            return CSharpScriptEngine.ExcuteInValidFun(typeof(CSharpScriptEngine), this._mongoDbCollection == null ? this._destDataServer != null ? this._destDataServer._srcMongoDbConnection : null : this._mongoDbCollection, _extParam, this._query, this._query.InsertAndUpdateInfo.CheckUpdateFunction, sqlDataRow.SQLServerRowData, dicSqlData, this);
+            return CSharpScriptEngine.ExcuteInValidFun(this._mongoDbCollection == null ? this._destDataServer != null ? this._destDataServer._srcMongoDbConnection : null : this._mongoDbCollection, _extParam, this._query, this._query.InsertAndUpdateInfo.CheckUpdateFunction, sqlDataRow.SQLServerRowData, dicSqlData, this);
 
         }
         bool IsHasInsertAndUpdateColumn()

@@ -393,9 +393,9 @@ namespace SQLServer2MongoDb.Services
 
                     var columnImportInfo = new ColumnImportInfo
                     (
-                        Util.Util.ToUnsignedLowerText(mappingColumn.SQLColumnName),
-                        mappingColumn.SQLColumnName,
-                        mappingColumn.SQLColumnName.ToLower()
+                        new[] { Util.Util.ToUnsignedLowerText(mappingColumn.SQLColumnName) },
+                        new[] { mappingColumn.SQLColumnName },
+                        new[] { mappingColumn.SQLColumnName.ToLower() }
                     );
 
                     destinationIndexColumns.Add(mappingColumn.DataIndex, columnImportInfo);

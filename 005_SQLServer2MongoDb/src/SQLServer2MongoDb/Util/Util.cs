@@ -15,7 +15,7 @@ public static class Util
     /// Returns lower case text without accent marks, for example "Đà Nẵng" becomes "da nang". Null
     /// or whitespace input gives an empty string.
     /// </summary>
-    public static string ToUnsignedLowerText(string text)
+    public static string ToUnsignedLowerText(this string text)
     {
         if (string.IsNullOrWhiteSpace(text)) return string.Empty;
 
@@ -99,7 +99,7 @@ public static class Util
     /// <summary>
     /// Makes a round trip through JSON, so only members that Json.NET serialises survive the copy.
     /// </summary>
-    public static T DeepClone<T>(object obj)
+    public static T DeepClone<T>(this T obj)
     {
         var json = JsonConvert.SerializeObject(obj);
         return JsonConvert.DeserializeObject<T>(json)!;

@@ -1000,7 +1000,7 @@ namespace SQLServer2MongoDb.ViewModels
         /// value types become nullable when the column is nullable. A string or binary column of
         /// length "1" becomes char or byte. Unknown names become "object".
         /// </summary>
-        private string GetSqlParamTypeName(MappingColumnInfo columnInfo)
+        internal static string GetSqlParamTypeName(MappingColumnInfo columnInfo)
         {
             switch (columnInfo.SQLColumnDataType)
             {
@@ -1187,9 +1187,11 @@ namespace SQLServer2MongoDb.ViewModels
         /// map to DateTime, and Null and Auto both map to object. Any value not listed falls back
         /// to BsonValue.
         /// </summary>
-        private string GetMongoReturnTypeName(MappingColumnInfo columnInfo)
+        private string GetMongoReturnTypeName(MappingColumnInfo columnInfo) => GetMongoReturnTypeName(columnInfo.SelectedFieldDataTypeItem.MongoFieldDataType);
+
+        internal static string GetMongoReturnTypeName(FieldDataType dataType)
         {
-            switch(columnInfo.SelectedFieldDataTypeItem.MongoFieldDataType)
+            switch(dataType)
             {
                 case FieldDataType.Binary:
                     return "byte[]";

@@ -128,7 +128,7 @@ namespace ObdeNix.CrossSync.Models
             }
 
             foreach (TriggerInfoModel t in Triggers) {
-                if (t.IsEnable && t.TriggerTime == TriggerTimeEnum.BeforeExport) {
+                if (t.IsEnable && t.TriggerTime == (byte)TriggerTimeEnum.BeforeExport) {
                     query.AddLog(LogItem.Normal($"----- Execute trigger before export: {t.TriggerName}"));
                     switch (t.TriggerType) {
                         case TriggerTypeEnum.API:
@@ -453,7 +453,7 @@ namespace ObdeNix.CrossSync.Models
                             System.Threading.Thread.Sleep(1000);
                             query.UpdateQueryStatusText("Wait for query stoped...");
                         }
-                        LayoutViewModel.RunQueryById(query.Query.Id, resumeQuery);
+                        Global.LayoutViewModel.RunQueryById(query.Query.Id, resumeQuery);
                     })
                     {
                         IsBackground = true
@@ -483,7 +483,7 @@ namespace ObdeNix.CrossSync.Models
                             System.Threading.Thread.Sleep(1000);
                             query.UpdateQueryStatusText("Wait for query stopped...");
                         }
-                        LayoutViewModel.RunQueryById(query.Query.Id, resumeQuery);
+                        Global.LayoutViewModel.RunQueryById(query.Query.Id, resumeQuery);
                     });
 
                     th.Start();
@@ -499,7 +499,7 @@ namespace ObdeNix.CrossSync.Models
                 CustomQueryFilter runQuery = JsonConvert.DeserializeObject<CustomQueryFilter>(rsp.ToString());
                 // A null QueryName is looked up as an empty name instead of being passed on as
                 // null.
-                var runq = LayoutViewModel.FindQueryByName(runQuery.QueryName ?? "");
+                var runq = Global.LayoutViewModel.FindQueryByName(runQuery.QueryName ?? "");
                 if (runq != null)
                 {
                     // The other query starts after at least 3000 ms on its own thread. StopQuery
@@ -510,7 +510,7 @@ namespace ObdeNix.CrossSync.Models
                         if (runQuery.SleepTime < 3000) runQuery.SleepTime = 3000;
                         query.AddLog(LogItem.Info($"Run query {runq.Query.Name} after {runQuery.SleepTime / 1000} seconds, click here if you want to stop"));
                         Thread.Sleep(runQuery.SleepTime);
-                        LayoutViewModel.RunQueryById(runq.Query.Id, runQuery);
+                        Global.LayoutViewModel.RunQueryById(runq.Query.Id, runQuery);
                     });
 
                     th.Start();

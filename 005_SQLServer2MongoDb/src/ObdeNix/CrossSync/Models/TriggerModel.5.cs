@@ -24,7 +24,7 @@ namespace ObdeNix.CrossSync.Models
     public partial class TriggerModel : BaseModel
     {
         //send mail
-        private void ExecuteTriggerSendMail(TriggerInfoModel trigger, QueryViewModel query, QueryServiceInfomation queryService, object data, object allData, QueryServiceInfomation.RowInfo rowInfo = null)
+        private void ExecuteTriggerSendMail(TriggerInfoModel trigger, QueryViewModel query, QueryServiceInfomation queryService, object data, object allData = null, QueryServiceInfomation.RowInfo rowInfo = null)
         {
             try
             {
@@ -228,7 +228,7 @@ namespace ObdeNix.CrossSync.Models
         /// <param name="data"></param>
         /// <param name="allData"></param>
         /// <param name="rowInfo"></param>
-        private void ExecuteTriggerApi(TriggerInfoModel trigger, QueryViewModel query, QueryServiceInfomation queryService, object data, object allData, QueryServiceInfomation.RowInfo rowInfo = null)
+        private void ExecuteTriggerApi(TriggerInfoModel trigger, QueryViewModel query, QueryServiceInfomation queryService, object data, object allData = null, QueryServiceInfomation.RowInfo rowInfo = null)
         {
             try
             {

@@ -557,7 +557,7 @@ namespace ObdeNix.CrossSync.Models
 
             private void HandlerAddAttachmentClick()
             {
-                var customFileAndFolderBrowserDialogWindow = new CustomFileAndFolderBrowserDialog();
+                var customFileAndFolderBrowserDialogWindow = new CustomFileAndFolderBrowserDialog(null);
                 var result = customFileAndFolderBrowserDialogWindow.ShowCustomDialog();
                 // A null first item means the dialog was cancelled, and nothing is added.
                 if (result.Item1 != null)

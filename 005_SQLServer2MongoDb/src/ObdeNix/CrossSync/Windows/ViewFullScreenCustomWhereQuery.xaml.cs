@@ -1,3 +1,4 @@
+using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base.Enum;

@@ -59,7 +59,7 @@ namespace ObdeNix.CrossSync.Windows
                 {
                     // Every open query tab is scanned for every function, so the cost grows with
                     // functions times tabs times fields.
-                    foreach (var queryTab in LayoutViewModel.QueryTabs)
+                    foreach (var queryTab in Global.LayoutViewModel.QueryTabs)
                     {
                         foreach (var mappingColumn in queryTab.MappingInfo.MappingColumnInfos)
                         {
