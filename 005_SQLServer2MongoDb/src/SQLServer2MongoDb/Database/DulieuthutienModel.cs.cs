@@ -61,7 +61,7 @@ namespace SQLServer2MongoDb.Database
             }
             return total;
         }
-        public ExcelRow(MyExcelRow row, ReadExcelProcessInfo processInfo)
+        public ExcelRow(MyDataRow row, ReadExcelProcessInfo processInfo)
         {
             CellValues = new object[row.ItemArray.Length];
             int i = 0;
@@ -82,10 +82,10 @@ namespace SQLServer2MongoDb.Database
             }
         }
     }
-    public class MyExcelRow
+    public class MyDataRow
     {
         public object[] ItemArray;
-        public MyExcelRow(int column)
+        public MyDataRow(int column)
         {
             ItemArray = new object[column];
         }

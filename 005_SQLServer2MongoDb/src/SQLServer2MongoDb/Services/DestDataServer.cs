@@ -1,0 +1,148 @@
+using MySql.Data.MySqlClient;
+using SQLServer2MongoDb.Base.Enum;
+using SQLServer2MongoDb.Database;
+using SQLServer2MongoDb.Models;
+using SQLServer2MongoDb.ViewModels;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+
+namespace SQLServer2MongoDb.Services
+{
+    /// <summary>
+    /// The destination of one run, opened once: the MongoDB collection, or the SQL Server / MySQL
+    /// connection with the target table's not-null, identity and date-time-zone columns, or the
+    /// export file; plus the key field the rows are matched on. A MongoDB source's collection is
+    /// opened too (scripts read it).
+    /// </summary>
+    public class DestDataServer
+    {
+        public QueryViewModel _query;
+        public MongoDbCollection _mongoDbCollection;
+        public MongoDbCollection _srcMongoDbConnection;
+        public SqlConnection _sqlConnection;
+        public MySqlConnection _mysqlConnection;
+
+        /// <summary>
+        /// The destination field rows are found by: the first key field chosen on the Insert &
+        /// Update page.
+        /// </summary>
+        public string KeyColumn;
+        /// <summary>
+        /// The key value of the row being saved, when it is not among the row's mapped fields.
+        /// </summary>
+        public object KeyValue;
+        /// <summary>
+        /// Set by a run that saves rows on several threads.
+        /// </summary>
+        public bool IsMultiThread;
+        public HashSet<string> NotNullColumns = new HashSet<string>();
+        public HashSet<string> IdentityColumns = new HashSet<string>();
+        public HashSet<string> DateTimeZoneColumns = new HashSet<string>();
+        /// <summary>
+        /// Rows waiting to be written to the export file (CSV, Excel, JSON destinations).
+        /// </summary>
+        public List<Dictionary<string, object>> ExportDataValues = new List<Dictionary<string, object>>();
+        public string ExportFilePath;
+
+        public DestDataServer(QueryViewModel query)
+        {
+            _query = query;
+            var dest = query.MongoDBConnectionInfo;
+            if (query.InsertAndUpdateInfo.KeyColumnSelecteds != null && query.InsertAndUpdateInfo.KeyColumnSelecteds.Count > 0)
+            {
+                KeyColumn = query.InsertAndUpdateInfo.KeyColumnSelecteds[0].Text;
+            }
+            if (query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
+            {
+                _srcMongoDbConnection = MongoDbHelper.ConnectMongoDb(query.SQLConnectionInfo, query).GetCollection(query.SQLConnectionInfo.TableName);
+            }
+            switch (dest.ServerType)
+            {
+                case (int)ServerTypeEnum.MongoDB:
+                    _mongoDbCollection = MongoDbHelper.ConnectMongoDb(dest, query).GetCollection(dest.CollectionName);
+                    break;
+                case (int)ServerTypeEnum.SQLServer:
+                    _sqlConnection = SQLServerHelper.ConnectToDb(dest);
+                    ReadColumns(SQLServerHelper.GetDataTable(null, _sqlConnection,
+                        @"SELECT COLUMN_NAME, IS_NULLABLE, DATA_TYPE, COLUMNPROPERTY(OBJECT_ID(TABLE_SCHEMA + '.' + TABLE_NAME), COLUMN_NAME, 'IsIdentity') AS IS_IDENTITY
+                        FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table AND TABLE_CATALOG = @catalog",
+                        new Dictionary<string, object> { { "@table", dest.CollectionName }, { "@catalog", dest.DatabaseName } }),
+                        x => x["IS_IDENTITY"].ToString() == "1", "datetimeoffset");
+                    break;
+                case (int)ServerTypeEnum.MySQL:
+                    _mysqlConnection = MySQLHelper.ConnectToDb(dest);
+                    ReadColumns(MySQLHelper.GetDataTable(null, _mysqlConnection,
+                        @"SELECT COLUMN_NAME, IS_NULLABLE, DATA_TYPE, EXTRA FROM information_schema.columns WHERE TABLE_NAME = @table AND TABLE_SCHEMA = @schema",
+                        new Dictionary<string, object> { { "@table", dest.CollectionName }, { "@schema", dest.DatabaseName } }),
+                        x => x["EXTRA"].ToString().IndexOf("auto_increment", StringComparison.OrdinalIgnoreCase) >= 0, "timestamp");
+                    break;
+                case (int)ServerTypeEnum.CSV:
+                case (int)ServerTypeEnum.Excel:
+                case (int)ServerTypeEnum.JSON:
+                    string format = string.IsNullOrEmpty(dest.CollectionName) ? "*.csv" : dest.CollectionName;
+                    ExportFilePath = CSVHelper.GetExportFilePath(dest.CreateExportPath(), dest.GetExportFileName(), format);
+                    break;
+            }
+        }
+
+        void ReadColumns(DataTable columns, Func<DataRow, bool> isIdentity, string dateTimeZoneType)
+        {
+            foreach (DataRow row in columns.Rows)
+            {
+                string name = row["COLUMN_NAME"].ToString();
+                if (row["IS_NULLABLE"].ToString().Equals("NO", StringComparison.OrdinalIgnoreCase)) NotNullColumns.Add(name);
+                if (isIdentity(row)) IdentityColumns.Add(name);
+                if (row["DATA_TYPE"].ToString().Equals(dateTimeZoneType, StringComparison.OrdinalIgnoreCase)) DateTimeZoneColumns.Add(name);
+            }
+        }
+
+        /// <summary>
+        /// Sends a written export file where the destination says: to its FTP folder, or to another
+        /// CrossSync's HTTP API (/upload). Returns where the file went, or null when it stays on
+        /// this computer.
+        /// </summary>
+        public static string SendFileToNet(QueryViewModel query, string filePath)
+        {
+            var dest = query.MongoDBConnectionInfo;
+            string fileName = Path.GetFileName(filePath);
+            if (dest.ExportLocation == (int)ExportLocationTypeEnum.SaveToFTP)
+            {
+                string url = dest.APIAddress.TrimEnd('/') + "/" + fileName;
+                var request = (FtpWebRequest)WebRequest.Create(url);
+                request.Method = WebRequestMethods.Ftp.UploadFile;
+                request.Credentials = new NetworkCredential(dest.FTPUserName, dest.FTPPassWord);
+                using (var stream = request.GetRequestStream())
+                {
+                    byte[] data = File.ReadAllBytes(filePath);
+                    stream.Write(data, 0, data.Length);
+                }
+                using (request.GetResponse()) { }
+                return url;
+            }
+            if (dest.ExportLocation == (int)ExportLocationTypeEnum.UploadToAPI)
+            {
+                using (var client = new HttpClient())
+                using (var form = new MultipartFormDataContent())
+                {
+                    form.Add(new StringContent("UPLOAD"), "action");
+                    form.Add(new StringContent(dest.UserName ?? ""), "username");
+                    form.Add(new StringContent(dest.PassWord ?? ""), "password");
+                    form.Add(new StringContent((dest.DatabaseName ?? "").Replace("\\", "--~-~--~").Replace("/", "--~-~--~")), "outputFolder");
+                    form.Add(new StringContent(Path.GetFileNameWithoutExtension(fileName)), "fileName");
+                    form.Add(new StringContent(Path.GetExtension(fileName).TrimStart('.')), "fileExt");
+                    form.Add(new ByteArrayContent(File.ReadAllBytes(filePath)), "file", fileName);
+                    var response = client.PostAsync(dest.APIAddress, form).Result;
+                    response.EnsureSuccessStatusCode();
+                }
+                return dest.APIAddress;
+            }
+            return null;
+        }
+    }
+}
