@@ -974,7 +974,7 @@ namespace SQLServer2MongoDb.ViewModels
                     {
                         if (doc.LineCount > 0)
                         {
-                            for (int i = doc.LineCount - 1; i >= 0; i--)
+                            for (int i = doc.LineCount; i >= 1; i--)
                             {
                                 var line = doc.GetLineByNumber(i);
                                 var lineContent = doc.GetText(line);
