@@ -2,7 +2,8 @@
 // NuGet source here serves: the wizard's items are its pages; it shows CurrentPage under Back,
 // Next, Finish and Cancel buttons (Themes/Generic.xaml) and walks the pages in order. Changing page
 // raises Leave on the old page, Enter on the new one, then PageChanged; Finish and Cancel raise
-// their events and leave closing the window to their handlers.
+// their events and leave closing the window to their handlers. As in the toolkit, a page's
+// CanSelectNextPage (default true) allows Next and its CanFinish (default false) allows Finish.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
@@ -142,7 +143,7 @@ namespace Xceed.Wpf.Toolkit
         }
 
         /// <summary>
-        /// Back and Next are enabled where there is a page to go to, Finish on the last page.
+        /// Back and Next are enabled where there is a page to go to, Next and Finish as the page allows.
         /// </summary>
         private void UpdateButtons()
         {
@@ -153,11 +154,22 @@ namespace Xceed.Wpf.Toolkit
             }
             if (_next != null)
             {
-                _next.IsEnabled = index >= 0 && index < Items.Count - 1;
+                _next.IsEnabled = index >= 0 && index < Items.Count - 1 && CurrentPage.CanSelectNextPage;
             }
             if (_finish != null)
             {
-                _finish.IsEnabled = index >= 0 && index == Items.Count - 1;
+                _finish.IsEnabled = index >= 0 && CurrentPage.CanFinish;
+            }
+        }
+
+        /// <summary>
+        /// A page's CanSelectNextPage or CanFinish changed: the buttons follow when it is the current page.
+        /// </summary>
+        internal void OnPageStateChanged(WizardPage page)
+        {
+            if (page == CurrentPage)
+            {
+                UpdateButtons();
             }
         }
     }
@@ -169,6 +181,12 @@ namespace Xceed.Wpf.Toolkit
 
         public static readonly DependencyProperty DescriptionProperty = DependencyProperty.Register(
             nameof(Description), typeof(string), typeof(WizardPage), new FrameworkPropertyMetadata(null));
+
+        public static readonly DependencyProperty CanSelectNextPageProperty = DependencyProperty.Register(
+            nameof(CanSelectNextPage), typeof(bool), typeof(WizardPage), new FrameworkPropertyMetadata(true, OnStateChanged));
+
+        public static readonly DependencyProperty CanFinishProperty = DependencyProperty.Register(
+            nameof(CanFinish), typeof(bool), typeof(WizardPage), new FrameworkPropertyMetadata(false, OnStateChanged));
 
         public static readonly RoutedEvent EnterEvent = EventManager.RegisterRoutedEvent(
             nameof(Enter), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(WizardPage));
@@ -191,6 +209,23 @@ namespace Xceed.Wpf.Toolkit
         {
             add => AddHandler(LeaveEvent, value);
             remove => RemoveHandler(LeaveEvent, value);
+        }
+
+        public bool CanSelectNextPage
+        {
+            get => (bool)GetValue(CanSelectNextPageProperty);
+            set => SetValue(CanSelectNextPageProperty, value);
+        }
+
+        public bool CanFinish
+        {
+            get => (bool)GetValue(CanFinishProperty);
+            set => SetValue(CanFinishProperty, value);
+        }
+
+        private static void OnStateChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            (LogicalTreeHelper.GetParent(d) as Wizard)?.OnPageStateChanged((WizardPage)d);
         }
 
         public string Title

@@ -1,9 +1,11 @@
 using Newtonsoft.Json;
+using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
+using System.Windows.Input;
 
 namespace SQLServer2MongoDb.Models
 {
@@ -37,7 +39,21 @@ namespace SQLServer2MongoDb.Models
             MongoDbCollectionFields = mongoDbCollectionFields;
             _mappingModel = mappingModel;
             _onCheckChanged = onCheckChanged;
+            OnConvertFieldValueClick = new MyICommand(() => _mappingModel?.HandleConvertFieldValueClicked(this));
+            OnCheckInsertClick = new MyICommand(() => _onCheckChanged?.Invoke(this, ConverterCheckChangeType.Insert));
+            OnCheckUpdateClick = new MyICommand(() => _onCheckChanged?.Invoke(this, ConverterCheckChangeType.Update));
         }
+
+        /// <summary>
+        /// The row buttons of the mapping and insert/update grids: the converter editor, and the
+        /// check-insert / check-update editors reached through the check handler.
+        /// </summary>
+        [JsonIgnore]
+        public ICommand OnConvertFieldValueClick { get; }
+        [JsonIgnore]
+        public ICommand OnCheckInsertClick { get; }
+        [JsonIgnore]
+        public ICommand OnCheckUpdateClick { get; }
 
         /// <summary>
         /// While set, changing the column raises no follow-up work (field look-up, counts, check

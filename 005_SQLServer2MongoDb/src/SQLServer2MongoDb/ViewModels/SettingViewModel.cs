@@ -1,0 +1,173 @@
+using ObdeNix.CrossSync.Models;
+using ObdeNix.CrossSync.Windows;
+using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Interfaces;
+using SQLServer2MongoDb.Models;
+using SQLServer2MongoDb.Settings;
+using SQLServer2MongoDb.Util;
+using SQLServer2MongoDb.Windows;
+using System;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Windows.Input;
+
+namespace SQLServer2MongoDb.ViewModels
+{
+    /// <summary>
+    /// View model of SettingUserControl: the general settings (GeneralSetting, saved to
+    /// general.release.conf), the connections the jobs use (changed for many jobs at once by the
+    /// control) and the global functions.
+    /// </summary>
+    public class SettingViewModel : BaseViewModel, IDialogContent
+    {
+        private string _searchText = "";
+
+        /// <summary>
+        /// The window hosting the control; owner of the windows opened from here. Null when the
+        /// control is shown without one.
+        /// </summary>
+        public DialogWindow Dialog { get; set; }
+
+        public SettingModel SettingData
+        {
+            get { return GeneralSetting.Instance.SettingData; }
+        }
+
+        public ObservableCollection<ChangeConnectionModel> ConnectionList { get; } = new ObservableCollection<ChangeConnectionModel>();
+
+        public ObservableCollection<GlobalFunctionModel> GlobalFunctions { get; } = new ObservableCollection<GlobalFunctionModel>();
+
+        public ICommand OnSave { get; set; }
+        public ICommand OnClose { get; set; }
+        public ICommand OnAddGlobalFunction { get; set; }
+
+        public Action OnCloseClick { get; set; }
+        public Action OnYesClick { get; set; }
+        public bool ConfirmWhenClose
+        {
+            get { return false; }
+        }
+
+        public SettingViewModel()
+        {
+            OnSave = new MyICommand(HandleSave);
+            OnClose = new MyICommand(() => OnCloseClick?.Invoke());
+            OnAddGlobalFunction = new MyICommand(HandleAddGlobalFunction);
+            SearchGlobalFunction("");
+        }
+
+        private void HandleSave()
+        {
+            GeneralSetting.Instance.Save();
+            OnYesClick?.Invoke();
+        }
+
+        /// <summary>
+        /// One row per distinct source (type, server, database) and per distinct destination
+        /// (type, connection, database), each listing the jobs that use it, all ticked.
+        /// </summary>
+        public void LoadConnectionList()
+        {
+            ConnectionList.Clear();
+            foreach (var query in Global.LayoutViewModel.QueryTabs)
+            {
+                var src = query.SQLConnectionInfo;
+                if (src != null)
+                {
+                    var row = FindOrAdd(src.ServerType, "Source: " + src.DatabaseName, src.ServerName, false);
+                    if (row.SrcConnection == null)
+                        row.SrcConnection = src;
+                    row.QueryList.Add(new OperationComboboxItemList<Guid>(query.Query.Name, query.Query.Id, true));
+                }
+                var dest = query.MongoDBConnectionInfo;
+                if (dest != null)
+                {
+                    var row = FindOrAdd(dest.ServerType, "Destination: " + dest.DatabaseName, dest.ConnectionString, true);
+                    if (row.DestConnection == null)
+                        row.DestConnection = dest;
+                    row.QueryList.Add(new OperationComboboxItemList<Guid>(query.Query.Name, query.Query.Id, true));
+                }
+            }
+        }
+
+        private ChangeConnectionModel FindOrAdd(int type, string detail, string location, bool isDestination)
+        {
+            var row = ConnectionList.FirstOrDefault(x => x.TypeVal == type && x.Detail == detail && x.Location == location
+                && (x.DestConnection != null) == isDestination);
+            if (row == null)
+            {
+                row = new ChangeConnectionModel() { TypeVal = type, Detail = detail, Location = location };
+                ConnectionList.Add(row);
+            }
+            return row;
+        }
+
+        /// <summary>
+        /// Shows the global functions whose name or function names contain the (lower-case)
+        /// text; an empty text shows them all.
+        /// </summary>
+        public void SearchGlobalFunction(string text)
+        {
+            _searchText = text ?? "";
+            GlobalFunctions.Clear();
+            foreach (var item in SettingData.GlobalFunctions)
+            {
+                if (_searchText.Length == 0
+                    || (item.Name != null && item.Name.ToLower().Contains(_searchText))
+                    || item.Functions.Any(x => x.ToLower().Contains(_searchText)))
+                {
+                    GlobalFunctions.Add(item);
+                }
+            }
+        }
+
+        private void HandleAddGlobalFunction()
+        {
+            var window = new GlobalFunctionWindow(Dialog);
+            window.OnSave = (name, code, close) =>
+            {
+                var model = new GlobalFunctionModel() { Id = Guid.NewGuid().ToString(), Name = name, Code = code };
+                model.UpdateFunctions();
+                SettingData.GlobalFunctions.Add(model);
+                SaveGlobalFunctions();
+                close();
+            };
+            window.ShowDialog();
+        }
+
+        public void HandleEditGlobalFunction(GlobalFunctionModel model)
+        {
+            var window = new GlobalFunctionWindow(Dialog, model);
+            window.OnSave = (name, code, close) =>
+            {
+                model.Name = name;
+                model.Code = code;
+                model.UpdateFunctions();
+                SaveGlobalFunctions();
+                close();
+            };
+            window.ShowDialog();
+        }
+
+        public void HandleDeleteGlobalFunction(GlobalFunctionModel model)
+        {
+            SettingData.GlobalFunctions.Remove(model);
+            SaveGlobalFunctions();
+        }
+
+        public void HandleViewGlobalFunction(GlobalFunctionModel model)
+        {
+            new ViewQueryUsingGlobalFunction(Dialog, model).ShowDialog();
+        }
+
+        /// <summary>
+        /// Compiled scripts are dropped so later runs compile against the new function code.
+        /// </summary>
+        private void SaveGlobalFunctions()
+        {
+            GeneralSetting.Instance.Save();
+            CSharpScriptEngine.ResetAll();
+            SearchGlobalFunction(_searchText);
+        }
+    }
+}
