@@ -1,0 +1,34 @@
+using System;
+using System.Windows;
+using SQLServer2MongoDb.Base;
+
+namespace SQLServer2MongoDb
+{
+    public partial class App : Application
+    {
+        private void Application_Startup(object sender, StartupEventArgs e)
+        {
+            // The licence check comes first: without an activated licence it shuts the program down.
+            // Shutdown is queued, so the main window (whose view model starts the scheduler) is queued
+            // behind it and opens only when the program is not closing.
+            Global.StartWebServer();
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (Global.IsAppClosing)
+                {
+                    return;
+                }
+                var mainWindow = new MainWindow();
+                mainWindow.Show();
+                Global.StartAutoUpdate(mainWindow);
+            }));
+        }
+
+        private void Application_Exit(object sender, ExitEventArgs e)
+        {
+            Global.StopWebServer();
+            // The query threads stop on it.
+            Global.IsAppClosing = true;
+        }
+    }
+}
