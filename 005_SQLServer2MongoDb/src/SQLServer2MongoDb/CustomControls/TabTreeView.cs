@@ -4,10 +4,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Linq;
 using ObdeNix.CrossSync.Settings;
-using ObdeNix.CrossSync.CustomControls;
 using System.Collections.ObjectModel;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Base.Enum;
 
 namespace SQLServer2MongoDb.CustomControls
 {
@@ -162,22 +162,14 @@ namespace SQLServer2MongoDb.CustomControls
         {
             switch (query.SQLConnectionInfo.ServerType)
             {
-                case Enumerations.ServerType.Azure:
-                    return "A";
-                case Enumerations.ServerType.SQLServer:
+                case (int)ServerTypeEnum.SQLServer:
                     return "C";
-                case Enumerations.ServerType.MySqlServer:
+                case (int)ServerTypeEnum.MySQL:
                     return "J";
-                case Enumerations.ServerType.PostgreSqlServer:
-                    return "Y";
-                case Enumerations.ServerType.MariaDbServer:
-                    return "E";
-                case Enumerations.ServerType.Oracle:
+                case (int)ServerTypeEnum.Oracle:
                     return "O";
-                case Enumerations.ServerType.MongoDB:
+                case (int)ServerTypeEnum.MongoDB:
                     return "S";
-                case Enumerations.ServerType.Access:
-                    return "M";
                 default:
                     return "Q";
             }

@@ -2,35 +2,13 @@ using MongoDB.Bson;
 using MongoDB.Driver;
 using Newtonsoft.Json;
 using ObdeNix.CrossSync;
-using ObdeNix.CrossSync.Base;
-using ObdeNix.CrossSync.Classes;
-using ObdeNix.CrossSync.Common;
-using ObdeNix.CrossSync.DataObj;
-using ObdeNix.CrossSync.DataObj.Common;
-using ObdeNix.CrossSync.DataObj.DBCloud;
-using ObdeNix.CrossSync.DataObj.SaaSyncData;
-using ObdeNix.CrossSync.Html5.Services;
-using ObdeNix.CrossSync.Manages;
 using ObdeNix.CrossSync.Models;
-using ObdeNix.CrossSync.Models.ER;
-using ObdeNix.CrossSync.Models.TableMapping;
-using ObdeNix.CrossSync.Security;
 using ObdeNix.CrossSync.Services;
-using ObdeNix.CrossSync.Services.LogListener;
-using ObdeNix.CrossSync.Services.Trigger;
-using ObdeNix.CrossSync.Util;
 using SQLServer2MongoDb.Base.Enum;
-using SQLServer2MongoDb.Core;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Models;
-using SQLServer2MongoDb.SFtpManagement.Models;
 using SQLServer2MongoDb.Util;
-using SQLServer2MongoDb.Util.Compression;
-using SQLServer2MongoDb.Util.MainApply;
 using SQLServer2MongoDb.ViewModels;
-using SqlServer2MySQL;
-using SqlServer2MySQL.Migration;
-using SqlServer2MySQL.Util;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -94,7 +72,7 @@ namespace SQLServer2MongoDb.Services
 												// Create from the run that built it.
 												if (iDictionary != null && iDictionary.ContainsKey("__saveStatus"))
 												{
-													iDictionary["__saveStatus"] = ObdeNix.CrossSync.DataObj.SaveStatusEnum.Update;
+													iDictionary["__saveStatus"] = SaveStatusEnum.Update;
 												}
 												columnInfo.SubQueryMongoData = this._lastRunSubQueryDyData;
 										}
@@ -112,8 +90,8 @@ namespace SQLServer2MongoDb.Services
 																columnInfo.SubQueryMongoData = new System.Collections.Generic.List<object>();
 																foreach (QueryServiceInfomation.RowInfo current2 in sourceRowInfo.SubRowInfos)
 																{
-																		ObdeNix.CrossSync.DataObj.SaveStatusEnum saveStatus = this.SaveToDestDataServer(current2, destDataServer);
-																		if (saveStatus != ObdeNix.CrossSync.DataObj.SaveStatusEnum.Create && saveStatus != ObdeNix.CrossSync.DataObj.SaveStatusEnum.Update)
+																		SaveStatusEnum saveStatus = this.SaveToDestDataServer(current2, destDataServer);
+																		if (saveStatus != SaveStatusEnum.Insert && saveStatus != SaveStatusEnum.Update)
 																		{
 																				flag = true;
 																		}
@@ -122,8 +100,8 @@ namespace SQLServer2MongoDb.Services
 														}
 														else
 														{
-																ObdeNix.CrossSync.DataObj.SaveStatusEnum saveStatus2 = this.SaveToDestDataServer(sourceRowInfo, destDataServer);
-																if (saveStatus2 != ObdeNix.CrossSync.DataObj.SaveStatusEnum.Create && saveStatus2 != ObdeNix.CrossSync.DataObj.SaveStatusEnum.Update)
+																SaveStatusEnum saveStatus2 = this.SaveToDestDataServer(sourceRowInfo, destDataServer);
+																if (saveStatus2 != SaveStatusEnum.Insert && saveStatus2 != SaveStatusEnum.Update)
 																{
 																		flag = true;
 																}
@@ -492,7 +470,7 @@ namespace SQLServer2MongoDb.Services
 								}
 						}
 
-						private void UpdateDataIntegrity(ObdeNix.CrossSync.Base.MongoDataValueCls data, DestDataServer mongoDb)
+						private void UpdateDataIntegrity(MongoDataValueCls data, DestDataServer mongoDb)
 						{
 								int serverType = this._query.MongoDBConnectionInfo.ServerType;
 								// Destination types 0, 5 and 6 are handled; any other type leaves
