@@ -1,3 +1,4 @@
+using ObdeNix.Common.WebServer;
 using System.Net;
 
 namespace SQLServer2MongoDb.WebServer

@@ -1,3 +1,4 @@
+using ObdeNix.Common.WebServer;
 using ObdeNix.CrossSync.Models;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;

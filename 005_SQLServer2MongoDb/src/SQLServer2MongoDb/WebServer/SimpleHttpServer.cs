@@ -1,3 +1,4 @@
+using ObdeNix.Common.WebServer;
 using ObdeNix.CrossSync.Settings;
 using System;
 using System.IO;
