@@ -1,5 +1,5 @@
-using System.Net;
 using ObdeNix.Common.WebServer;
+using System.Net;
 
 namespace SQLServer2MongoDb.WebServer
 {
