@@ -495,7 +495,8 @@ namespace SQLServer2MongoDb.WebServer
             }
             byte[] boundaryBytes = Encoding.UTF8.GetBytes(boundary);
             byte[] endBoundaryBytes = Encoding.UTF8.GetBytes("\r\n--" + boundary);
-            using (Stream inputStream = _ctx.Request.InputStream)
+            // Not disposed: GetRequestData reads the body again after the files (Mono throws on a disposed request stream).
+            Stream inputStream = _ctx.Request.InputStream;
             {
                 // Read data from the input stream into a memory buffer
                 byte[] buffer = new byte[4096];
