@@ -1,5 +1,6 @@
 using ObdeNix.Common.WebServer;
 using System.Net;
+using ObdeNix.Common.WebServer;
 
 namespace SQLServer2MongoDb.WebServer
 {
