@@ -75,48 +75,12 @@ namespace SQLServer2MongoDb.Models
             var matches = Regex.Matches(this.Code, pattern, RegexOptions.Multiline);
             foreach (Match match in matches)
             {
-                // The captured group is not used; the name is recovered by scanning the matched
-                // text below.
                 var displayFunction = match.Value.Trim();
                 DisplayFunctions.Add(displayFunction);
-                string name = "";
-                bool isName = false;
-                // Skips everything up to the first space, then collects the remaining non-space
-                // characters until '('. For "public static int Add(int a)" this yields
-                // "staticintAdd", because the spaces between words are dropped.
-                for (int i = 0; i < displayFunction.Length; i++)
-                {
-                    if (!isName)
-                    {
-                        if (displayFunction[i] == ' ')
-                        {
-                            isName = true;
-                            continue;
-                        }
-                    }
-                    else
-                    {
-                        if (displayFunction[i] == ' ')
-                        {
-                            // A space is appended only after name has started, so leading spaces
-                            // are ignored.
-                            if (name.Length > 0)
-                            {
-                                name += displayFunction[i];
-                            }
-                            continue;
-                        }
-                        else if (displayFunction[i] == '(')
-                        {
-                            break;
-                        }
+                // The captured group holds the function's name, e.g. "Add" for
+                // "public static int Add(int a)".
+                string name = match.Groups[1].Value;
 
-                        name += displayFunction[i];
-                    }
-                }
-
-                // A signature with no space before '(' gives an empty name and is left out of
-                // Functions, while it stays in DisplayFunctions.
                 if (name.Trim().Length > 0)
                 {
                     Functions.Add(name.Trim());
