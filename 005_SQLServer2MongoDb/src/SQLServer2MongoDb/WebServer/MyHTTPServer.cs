@@ -1,4 +1,5 @@
 using System.Net;
+using ObdeNix.Common.WebServer;
 
 namespace SQLServer2MongoDb.WebServer
 {
