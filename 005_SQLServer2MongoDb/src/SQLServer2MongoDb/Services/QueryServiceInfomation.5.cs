@@ -50,7 +50,7 @@ namespace SQLServer2MongoDb.Services
 				{
 					return dbCollection.FindAll(par);
 				}
-				return dbCollection.FindForDestination(customQuery, _query.InsertAndUpdateInfo.AllowUpdateMulti || _query.InsertAndUpdateInfo.PriorityColumnSelecteds.Count > 0);
+				return dbCollection.FindAll(null, customQuery);
 			};
 			if (_query.InsertAndUpdateInfo.PriorityColumnSelecteds != null && _query.InsertAndUpdateInfo.PriorityColumnSelecteds.Count > 0)
 			{

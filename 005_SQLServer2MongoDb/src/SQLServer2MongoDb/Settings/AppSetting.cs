@@ -631,16 +631,16 @@ namespace SQLServer2MongoDb.Settings
 
         /// <summary>
         /// The incoming model is deep-cloned so that later edits to the view model do not change
-        /// the stored job until the next save.
+        /// the stored job until the next save. Returns false when no stored job has its id.
         /// </summary>
-        public void SaveSetting(QueryViewModel _query)
+        public bool SaveSetting(QueryViewModel _query)
         {
             lock(_lockCS)
             {
                 var query = QuerySetting.QueryList.Find(x => x.Query.Id == _query.Query.Id);
                 if (query == null)
                 {
-                    return;
+                    return false;
                 }
 
                 _query = _query.DeepClone();
@@ -652,6 +652,7 @@ namespace SQLServer2MongoDb.Settings
                 query.Query = _query.Query;
 
                 SaveProc();
+                return true;
             }
         }
 

@@ -1090,138 +1090,12 @@ namespace SQLServer2MongoDb.Util
 
                 try
                 {
-                    bool doGlobalFun;
-                    bool hasLogger = false;
-                    string globalFun = CheckGlobalFun(content, out doGlobalFun);
-                    if (doGlobalFun)
-                        content = RemoveGlobalFun(content);
-
+                    bool hasLogger;
                     // Each compile gets a fresh GUID namespace. Repeated uncached compiles then
                     // load without type name clashes in the current domain.
                     var namespaceId = Guid.NewGuid().ToString().Replace("-", "");
                     var triggerName = "trigger_" + namespaceId.ToString();
-                    StringBuilder code = new StringBuilder(_converterFunctionHeader);
-                    code.Append("namespace Trigger_" + namespaceId + "{\n");
-                    // Result helper classes are emitted only when the body mentions their names. A
-                    // script can then return, for example, new StopQuery { Message = "..." }. Each
-                    // class serialises itself to JSON in ToString, which is how the caller can
-                    // read the result back.
-                    if (content.Contains("ExecuteTrigger"))
-                    {
-                        code.Append("public class ExecuteTrigger{\n");
-                        code.Append("public string Name = null;\n");
-                        code.Append("public Dictionary<string, string> Parameters = null;\n");
-                        code.Append("public byte fdgsdfsd45fsssas = 0;\n");
-                        code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
-                        code.Append("}\n");
-                    }
-                    if (content.Contains("ResumeQuery"))
-                    {
-                        code.Append("public class ResumeQuery{\n");
-                        code.Append("public string CustomQuery = null;\n");
-                        code.Append("public string CustomBody = null;\n");
-                        code.Append("public string ApiUrl = null;\n");
-                        code.Append("public string File = null;\n");
-                        // SleepTime defaults to 3000 when the script does not set it. The unit is
-                        // not stated here.
-                        code.Append("public int SleepTime = 3000;\n");
-                        code.Append("public bool StopQuery = false;\n");
-                        code.Append("public byte sddfsdfdfsdfsdf = 0;\n");
-                        code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
-                        code.Append("}\n");
-                    }
-                    if (content.Contains("RunQuery"))
-                    {
-                        code.Append("public class RunQuery{\n");
-                        code.Append("public string QueryName = null;\n");
-                        code.Append("public string CustomQuery = null;\n");
-                        code.Append("public string CustomBody = null;\n");
-                        code.Append("public string ApiUrl = null;\n");
-                        code.Append("public string File = null;\n");
-                        code.Append("public int SleepTime = 3000;\n");
-                        code.Append("public bool StopQuery = false;\n");
-                        code.Append("public byte hjkdfgdetercvgd = 0;\n");
-                        code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
-                        code.Append("}\n");
-                    }
-                    if (content.Contains("ChangeQuery"))
-                    {
-                        code.Append("public class ChangeQuery{\n");
-                        code.Append("public string CustomQuery = null;\n");
-                        code.Append("public string CustomBody = null;\n");
-                        code.Append("public string ApiUrl = null;\n");
-                        code.Append("public string File = null;\n");
-                        code.Append("public byte custsdf3bgnbg = 0;\n");
-                        code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
-                        code.Append("}\n");
-                    }
-                    if (content.Contains("GroupFiles"))
-                    {
-                        code.Append("public class GroupFiles{\n");
-                        code.Append("public List<string> Files = null;\n");
-                        code.Append("public bool AddFileNameField = false;\n");
-                        // LimitFile defaults to 0 and AddFileNameField to false unless the script
-                        // sets them.
-                        code.Append("public int LimitFile = 0;\n");
-                        code.Append("public byte syddfdg345g = 0;\n");
-                        code.Append("public GroupFiles(List<string> files) { Files = files; }\n");
-                        code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
-                        code.Append("}\n");
-                    }
-                    if (content.Contains("GroupExportData"))
-                    {
-                        code.Append("public class GroupExportData{\n");
-                        code.Append("public string Key;\n");
-                        code.Append("public string NameFormat = null;\n");
-                        code.Append("public bool BySheet = false;\n");
-                        code.Append("public byte aabbccttg = 0;\n");
-                        // The one-argument form leaves NameFormat null. The two-argument form sets
-                        // it.
-                        code.Append("public GroupExportData(string key) { Key = key; }\n");
-                        code.Append("public GroupExportData(string key, string name) {Key = key; NameFormat = name; }\n");
-                        code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
-                        code.Append("}\n");
-                    }
-                    if (content.Contains("StopQuery"))
-                    {
-                        code.Append("public class StopQuery{\n");
-                        code.Append("public string Message = null;\n");
-                        code.Append("public byte jjjjkkffdfr = 0;\n");
-                        code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
-                        code.Append("}\n");
-                    }
-                    // The trigger class itself comes after the helper classes in the same
-                    // namespace, so Handle can use them without qualification.
-                    code.Append("public class " + triggerName + "{\n");
-                    if (content.Contains("LogInfo"))
-                    {
-                        code.Append("public Action<string> Logger { get; set; }");
-                        code.Append("public void LogInfo(string msg) { Logger.Invoke(msg); }");
-                        hasLogger = true;
-                    }
-                    code.Append("private class MyDict { public Dictionary<string, object> Dict = new Dictionary<string, object>(); public bool IsChanged = false;");
-                    code.Append("public void Set(string key, object val) { if(string.IsNullOrWhiteSpace(key)) {return;} IsChanged = true; if(Dict.ContainsKey(key)) { Dict[key] = val; } else { Dict.Add(key, val); } }");
-                    code.Append("public T Get<T>(string key){ if(string.IsNullOrWhiteSpace(key)) {return default(T);} if (Dict.ContainsKey(key)){return (T)Dict[key];}return default(T);}");
-                    code.Append("}");
-                    code.Append("private MyDict GlobalVars = new MyDict();");
-                    code.Append("private MyDict QueryVars = new MyDict();");
-                    code.Append("public void Set__GQ_Vars(Dictionary<string, object> gvar, Dictionary<string, object> qvar){");
-                    code.Append("GlobalVars.IsChanged = false; QueryVars.IsChanged = false; GlobalVars.Dict.Clear(); QueryVars.Dict.Clear(); foreach(var item in gvar) { GlobalVars.Dict.Add(item.Key, item.Value); }foreach(var item in qvar) { QueryVars.Dict.Add(item.Key, item.Value); }");
-                    code.Append("}");
-                    code.Append("public Tuple<object, object> Get__GQ_Vars(){");
-                    code.Append("return GlobalVars.IsChanged || QueryVars.IsChanged ? new Tuple<object, object>(GlobalVars.IsChanged ? GlobalVars.Dict : null, QueryVars.IsChanged ? QueryVars.Dict : null) : null;");
-                    code.Append("}");
-                    if (doGlobalFun)
-                        code.Append(globalFun);
-
-                    // The body must return an object on every path, or compilation fails with a
-                    // "not all code paths return a value" error.
-                    code.Append("public object Handle(dynamic data) {\n");
-                    code.Append(content);
-                    code.Append("\n}\n");
-                    code.Append("}\n");
-                    code.Append("}\n");
-                    var txtData = code.ToString();
+                    var txtData = BuildTriggerSource(content, namespaceId, triggerName, out hasLogger);
 
                     MethodInfo method = null;
                     MethodInfo method4SetGQVars = null;
@@ -1359,6 +1233,164 @@ namespace SQLServer2MongoDb.Util
                     var stackTrace = e.InnerException != null ? e.InnerException.StackTrace : e.StackTrace;
                     throw new Exception("ExecuteTrigger: " + (e.InnerException != null ? e.InnerException.Message : e.Message) + "\nStackTrace: " + stackTrace);
                 }
+            }
+        }
+
+        /// <summary>
+        /// The C# source a trigger script compiles to: the body inside Handle(dynamic data), with
+        /// the result helper classes it names, its global functions, the variables and the
+        /// logger. ExecuteTrigger runs it, ValidateTriggerCode only compiles it.
+        /// </summary>
+        private static string BuildTriggerSource(string content, string namespaceId, string triggerName, out bool hasLogger)
+        {
+            hasLogger = false;
+            bool doGlobalFun;
+            string globalFun = CheckGlobalFun(content, out doGlobalFun);
+            if (doGlobalFun)
+                content = RemoveGlobalFun(content);
+
+            StringBuilder code = new StringBuilder(_converterFunctionHeader);
+            code.Append("namespace Trigger_" + namespaceId + "{\n");
+            // Result helper classes are emitted only when the body mentions their names. A
+            // script can then return, for example, new StopQuery { Message = "..." }. Each
+            // class serialises itself to JSON in ToString, which is how the caller can
+            // read the result back.
+            if (content.Contains("ExecuteTrigger"))
+            {
+                code.Append("public class ExecuteTrigger{\n");
+                code.Append("public string Name = null;\n");
+                code.Append("public Dictionary<string, string> Parameters = null;\n");
+                code.Append("public byte fdgsdfsd45fsssas = 0;\n");
+                code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
+                code.Append("}\n");
+            }
+            if (content.Contains("ResumeQuery"))
+            {
+                code.Append("public class ResumeQuery{\n");
+                code.Append("public string CustomQuery = null;\n");
+                code.Append("public string CustomBody = null;\n");
+                code.Append("public string ApiUrl = null;\n");
+                code.Append("public string File = null;\n");
+                // SleepTime defaults to 3000 when the script does not set it. The unit is
+                // not stated here.
+                code.Append("public int SleepTime = 3000;\n");
+                code.Append("public bool StopQuery = false;\n");
+                code.Append("public byte sddfsdfdfsdfsdf = 0;\n");
+                code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
+                code.Append("}\n");
+            }
+            if (content.Contains("RunQuery"))
+            {
+                code.Append("public class RunQuery{\n");
+                code.Append("public string QueryName = null;\n");
+                code.Append("public string CustomQuery = null;\n");
+                code.Append("public string CustomBody = null;\n");
+                code.Append("public string ApiUrl = null;\n");
+                code.Append("public string File = null;\n");
+                code.Append("public int SleepTime = 3000;\n");
+                code.Append("public bool StopQuery = false;\n");
+                code.Append("public byte hjkdfgdetercvgd = 0;\n");
+                code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
+                code.Append("}\n");
+            }
+            if (content.Contains("ChangeQuery"))
+            {
+                code.Append("public class ChangeQuery{\n");
+                code.Append("public string CustomQuery = null;\n");
+                code.Append("public string CustomBody = null;\n");
+                code.Append("public string ApiUrl = null;\n");
+                code.Append("public string File = null;\n");
+                code.Append("public byte custsdf3bgnbg = 0;\n");
+                code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
+                code.Append("}\n");
+            }
+            if (content.Contains("GroupFiles"))
+            {
+                code.Append("public class GroupFiles{\n");
+                code.Append("public List<string> Files = null;\n");
+                code.Append("public bool AddFileNameField = false;\n");
+                // LimitFile defaults to 0 and AddFileNameField to false unless the script
+                // sets them.
+                code.Append("public int LimitFile = 0;\n");
+                code.Append("public byte syddfdg345g = 0;\n");
+                code.Append("public GroupFiles(List<string> files) { Files = files; }\n");
+                code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
+                code.Append("}\n");
+            }
+            if (content.Contains("GroupExportData"))
+            {
+                code.Append("public class GroupExportData{\n");
+                code.Append("public string Key;\n");
+                code.Append("public string NameFormat = null;\n");
+                code.Append("public bool BySheet = false;\n");
+                code.Append("public byte aabbccttg = 0;\n");
+                // The one-argument form leaves NameFormat null. The two-argument form sets
+                // it.
+                code.Append("public GroupExportData(string key) { Key = key; }\n");
+                code.Append("public GroupExportData(string key, string name) {Key = key; NameFormat = name; }\n");
+                code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
+                code.Append("}\n");
+            }
+            if (content.Contains("StopQuery"))
+            {
+                code.Append("public class StopQuery{\n");
+                code.Append("public string Message = null;\n");
+                code.Append("public byte jjjjkkffdfr = 0;\n");
+                code.Append("public override string ToString() { return JsonConvert.SerializeObject(this); }\n");
+                code.Append("}\n");
+            }
+            // The trigger class itself comes after the helper classes in the same
+            // namespace, so Handle can use them without qualification.
+            code.Append("public class " + triggerName + "{\n");
+            if (content.Contains("LogInfo"))
+            {
+                code.Append("public Action<string> Logger { get; set; }");
+                code.Append("public void LogInfo(string msg) { Logger.Invoke(msg); }");
+                hasLogger = true;
+            }
+            code.Append("private class MyDict { public Dictionary<string, object> Dict = new Dictionary<string, object>(); public bool IsChanged = false;");
+            code.Append("public void Set(string key, object val) { if(string.IsNullOrWhiteSpace(key)) {return;} IsChanged = true; if(Dict.ContainsKey(key)) { Dict[key] = val; } else { Dict.Add(key, val); } }");
+            code.Append("public T Get<T>(string key){ if(string.IsNullOrWhiteSpace(key)) {return default(T);} if (Dict.ContainsKey(key)){return (T)Dict[key];}return default(T);}");
+            code.Append("}");
+            code.Append("private MyDict GlobalVars = new MyDict();");
+            code.Append("private MyDict QueryVars = new MyDict();");
+            code.Append("public void Set__GQ_Vars(Dictionary<string, object> gvar, Dictionary<string, object> qvar){");
+            code.Append("GlobalVars.IsChanged = false; QueryVars.IsChanged = false; GlobalVars.Dict.Clear(); QueryVars.Dict.Clear(); foreach(var item in gvar) { GlobalVars.Dict.Add(item.Key, item.Value); }foreach(var item in qvar) { QueryVars.Dict.Add(item.Key, item.Value); }");
+            code.Append("}");
+            code.Append("public Tuple<object, object> Get__GQ_Vars(){");
+            code.Append("return GlobalVars.IsChanged || QueryVars.IsChanged ? new Tuple<object, object>(GlobalVars.IsChanged ? GlobalVars.Dict : null, QueryVars.IsChanged ? QueryVars.Dict : null) : null;");
+            code.Append("}");
+            if (doGlobalFun)
+                code.Append(globalFun);
+
+            // The body must return an object on every path, or compilation fails with a
+            // "not all code paths return a value" error.
+            code.Append("public object Handle(dynamic data) {\n");
+            code.Append(content);
+            code.Append("\n}\n");
+            code.Append("}\n");
+            code.Append("}\n");
+            return code.ToString();
+        }
+
+        /// <summary>
+        /// Compiles a trigger body without running it; returns the compiler errors, or null when it
+        /// compiles.
+        /// </summary>
+        public static string ValidateTriggerCode(string content)
+        {
+            var namespaceId = Guid.NewGuid().ToString().Replace("-", "");
+            bool hasLogger;
+            var txtData = BuildTriggerSource(content ?? "", namespaceId, "trigger_" + namespaceId, out hasLogger);
+            lock (_lockCS)
+            {
+                var compileResult = _iCodeCompiler.CompileAssemblyFromSource(_compilerParameters, txtData);
+                if (compileResult.Errors.Count == 0)
+                    return null;
+                var msg = new StringBuilder();
+                for (int i = 0; i < compileResult.Errors.Count; i++)
+                    msg.Append(compileResult.Errors[i].ErrorText + "\n");
+                return msg.ToString();
             }
         }
 

@@ -1000,7 +1000,7 @@ namespace SQLServer2MongoDb.ViewModels
         /// value types become nullable when the column is nullable. A string or binary column of
         /// length "1" becomes char or byte. Unknown names become "object".
         /// </summary>
-        private string GetSqlParamTypeName(MappingColumnInfo columnInfo)
+        internal static string GetSqlParamTypeName(MappingColumnInfo columnInfo)
         {
             switch (columnInfo.SQLColumnDataType)
             {
@@ -1189,7 +1189,12 @@ namespace SQLServer2MongoDb.ViewModels
         /// </summary>
         private string GetMongoReturnTypeName(MappingColumnInfo columnInfo)
         {
-            switch(columnInfo.SelectedFieldDataTypeItem.MongoFieldDataType)
+            return GetMongoReturnTypeName(columnInfo.SelectedFieldDataTypeItem.MongoFieldDataType);
+        }
+
+        internal static string GetMongoReturnTypeName(FieldDataType dataType)
+        {
+            switch(dataType)
             {
                 case FieldDataType.Binary:
                     return "byte[]";

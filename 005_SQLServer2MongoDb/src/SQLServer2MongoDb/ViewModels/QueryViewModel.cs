@@ -1133,6 +1133,18 @@ namespace SQLServer2MongoDb.ViewModels
             ErrorLogText = "Error (0)";
         }
 
+        /// <summary>
+        /// The newest part of the error log (what the error log window shows), at most maxLength
+        /// characters, for the assistant's "read latest log".
+        /// </summary>
+        public string GetRecentErrorLogSnapshot(int maxLength)
+        {
+            lock (_lockThread)
+            {
+                return _errLog.Length <= maxLength ? _errLog.ToString() : _errLog.ToString(_errLog.Length - maxLength, maxLength);
+            }
+        }
+
         private void HandleShowSubQuery(QueryViewModel subQuery)
         {
             var win = new SubQueryInfoWindow(subQuery);

@@ -191,7 +191,7 @@ namespace ObdeNix.CrossSync.AI.Apply
         {
             // A decline returns before FromState runs, so it never throws, even when the
             // conversation is incomplete.
-            if (decision != CreateQueryApplyDecision.Apply)
+            if (decision != CreateQueryApplyDecision.Confirm)
                 return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             return Apply(CreateQueryDraft.FromState(state), changeSet, decision);
         }
@@ -199,7 +199,7 @@ namespace ObdeNix.CrossSync.AI.Apply
         public CreateQueryApplyResult Apply(CreateQueryDraft draft, AssistantChangeSet changeSet,
             CreateQueryApplyDecision decision)
         {
-            if (decision != CreateQueryApplyDecision.Apply)
+            if (decision != CreateQueryApplyDecision.Confirm)
                 return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             // Checks run in this order: confirmed change set, converters revalidated, then
             // fingerprint equality. The gateway is called only if all three pass.

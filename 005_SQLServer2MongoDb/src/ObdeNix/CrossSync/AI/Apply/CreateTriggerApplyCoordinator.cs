@@ -38,7 +38,7 @@ namespace ObdeNix.CrossSync.AI.Apply
 
         public CreateQueryApplyResult Apply(QueryViewModel target, CreateTriggerDraft draft, AssistantChangeSet changeSet, CreateQueryApplyDecision decision)
         {
-            if (decision != CreateQueryApplyDecision.Apply) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
+            if (decision != CreateQueryApplyDecision.Confirm) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             ValidateConfirmedPreview(target, draft, changeSet, null);
             // Work on a deep clone so the live target is untouched if building or persisting
             // throws; the trigger list is copied back only after Persist returns.
@@ -53,7 +53,7 @@ namespace ObdeNix.CrossSync.AI.Apply
 
         public CreateQueryApplyResult ApplyToCollection(QueryViewModel target, CreateTriggerDraft draft, AssistantChangeSet changeSet, IAssistantTriggerCollectionTarget collection, string expectedFingerprint, CreateQueryApplyDecision decision)
         {
-            if (decision != CreateQueryApplyDecision.Apply) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
+            if (decision != CreateQueryApplyDecision.Confirm) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             if (collection == null) throw new ArgumentNullException("collection");
             ValidateConfirmedPreview(target, draft, changeSet, expectedFingerprint);
             // Checked after the draft fingerprint, so a draft change and a change to the open list
@@ -70,7 +70,7 @@ namespace ObdeNix.CrossSync.AI.Apply
 
         public CreateQueryApplyResult ApplyToEditor(QueryViewModel target, CreateTriggerDraft draft, AssistantChangeSet changeSet, IAssistantTriggerEditorTarget editor, string expectedFingerprint, CreateQueryApplyDecision decision)
         {
-            if (decision != CreateQueryApplyDecision.Apply) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
+            if (decision != CreateQueryApplyDecision.Confirm) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             if (editor == null) throw new ArgumentNullException("editor");
             // A new-trigger draft may only go into an editor opened for a new trigger, and an
             // update only into the editor for the same trigger id, so the wrong trigger is never

@@ -16,7 +16,7 @@ namespace ObdeNix.CrossSync.AI.Apply
             if (original == null || updated == null || original.Query == null || updated.Query == null || original.Query.Id != updated.Query.Id)
                 throw new InvalidOperationException("The Query update target is invalid.");
 
-            if (!AppSetting.Instance.TrySaveSetting(updated))
+            if (!AppSetting.Instance.SaveSetting(updated))
                 throw new InvalidOperationException("The Query configuration could not be persisted.");
 
             var originalOrder = original.InsertAndUpdateInfo.OrderColumnSelected == null ? "" : original.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName;
