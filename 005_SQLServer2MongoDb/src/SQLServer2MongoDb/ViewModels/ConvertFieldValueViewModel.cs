@@ -1187,10 +1187,7 @@ namespace SQLServer2MongoDb.ViewModels
         /// map to DateTime, and Null and Auto both map to object. Any value not listed falls back
         /// to BsonValue.
         /// </summary>
-        private string GetMongoReturnTypeName(MappingColumnInfo columnInfo)
-        {
-            return GetMongoReturnTypeName(columnInfo.SelectedFieldDataTypeItem.MongoFieldDataType);
-        }
+        private string GetMongoReturnTypeName(MappingColumnInfo columnInfo) => GetMongoReturnTypeName(columnInfo.SelectedFieldDataTypeItem.MongoFieldDataType);
 
         internal static string GetMongoReturnTypeName(FieldDataType dataType)
         {

@@ -1,3 +1,4 @@
+using ObdeNix.Common.WebServer;
 using System.Net;
 using ObdeNix.Common.WebServer;
 
