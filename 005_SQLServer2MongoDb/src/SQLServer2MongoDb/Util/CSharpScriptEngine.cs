@@ -16,6 +16,7 @@ using Newtonsoft.Json.Serialization;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
+using SQLServer2MongoDb.Exceptions;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Services;
 using SQLServer2MongoDb.Settings;

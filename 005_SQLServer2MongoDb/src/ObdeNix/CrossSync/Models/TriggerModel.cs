@@ -171,6 +171,20 @@ namespace ObdeNix.CrossSync.Models
         /// Entries whose Order is 0 are never moved by the second pass, so they stay wherever the
         /// first pass left them. Only non-zero orders are put in ascending order among themselves.
         /// </summary>
+        /// <summary>
+        /// Adds a finished trigger the way the Add Trigger dialog does: the list is created when
+        /// missing and sorted by Order afterwards.
+        /// </summary>
+        public void AddTrigger(TriggerInfoModel trigger)
+        {
+            if (Triggers == null)
+            {
+                Triggers = new ObservableCollection<TriggerInfoModel>();
+            }
+            Triggers.Add(trigger);
+            SortTriggers();
+        }
+
         private void SortTriggers()
         {
             int c = Triggers.Count;

@@ -162,7 +162,7 @@ namespace ObdeNix.CrossSync.AI.Apply
         {
             // A query with no trigger section gets an empty one, so adding always works; an update
             // then fails below as not found.
-            if (target.Query.Trigger == null) target.Query.Trigger = new Models.TriggerModel(false);
+            if (target.Query.Trigger == null) target.Query.Trigger = new ObdeNix.CrossSync.Models.TriggerModel(false);
             if (!draft.IsUpdate) { target.Query.Trigger.AddTrigger(trigger); return; }
             if (target.Query.Trigger.Triggers == null) throw new InvalidOperationException("The Trigger to update no longer exists.");
             // Replaces the trigger at its index, so its place in the list stays the same; if no id
@@ -250,7 +250,7 @@ namespace ObdeNix.CrossSync.AI.Apply
             catch(Newtonsoft.Json.JsonException) { paths.AddRange(content.Split(new[] {'\n',';','|'},StringSplitOptions.RemoveEmptyEntries)); }
             // Blank entries are dropped, and each file records whether it exists when the trigger
             // is built.
-            foreach(var path in paths) { var trimmed=(path??"").Trim(); if(trimmed.Length>0) files.Add(new Models.AttachmentFile(trimmed,System.IO.File.Exists(trimmed))); }
+            foreach(var path in paths) { var trimmed=(path??"").Trim(); if(trimmed.Length>0) files.Add(new ObdeNix.CrossSync.Models.AttachmentFile(trimmed,System.IO.File.Exists(trimmed))); }
             return files;
         }
     }
