@@ -1,6 +1,5 @@
 using ObdeNix.Common.WebServer;
 using System.Net;
-using ObdeNix.Common.WebServer;
 
 namespace SQLServer2MongoDb.WebServer
 {

@@ -1,6 +1,5 @@
 using ObdeNix.Common.WebServer;
 using ObdeNix.CrossSync.Settings;
-using ObdeNix.Common.WebServer;
 using System;
 using System.IO;
 using System.Net;
