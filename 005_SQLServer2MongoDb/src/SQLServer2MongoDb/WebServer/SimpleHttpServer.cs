@@ -1,5 +1,5 @@
-using ObdeNix.CrossSync.Settings;
 using ObdeNix.Common.WebServer;
+using ObdeNix.CrossSync.Settings;
 using System;
 using System.IO;
 using System.Net;
