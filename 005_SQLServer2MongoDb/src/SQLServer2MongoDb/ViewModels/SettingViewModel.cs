@@ -1,4 +1,8 @@
+using ObdeNix.CrossSync.AI.Models;
+using ObdeNix.CrossSync.AI.Security;
 using ObdeNix.CrossSync.Models;
+using ObdeNix.CrossSync.ViewModels;
+using ObdeNix.CrossSync.Views.AI;
 using ObdeNix.CrossSync.Windows;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Interfaces;
@@ -7,6 +11,7 @@ using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.Windows;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
@@ -16,7 +21,7 @@ namespace SQLServer2MongoDb.ViewModels
     /// <summary>
     /// View model of SettingUserControl: the general settings (GeneralSetting, saved to
     /// general.release.conf), the connections the jobs use (changed for many jobs at once by the
-    /// control) and the global functions.
+    /// control), the global functions and the AI provider profiles.
     /// </summary>
     public class SettingViewModel : BaseViewModel, IDialogContent
     {
@@ -40,6 +45,9 @@ namespace SQLServer2MongoDb.ViewModels
         public ICommand OnSave { get; set; }
         public ICommand OnClose { get; set; }
         public ICommand OnAddGlobalFunction { get; set; }
+        public ICommand OnAddAiProvider { get; set; }
+        public ICommand OnEditAiProvider { get; set; }
+        public ICommand OnDeleteAiProvider { get; set; }
 
         public Action OnCloseClick { get; set; }
         public Action OnYesClick { get; set; }
@@ -53,6 +61,9 @@ namespace SQLServer2MongoDb.ViewModels
             OnSave = new MyICommand(HandleSave);
             OnClose = new MyICommand(() => OnCloseClick?.Invoke());
             OnAddGlobalFunction = new MyICommand(HandleAddGlobalFunction);
+            OnAddAiProvider = new MyICommand(() => HandleEditAiProvider(null));
+            OnEditAiProvider = new MyICommand<AiProviderProfileModel>(HandleEditAiProvider);
+            OnDeleteAiProvider = new MyICommand<AiProviderProfileModel>(HandleDeleteAiProvider);
             SearchGlobalFunction("");
         }
 
@@ -168,6 +179,38 @@ namespace SQLServer2MongoDb.ViewModels
             GeneralSetting.Instance.Save();
             CSharpScriptEngine.ResetAll();
             SearchGlobalFunction(_searchText);
+        }
+
+        /// <summary>
+        /// The profile is edited on a copy in AiProviderProfileUserControl; on Save the copy takes
+        /// the original's place (or is added), a typed or cleared key goes to the secret store
+        /// under the profile's credential, and the settings are saved.
+        /// </summary>
+        private void HandleEditAiProvider(AiProviderProfileModel profile)
+        {
+            var viewModel = new AiProviderProfileViewModel(profile, profile != null && AiSecretStore.Instance.HasSecret(profile.CredentialId));
+            var dialog = new DialogWindow(new AiProviderProfileUserControl() { DataContext = viewModel }, "AI provider", Dialog);
+            if (!dialog.ShowCustomDialog(0.6f, 0.7f))
+                return;
+            if (viewModel.ClearApiKey || !string.IsNullOrWhiteSpace(viewModel.ApiKey))
+            {
+                AiSecretStore.Instance.ApplyChanges(new Dictionary<string, string>() { { viewModel.Profile.CredentialId, viewModel.ApiKey } }, null);
+            }
+            if (SettingData.AiProviderProfiles == null)
+                SettingData.AiProviderProfiles = new ObservableCollection<AiProviderProfileModel>();
+            int index = profile == null ? -1 : SettingData.AiProviderProfiles.IndexOf(profile);
+            if (index < 0)
+                SettingData.AiProviderProfiles.Add(viewModel.Profile);
+            else
+                SettingData.AiProviderProfiles[index] = viewModel.Profile;
+            GeneralSetting.Instance.Save();
+        }
+
+        private void HandleDeleteAiProvider(AiProviderProfileModel profile)
+        {
+            SettingData.AiProviderProfiles.Remove(profile);
+            AiSecretStore.Instance.ApplyChanges(null, new[] { profile.CredentialId });
+            GeneralSetting.Instance.Save();
         }
     }
 }
