@@ -164,6 +164,31 @@ namespace ObdeNix.Common.Controllers
             return HttpController.DoWebRequest(address, "POST", contentType, encoding, body, authHeader, requestTimeout);
         }
 
+        /// <summary>
+        /// What a relative path given to the owner-first overloads below is resolved against (005
+        /// keeps it equal to its configuration-server setting). An absolute address is used as given.
+        /// </summary>
+        public static string BaseAddress { get; set; } = "";
+
+        private static string ResolveAddress(string path)
+        {
+            return Uri.IsWellFormedUriString(path, UriKind.Absolute) ? path : (BaseAddress ?? "").TrimEnd('/') + "/" + (path ?? "").TrimStart('/');
+        }
+
+        /// <summary>
+        /// The form 005 calls: the sync service asking (null from the windows) comes first, then a
+        /// path relative to BaseAddress, the body, the bearer token and the timeout.
+        /// </summary>
+        public static FQResult SendPostRequest(object queryService, string path, object body, string authHeader, int requestTimeout)
+        {
+            return SendPostRequest(ResolveAddress(path), body, authHeader, requestTimeout);
+        }
+
+        public static FQResult SendGetRequest(object queryService, string path, Dictionary<string, string> queryStrings, string authHeader, int requestTimeout)
+        {
+            return SendGetRequest(ResolveAddress(path), queryStrings, authHeader, requestTimeout);
+        }
+
         public static FQResult SendGetRequest(string address, Dictionary<string, string> queryStrings = null, string authHeader = null, int requestTimeout = 10000)
         {
             if (queryStrings != null)

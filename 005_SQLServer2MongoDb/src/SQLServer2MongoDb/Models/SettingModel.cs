@@ -30,6 +30,12 @@ namespace SQLServer2MongoDb.Models
         public string MongoDbBinPath { get; set; } = "";
 
         /// <summary>
+        /// Address of the configuration server the save/get configuration windows talk to (their
+        /// paths are relative to it), e.g. http://127.0.0.1:5301. Empty until set.
+        /// </summary>
+        public string ConfigServerAddress { get; set; } = "";
+
+        /// <summary>
         /// The older single-server fields. They are used when no connection name is given, and
         /// GeneralSetting builds the "Default" entry of the lists from them. The defaults match
         /// those of the list entries.

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using ObdeNix.Common.Controllers;
 using SQLServer2MongoDb.Models;
 using System;
 using System.IO;
@@ -72,6 +73,7 @@ namespace SQLServer2MongoDb.Settings
                         OracleUserName = SettingData.OracleUserName
                     });
                 }
+                HttpController.BaseAddress = SettingData.ConfigServerAddress;
             }
         }
 
@@ -90,6 +92,8 @@ namespace SQLServer2MongoDb.Settings
         /// </summary>
         public void Save()
         {
+            // The configuration-server paths of the windows are resolved against the saved address.
+            HttpController.BaseAddress = SettingData.ConfigServerAddress;
 
             if (!File.Exists(_appDataPath))
             {

@@ -1,3 +1,4 @@
+using ObdeNix.Common.Controllers;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,3 +1,5 @@
+using ObdeNix.Common.Base;
+using ObdeNix.Common.Controllers;
 using Newtonsoft.Json;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Models;

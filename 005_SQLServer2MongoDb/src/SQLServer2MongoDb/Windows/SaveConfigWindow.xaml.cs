@@ -1,3 +1,4 @@
+using ObdeNix.Common.Controllers;
 using ObdeNix.CrossSync.Settings;
 using System;
 using System.Threading.Tasks;

@@ -1,3 +1,5 @@
+using ObdeNix.Common.Base;
+using ObdeNix.Common.Controllers;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
