@@ -38,7 +38,7 @@ namespace ObdeNix.CrossSync.AI.Apply
 
         public CreateQueryApplyResult Apply(QueryViewModel target, CreateTriggerDraft draft, AssistantChangeSet changeSet, CreateQueryApplyDecision decision)
         {
-            if (decision != CreateQueryApplyDecision.Apply) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
+            if (decision != CreateQueryApplyDecision.Confirm) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             ValidateConfirmedPreview(target, draft, changeSet, null);
             // Work on a deep clone so the live target is untouched if building or persisting
             // throws; the trigger list is copied back only after Persist returns.
@@ -53,7 +53,7 @@ namespace ObdeNix.CrossSync.AI.Apply
 
         public CreateQueryApplyResult ApplyToCollection(QueryViewModel target, CreateTriggerDraft draft, AssistantChangeSet changeSet, IAssistantTriggerCollectionTarget collection, string expectedFingerprint, CreateQueryApplyDecision decision)
         {
-            if (decision != CreateQueryApplyDecision.Apply) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
+            if (decision != CreateQueryApplyDecision.Confirm) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             if (collection == null) throw new ArgumentNullException("collection");
             ValidateConfirmedPreview(target, draft, changeSet, expectedFingerprint);
             // Checked after the draft fingerprint, so a draft change and a change to the open list
@@ -70,7 +70,7 @@ namespace ObdeNix.CrossSync.AI.Apply
 
         public CreateQueryApplyResult ApplyToEditor(QueryViewModel target, CreateTriggerDraft draft, AssistantChangeSet changeSet, IAssistantTriggerEditorTarget editor, string expectedFingerprint, CreateQueryApplyDecision decision)
         {
-            if (decision != CreateQueryApplyDecision.Apply) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
+            if (decision != CreateQueryApplyDecision.Confirm) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             if (editor == null) throw new ArgumentNullException("editor");
             // A new-trigger draft may only go into an editor opened for a new trigger, and an
             // update only into the editor for the same trigger id, so the wrong trigger is never
@@ -162,7 +162,7 @@ namespace ObdeNix.CrossSync.AI.Apply
         {
             // A query with no trigger section gets an empty one, so adding always works; an update
             // then fails below as not found.
-            if (target.Query.Trigger == null) target.Query.Trigger = new Models.TriggerModel(false);
+            if (target.Query.Trigger == null) target.Query.Trigger = new ObdeNix.CrossSync.Models.TriggerModel(false);
             if (!draft.IsUpdate) { target.Query.Trigger.AddTrigger(trigger); return; }
             if (target.Query.Trigger.Triggers == null) throw new InvalidOperationException("The Trigger to update no longer exists.");
             // Replaces the trigger at its index, so its place in the list stays the same; if no id
@@ -250,7 +250,7 @@ namespace ObdeNix.CrossSync.AI.Apply
             catch(Newtonsoft.Json.JsonException) { paths.AddRange(content.Split(new[] {'\n',';','|'},StringSplitOptions.RemoveEmptyEntries)); }
             // Blank entries are dropped, and each file records whether it exists when the trigger
             // is built.
-            foreach(var path in paths) { var trimmed=(path??"").Trim(); if(trimmed.Length>0) files.Add(new Models.AttachmentFile(trimmed,System.IO.File.Exists(trimmed))); }
+            foreach(var path in paths) { var trimmed=(path??"").Trim(); if(trimmed.Length>0) files.Add(new ObdeNix.CrossSync.Models.AttachmentFile(trimmed,System.IO.File.Exists(trimmed))); }
             return files;
         }
     }
