@@ -805,7 +805,7 @@ namespace SQLServer2MongoDb.Database
         /// <summary>
         /// Guesses a column type from one value. Null or missing values default to "string".
         /// </summary>
-        private static string DetectType(JToken token)
+        internal static string DetectType(JToken token)
         {
             if (token == null || token.Type == JTokenType.Null)
                 return "string";

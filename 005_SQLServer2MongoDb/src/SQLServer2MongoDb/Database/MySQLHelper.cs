@@ -392,7 +392,7 @@ namespace SQLServer2MongoDb.Database
         /// queryService.IsRunning stops reading at the next row, and the watcher thread also closes
         /// the connection.
         /// </summary>
-        public static List<T> GetData<T>(QueryServiceInfomation queryService, SQLConnectionModelUI sqlServerConnectionInfo, string query, MemoryOptimizationCallback callback, Func<MySqlDataReader, int, T> format, int limit, Dictionary<string, object> data = null)
+        public static List<T> GetData<T>(QueryServiceInfomation queryService, SQLConnectionModelUI sqlServerConnectionInfo, string query, MemoryOptimizationCallback callback, Func<MySqlDataReader, int, T> format, int limit = 0, Dictionary<string, object> data = null)
         {
             Thread handlerRunningComponent = null;
             MySqlConnection conn = null;

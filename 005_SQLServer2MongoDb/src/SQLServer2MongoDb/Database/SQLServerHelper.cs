@@ -423,7 +423,7 @@ namespace SQLServer2MongoDb.Database
 
             MemoryOptimizationCallback callback,
             Func<SqlDataReader, int, T> format,
-            int limit,
+            int limit = 0,
             Dictionary<string, object> data = null)
         {
             Thread threadAbortWhileQueryRunning = null; // Workaround solution: When fetch from DBMS, the SqlConnection does not close if user click 'Stop'  

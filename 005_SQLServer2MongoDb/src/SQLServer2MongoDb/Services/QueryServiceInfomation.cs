@@ -11,6 +11,8 @@ using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using System.Threading.Tasks;
+using SQLServer2MongoDb.Base.Enum;
 
 namespace SQLServer2MongoDb.Services
 {
@@ -269,6 +271,403 @@ namespace SQLServer2MongoDb.Services
                 _isStartRunThread = false;
             }
             _query.UpdateQueryStatusText(string.Empty, false, false);
+        }
+
+        /// <summary>
+        /// One run of the job, from run now, the HTTP API, trigger scripts and the schedule (Proc).
+        /// A second call while a run is on only logs. The run: the before hooks (the MongoDB script,
+        /// start triggers), the destination opened once (DestDataServer), then the rows not yet
+        /// synced read (GetDataNotYetSync) and each converted (ExecuteRowBefore) and saved, insert
+        /// or update by key as SaveToDestDataServer decides (or queued in blocks of NumDataSave for
+        /// a MongoDB destination), the order value moving with each saved row. With memory
+        /// optimization the readers hand the rows to a callback one by one; otherwise each read is
+        /// a list, saved on SyncThread threads when that is more than one. Reading goes on while
+        /// there is more: the next file of a folder, or, with a row limit, the rows past the order
+        /// value. Then the export file of a CSV/JSON/Excel destination, data integrity, the after
+        /// hooks, the counts, the status and the queries set to run after this one. Stop, ForceStop
+        /// and app closing end the reading. Errors go to the query's log, never out of here.
+        /// </summary>
+        public void Run(bool isRunByUser, bool isRunByApi, CustomQueryFilter customFilter)
+        {
+            lock (_lockCS)
+            {
+                if (_isSyncing)
+                {
+                    _query.AddLog(LogItem.Info("Query is running!"));
+                    return;
+                }
+                _isSyncing = true;
+                _isRunning = true;
+            }
+            bool hasTriggerBeforeSyncing = false, hasTriggerAfterSyncing = false, hasTriggerStartQuery = false, hasTriggerFinish = false, hasGetConnectionString = false;
+            bool isFailed = false;
+            try
+            {
+                _query.ForceStop = false;
+                ResetAllSubQueryData();
+                _runSessionId = Guid.NewGuid();
+                _getSyncDataFailed = _syncDataFailed = RunTriggerFailed = false;
+                totalRowNeedSync = insertSuccessCount = updateSuccessCount = insertErrorCount = updateErrorCount = uknowErrorCount = syncCount = 0;
+                _syncingFiles = null;
+                _syncedFiles = null;
+                syncFolderInfo = null;
+                _syncingFilePath = _currentSyncingFilePath = _fastExportFilePath = null;
+                _saveRows.Clear();
+                _saveBatchs.Clear();
+                _lastOrderMultipleValue = null;
+                _extParam = null;
+                _triggerData = customFilter != null ? new ExecTriggerData(customFilter) : new ExecTriggerData { ResponseDatas = new Dictionary<string, object>() };
+                _isNeedGetTriggerData = _query.Query.Trigger.IsNeedGetTriggerData(out isNeedStorageAllData, out _hasTriggerEachItem, out _hasTriggerBeforeEachItem,
+                    out hasTriggerBeforeSyncing, out hasTriggerAfterSyncing, out hasTriggerStartQuery, out _hasTriggerCatchDataErr, out _hasTriggerCatchAllErr,
+                    out hasTriggerFinish, out hasGetConnectionString, out hasTriggerSyncFolder, out hasTriggerBeforeExport, out _, out _);
+                storageTriggerAllData = isNeedStorageAllData ? new List<SimpleColumnData[]>() : null;
+
+                _query.AddLog(LogItem.SeparatorColor());
+                _query.AddLog(LogItem.Info(isRunByApi ? "Start sync by API" : isRunByUser ? "Start sync by user" : "Start sync"));
+                SetSyncingAllSubQuery(true);
+                _query.Query.ExecuteScript.ExecuteBefore(_query);
+                if (hasTriggerStartQuery)
+                {
+                    _query.Query.Trigger.ExecuteBefore(_query, this, _triggerData, ref customFilter);
+                }
+                if (!_isRunning) return;
+
+                _query.UpdateQueryStatusText("Connect destination...");
+                _destDataServer = new DestDataServer(_query);
+                _mongoDbCollection = _destDataServer._mongoDbCollection;
+                UpdateExtParam(customFilter);
+                if (hasGetConnectionString)
+                {
+                    GetSrcConnectionString();
+                    GetDestConnectionString();
+                }
+                StartThreadUpdateSyncCount();
+
+                var dest = _query.MongoDBConnectionInfo;
+                bool isFastExport = dest.ServerType == (int)ServerTypeEnum.CSV && dest.FastExport && (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle);
+                if (isFastExport)
+                {
+                    FastExport(customFilter);
+                    _triggerData.ExportFilePath = _fastExportFilePath;
+                }
+                else
+                {
+                    SyncRows(customFilter, hasTriggerBeforeSyncing);
+                }
+
+                // What a MongoDB destination still holds in its blocks.
+                if (_saveBatchs.Count > 0)
+                {
+                    SaveToMultiDataToMongoSync(_destDataServer);
+                }
+                if (_saveRows.Count > 0)
+                {
+                    if (_lastOrderMultipleValue != null)
+                    {
+                        var beforeOrderValue = _query.LastOrderValue;
+                        _query.LastOrderValue = _lastOrderMultipleValue;
+                        FixLastOrderDateValue(beforeOrderValue);
+                        _lastOrderMultipleValue = null;
+                    }
+                    _destDataServer._mongoDbCollection.SaveMultiple(_saveRows, _query);
+                    insertSuccessCount += _saveRows.Count;
+                    _query.AddLog(LogItem.Success("Save success " + _saveRows.Count + " items"));
+                    _saveRows.Clear();
+                }
+
+                if (hasTriggerAfterSyncing && _isRunning)
+                {
+                    _query.Query.Trigger.ExecuteAfterSyncing(_query, this, _triggerData, storageTriggerAllData, customFilter);
+                }
+
+                // Rows queued for an export file are written even after a stop: the order value
+                // already moved past them.
+                if (!isFastExport && (dest.ServerType == (int)ServerTypeEnum.CSV || dest.ServerType == (int)ServerTypeEnum.JSON || dest.ServerType == (int)ServerTypeEnum.Excel))
+                {
+                    ExportDestinationFile(customFilter);
+                }
+
+                if (!_getSyncDataFailed && _query.Query.DataIntegrity.Enable && !_query.InsertAndUpdateInfo.UseCustomKey)
+                {
+                    List<Dictionary<string, object>> sqlDataValues = null;
+                    if (!_query.SQLConnectionInfo.IsFolderSync)
+                    {
+                        // The source's key values, keyed as GetDataIntegrity keys the destination's.
+                        var keyColumns = new Dictionary<string, object>();
+                        foreach (var key in _query.InsertAndUpdateInfo.KeyColumnSelecteds)
+                        {
+                            var column = _query.MappingInfo.MappingColumnInfos.Find(x => x.IsChecked && x.SelectedFieldItemText == key.Text);
+                            if (column != null && !keyColumns.ContainsKey(column.SQLColumnName)) keyColumns.Add(column.SQLColumnName, null);
+                        }
+                        if (keyColumns.Count > 0) sqlDataValues = GetDeleteSQLDataValue(keyColumns, customFilter);
+                    }
+                    RunDataIntegrity(ref _destDataServer, sqlDataValues, customFilter);
+                }
+            }
+            catch (Exception ex)
+            {
+                isFailed = true;
+                _query.AddLog(LogItem.Error(ex));
+                if (!_getSyncDataFailed)
+                {
+                    _syncDataFailed = true;
+                    try
+                    {
+                        HandleTriggerCatchErr(ex, "SAVE_TO_DEST_SVR");
+                    }
+                    catch (Exception triggerEx)
+                    {
+                        _query.AddLog(LogItem.Error(triggerEx));
+                    }
+                }
+            }
+            finally
+            {
+                StopThreadUpdateSyncCount();
+                isFailed = isFailed || _getSyncDataFailed || _syncDataFailed;
+                bool isStopped = !_isRunning || _query.ForceStop || SQLServer2MongoDb.Base.Global.IsAppClosing;
+                _query.AddLog(LogItem.Normal(isStopped ? "Sync stopped:" : "Sync done:"));
+                _query.AddLog(LogItem.NorTimeNormal("Insert success: \t{0} items", insertSuccessCount));
+                _query.AddLog(LogItem.NorTimeNormal("Update success: \t{0} items", updateSuccessCount));
+                if (insertErrorCount + updateErrorCount + uknowErrorCount > 0)
+                {
+                    _query.AddLog(LogItem.NorTimeError("Insert error: \t{0} items", insertErrorCount));
+                    _query.AddLog(LogItem.NorTimeError("Update error: \t{0} items", updateErrorCount));
+                    _query.AddLog(LogItem.NorTimeError("Other error: \t{0} items", uknowErrorCount));
+                }
+                try
+                {
+                    if (!isStopped)
+                    {
+                        if (hasTriggerFinish)
+                        {
+                            _query.Query.Trigger.ExecuteAfter(_query, this, _triggerData, storageTriggerAllData, customFilter);
+                        }
+                        _query.Query.ExecuteScript.ExecuteAfter(_query);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    isFailed = true;
+                    _query.AddLog(LogItem.Error(ex));
+                }
+                if (_destDataServer != null)
+                {
+                    try
+                    {
+                        _destDataServer._sqlConnection?.Close();
+                        _destDataServer._mysqlConnection?.Close();
+                    }
+                    catch { }
+                }
+                _destDataServer = null;
+                _mongoDbCollection = null;
+                try
+                {
+                    SetSyncingAllSubQuery(false);
+                    AppSetting.Instance.SaveDetailQuery(_query.Query.Id);
+                    DeleteGPCFiles();
+                    if (!isStopped && SQLServer2MongoDb.Base.Global.LayoutViewModel != null)
+                    {
+                        RunQueryAfter();
+                        RunGroupQueryAfter();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _query.AddLog(LogItem.Error(ex));
+                }
+                storageTriggerAllData = null;
+                CollectMemory();
+                lock (_lockCS)
+                {
+                    _isRunning = false;
+                    _isSyncing = false;
+                }
+                _query.UpdateQueryStatusText(isStopped ? "Sync stopped" : isFailed ? "Sync failed" : "Sync done", true, true);
+            }
+        }
+
+        /// <summary>
+        /// Reads and saves until the source has nothing more for this run (see Run). A folder
+        /// file whose rows were all handled is recorded as synced here; the readers record the
+        /// empty ones.
+        /// </summary>
+        private void SyncRows(CustomQueryFilter customFilter, bool hasTriggerBeforeSyncing)
+        {
+            var source = _query.SQLConnectionInfo;
+            var dest = _query.MongoDBConnectionInfo;
+            bool hasDataIntegrity = _query.Query.DataIntegrity.Enable;
+            bool isBeforeSyncingDone = !hasTriggerBeforeSyncing;
+            bool useMongoMultiple = dest.ServerType == (int)ServerTypeEnum.MongoDB && _query.InsertAndUpdateInfo.NumDataSave > 1;
+            MemoryOptimizationCallback callback = null;
+            if (_query.InsertAndUpdateInfo.EnableMemoryOptimization)
+            {
+                callback = new MemoryOptimizationCallback();
+                callback.beforeSync = (isStart, hasData) =>
+                {
+                    if (hasData && !isBeforeSyncingDone)
+                    {
+                        isBeforeSyncingDone = true;
+                        _query.Query.Trigger.ExecuteBeforeSyncing(_query, this, _triggerData, null, customFilter);
+                    }
+                    callback.HasCallBeforeSync = true;
+                    return _isRunning;
+                };
+                callback.syncItem = row => SyncRow(row, useMongoMultiple);
+                callback.releaseItem = row => ReleaseRowInfo(row);
+                callback.afterSync = count =>
+                {
+                    totalRowNeedSync += count;
+                    AddTotalItemToTriggerData((uint)totalRowNeedSync);
+                };
+            }
+            else
+            {
+                _destDataServer.IsMultiThread = _query.InsertAndUpdateInfo.SyncThread > 1 && !useMongoMultiple
+                    && (dest.ServerType == (int)ServerTypeEnum.SQLServer || dest.ServerType == (int)ServerTypeEnum.MySQL || dest.ServerType == (int)ServerTypeEnum.MongoDB || dest.ServerType == (int)ServerTypeEnum.API);
+            }
+            bool isFileSource = source.ServerType == (int)ServerTypeEnum.CSV || source.ServerType == (int)ServerTypeEnum.JSON || source.ServerType == (int)ServerTypeEnum.Excel;
+            bool hasLimit = !isFileSource && source.LimitedData.HasValue && source.LimitedData.Value > 0 && !_query.InsertAndUpdateInfo.IsNoneOrderColumn;
+            while (_isRunning)
+            {
+                object lastOrderValue = _query.LastOrderValue;
+                int lastSyncCount = syncCount;
+                if (callback != null) callback.hasDataSync = false;
+                _query.UpdateQueryStatusText("Check sync data...");
+                var rows = GetDataNotYetSync(customFilter, hasDataIntegrity, isNeedStorageAllData, callback);
+                UpdateExtParam(customFilter);
+                if (rows != null && rows.Count > 0)
+                {
+                    totalRowNeedSync += rows.Count;
+                    AddTotalItemToTriggerData((uint)totalRowNeedSync);
+                    _query.AddLog(LogItem.Info("Syncing {0} items...", rows.Count));
+                    if (!isBeforeSyncingDone)
+                    {
+                        isBeforeSyncingDone = true;
+                        _query.Query.Trigger.ExecuteBeforeSyncing(_query, this, _triggerData, rows, customFilter);
+                    }
+                    if (_destDataServer.IsMultiThread)
+                    {
+                        Parallel.ForEach(rows, new ParallelOptions { MaxDegreeOfParallelism = _query.InsertAndUpdateInfo.SyncThread }, (row, state) =>
+                        {
+                            if (!_isRunning) state.Stop();
+                            else SyncRow(row, false);
+                        });
+                        // The saves on several threads leave the order value to this point: the
+                        // last row read.
+                        if (_isRunning && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
+                        {
+                            var beforeOrderValue = _query.LastOrderValue;
+                            _query.LastOrderValue = rows[rows.Count - 1].GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
+                            FixLastOrderDateValue(beforeOrderValue);
+                        }
+                    }
+                    else
+                    {
+                        foreach (var row in rows)
+                        {
+                            if (!_isRunning) break;
+                            SyncRow(row, useMongoMultiple);
+                        }
+                    }
+                    foreach (var row in rows)
+                    {
+                        if (row.ColumnDatas != null) ReleaseRowInfo(row);
+                    }
+                }
+                if (_isRunning && _syncingFilePath != null && source.IsFolderSync)
+                {
+                    source.AddFileSynced(_syncingFilePath, _query.Query.Id);
+                    if (!_triggerData.ResponseDatas.ContainsKey("syncedFiles")) _triggerData.ResponseDatas.Add("syncedFiles", new List<string>());
+                    ((List<string>)_triggerData.ResponseDatas["syncedFiles"]).Add(_syncingFilePath);
+                    _syncingFilePath = null;
+                }
+                AppSetting.Instance.SaveDetailQueryAsync(_query.Query.Id);
+                bool hasMore = callback != null ? callback.hasDataSync : (source.IsFolderSync && isFileSource && rows != null);
+                if (!hasMore && hasLimit)
+                {
+                    hasMore = syncCount > lastSyncCount && !Equals(_query.LastOrderValue, lastOrderValue);
+                }
+                if (!hasMore) break;
+            }
+        }
+
+        /// <summary>
+        /// Converts and saves one row and counts the outcome. A failure is logged and counted and
+        /// the run goes on, unless ForceStop is set. Stop, ForceStop and app closing stop the run
+        /// (the readers then end at the next row).
+        /// </summary>
+        private void SyncRow(RowInfo row, bool useMongoMultiple)
+        {
+            if (_query.ForceStop || SQLServer2MongoDb.Base.Global.IsAppClosing)
+            {
+                lock (_lockCS) _isRunning = false;
+            }
+            if (!_isRunning) return;
+            Interlocked.Increment(ref syncCount);
+            try
+            {
+                if (_destDataServer.IsMultiThread) ExecuteRowBeforeAsync(row);
+                else ExecuteRowBefore(row);
+                if (useMongoMultiple)
+                {
+                    SaveToMongoMultiple(row, _destDataServer);
+                    return;
+                }
+                switch (SaveToDestDataServer(row, _destDataServer))
+                {
+                    case SaveStatusEnum.Insert: Interlocked.Increment(ref insertSuccessCount); break;
+                    case SaveStatusEnum.Update: Interlocked.Increment(ref updateSuccessCount); break;
+                    case SaveStatusEnum.InsertError: Interlocked.Increment(ref insertErrorCount); _syncDataFailed = true; break;
+                    case SaveStatusEnum.UpdateError: Interlocked.Increment(ref updateErrorCount); _syncDataFailed = true; break;
+                    case SaveStatusEnum.Error: Interlocked.Increment(ref uknowErrorCount); _syncDataFailed = true; break;
+                }
+            }
+            catch (Exception ex)
+            {
+                _syncDataFailed = true;
+                Interlocked.Increment(ref uknowErrorCount);
+                _query.AddLog(LogItem.Error(ex));
+                if (_query.ForceStop)
+                {
+                    lock (_lockCS) _isRunning = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Writes the rows queued for a CSV, JSON or Excel destination to its file (after the
+        /// before-export triggers), sends it on where the destination says, and puts its path in
+        /// the trigger data ([exportFilePath]).
+        /// </summary>
+        private void ExportDestinationFile(CustomQueryFilter customFilter)
+        {
+            var dest = _query.MongoDBConnectionInfo;
+            if (hasTriggerBeforeExport)
+            {
+                _query.Query.Trigger.ExecuteBeforeExport(_query, this, _triggerData, storageTriggerAllData, customFilter);
+            }
+            Action<LogTypeEnum, string> log = (type, msg) => _query.AddLog(LogItem.Log(msg, type));
+            string root = dest.CreateExportPath();
+            string fileName = dest.GetExportFileName();
+            string path;
+            switch (dest.ServerType)
+            {
+                case (int)ServerTypeEnum.JSON:
+                    path = JsonHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.ExportFormat, false, _destDataServer.ExportDataValues, log);
+                    break;
+                case (int)ServerTypeEnum.Excel:
+                    path = ExcelHelper.ExportFile(root, fileName, dest.CollectionName, string.IsNullOrEmpty(dest.ExcelTemplatePath) ? dest.ExcelTemplate : dest.ExcelTemplatePath,
+                        dest.DatabaseName, dest.StartRowIndex, dest.ExportHeader, _destDataServer.ExportDataValues, log);
+                    break;
+                default:
+                    path = CSVHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.Delimiter, dest.ExportNewLine, dest.ExportHeader, dest.Quotes, false, _destDataServer.ExportDataValues, log);
+                    break;
+            }
+            _destDataServer.ExportDataValues.Clear();
+            if (string.IsNullOrEmpty(path)) return;
+            _triggerData.ExportFilePath = DestDataServer.SendFileToNet(_query, path) ?? path;
         }
 
         /// <summary>
