@@ -387,7 +387,7 @@ namespace SQLServer2MongoDb.Services
                     ExportDestinationFile(customFilter);
                 }
 
-                if (!_getSyncDataFailed && _query.Query.DataIntegrity.Enable && !_query.InsertAndUpdateInfo.UseCustomKey)
+                if (_isRunning && !_getSyncDataFailed && _query.Query.DataIntegrity.Enable && !_query.InsertAndUpdateInfo.UseCustomKey)
                 {
                     List<Dictionary<string, object>> sqlDataValues = null;
                     if (!_query.SQLConnectionInfo.IsFolderSync)
