@@ -12,6 +12,7 @@ using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
 using SQLServer2MongoDb.Services;
+using SQLServer2MongoDb.Base;
 using static SQLServer2MongoDb.Base.Global;
 using System.Linq;
 using System.Threading;

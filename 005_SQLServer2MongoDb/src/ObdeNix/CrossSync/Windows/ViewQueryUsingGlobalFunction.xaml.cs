@@ -1,4 +1,5 @@
 using SQLServer2MongoDb.Base.Enum;
+using SQLServer2MongoDb.Base;
 using static SQLServer2MongoDb.Base.Global;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.ViewModels;
