@@ -164,8 +164,8 @@ namespace SQLServer2MongoDb.Models
 
         /// <summary>
         /// Lists the source's tables (or sheets, files, collections) again, with the current one
-        /// ticked, e.g. when a saved query is opened for editing. Oracle, Excel and API sources wait
-        /// for their helpers (issue 7).
+        /// ticked, e.g. when a saved query is opened for editing. Oracle, Excel and API sources are not
+        /// listed (their helpers have no listing).
         /// </summary>
         public async void ShowUpdateTable()
         {
