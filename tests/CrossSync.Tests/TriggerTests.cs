@@ -105,6 +105,9 @@ namespace CrossSync.Tests
         {
             int port = TriggerTests.FreePort();
             new Thread(() => ConfigServerStub.Program.Main(new[] { port.ToString(), "alice", "s3cret" })) { IsBackground = true }.Start();
+            // The settings file goes under %appdata%\SQL2Mongo (as in ApiServer), not the working folder.
+            if (Environment.GetEnvironmentVariable("appdata") == null)
+                Environment.SetEnvironmentVariable("appdata", Path.Combine(Path.GetTempPath(), "crosssync-cfg-" + Guid.NewGuid().ToString("N")));
             GeneralSetting.Instance.SettingData.ConfigServerAddress = "http://127.0.0.1:" + port;
             GeneralSetting.Instance.Save();
 
