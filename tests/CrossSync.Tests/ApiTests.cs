@@ -132,6 +132,10 @@ namespace CrossSync.Tests
             Assert.Contains("Query not support", delete.Text);
             Assert.Single(JObject.Parse(_server.Post("/api/exec", read, token).Text)["requestResult"]);
             Assert.Contains("Server type not support", _server.Post("/api/exec", new { query = "SELECT 1", type = "db2" }, token).Text);
+            // Oracle goes through OracleServerHelper; no Oracle server can be had, so the connect error comes back.
+            var oracle = _server.Post("/api/exec", new { query = "SELECT 1 FROM dual", type = "oracle" }, token);
+            Assert.Equal(HttpStatusCode.BadRequest, oracle.Code);
+            Assert.Contains("cannot connect to an Oracle server", oracle.Text);
         }
 
         [Fact]
