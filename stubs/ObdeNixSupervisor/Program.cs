@@ -17,16 +17,13 @@ namespace ObdeNixSupervisor
                 if (args[i] == "--pipe") pipe = args[i + 1];
             }
             Console.WriteLine("Supervisor stand-in started: " + string.Join(" | ", args));
-            var server = new NamedPipeServerStream(pipe, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
             while (true)
             {
-                server.WaitForConnection();
-                // The next instance listens before this client is served, so a caller that
-                // connects meanwhile waits in line instead of being dropped.
-                var client = server;
-                server = new NamedPipeServerStream(pipe, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
-                using (client)
+                // One caller at a time: a caller that comes while another is served waits in its
+                // Connect until the next instance listens.
+                using (var client = new NamedPipeServerStream(pipe, PipeDirection.InOut))
                 {
+                    client.WaitForConnection();
                     var reader = new StreamReader(client);
                     var writer = new StreamWriter(client) { AutoFlush = true };
                     string line;
