@@ -67,6 +67,9 @@ namespace MultiServerManager.Tests
                 catch { Thread.Sleep(250); }
             }
             Assert.Equal("unknown", answer);
+            // The stand-in serves one caller at a time; let it listen again, as it would long before
+            // a real stop.
+            Thread.Sleep(1000);
 
             Assert.True(SupervisionManager.Instance.StopAsync().Wait(15000));
             bool gone = false;
