@@ -1,6 +1,8 @@
 using System;
 using System.Windows;
 using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Settings;
+using SQLServer2MongoDb.Util;
 
 namespace SQLServer2MongoDb
 {
@@ -18,6 +20,10 @@ namespace SQLServer2MongoDb
                 {
                     return;
                 }
+                // The main window's view model reads the loaded queries; converters, checkers,
+                // C# triggers and global functions compile with the engine's references.
+                AppSetting.Instance.Load();
+                CSharpScriptEngine.Initialize();
                 var mainWindow = new MainWindow();
                 mainWindow.Show();
                 Global.StartAutoUpdate(mainWindow);
