@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using ObdeNix.CrossSync.Settings;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
@@ -33,6 +34,9 @@ namespace SQLServer2MongoDb
         private void Application_Exit(object sender, ExitEventArgs e)
         {
             Global.StopWebServer();
+            // Writes the last tab index and group-tree width, also when the API server (whose Stop
+            // writes them too) is off.
+            StateSetting.Instance.Close();
             // The query threads stop on it.
             Global.IsAppClosing = true;
         }
