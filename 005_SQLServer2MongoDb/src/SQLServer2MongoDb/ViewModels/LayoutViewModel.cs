@@ -287,8 +287,10 @@ namespace SQLServer2MongoDb.ViewModels
                 }
             }
 
-            // Saves the new layout choice after tabs have been shown or hidden.
+            // Saves the new layout choice after tabs have been shown or hidden, and redraws the
+            // group tree.
             GroupSetting.Instance.Save();
+            GroupSetting.Instance.OnSettingChanged();
         }
 
         private void HandleAddGroupClick()
