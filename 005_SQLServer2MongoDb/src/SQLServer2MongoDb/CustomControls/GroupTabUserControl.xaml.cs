@@ -3,7 +3,10 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
+using ObdeNix.CrossSync.Settings;
 using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.ViewModels;
 
 namespace SQLServer2MongoDb.CustomControls
@@ -116,6 +119,86 @@ namespace SQLServer2MongoDb.CustomControls
         private void FilterTxt_TextChanged(object sender, TextChangedEventArgs e)
         {
             FilterItems();
+        }
+
+        /// <summary>
+        /// The node whose context menu holds the clicked item.
+        /// </summary>
+        private static TreeItem MenuTreeItem(object sender)
+        {
+            var target = ((sender as MenuItem)?.Parent as ContextMenu)?.PlacementTarget as FrameworkElement;
+            return target?.DataContext as TreeItem;
+        }
+
+        private void CreateQuery_Click(object sender, RoutedEventArgs e)
+        {
+            var item = MenuTreeItem(sender);
+            if (item != null)
+            {
+                Global.LayoutViewModel.HandleCreateQueryWizard(item.GroupId);
+            }
+        }
+
+        private void RenameGroup_Click(object sender, RoutedEventArgs e)
+        {
+            var group = GroupSetting.Instance.FindGroupById(MenuTreeItem(sender)?.GroupId);
+            if (group == null)
+            {
+                return;
+            }
+            // OK gives a new GroupInfo without an Id; a cancel gives back the group passed in.
+            var model = Global.ShowGroupInfoWindow(group, PointToScreen(Mouse.GetPosition(this)));
+            if (model != group)
+            {
+                model.Id = group.Id;
+                GroupSetting.Instance.UpdateGroup(model);
+            }
+        }
+
+        /// <summary>
+        /// The group's queries stay, without a group.
+        /// </summary>
+        private void DeleteGroup_Click(object sender, RoutedEventArgs e)
+        {
+            var item = MenuTreeItem(sender);
+            if (item == null || MessageBox.Show($"Are you sure you want to delete group \"{item.Name}\"?", "Message", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            {
+                return;
+            }
+            if (GroupSetting.Instance.DeleteGroup(item.GroupId))
+            {
+                Global.LayoutViewModel.RemoveQueryGroup(item.GroupId);
+                AppSetting.Instance.RemoveQueryGroup(item.GroupId);
+                GroupSetting.Instance.OnSettingChanged();
+            }
+        }
+
+        /// <summary>
+        /// A group of the submenu was clicked: the query moves into it (the default group: no group).
+        /// </summary>
+        private void MoveToGroup_Click(object sender, RoutedEventArgs e)
+        {
+            var item = MenuTreeItem(sender);
+            var group = (e.OriginalSource as MenuItem)?.DataContext as TreeItem;
+            if (item?.Query == null || e.OriginalSource == sender || group == null)
+            {
+                return;
+            }
+            Global.LayoutViewModel.UpdateQueryGroupId(item.Query.Query.Id, group.GroupId);
+            GroupSetting.Instance.OnSettingChanged();
+        }
+
+        /// <summary>
+        /// A group node's expanded state is saved when it differs from the stored one.
+        /// </summary>
+        private void TreeViewItem_ExpandedChanged(object sender, RoutedEventArgs e)
+        {
+            var node = e.OriginalSource as TreeViewItem;
+            var item = node?.DataContext as TreeItem;
+            if (item != null && item.Query == null && GroupSetting.Instance.FindGroupById(item.GroupId)?.IsExpaned != node.IsExpanded)
+            {
+                GroupSetting.Instance.SaveExpaned(item.GroupId, node.IsExpanded);
+            }
         }
 
         private void TreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
