@@ -103,6 +103,7 @@ namespace SQLServer2MongoDb.Models
                 {
                     _mappingModel.SetNumOfItemChecked();
                 }
+                RecheckMapping();
             }
         }
 
@@ -238,6 +239,7 @@ namespace SQLServer2MongoDb.Models
             {
                 bool isChanged = _selectedFieldItemText != value;
                 SetProperty(ref _selectedFieldItemText, value);
+                RecheckMapping();
                 if (!isChanged || PreventRaiseEvent || MongoDbCollectionFields == null) return;
                 var item = MongoDbCollectionFields.Find(x => x.MongoFieldName == value);
                 if (item != null)
@@ -269,6 +271,7 @@ namespace SQLServer2MongoDb.Models
             {
                 SetProperty(ref _selectedFieldDataTypeItem, value);
                 OnPropertyChanged("SelectedFieldDataTypeName");
+                RecheckMapping();
             }
         }
 
@@ -405,6 +408,18 @@ namespace SQLServer2MongoDb.Models
         public void SetIsInsertNotNullChecked(bool value) { SetProperty(ref _isInsertNotNullChecked, value, "IsInsertNotNullChecked"); }
         public void SetIsUpdateChecked(bool value) { SetProperty(ref _isUpdateChecked, value, "IsUpdateChecked"); }
         public void SetIsUpdateIfNullChecked(bool value) { SetProperty(ref _isUpdateIfNullChecked, value, "IsUpdateIfNullChecked"); }
+
+        /// <summary>
+        /// The checked flag, the field or its type decide IsErrorField, so a change by the user
+        /// has the mapping page check again whether it may go on (CanNextStep4).
+        /// </summary>
+        void RecheckMapping()
+        {
+            if (!PreventRaiseEvent && _mappingModel != null && _mappingModel.MappingColumnInfos != null)
+            {
+                _mappingModel.ErrorValueChanged(IsErrorField);
+            }
+        }
 
         void RaiseCheckChanged()
         {

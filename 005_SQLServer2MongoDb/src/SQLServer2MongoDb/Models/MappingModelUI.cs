@@ -877,6 +877,10 @@ namespace SQLServer2MongoDb.Models
                 MappingColumnInfo mappingColumnInfo = new MappingColumnInfo(MongoDbCollectionFields, this, null);
                 if (!mappingColumnInfo.Parse(_sqlConnectionInfo.ServerType, dataRow, ref index))
                     continue;
+                if (_sqlConnectionInfo.Delimiter == (int)DelimiterTypeEnum.FloppyBitce2 && _sqlConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
+                {
+                    mappingColumnInfo.VByteSize = true;
+                }
                 if (this.EnableFastExport)
                 {
                     mappingColumnInfo.AllowChangeSQLColumnName = true;
