@@ -25,6 +25,8 @@ namespace SQLServer2MongoDb.Models
         /// Defaults to true, unlike the other flags here.
         /// </summary>
         private bool _autoAddToQuery = true;
+        private bool _useCustomKey;
+        private string _customDestinationQuery;
 
         public ObservableCollection<MappingColumnInfo> FieldList
         {
@@ -131,8 +133,24 @@ namespace SQLServer2MongoDb.Models
         /// Rows are found in the destination by CustomDestinationQuery (a query with the source
         /// columns as parameters) instead of by the key fields.
         /// </summary>
-        public bool UseCustomKey { get; set; }
+        public bool UseCustomKey
+        {
+            get { return _useCustomKey; }
+            set
+            {
+                _useCustomKey = value;
+                OnPropertyChanged("UseCustomKey");
+            }
+        }
 
-        public string CustomDestinationQuery { get; set; }
+        public string CustomDestinationQuery
+        {
+            get { return _customDestinationQuery; }
+            set
+            {
+                _customDestinationQuery = value;
+                OnPropertyChanged("CustomDestinationQuery");
+            }
+        }
     }
 }
