@@ -463,9 +463,9 @@ namespace SQLServer2MongoDb.ViewModels
        
         /// <summary>
         /// Wizard completion. It validates the source (server name for databases, file location for
-        /// file sources, nothing for API), checks that the destination connection string is set,
-        /// clears settings that do not apply to the chosen source type, then saves the job or adds
-        /// it as new.
+        /// file sources, nothing for API), checks that the destination connection string is set
+        /// (a Data job has none), clears settings that do not apply to the chosen source type,
+        /// then saves the job or adds it as new.
         /// </summary>
         public async void Finish()
         {
@@ -531,7 +531,8 @@ namespace SQLServer2MongoDb.ViewModels
             SQLConnectionInfo.ClearEmptyCustomApiHeader();
             MongoDBConnectionInfo.ClearEmptyCustomApiHeader();
 
-            if (string.IsNullOrEmpty(MongoDBConnectionInfo.ConnectionString))
+            // A Data job ends at the source page (step 2): it has no destination.
+            if (Query.QueryType != QueryTypeEnum.Data && string.IsNullOrEmpty(MongoDBConnectionInfo.ConnectionString))
             {
                 System.Windows.Forms.MessageBox.Show("Please select destination connection string!");
                 return;
