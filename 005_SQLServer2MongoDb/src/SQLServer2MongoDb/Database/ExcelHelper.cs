@@ -1,5 +1,6 @@
 using OfficeOpenXml;
 using SQLServer2MongoDb.Base.Enum;
+using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Services;
 using System;
 using System.Collections.Generic;
@@ -7,6 +8,7 @@ using System.Data;
 using System.Data.OleDb;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 
 namespace SQLServer2MongoDb.Database
@@ -162,6 +164,49 @@ namespace SQLServer2MongoDb.Database
         }
 
         /// <summary>
+        /// The sheets of a workbook for the source page, as CSVHelper.GetSheetsAsync lists a text
+        /// file. Errors come back in ErrorMsg.
+        /// </summary>
+        public static Task<TestConnectDbResult> GetSheetsAsync(string filePath, bool useOleDB)
+        {
+            return Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    List<string> sheets;
+                    if (useOleDB)
+                    {
+                        using (var conn = new OleDbConnection(GetOleDbConnectionString(filePath)))
+                        {
+                            conn.Open();
+                            sheets = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null).Rows.Cast<DataRow>()
+                                .Select(x => x["TABLE_NAME"].ToString().Trim('\'').TrimEnd('$')).ToList();
+                        }
+                    }
+                    else
+                    {
+                        using (var package = new ExcelPackage(new FileInfo(filePath)))
+                            sheets = package.Workbook.Worksheets.Select(x => x.Name).ToList();
+                    }
+                    if (sheets.Count == 0)
+                        throw new Exception("Not found any sheet in " + Path.GetFileName(filePath));
+                    var root = SQLTableAndViewModel.MakeRoot("Sheet");
+                    root.Children.AddRange(sheets.Select(x => SQLTableAndViewModel.MakeTable("", x)));
+                    return new TestConnectDbResult { TableAndViewList = new List<SQLTableAndViewModel> { root }, SQLServerTimeZone = TimeZoneInfo.Local };
+                }
+                catch (Exception ex)
+                {
+                    return new TestConnectDbResult { ErrorMsg = ex.Message };
+                }
+            });
+        }
+
+        private static string GetOleDbConnectionString(string filePath)
+        {
+            return "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + filePath + ";Extended Properties=\"Excel 12.0;HDR=NO;IMEX=1\"";
+        }
+
+        /// <summary>
         /// Lists the .xlsx and .xls files of a folder source with the rules of
         /// JsonHelper.GetAllFileOnFolder (level, same file name, ';'-separated filters, sorting).
         /// </summary>
@@ -273,8 +318,7 @@ namespace SQLServer2MongoDb.Database
             var rows = new List<object[]>();
             if (useOleDB)
             {
-                string connectionString = "Provider=Microsoft.ACE.OLEDB.12.0;Data Source=" + filePath + ";Extended Properties=\"Excel 12.0;HDR=NO;IMEX=1\"";
-                using (var conn = new OleDbConnection(connectionString))
+                using (var conn = new OleDbConnection(GetOleDbConnectionString(filePath)))
                 {
                     conn.Open();
                     sheet = sheetName;

@@ -9,6 +9,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace SQLServer2MongoDb.Database
 {
@@ -20,6 +21,41 @@ namespace SQLServer2MongoDb.Database
     /// </summary>
     public class OracleServerHelper
     {
+        /// <summary>
+        /// The source page's connection test, as SQLServerHelper.TestConnection: the tables and
+        /// views of the owner DatabaseName (upper-cased, as the mapping reads its columns), named
+        /// OWNER.NAME. Errors come back in ErrorMsg.
+        /// </summary>
+        public static Task<TestConnectDbResult> TestConnection(SQLConnectionModelUI sqlServerConnectionInfo)
+        {
+            return Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    string owner = (sqlServerConnectionInfo.DatabaseName ?? "").ToUpper();
+                    DataTable objects = GetDataTable(sqlServerConnectionInfo, "SELECT OBJECT_NAME, OBJECT_TYPE FROM ALL_OBJECTS WHERE OWNER = @owner AND OBJECT_TYPE IN ('TABLE', 'VIEW') ORDER BY OBJECT_NAME",
+                        new Dictionary<string, object> { { "@owner", owner } });
+                    if (objects.Rows.Count == 0)
+                    {
+                        throw new Exception("Not found any table and view in database " + sqlServerConnectionInfo.DatabaseName);
+                    }
+                    SQLTableAndViewModel tables = SQLTableAndViewModel.MakeRoot("Table");
+                    SQLTableAndViewModel views = SQLTableAndViewModel.MakeRoot("View");
+                    foreach (DataRow row in objects.Rows)
+                    {
+                        bool isTable = row["OBJECT_TYPE"].ToString() == "TABLE";
+                        string name = row["OBJECT_NAME"].ToString();
+                        (isTable ? tables : views).Children.Add(new SQLTableAndViewModel { Name = owner + "." + name, NaturalName = name, VisibleCheckBox = true, IsTable = isTable });
+                    }
+                    return new TestConnectDbResult { TableAndViewList = new List<SQLTableAndViewModel> { tables, views } };
+                }
+                catch (Exception ex)
+                {
+                    return new TestConnectDbResult { ErrorMsg = ex.Message };
+                }
+            });
+        }
+
         /// <summary>
         /// Opens and closes its own connection. The command timeout is 18000 s, as for MySQL.
         /// </summary>
