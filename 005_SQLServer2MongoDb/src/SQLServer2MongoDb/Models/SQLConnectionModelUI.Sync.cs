@@ -1,11 +1,15 @@
+using ObdeNix.CrossSync.Windows;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace SQLServer2MongoDb.Models
 {
@@ -163,54 +167,163 @@ namespace SQLServer2MongoDb.Models
         #region Tables
 
         /// <summary>
-        /// Lists the source's tables (or sheets, files, collections) again, with the current one
-        /// ticked, e.g. when a saved query is opened for editing. Oracle, Excel and API sources are not
-        /// listed (their helpers have no listing).
+        /// The connection test of the source page (its button), also run when a saved query is
+        /// opened for editing: a failure is shown in a message box.
         /// </summary>
         public async void ShowUpdateTable()
         {
-            TestConnectDbResult result;
-            switch (ServerType)
+            string error = await TestConnection();
+            if (error != null)
             {
-                case (int)ServerTypeEnum.SQLServer:
-                    result = await SQLServerHelper.TestConnection(this);
-                    break;
-                case (int)ServerTypeEnum.MySQL:
-                    result = await MySQLHelper.TestConnection(this);
-                    break;
-                case (int)ServerTypeEnum.CSV:
-                    result = await CSVHelper.GetSheetsAsync(GetFileReadPath(), FileEncoding, false);
-                    break;
-                case (int)ServerTypeEnum.JSON:
-                    result = await JsonHelper.GetFileAsync(GetFileReadPath(), FileEncoding, false);
-                    break;
-                case (int)ServerTypeEnum.MongoDB:
-                    var mongo = await MongoDbHelper.TestConnection(this);
-                    mongo.Db?.Close();
-                    result = new TestConnectDbResult { ErrorMsg = mongo.ErrorMsg };
-                    if (mongo.ErrorMsg == null)
-                    {
-                        var root = SQLTableAndViewModel.MakeRoot("Collection");
-                        root.Children.AddRange(mongo.CollectionList.Select(x => SQLTableAndViewModel.MakeTable("", x.Name)));
-                        result.TableAndViewList.Add(root);
-                    }
-                    break;
-                default:
-                    return;
+                System.Windows.Forms.MessageBox.Show(error);
+            }
+        }
+
+        /// <summary>
+        /// Connects with the helper of the source type and lists what can be read: tables and
+        /// views, collections, the sheets of a workbook, or the file itself. IsConnected follows
+        /// the result. Each listed item, when ticked, becomes the source table (TableName,
+        /// NaturalTableName, IsTable); the current one (ForceTableName first) is ticked again, and
+        /// a table no longer listed is dropped. An API source is not tested. Returns the error, or
+        /// null.
+        /// </summary>
+        public async Task<string> TestConnection()
+        {
+            TestConnectDbResult result;
+            try
+            {
+                switch (ServerType)
+                {
+                    case (int)ServerTypeEnum.SQLServer:
+                        result = await SQLServerHelper.TestConnection(this);
+                        break;
+                    case (int)ServerTypeEnum.MySQL:
+                        result = await MySQLHelper.TestConnection(this);
+                        break;
+                    case (int)ServerTypeEnum.Oracle:
+                        result = await OracleServerHelper.TestConnection(this);
+                        break;
+                    case (int)ServerTypeEnum.Excel:
+                        result = await ExcelHelper.GetSheetsAsync(await Task.Run(() => GetFileReadPath()), UseOleDB);
+                        break;
+                    case (int)ServerTypeEnum.CSV:
+                        result = await CSVHelper.GetSheetsAsync(await Task.Run(() => GetFileReadPath()), FileEncoding, false);
+                        break;
+                    case (int)ServerTypeEnum.JSON:
+                        result = await JsonHelper.GetFileAsync(await Task.Run(() => GetFileReadPath()), FileEncoding, false);
+                        break;
+                    case (int)ServerTypeEnum.MongoDB:
+                        var mongo = await MongoDbHelper.TestConnection(this);
+                        mongo.Db?.Close();
+                        result = new TestConnectDbResult { ErrorMsg = mongo.ErrorMsg };
+                        if (mongo.ErrorMsg == null)
+                        {
+                            var root = SQLTableAndViewModel.MakeRoot("Collection");
+                            root.Children.AddRange(mongo.CollectionList.Select(x => SQLTableAndViewModel.MakeTable("", x.Name)));
+                            result.TableAndViewList.Add(root);
+                        }
+                        break;
+                    default:
+                        return null;
+                }
+            }
+            catch (Exception ex)
+            {
+                // The FTP download of a file source.
+                result = new TestConnectDbResult { ErrorMsg = ex.Message };
             }
 
-            if (result.ErrorMsg != null)
+            IsConnected = result.ErrorMsg == null;
+            if (!IsConnected)
             {
-                System.Windows.Forms.MessageBox.Show(result.ErrorMsg);
-                return;
+                TableAndViewList = null;
+                return result.ErrorMsg;
             }
             if (result.SQLServerTimeZone != null) SQLServerTimeZone = result.SQLServerTimeZone;
+            TableAndViewList = result.TableAndViewList.Select(x =>
+            {
+                var root = SQLTableAndViewModel.MakeRoot(x.Name);
+                root.Children.AddRange(x.Children.Select(child => SQLTableAndViewModel.MakeChild(child, OnTableChecked)));
+                return root;
+            }).ToList();
+
             string current = string.IsNullOrEmpty(ForceTableName) ? TableName : ForceTableName;
-            foreach (var table in result.TableAndViewList.SelectMany(x => x.Children).Where(x => x.Name == current))
+            var table = TableAndViewList.SelectMany(x => x.Children).FirstOrDefault(x => x.Name == current);
+            if (table != null)
             {
                 table.IsChecked = true;
             }
-            TableAndViewList = result.TableAndViewList;
+            else
+            {
+                TableName = null;
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// One table at a time: ticking one unticks the others; unticking the chosen one leaves
+        /// none.
+        /// </summary>
+        private void OnTableChecked(SQLTableAndViewModel table)
+        {
+            if (!table.IsChecked)
+            {
+                if (TableName == table.Name) TableName = null;
+                return;
+            }
+            foreach (var other in TableAndViewList.SelectMany(x => x.Children).Where(x => x != table && x.IsChecked))
+            {
+                other.ResetChecked();
+            }
+            NaturalTableName = table.NaturalName;
+            IsTable = table.IsTable;
+            TableName = table.Name;
+        }
+
+        #endregion
+
+        #region Page commands
+
+        /// <summary>
+        /// A local file for a file source (read from this computer, not from FTP).
+        /// </summary>
+        private void HandleBrowseFile()
+        {
+            var dialog = new System.Windows.Forms.OpenFileDialog();
+            dialog.Filter = ServerType == (int)ServerTypeEnum.Excel ? "Excel files (*.xlsx;*.xls)|*.xlsx;*.xls"
+                : ServerType == (int)ServerTypeEnum.JSON ? "JSON files (*.json;*.txt)|*.json;*.txt|All files (*.*)|*.*"
+                : "CSV files (*.csv;*.txt)|*.csv;*.txt|All files (*.*)|*.*";
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+            {
+                IsFTPSource = false;
+                DatabaseName = dialog.FileName;
+            }
+        }
+
+        /// <summary>
+        /// A file on an FTP server: its server and account become the FTP fields and its path
+        /// DatabaseName. The dialog's preview copy is not kept, as the file is read fresh each time
+        /// (GetFileReadPath).
+        /// </summary>
+        private void HandleChooseFtpFile()
+        {
+            var result = new FtpSourceFileDialog(ServerType, FTPAddress, FTPUserName, FTPPassWord, IsFTPSource ? DatabaseName : null, this).ShowCustomDialog();
+            if (result == null) return;
+            IsFTPSource = true;
+            FTPAddress = result.Address;
+            FTPUserName = result.UserName;
+            FTPPassWord = result.PassWord;
+            DatabaseName = result.RemoteFilePath;
+            if (!string.IsNullOrEmpty(result.PreviewFilePath))
+            {
+                try { Directory.Delete(Path.GetDirectoryName(result.PreviewFilePath), true); } catch (IOException) { }
+            }
+        }
+
+        private void HandleAddApiHeader()
+        {
+            if (CustomApiHeaderList == null) CustomApiHeaderList = new ObservableCollection<CustomApiHeaderModel>();
+            CustomApiHeaderList.Add(CustomApiHeaderModel.Make("", "", null));
         }
 
         #endregion

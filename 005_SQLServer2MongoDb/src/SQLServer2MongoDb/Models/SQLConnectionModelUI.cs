@@ -7,6 +7,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Windows.Input;
 
 namespace SQLServer2MongoDb.Models
 {
@@ -29,7 +30,20 @@ namespace SQLServer2MongoDb.Models
         public SQLConnectionModelUI(Action<bool> onErrorValueChanged)
         {
             _onErrorValueChanged = onErrorValueChanged;
+            OnTestConnectionClick = new MyICommand(ShowUpdateTable);
+            OnBrowseFileClick = new MyICommand(HandleBrowseFile);
+            OnChooseFtpFileClick = new MyICommand(HandleChooseFtpFile);
+            OnAddApiHeaderClick = new MyICommand(HandleAddApiHeader);
         }
+
+        /// <summary>
+        /// The source page's buttons: test the connection and list its tables, pick a local file,
+        /// pick a file on an FTP server, add a custom API header row.
+        /// </summary>
+        [JsonIgnore] public ICommand OnTestConnectionClick { get; }
+        [JsonIgnore] public ICommand OnBrowseFileClick { get; }
+        [JsonIgnore] public ICommand OnChooseFtpFileClick { get; }
+        [JsonIgnore] public ICommand OnAddApiHeaderClick { get; }
 
         public override void ErrorValueChanged(bool isError)
         {
