@@ -3,6 +3,7 @@ using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Util;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace SQLServer2MongoDb.Models
 {
@@ -12,44 +13,77 @@ namespace SQLServer2MongoDb.Models
     public partial class MongoDBConnectionModelUI
     {
         /// <summary>
-        /// Lists the destination's collections (MongoDB) or tables (SQL Server as "[schema].[table]",
-        /// MySQL by name) again, with the current one ticked, e.g. when a saved query is opened for
-        /// editing. File and API destinations have nothing to list.
+        /// Lists the destination's collections or tables again (TestConnection), e.g. when a saved
+        /// query is opened for editing or Test is pressed; a failure is shown.
         /// </summary>
         public async void ShowUpdateTable()
         {
+            string error = await TestConnection();
+            if (error != null)
+            {
+                System.Windows.Forms.MessageBox.Show(error);
+            }
+        }
+
+        /// <summary>
+        /// Tests the connection with the helper of the destination type and lists its collections
+        /// (MongoDB) or tables (SQL Server as "[schema].[table]", MySQL by name) in CollectionList,
+        /// the current one ticked; ticking a node makes it the CollectionName. File and API
+        /// destinations have nothing to list. Returns the error, or null.
+        /// </summary>
+        public async Task<string> TestConnection()
+        {
             MongoDbHelper.TestConnectResult result;
-            List<CustomTreeViewNode> list;
+            IEnumerable<string> names;
             switch (ServerType)
             {
                 case (int)ServerTypeEnum.MongoDB:
                     result = await MongoDbHelper.TestConnection(this);
                     result.Db?.Close();
-                    list = result.CollectionList;
+                    names = result.CollectionList?.Select(x => x.Name);
                     break;
                 case (int)ServerTypeEnum.SQLServer:
                     result = await SQLServerHelper.TestConnection(this);
-                    list = result.TableList?.Select(x => new CustomTreeViewNode { Name = "[" + x.Value + "].[" + x.Text + "]" }).ToList();
+                    names = result.TableList?.Select(x => "[" + x.Value + "].[" + x.Text + "]");
                     break;
                 case (int)ServerTypeEnum.MySQL:
                     result = await MySQLHelper.TestConnection(this);
-                    list = result.TableList?.Select(x => new CustomTreeViewNode { Name = x.Text }).ToList();
+                    names = result.TableList?.Select(x => x.Text);
                     break;
                 default:
-                    return;
+                    return null;
             }
 
             if (result.ErrorMsg != null)
             {
-                System.Windows.Forms.MessageBox.Show(result.ErrorMsg);
-                return;
+                return result.ErrorMsg;
             }
             string current = string.IsNullOrEmpty(ForceCollectionName) ? CollectionName : ForceCollectionName;
-            foreach (var node in list.Where(x => x.Name == current))
+            CollectionList = names.Select(x => new CustomTreeViewNode(OnCollectionChecked) { Name = x }).ToList();
+            foreach (var node in CollectionList.Where(x => x.Name == current))
             {
                 node.IsChecked = true;
             }
-            CollectionList = list;
+            return null;
+        }
+
+        /// <summary>
+        /// One collection or table at a time: the ticked node is the CollectionName.
+        /// </summary>
+        private void OnCollectionChecked(CustomTreeViewNode node)
+        {
+            if (node.IsChecked)
+            {
+                foreach (var other in CollectionList.Where(x => x != node && x.IsChecked))
+                {
+                    other.ResetChecked();
+                }
+                CollectionName = node.Name;
+            }
+            else if (CollectionName == node.Name)
+            {
+                CollectionName = null;
+            }
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Windows.Input;
 
 namespace SQLServer2MongoDb.Models
 {
@@ -37,7 +38,19 @@ namespace SQLServer2MongoDb.Models
         {
             _onErrorValueChanged = onErrorValueChanged;
             _checkVisibleFastExport = checkVisibleFastExport;
+            OnTestConnection = new MyICommand(ShowUpdateTable);
+            OnBrowseOutputFolder = new MyICommand(HandleBrowseOutputFolder);
+            OnBrowseExcelTemplate = new MyICommand(HandleBrowseExcelTemplate);
         }
+
+        [JsonIgnore]
+        public ICommand OnTestConnection { get; set; }
+
+        [JsonIgnore]
+        public ICommand OnBrowseOutputFolder { get; set; }
+
+        [JsonIgnore]
+        public ICommand OnBrowseExcelTemplate { get; set; }
 
         public override void ErrorValueChanged(bool isError)
         {
@@ -344,6 +357,28 @@ namespace SQLServer2MongoDb.Models
             ExcelTemplatePath = target;
         }
 
+        /// <summary>
+        /// The output folder: on this computer, else on the API's or FTP server's side
+        /// (CustomNetFolderBrowserDialog at APIAddress with the FTP account).
+        /// </summary>
+        private void HandleBrowseOutputFolder()
+        {
+            if (ExportLocation == (int)ExportLocationTypeEnum.LocalComputer)
+            {
+                var dialog = new System.Windows.Forms.FolderBrowserDialog();
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) ConnectionString = dialog.SelectedPath;
+                return;
+            }
+            string folder = new ObdeNix.CrossSync.Windows.CustomNetFolderBrowserDialog((ExportLocationTypeEnum)ExportLocation, APIAddress, FTPUserName, FTPPassWord).ShowCustomDialog();
+            if (folder != null) ConnectionString = folder;
+        }
+
+        private void HandleBrowseExcelTemplate()
+        {
+            var dialog = new System.Windows.Forms.OpenFileDialog { Filter = "Excel files (*.xlsx;*.xls)|*.xlsx;*.xls" };
+            if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) ExcelTemplate = dialog.FileName;
+        }
+
         #endregion
 
         #region Page state
@@ -383,10 +418,11 @@ namespace SQLServer2MongoDb.Models
 
         /// <summary>
         /// Called when the wizard enters the destination page: tells the wizard again whether it may
-        /// go on.
+        /// go on. The API header grid gets a list to add its rows to.
         /// </summary>
         public void UpdateWhenEnterPage()
         {
+            if (CustomApiHeaderList == null) CustomApiHeaderList = new ObservableCollection<CustomApiHeaderModel>();
             ValidateChanged();
         }
 
