@@ -379,7 +379,7 @@ namespace ObdeNix.CrossSync.Windows
                         username = _username,
                         password = _password,
                         action = "GET_DIR",
-                        data = selectedItem.FullPath
+                        path = selectedItem.FullPath
                     };
                     var rootDir = selectedItem.FullPath;
                     var result = await Task.Run<FQResult>(() =>
