@@ -978,9 +978,11 @@ namespace SQLServer2MongoDb.ViewModels
                             {
                                 var line = doc.GetLineByNumber(i);
                                 var lineContent = doc.GetText(line);
-                                if(lineContent.StartsWith("Export successful file"))
+                                // Every line starts "[S] <time>", so the text is found within it.
+                                int exportIndex = lineContent.IndexOf("Export successful file");
+                                if(exportIndex >= 0)
                                 {
-                                    lastLog = lineContent;
+                                    lastLog = lineContent.Substring(exportIndex);
                                     break;
                                 }
                             }
