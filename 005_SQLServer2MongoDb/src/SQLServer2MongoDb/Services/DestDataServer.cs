@@ -72,7 +72,7 @@ namespace SQLServer2MongoDb.Services
                     ReadColumns(SQLServerHelper.GetDataTable(null, _sqlConnection,
                         @"SELECT COLUMN_NAME, IS_NULLABLE, DATA_TYPE, COLUMNPROPERTY(OBJECT_ID(TABLE_SCHEMA + '.' + TABLE_NAME), COLUMN_NAME, 'IsIdentity') AS IS_IDENTITY
                         FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table AND TABLE_CATALOG = @catalog",
-                        new Dictionary<string, object> { { "@table", dest.CollectionName }, { "@catalog", dest.DatabaseName } }),
+                        new Dictionary<string, object> { { "@table", dest.GetSQLTableName() }, { "@catalog", dest.DatabaseName } }),
                         x => x["IS_IDENTITY"].ToString() == "1", "datetimeoffset");
                     break;
                 case (int)ServerTypeEnum.MySQL:
