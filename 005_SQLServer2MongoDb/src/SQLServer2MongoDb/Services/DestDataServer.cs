@@ -11,22 +11,29 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Threading;
 
 namespace SQLServer2MongoDb.Services
 {
     /// <summary>
     /// The destination of one run, opened once: the MongoDB collection, or the SQL Server / MySQL
-    /// connection with the target table's not-null, identity and date-time-zone columns, or the
-    /// export file; plus the key field the rows are matched on. A MongoDB source's collection is
-    /// opened too (scripts read it).
+    /// connection (one for each saving thread) with the target table's not-null, identity and
+    /// date-time-zone columns, or the export file; plus the key field the rows are matched on. A
+    /// MongoDB source's collection is opened too (scripts read it).
     /// </summary>
     public class DestDataServer
     {
         public QueryViewModel _query;
         public MongoDbCollection _mongoDbCollection;
         public MongoDbCollection _srcMongoDbConnection;
-        public SqlConnection _sqlConnection;
-        public MySqlConnection _mysqlConnection;
+        /// <summary>
+        /// The SQL Server / MySQL connection of the calling thread: with IsMultiThread each thread
+        /// saving rows opens its own, as one connection runs one command at a time.
+        /// </summary>
+        public SqlConnection _sqlConnection => _sqlConnections?.Value;
+        public MySqlConnection _mysqlConnection => _mysqlConnections?.Value;
+        ThreadLocal<SqlConnection> _sqlConnections;
+        ThreadLocal<MySqlConnection> _mysqlConnections;
 
         /// <summary>
         /// The destination field rows are found by: the first key field chosen on the Insert &
@@ -68,7 +75,7 @@ namespace SQLServer2MongoDb.Services
                     _mongoDbCollection = MongoDbHelper.ConnectMongoDb(dest, query).GetCollection(dest.CollectionName);
                     break;
                 case (int)ServerTypeEnum.SQLServer:
-                    _sqlConnection = SQLServerHelper.ConnectToDb(dest);
+                    _sqlConnections = new ThreadLocal<SqlConnection>(() => SQLServerHelper.ConnectToDb(dest), true);
                     ReadColumns(SQLServerHelper.GetDataTable(null, _sqlConnection,
                         @"SELECT COLUMN_NAME, IS_NULLABLE, DATA_TYPE, COLUMNPROPERTY(OBJECT_ID(TABLE_SCHEMA + '.' + TABLE_NAME), COLUMN_NAME, 'IsIdentity') AS IS_IDENTITY
                         FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table AND TABLE_CATALOG = @catalog",
@@ -76,7 +83,7 @@ namespace SQLServer2MongoDb.Services
                         x => x["IS_IDENTITY"].ToString() == "1", "datetimeoffset");
                     break;
                 case (int)ServerTypeEnum.MySQL:
-                    _mysqlConnection = MySQLHelper.ConnectToDb(dest);
+                    _mysqlConnections = new ThreadLocal<MySqlConnection>(() => MySQLHelper.ConnectToDb(dest), true);
                     ReadColumns(MySQLHelper.GetDataTable(null, _mysqlConnection,
                         @"SELECT COLUMN_NAME, IS_NULLABLE, DATA_TYPE, EXTRA FROM information_schema.columns WHERE TABLE_NAME = @table AND TABLE_SCHEMA = @schema",
                         new Dictionary<string, object> { { "@table", dest.CollectionName }, { "@schema", dest.DatabaseName } }),
@@ -89,6 +96,15 @@ namespace SQLServer2MongoDb.Services
                     ExportFilePath = CSVHelper.GetExportFilePath(dest.CreateExportPath(), dest.GetExportFileName(), format);
                     break;
             }
+        }
+
+        /// <summary>
+        /// Closes the connections every thread opened.
+        /// </summary>
+        public void Close()
+        {
+            if (_sqlConnections != null) foreach (var conn in _sqlConnections.Values) conn.Close();
+            if (_mysqlConnections != null) foreach (var conn in _mysqlConnections.Values) conn.Close();
         }
 
         void ReadColumns(DataTable columns, Func<DataRow, bool> isIdentity, string dateTimeZoneType)

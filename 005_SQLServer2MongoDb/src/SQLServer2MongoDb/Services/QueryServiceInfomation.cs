@@ -455,8 +455,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     try
                     {
-                        _destDataServer._sqlConnection?.Close();
-                        _destDataServer._mysqlConnection?.Close();
+                        _destDataServer.Close();
                     }
                     catch { }
                 }
