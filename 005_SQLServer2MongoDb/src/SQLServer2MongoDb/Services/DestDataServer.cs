@@ -11,6 +11,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
 using System.Threading;
 
 namespace SQLServer2MongoDb.Services
@@ -120,16 +121,21 @@ namespace SQLServer2MongoDb.Services
 
         /// <summary>
         /// Sends a written export file where the destination says: to its FTP folder, or to another
-        /// CrossSync's HTTP API (/upload). Returns where the file went, or null when it stays on
-        /// this computer.
+        /// CrossSync's HTTP API (/upload), into the output folder (ConnectionString) chosen in the
+        /// folder dialog (CustomNetFolderBrowserDialog) with the FTP/API account. Returns where the
+        /// file went, or null when it stays on this computer.
         /// </summary>
         public static string SendFileToNet(QueryViewModel query, string filePath)
         {
             var dest = query.MongoDBConnectionInfo;
             string fileName = Path.GetFileName(filePath);
+            string folder = dest.ConnectionString ?? "";
             if (dest.ExportLocation == (int)ExportLocationTypeEnum.SaveToFTP)
             {
-                string url = dest.APIAddress.TrimEnd('/') + "/" + fileName;
+                // A bare host, as the dialog takes it.
+                string address = dest.APIAddress.StartsWith("ftp://") ? dest.APIAddress : "ftp://" + dest.APIAddress;
+                folder = folder.Replace("\\", "/").Trim('/');
+                string url = address.TrimEnd('/') + "/" + (folder.Length > 0 ? folder + "/" : "") + fileName;
                 var request = (FtpWebRequest)WebRequest.Create(url);
                 request.Method = WebRequestMethods.Ftp.UploadFile;
                 request.Credentials = new NetworkCredential(dest.FTPUserName, dest.FTPPassWord);
@@ -143,20 +149,31 @@ namespace SQLServer2MongoDb.Services
             }
             if (dest.ExportLocation == (int)ExportLocationTypeEnum.UploadToAPI)
             {
+                // /upload (Route.ParseFiles) reads an unquoted boundary and quoted part names, and
+                // answers the path it saved to, or {"success":false,...}.
+                string boundary = Guid.NewGuid().ToString("N");
                 using (var client = new HttpClient())
-                using (var form = new MultipartFormDataContent())
+                using (var form = new MultipartFormDataContent(boundary))
                 {
-                    form.Add(new StringContent("UPLOAD"), "action");
-                    form.Add(new StringContent(dest.UserName ?? ""), "username");
-                    form.Add(new StringContent(dest.PassWord ?? ""), "password");
-                    form.Add(new StringContent((dest.DatabaseName ?? "").Replace("\\", "--~-~--~").Replace("/", "--~-~--~")), "outputFolder");
-                    form.Add(new StringContent(Path.GetFileNameWithoutExtension(fileName)), "fileName");
-                    form.Add(new StringContent(Path.GetExtension(fileName).TrimStart('.')), "fileExt");
-                    form.Add(new ByteArrayContent(File.ReadAllBytes(filePath)), "file", fileName);
+                    form.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data; boundary=" + boundary);
+                    Action<HttpContent, string> add = (content, name) =>
+                    {
+                        content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"" + name + "\"" };
+                        form.Add(content);
+                    };
+                    add(new StringContent("UPLOAD"), "action");
+                    add(new StringContent(dest.FTPUserName ?? ""), "username");
+                    add(new StringContent(dest.FTPPassWord ?? ""), "password");
+                    add(new StringContent(folder.Replace("\\", "--~-~--~").Replace("/", "--~-~--~")), "outputFolder");
+                    add(new StringContent(Path.GetFileNameWithoutExtension(fileName)), "fileName");
+                    add(new StringContent(Path.GetExtension(fileName).TrimStart('.')), "fileExt");
+                    add(new ByteArrayContent(File.ReadAllBytes(filePath)), "file");
                     var response = client.PostAsync(dest.APIAddress, form).Result;
                     response.EnsureSuccessStatusCode();
+                    string savedPath = response.Content.ReadAsStringAsync().Result;
+                    if (savedPath.StartsWith("{")) throw new Exception(savedPath);
+                    return savedPath;
                 }
-                return dest.APIAddress;
             }
             return null;
         }
