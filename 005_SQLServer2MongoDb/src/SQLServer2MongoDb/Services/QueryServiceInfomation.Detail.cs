@@ -460,12 +460,13 @@ namespace SQLServer2MongoDb.Services
                     }
                 }
 
-                // Each call reads at most one file and returns its rows. Files are marked as
-                // synced in the finally block, so the next call moves on to the next file. Once
-                // every file is skipped, the method returns null and clears hasDataSync.
+                // Each call reads at most one file and returns its rows. A file without rows is
+                // marked as synced in the finally block, one with rows by Run once they are saved,
+                // and one that fails to read is read again. Once every file is skipped, the method
+                // returns null and clears hasDataSync.
                 foreach (var syncingFile in _syncingFiles)
                 {
-                    var isSuccessed = true;
+                    var isSuccessed = false;
                     string tempFolder = null;
                     try
                     {

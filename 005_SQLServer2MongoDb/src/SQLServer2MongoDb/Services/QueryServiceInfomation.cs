@@ -575,7 +575,9 @@ namespace SQLServer2MongoDb.Services
                         if (row.ColumnDatas != null) ReleaseRowInfo(row);
                     }
                 }
-                if (_isRunning && _syncingFilePath != null && source.IsFolderSync)
+                // Without rows the file named here failed to read (the readers record the empty
+                // ones): it is left to be read again.
+                if (_isRunning && rows != null && _syncingFilePath != null && source.IsFolderSync)
                 {
                     source.AddFileSynced(_syncingFilePath, _query.Query.Id);
                     if (!_triggerData.ResponseDatas.ContainsKey("syncedFiles")) _triggerData.ResponseDatas.Add("syncedFiles", new List<string>());
@@ -583,7 +585,10 @@ namespace SQLServer2MongoDb.Services
                     _syncingFilePath = null;
                 }
                 AppSetting.Instance.SaveDetailQueryAsync(_query.Query.Id);
-                bool hasMore = callback != null ? callback.hasDataSync : (source.IsFolderSync && isFileSource && rows != null);
+                // The files a "sync folder" trigger chose (syncFolderInfo) are read in groups until
+                // none is left.
+                bool hasMore = syncFolderInfo != null ? syncFolderInfo.SyncToFiles < syncFolderInfo.Files.Count
+                    : callback != null ? callback.hasDataSync : (source.IsFolderSync && isFileSource && rows != null);
                 if (!hasMore && hasLimit)
                 {
                     hasMore = syncCount > lastSyncCount && !Equals(_query.LastOrderValue, lastOrderValue);
