@@ -387,7 +387,11 @@ namespace SQLServer2MongoDb.Services
                     ExportDestinationFile(customFilter);
                 }
 
-                if (_isRunning && !_getSyncDataFailed && _query.Query.DataIntegrity.Enable && !_query.InsertAndUpdateInfo.UseCustomKey)
+                // GetDeleteSQLDataValue reads the source's keys from files and SQL Server, MySQL and
+                // Oracle tables, not from MongoDB or an API.
+                int sourceType = _query.SQLConnectionInfo.ServerType;
+                if (_isRunning && !_getSyncDataFailed && _query.Query.DataIntegrity.Enable && !_query.InsertAndUpdateInfo.UseCustomKey
+                    && sourceType != (int)ServerTypeEnum.MongoDB && sourceType != (int)ServerTypeEnum.API)
                 {
                     List<Dictionary<string, object>> sqlDataValues = null;
                     if (!_query.SQLConnectionInfo.IsFolderSync)
