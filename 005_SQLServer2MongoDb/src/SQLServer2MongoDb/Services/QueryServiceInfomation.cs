@@ -545,9 +545,9 @@ namespace SQLServer2MongoDb.Services
                     totalRowNeedSync += rows.Count;
                     AddTotalItemToTriggerData((uint)totalRowNeedSync);
                     _query.AddLog(LogItem.Info("Syncing {0} items...", rows.Count));
-                    if (!isBeforeSyncingDone)
+                    // "Before syncing" (after each page) gets each page's rows, and may change them.
+                    if (hasTriggerBeforeSyncing)
                     {
-                        isBeforeSyncingDone = true;
                         _query.Query.Trigger.ExecuteBeforeSyncing(_query, this, _triggerData, rows, customFilter);
                     }
                     if (_destDataServer.IsMultiThread)

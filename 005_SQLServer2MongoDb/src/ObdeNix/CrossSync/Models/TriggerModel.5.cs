@@ -330,9 +330,10 @@ namespace ObdeNix.CrossSync.Models
                 }
                 var result = CSharpScriptEngine.ExecuteTrigger(trigger.Id, trigger, queryService, trigger.TriggerCSharpScript.Content, prepoDatas);
                 // A returned list replaces the page data only for AfterEachPage scripts that
-                // reference data.items. Other result types are matched against the trigger time in
+                // reference data.items: "before syncing", which Run gives each page read, before
+                // its rows are saved. Other result types are matched against the trigger time in
                 // the branches below, and the first match wins.
-                if (trigger.TriggerTime == (int)TriggerTimeEnum.AfterSyncing && trigger.TriggerCSharpScript.Content.Contains("data.items") && prepoDatas[0] != null && ((dynamic)prepoDatas[0]).items != null && result != null && result is List<object>)
+                if (trigger.TriggerTime == (int)TriggerTimeEnum.BeforeSyncing && trigger.TriggerCSharpScript.Content.Contains("data.items") && prepoDatas[0] != null && ((dynamic)prepoDatas[0]).items != null && result != null && result is List<object>)
                 {
                     UpdateAllData(queryService, allData, result);
                 }
