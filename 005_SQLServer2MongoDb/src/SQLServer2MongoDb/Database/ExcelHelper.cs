@@ -210,9 +210,10 @@ namespace SQLServer2MongoDb.Database
             string exportFilePath = CSVHelper.GetExportFilePath(root, fileName, string.IsNullOrEmpty(extFile) ? "*.xlsx" : extFile);
             log(LogTypeEnum.Info, string.Format("Start export {0} items to file {1}", data.Count, exportFilePath));
             bool hasTemplate = !string.IsNullOrEmpty(templatePath) && File.Exists(templatePath);
-            if (hasTemplate)
+            // A template that is the export file itself is added to (a sheet for each group).
+            if (hasTemplate && templatePath != exportFilePath)
                 File.Copy(templatePath, exportFilePath, true);
-            else if (File.Exists(exportFilePath))
+            else if (!hasTemplate && File.Exists(exportFilePath))
                 File.Delete(exportFilePath);
             using (var package = new ExcelPackage(new FileInfo(exportFilePath)))
             {

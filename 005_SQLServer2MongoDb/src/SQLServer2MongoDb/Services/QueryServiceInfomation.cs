@@ -10,6 +10,7 @@ using static SQLServer2MongoDb.Util.CSharpScriptEngine;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SQLServer2MongoDb.Base.Enum;
@@ -647,35 +648,80 @@ namespace SQLServer2MongoDb.Services
         /// <summary>
         /// Writes the rows queued for a CSV, JSON or Excel destination to its file (after the
         /// before-export triggers), sends it on where the destination says, and puts its path in
-        /// the trigger data ([exportFilePath]).
+        /// the trigger data ([exportFilePath]). The triggers leave their choice in the filter: the
+        /// rows grouped (ExportData, or by the Key field with NameFormat naming each group's file,
+        /// or BySheet one Excel sheet each), or for JSON the object or the export format to write.
         /// </summary>
         private void ExportDestinationFile(CustomQueryFilter customFilter)
         {
             var dest = _query.MongoDBConnectionInfo;
+            var filter = customFilter ?? new CustomQueryFilter();
             if (hasTriggerBeforeExport)
             {
-                _query.Query.Trigger.ExecuteBeforeExport(_query, this, _triggerData, storageTriggerAllData, customFilter);
+                _query.Query.Trigger.ExecuteBeforeExport(_query, this, _triggerData, storageTriggerAllData, filter);
             }
             Action<LogTypeEnum, string> log = (type, msg) => _query.AddLog(LogItem.Log(msg, type));
             string root = dest.CreateExportPath();
             string fileName = dest.GetExportFileName();
-            string path;
+            string template = string.IsNullOrEmpty(dest.ExcelTemplatePath) ? dest.ExcelTemplate : dest.ExcelTemplatePath;
+            var groups = filter.ExportData as Dictionary<string, List<Dictionary<string, object>>>;
+            if (groups == null && !string.IsNullOrEmpty(filter.Key))
+            {
+                // Key names a source column, as in data.items, or an exported field.
+                string field = _query.MappingInfo.MappingColumnInfos.Find(x => x.IsChecked && x.SQLColumnName == filter.Key)?.SelectedFieldItemText ?? filter.Key;
+                groups = _destDataServer.ExportDataValues.GroupBy(x => { x.TryGetValue(field, out object v); return Convert.ToString(v is ExportDataValueInfo info ? info.Value : v); })
+                    .ToDictionary(x => x.Key, x => x.ToList());
+            }
+            var paths = new List<string>();
+            if (groups == null)
+            {
+                paths.Add(WriteExportFile(root, fileName, dest.DatabaseName, template, _destDataServer.ExportDataValues, filter.ExportData, log));
+            }
+            else if (filter.BySheet && dest.ServerType == (int)ServerTypeEnum.Excel)
+            {
+                // After the first group the file written is the template the next sheet is added to.
+                string path = null;
+                foreach (var group in groups)
+                {
+                    string written = WriteExportFile(path == null ? root : null, path ?? fileName, group.Key, path ?? template, group.Value, null, log);
+                    if (!string.IsNullOrEmpty(written)) path = written;
+                }
+                paths.Add(path);
+            }
+            else
+            {
+                string nameFormat = filter.NameFormat ?? (string.IsNullOrEmpty(fileName) ? "{key}" : fileName + "_{key}");
+                foreach (var group in groups)
+                {
+                    paths.Add(WriteExportFile(root, nameFormat.Replace("{key}", group.Key), dest.DatabaseName, template, group.Value, null, log));
+                }
+            }
+            _destDataServer.ExportDataValues.Clear();
+            foreach (var path in paths.Where(x => !string.IsNullOrEmpty(x)))
+            {
+                _triggerData.ExportFilePath = DestDataServer.SendFileToNet(_query, path) ?? path;
+            }
+        }
+
+        /// <summary>
+        /// Writes one export file of the destination's type; exportData is a before-export
+        /// trigger's JSON object (IDictionary) or export format (string). Returns its path, or ""
+        /// when there was nothing to write.
+        /// </summary>
+        private string WriteExportFile(string root, string fileName, string sheet, string template, List<Dictionary<string, object>> rows, object exportData, Action<LogTypeEnum, string> log)
+        {
+            var dest = _query.MongoDBConnectionInfo;
             switch (dest.ServerType)
             {
                 case (int)ServerTypeEnum.JSON:
-                    path = JsonHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.ExportFormat, false, _destDataServer.ExportDataValues, log);
-                    break;
+                    if (exportData is IDictionary<string, object> obj)
+                        return JsonHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.ExportFormat, false, obj, log);
+                    return JsonHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, exportData as string ?? dest.ExportFormat, false, rows, log);
                 case (int)ServerTypeEnum.Excel:
-                    path = ExcelHelper.ExportFile(root, fileName, dest.CollectionName, string.IsNullOrEmpty(dest.ExcelTemplatePath) ? dest.ExcelTemplate : dest.ExcelTemplatePath,
-                        dest.DatabaseName, dest.StartRowIndex, dest.ExportHeader, _destDataServer.ExportDataValues, log);
-                    break;
+                    return ExcelHelper.ExportFile(root, fileName, dest.CollectionName, template, sheet, dest.StartRowIndex, dest.ExportHeader, rows, log);
                 default:
-                    path = CSVHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.Delimiter, dest.ExportNewLine, dest.ExportHeader, dest.Quotes, false, _destDataServer.ExportDataValues, log);
-                    break;
+                    return CSVHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.Delimiter, dest.ExportNewLine, dest.ExportHeader, dest.Quotes, false, rows, log);
             }
-            _destDataServer.ExportDataValues.Clear();
-            if (string.IsNullOrEmpty(path)) return;
-            _triggerData.ExportFilePath = DestDataServer.SendFileToNet(_query, path) ?? path;
         }
 
         /// <summary>
