@@ -11,22 +11,30 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Threading;
 
 namespace SQLServer2MongoDb.Services
 {
     /// <summary>
     /// The destination of one run, opened once: the MongoDB collection, or the SQL Server / MySQL
-    /// connection with the target table's not-null, identity and date-time-zone columns, or the
-    /// export file; plus the key field the rows are matched on. A MongoDB source's collection is
-    /// opened too (scripts read it).
+    /// connection (one for each saving thread) with the target table's not-null, identity and
+    /// date-time-zone columns, or the export file; plus the key field the rows are matched on. A
+    /// MongoDB source's collection is opened too (scripts read it).
     /// </summary>
     public class DestDataServer
     {
         public QueryViewModel _query;
         public MongoDbCollection _mongoDbCollection;
         public MongoDbCollection _srcMongoDbConnection;
-        public SqlConnection _sqlConnection;
-        public MySqlConnection _mysqlConnection;
+        /// <summary>
+        /// The SQL Server / MySQL connection of the calling thread: with IsMultiThread each thread
+        /// saving rows opens its own, as one connection runs one command at a time.
+        /// </summary>
+        public SqlConnection _sqlConnection => _sqlConnections?.Value;
+        public MySqlConnection _mysqlConnection => _mysqlConnections?.Value;
+        ThreadLocal<SqlConnection> _sqlConnections;
+        ThreadLocal<MySqlConnection> _mysqlConnections;
 
         /// <summary>
         /// The destination field rows are found by: the first key field chosen on the Insert &
@@ -68,15 +76,15 @@ namespace SQLServer2MongoDb.Services
                     _mongoDbCollection = MongoDbHelper.ConnectMongoDb(dest, query).GetCollection(dest.CollectionName);
                     break;
                 case (int)ServerTypeEnum.SQLServer:
-                    _sqlConnection = SQLServerHelper.ConnectToDb(dest);
+                    _sqlConnections = new ThreadLocal<SqlConnection>(() => SQLServerHelper.ConnectToDb(dest), true);
                     ReadColumns(SQLServerHelper.GetDataTable(null, _sqlConnection,
                         @"SELECT COLUMN_NAME, IS_NULLABLE, DATA_TYPE, COLUMNPROPERTY(OBJECT_ID(TABLE_SCHEMA + '.' + TABLE_NAME), COLUMN_NAME, 'IsIdentity') AS IS_IDENTITY
                         FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_NAME = @table AND TABLE_CATALOG = @catalog",
-                        new Dictionary<string, object> { { "@table", dest.CollectionName }, { "@catalog", dest.DatabaseName } }),
+                        new Dictionary<string, object> { { "@table", dest.GetSQLTableName() }, { "@catalog", dest.DatabaseName } }),
                         x => x["IS_IDENTITY"].ToString() == "1", "datetimeoffset");
                     break;
                 case (int)ServerTypeEnum.MySQL:
-                    _mysqlConnection = MySQLHelper.ConnectToDb(dest);
+                    _mysqlConnections = new ThreadLocal<MySqlConnection>(() => MySQLHelper.ConnectToDb(dest), true);
                     ReadColumns(MySQLHelper.GetDataTable(null, _mysqlConnection,
                         @"SELECT COLUMN_NAME, IS_NULLABLE, DATA_TYPE, EXTRA FROM information_schema.columns WHERE TABLE_NAME = @table AND TABLE_SCHEMA = @schema",
                         new Dictionary<string, object> { { "@table", dest.CollectionName }, { "@schema", dest.DatabaseName } }),
@@ -89,6 +97,15 @@ namespace SQLServer2MongoDb.Services
                     ExportFilePath = CSVHelper.GetExportFilePath(dest.CreateExportPath(), dest.GetExportFileName(), format);
                     break;
             }
+        }
+
+        /// <summary>
+        /// Closes the connections every thread opened.
+        /// </summary>
+        public void Close()
+        {
+            if (_sqlConnections != null) foreach (var conn in _sqlConnections.Values) conn.Close();
+            if (_mysqlConnections != null) foreach (var conn in _mysqlConnections.Values) conn.Close();
         }
 
         void ReadColumns(DataTable columns, Func<DataRow, bool> isIdentity, string dateTimeZoneType)
@@ -104,16 +121,21 @@ namespace SQLServer2MongoDb.Services
 
         /// <summary>
         /// Sends a written export file where the destination says: to its FTP folder, or to another
-        /// CrossSync's HTTP API (/upload). Returns where the file went, or null when it stays on
-        /// this computer.
+        /// CrossSync's HTTP API (/upload), into the output folder (ConnectionString) chosen in the
+        /// folder dialog (CustomNetFolderBrowserDialog) with the FTP/API account. Returns where the
+        /// file went, or null when it stays on this computer.
         /// </summary>
         public static string SendFileToNet(QueryViewModel query, string filePath)
         {
             var dest = query.MongoDBConnectionInfo;
             string fileName = Path.GetFileName(filePath);
+            string folder = dest.ConnectionString ?? "";
             if (dest.ExportLocation == (int)ExportLocationTypeEnum.SaveToFTP)
             {
-                string url = dest.APIAddress.TrimEnd('/') + "/" + fileName;
+                // A bare host, as the dialog takes it.
+                string address = dest.APIAddress.StartsWith("ftp://") ? dest.APIAddress : "ftp://" + dest.APIAddress;
+                folder = folder.Replace("\\", "/").Trim('/');
+                string url = address.TrimEnd('/') + "/" + (folder.Length > 0 ? folder + "/" : "") + fileName;
                 var request = (FtpWebRequest)WebRequest.Create(url);
                 request.Method = WebRequestMethods.Ftp.UploadFile;
                 request.Credentials = new NetworkCredential(dest.FTPUserName, dest.FTPPassWord);
@@ -127,20 +149,31 @@ namespace SQLServer2MongoDb.Services
             }
             if (dest.ExportLocation == (int)ExportLocationTypeEnum.UploadToAPI)
             {
+                // /upload (Route.ParseFiles) reads an unquoted boundary and quoted part names, and
+                // answers the path it saved to, or {"success":false,...}.
+                string boundary = Guid.NewGuid().ToString("N");
                 using (var client = new HttpClient())
-                using (var form = new MultipartFormDataContent())
+                using (var form = new MultipartFormDataContent(boundary))
                 {
-                    form.Add(new StringContent("UPLOAD"), "action");
-                    form.Add(new StringContent(dest.UserName ?? ""), "username");
-                    form.Add(new StringContent(dest.PassWord ?? ""), "password");
-                    form.Add(new StringContent((dest.DatabaseName ?? "").Replace("\\", "--~-~--~").Replace("/", "--~-~--~")), "outputFolder");
-                    form.Add(new StringContent(Path.GetFileNameWithoutExtension(fileName)), "fileName");
-                    form.Add(new StringContent(Path.GetExtension(fileName).TrimStart('.')), "fileExt");
-                    form.Add(new ByteArrayContent(File.ReadAllBytes(filePath)), "file", fileName);
+                    form.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data; boundary=" + boundary);
+                    Action<HttpContent, string> add = (content, name) =>
+                    {
+                        content.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "\"" + name + "\"" };
+                        form.Add(content);
+                    };
+                    add(new StringContent("UPLOAD"), "action");
+                    add(new StringContent(dest.FTPUserName ?? ""), "username");
+                    add(new StringContent(dest.FTPPassWord ?? ""), "password");
+                    add(new StringContent(folder.Replace("\\", "--~-~--~").Replace("/", "--~-~--~")), "outputFolder");
+                    add(new StringContent(Path.GetFileNameWithoutExtension(fileName)), "fileName");
+                    add(new StringContent(Path.GetExtension(fileName).TrimStart('.')), "fileExt");
+                    add(new ByteArrayContent(File.ReadAllBytes(filePath)), "file");
                     var response = client.PostAsync(dest.APIAddress, form).Result;
                     response.EnsureSuccessStatusCode();
+                    string savedPath = response.Content.ReadAsStringAsync().Result;
+                    if (savedPath.StartsWith("{")) throw new Exception(savedPath);
+                    return savedPath;
                 }
-                return dest.APIAddress;
             }
             return null;
         }

@@ -10,6 +10,7 @@ using static SQLServer2MongoDb.Util.CSharpScriptEngine;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using SQLServer2MongoDb.Base.Enum;
@@ -387,7 +388,11 @@ namespace SQLServer2MongoDb.Services
                     ExportDestinationFile(customFilter);
                 }
 
-                if (_isRunning && !_getSyncDataFailed && _query.Query.DataIntegrity.Enable && !_query.InsertAndUpdateInfo.UseCustomKey)
+                // GetDeleteSQLDataValue reads the source's keys from files and SQL Server, MySQL and
+                // Oracle tables, not from MongoDB or an API.
+                int sourceType = _query.SQLConnectionInfo.ServerType;
+                if (_isRunning && !_getSyncDataFailed && _query.Query.DataIntegrity.Enable && !_query.InsertAndUpdateInfo.UseCustomKey
+                    && sourceType != (int)ServerTypeEnum.MongoDB && sourceType != (int)ServerTypeEnum.API)
                 {
                     List<Dictionary<string, object>> sqlDataValues = null;
                     if (!_query.SQLConnectionInfo.IsFolderSync)
@@ -455,8 +460,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     try
                     {
-                        _destDataServer._sqlConnection?.Close();
-                        _destDataServer._mysqlConnection?.Close();
+                        _destDataServer.Close();
                     }
                     catch { }
                 }
@@ -542,9 +546,9 @@ namespace SQLServer2MongoDb.Services
                     totalRowNeedSync += rows.Count;
                     AddTotalItemToTriggerData((uint)totalRowNeedSync);
                     _query.AddLog(LogItem.Info("Syncing {0} items...", rows.Count));
-                    if (!isBeforeSyncingDone)
+                    // "Before syncing" (after each page) gets each page's rows, and may change them.
+                    if (hasTriggerBeforeSyncing)
                     {
-                        isBeforeSyncingDone = true;
                         _query.Query.Trigger.ExecuteBeforeSyncing(_query, this, _triggerData, rows, customFilter);
                     }
                     if (_destDataServer.IsMultiThread)
@@ -576,7 +580,9 @@ namespace SQLServer2MongoDb.Services
                         if (row.ColumnDatas != null) ReleaseRowInfo(row);
                     }
                 }
-                if (_isRunning && _syncingFilePath != null && source.IsFolderSync)
+                // Without rows the file named here failed to read (the readers record the empty
+                // ones): it is left to be read again.
+                if (_isRunning && rows != null && _syncingFilePath != null && source.IsFolderSync)
                 {
                     source.AddFileSynced(_syncingFilePath, _query.Query.Id);
                     if (!_triggerData.ResponseDatas.ContainsKey("syncedFiles")) _triggerData.ResponseDatas.Add("syncedFiles", new List<string>());
@@ -584,7 +590,10 @@ namespace SQLServer2MongoDb.Services
                     _syncingFilePath = null;
                 }
                 AppSetting.Instance.SaveDetailQueryAsync(_query.Query.Id);
-                bool hasMore = callback != null ? callback.hasDataSync : (source.IsFolderSync && isFileSource && rows != null);
+                // The files a "sync folder" trigger chose (syncFolderInfo) are read in groups until
+                // none is left.
+                bool hasMore = syncFolderInfo != null ? syncFolderInfo.SyncToFiles < syncFolderInfo.Files.Count
+                    : callback != null ? callback.hasDataSync : (source.IsFolderSync && isFileSource && rows != null);
                 if (!hasMore && hasLimit)
                 {
                     hasMore = syncCount > lastSyncCount && !Equals(_query.LastOrderValue, lastOrderValue);
@@ -639,35 +648,80 @@ namespace SQLServer2MongoDb.Services
         /// <summary>
         /// Writes the rows queued for a CSV, JSON or Excel destination to its file (after the
         /// before-export triggers), sends it on where the destination says, and puts its path in
-        /// the trigger data ([exportFilePath]).
+        /// the trigger data ([exportFilePath]). The triggers leave their choice in the filter: the
+        /// rows grouped (ExportData, or by the Key field with NameFormat naming each group's file,
+        /// or BySheet one Excel sheet each), or for JSON the object or the export format to write.
         /// </summary>
         private void ExportDestinationFile(CustomQueryFilter customFilter)
         {
             var dest = _query.MongoDBConnectionInfo;
+            var filter = customFilter ?? new CustomQueryFilter();
             if (hasTriggerBeforeExport)
             {
-                _query.Query.Trigger.ExecuteBeforeExport(_query, this, _triggerData, storageTriggerAllData, customFilter);
+                _query.Query.Trigger.ExecuteBeforeExport(_query, this, _triggerData, storageTriggerAllData, filter);
             }
             Action<LogTypeEnum, string> log = (type, msg) => _query.AddLog(LogItem.Log(msg, type));
             string root = dest.CreateExportPath();
             string fileName = dest.GetExportFileName();
-            string path;
+            string template = string.IsNullOrEmpty(dest.ExcelTemplatePath) ? dest.ExcelTemplate : dest.ExcelTemplatePath;
+            var groups = filter.ExportData as Dictionary<string, List<Dictionary<string, object>>>;
+            if (groups == null && !string.IsNullOrEmpty(filter.Key))
+            {
+                // Key names a source column, as in data.items, or an exported field.
+                string field = _query.MappingInfo.MappingColumnInfos.Find(x => x.IsChecked && x.SQLColumnName == filter.Key)?.SelectedFieldItemText ?? filter.Key;
+                groups = _destDataServer.ExportDataValues.GroupBy(x => { x.TryGetValue(field, out object v); return Convert.ToString(v is ExportDataValueInfo info ? info.Value : v); })
+                    .ToDictionary(x => x.Key, x => x.ToList());
+            }
+            var paths = new List<string>();
+            if (groups == null)
+            {
+                paths.Add(WriteExportFile(root, fileName, dest.DatabaseName, template, _destDataServer.ExportDataValues, filter.ExportData, log));
+            }
+            else if (filter.BySheet && dest.ServerType == (int)ServerTypeEnum.Excel)
+            {
+                // After the first group the file written is the template the next sheet is added to.
+                string path = null;
+                foreach (var group in groups)
+                {
+                    string written = WriteExportFile(path == null ? root : null, path ?? fileName, group.Key, path ?? template, group.Value, null, log);
+                    if (!string.IsNullOrEmpty(written)) path = written;
+                }
+                paths.Add(path);
+            }
+            else
+            {
+                string nameFormat = filter.NameFormat ?? (string.IsNullOrEmpty(fileName) ? "{key}" : fileName + "_{key}");
+                foreach (var group in groups)
+                {
+                    paths.Add(WriteExportFile(root, nameFormat.Replace("{key}", group.Key), dest.DatabaseName, template, group.Value, null, log));
+                }
+            }
+            _destDataServer.ExportDataValues.Clear();
+            foreach (var path in paths.Where(x => !string.IsNullOrEmpty(x)))
+            {
+                _triggerData.ExportFilePath = DestDataServer.SendFileToNet(_query, path) ?? path;
+            }
+        }
+
+        /// <summary>
+        /// Writes one export file of the destination's type; exportData is a before-export
+        /// trigger's JSON object (IDictionary) or export format (string). Returns its path, or ""
+        /// when there was nothing to write.
+        /// </summary>
+        private string WriteExportFile(string root, string fileName, string sheet, string template, List<Dictionary<string, object>> rows, object exportData, Action<LogTypeEnum, string> log)
+        {
+            var dest = _query.MongoDBConnectionInfo;
             switch (dest.ServerType)
             {
                 case (int)ServerTypeEnum.JSON:
-                    path = JsonHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.ExportFormat, false, _destDataServer.ExportDataValues, log);
-                    break;
+                    if (exportData is IDictionary<string, object> obj)
+                        return JsonHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.ExportFormat, false, obj, log);
+                    return JsonHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, exportData as string ?? dest.ExportFormat, false, rows, log);
                 case (int)ServerTypeEnum.Excel:
-                    path = ExcelHelper.ExportFile(root, fileName, dest.CollectionName, string.IsNullOrEmpty(dest.ExcelTemplatePath) ? dest.ExcelTemplate : dest.ExcelTemplatePath,
-                        dest.DatabaseName, dest.StartRowIndex, dest.ExportHeader, _destDataServer.ExportDataValues, log);
-                    break;
+                    return ExcelHelper.ExportFile(root, fileName, dest.CollectionName, template, sheet, dest.StartRowIndex, dest.ExportHeader, rows, log);
                 default:
-                    path = CSVHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.Delimiter, dest.ExportNewLine, dest.ExportHeader, dest.Quotes, false, _destDataServer.ExportDataValues, log);
-                    break;
+                    return CSVHelper.ExportFile(root, fileName, dest.CollectionName, dest.FileEncoding, dest.Delimiter, dest.ExportNewLine, dest.ExportHeader, dest.Quotes, false, rows, log);
             }
-            _destDataServer.ExportDataValues.Clear();
-            if (string.IsNullOrEmpty(path)) return;
-            _triggerData.ExportFilePath = DestDataServer.SendFileToNet(_query, path) ?? path;
         }
 
         /// <summary>
