@@ -1,4 +1,6 @@
+using System;
 using ObdeNix.CrossSync.AI;
+using ObdeNix.CrossSync.AI.Context;
 
 namespace SQLServer2MongoDb
 {
@@ -7,6 +9,15 @@ namespace SQLServer2MongoDb
         partial void ShowChatbot()
         {
             ChatbotWindowManager.ShowFromMenu(this);
+        }
+
+        /// <summary>
+        /// Back in the main window, the assistant's context is the selected query tab again.
+        /// </summary>
+        protected override void OnActivated(EventArgs e)
+        {
+            base.OnActivated(e);
+            AssistantContextRegistry.Activate(this);
         }
     }
 }

@@ -53,6 +53,22 @@ namespace ObdeNix.CrossSync.AI.Context
             }
         }
 
+        /// <summary>
+        /// How an editor registers its window: for as long as the window is open, activating it
+        /// makes it the newest context, and closing it unregisters it. A second call for the same
+        /// window only replaces the provider.
+        /// </summary>
+        public static void RegisterWhileOpen(Window window, IAssistantContextProvider provider)
+        {
+            if (window == null || provider == null) return;
+            bool known;
+            lock (SyncRoot) known = Providers.ContainsKey(window);
+            Register(window, provider);
+            if (known) return;
+            window.Activated += (s, e) => Activate(window);
+            window.Closed += (s, e) => Unregister(window);
+        }
+
         public static void Activate(Window window)
         {
             lock (SyncRoot)
