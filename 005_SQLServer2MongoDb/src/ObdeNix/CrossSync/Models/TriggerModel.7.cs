@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Windows;
+using ObdeNix.CrossSync.AI.Context;
 using ObdeNix.CrossSync.Models;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Models;
@@ -122,9 +123,12 @@ namespace ObdeNix.CrossSync.Models
                 TriggerZipUnZip.Unzip = type == "UnZip";
             }
 
-            private void ShowCustomCodeWindow(string title, string content, Action<string> onClosed, bool showPanel1 = true, bool showPanel3 = false)
+            /// <summary>
+            /// fieldKind and actionId tell the assistant which script field the window shows.
+            /// </summary>
+            private void ShowCustomCodeWindow(string title, string content, Action<string> onClosed, bool showPanel1 = true, bool showPanel3 = false, TriggerScriptFieldKind fieldKind = TriggerScriptFieldKind.Unknown, short? actionId = null)
             {
-                ExpandEmailBodyWindow ExpandEmailBodyWindow = new ExpandEmailBodyWindow(title, content, showPanel1, showPanel3);
+                ExpandEmailBodyWindow ExpandEmailBodyWindow = new ExpandEmailBodyWindow(title, content, showPanel1, showPanel3) { FieldKind = fieldKind, ActionId = actionId };
                 ExpandEmailBodyWindow.Closed += (sender, e) =>
                 {
                     // The window's final Content is passed back even when the user closes it
@@ -153,14 +157,14 @@ namespace ObdeNix.CrossSync.Models
                     ShowCustomCodeWindow("File Path", this.TriggerZipUnZip.FilePath, (content) =>
                     {
                         this.TriggerZipUnZip.FilePath = content;
-                    }, showPanel1: false, showPanel3: true);
+                    }, showPanel1: false, showPanel3: true, fieldKind: TriggerScriptFieldKind.ZipFilePath);
                 }
                 else if (customCodeId == -11)
                 {
                     ShowCustomCodeWindow("Output Folder", this.TriggerZipUnZip.OutputFolder, (content) =>
                     {
                         this.TriggerZipUnZip.OutputFolder = content;
-                    }, showPanel1: false, showPanel3: true);
+                    }, showPanel1: false, showPanel3: true, fieldKind: TriggerScriptFieldKind.ZipOutputFolder);
                 }
                 else if (customCodeId == -12)
                 {
@@ -169,28 +173,28 @@ namespace ObdeNix.CrossSync.Models
                     ShowCustomCodeWindow("UnZip Completed", this.TriggerZipUnZip.Completed, (content) =>
                     {
                         this.TriggerZipUnZip.Completed = content;
-                    }, showPanel1: false, showPanel3: true);
+                    }, showPanel1: false, showPanel3: true, fieldKind: TriggerScriptFieldKind.ZipCompleted);
                 }
                 else if (customCodeId == -13)
                 {
                     ShowCustomCodeWindow("Zip Files", this.TriggerZipUnZip.Files, (content) =>
                     {
                         this.TriggerZipUnZip.Files = content;
-                    }, showPanel1: false, showPanel3: true);
+                    }, showPanel1: false, showPanel3: true, fieldKind: TriggerScriptFieldKind.ZipFiles);
                 }
                 else if (customCodeId == -14)
                 {
                     ShowCustomCodeWindow("File Name", this.TriggerZipUnZip.FileName, (content) =>
                     {
                         this.TriggerZipUnZip.FileName = content;
-                    }, showPanel1: false, showPanel3: true);
+                    }, showPanel1: false, showPanel3: true, fieldKind: TriggerScriptFieldKind.ZipSaveAs);
                 }
                 else if (customCodeId == -15)
                 {
                     ShowCustomCodeWindow("Zip Completed", this.TriggerZipUnZip.Completed, (content) =>
                     {
                         this.TriggerZipUnZip.Completed = content;
-                    }, showPanel1: false, showPanel3: true);
+                    }, showPanel1: false, showPanel3: true, fieldKind: TriggerScriptFieldKind.ZipCompleted);
                 }
                 else if (customCodeId > 0)
                 {
@@ -214,7 +218,7 @@ namespace ObdeNix.CrossSync.Models
                             ShowCustomCodeWindow("Custom Code for Action: " + mActionSetting.Id, mActionSetting.Content, (content) =>
                             {
                                 mActionSetting.Content = content;
-                            }, showPanel1: false, showPanel3: true);
+                            }, showPanel1: false, showPanel3: true, fieldKind: TriggerScriptFieldKind.DownloadGcpAction, actionId: mActionSetting.Id);
                         }
                     }
                     else if (this.TriggerType == TriggerTypeEnum.UploadGCP)
@@ -234,7 +238,7 @@ namespace ObdeNix.CrossSync.Models
                             ShowCustomCodeWindow("Custom Code for Action: " + mActionSetting.Id, mActionSetting.Content, (content) =>
                             {
                                 mActionSetting.Content = content;
-                            }, showPanel1: false, showPanel3: true);
+                            }, showPanel1: false, showPanel3: true, fieldKind: TriggerScriptFieldKind.UploadGcpAction, actionId: mActionSetting.Id);
                         }
                     }
                 }
@@ -449,7 +453,7 @@ namespace ObdeNix.CrossSync.Models
                     // 1 is To, 2 is mail status, 5 is API status and 6 is CC. The same codes must
                     // be kept for any new field.
                     if (OnEmailBodyChanged != null) OnEmailBodyChanged(this.TriggerSendMail.Body, 0);
-                });
+                }, fieldKind: TriggerScriptFieldKind.MailBody);
             }
             private void HandlerShowExpandEmailStatusClick()
             {
@@ -457,7 +461,7 @@ namespace ObdeNix.CrossSync.Models
                 {
                     this.TriggerSendMail.SendStatus = content;
                     if (OnEmailBodyChanged != null) OnEmailBodyChanged(this.TriggerSendMail.SendStatus, 2);
-                }, showPanel1: false);
+                }, showPanel1: false, fieldKind: TriggerScriptFieldKind.MailSendStatus);
             }
             private void HandlerShowExpandAPIStatusClick()
             {
@@ -465,7 +469,7 @@ namespace ObdeNix.CrossSync.Models
                 {
                     this.TriggerApi.SendStatus = content;
                     if (OnEmailBodyChanged != null) OnEmailBodyChanged(this.TriggerApi.SendStatus, 5);
-                }, showPanel1: false);
+                }, showPanel1: false, fieldKind: TriggerScriptFieldKind.ApiSendStatus);
             }
             private void HandlerShowExpandToMailsClick()
             {
@@ -473,7 +477,7 @@ namespace ObdeNix.CrossSync.Models
                 {
                     this.TriggerSendMail.ToMails = content;
                     if (OnEmailBodyChanged != null) OnEmailBodyChanged(this.TriggerSendMail.ToMails, 1);
-                });
+                }, fieldKind: TriggerScriptFieldKind.MailTo);
             }
             private void HandlerShowExpandCCClick()
             {
@@ -481,7 +485,7 @@ namespace ObdeNix.CrossSync.Models
                 {
                     this.TriggerSendMail.CC = content;
                     if (OnEmailBodyChanged != null) OnEmailBodyChanged(this.TriggerSendMail.CC, 6);
-                });
+                }, fieldKind: TriggerScriptFieldKind.MailCc);
             }
             /// <summary>
             /// The API body raises no change event, unlike the mail fields.
@@ -491,7 +495,7 @@ namespace ObdeNix.CrossSync.Models
                 ShowCustomCodeWindow("API Body", this.TriggerApi.Body, (content) =>
                 {
                     this.TriggerApi.Body = content;
-                });
+                }, fieldKind: TriggerScriptFieldKind.ApiBody);
             }
 
             private void HandlerShowListEmailSetting()

@@ -3,6 +3,7 @@ using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
+using ObdeNix.CrossSync.AI.Context;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Views.Query;
@@ -14,9 +15,10 @@ using System.Windows.Controls;
 namespace ObdeNix.CrossSync.Windows
 {
     /// <summary>
-    /// Interaction logic for ExpandEmailBodyWindow.xaml
+    /// Interaction logic for ExpandEmailBodyWindow.xaml. Opened on a script field of the trigger
+    /// editor, it is the assistant's trigger script field while open.
     /// </summary>
-    public partial class ExpandEmailBodyWindow : Window
+    public partial class ExpandEmailBodyWindow : Window, IAssistantTriggerScriptEditorTarget, IAssistantContextProvider
     {
         /// <summary>
         /// This holds the initial text until the window closes, and it is refreshed from the editor
@@ -112,6 +114,57 @@ namespace ObdeNix.CrossSync.Windows
             contentTxt.TextArea.TextEntering += TextArea_TextEntering;
 
             contentTxt.TextArea.TextEntered += TextArea_TextEntered;
+            AssistantContextRegistry.RegisterWhileOpen(this, this);
+        }
+
+        /// <summary>
+        /// The trigger editor's context (its owner's content) with this field on top.
+        /// </summary>
+        public AssistantContextInfo GetAssistantContext()
+        {
+            var owner = Owner as DialogWindow2;
+            var editor = owner == null ? null : owner.DialogContent as IAssistantContextProvider;
+            var context = editor == null ? new AssistantContextInfo() : editor.GetAssistantContext();
+            context.Module = "Trigger script field";
+            context.TriggerScriptEditorTarget = this;
+            return context;
+        }
+
+        public bool IsAvailable { get { return IsVisible; } }
+
+        /// <summary>
+        /// Set by the trigger model that opens the window, with ActionId for a GCP action.
+        /// </summary>
+        public TriggerScriptFieldKind FieldKind { get; set; }
+
+        public short? ActionId { get; set; }
+
+        public string DisplayName { get { return Title; } }
+
+        /// <summary>
+        /// The send status scripts run as Handle(data, status, errorMessage); every other field
+        /// runs as Handle(data).
+        /// </summary>
+        public string RequiredHeader
+        {
+            get
+            {
+                return FieldKind == TriggerScriptFieldKind.ApiSendStatus || FieldKind == TriggerScriptFieldKind.MailSendStatus
+                    ? "public bool Handle(dynamic data, bool status, string errorMessage)"
+                    : "public object Handle(dynamic data)";
+            }
+        }
+
+        public string CurrentContent { get { return contentTxt.Text; } }
+
+        public string CurrentFingerprint { get { return contentTxt.Text; } }
+
+        /// <summary>
+        /// Replaces the text; it reaches the trigger when the window closes, as typed text does.
+        /// </summary>
+        public void ApplyContent(string content)
+        {
+            contentTxt.Text = content;
         }
 
         private void ExpandEmailBodyWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)

@@ -1,4 +1,6 @@
 using ICSharpCode.AvalonEdit.CodeCompletion;
+using Newtonsoft.Json;
+using ObdeNix.CrossSync.AI.Context;
 using ObdeNix.CrossSync.Helpers;
 using ObdeNix.CrossSync.Models;
 using static ObdeNix.CrossSync.Models.TriggerModel;
@@ -18,9 +20,10 @@ using System.Windows.Input;
 namespace ObdeNix.CrossSync.Views.Query
 {
     /// <summary>
-    /// Interaction logic for TriggerInfoUserControl.xaml
+    /// Interaction logic for TriggerInfoUserControl.xaml. The editor is the assistant's trigger
+    /// editor while its dialog is open.
     /// </summary>
-    public partial class TriggerInfoUserControl : UserControl
+    public partial class TriggerInfoUserControl : UserControl, IAssistantTriggerEditorTarget, IAssistantContextProvider
     {
         /// <summary>
         /// The caller's model, used only as the baseline for IsChanged. Edits go to a clone in
@@ -105,20 +108,7 @@ namespace ObdeNix.CrossSync.Views.Query
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             TriggerInfoModel model = this.DataContext as TriggerInfoModel;
-            if (model.TriggerCSharpScript != null)
-            {
-                functionContentTxt.Text = model.TriggerCSharpScript.Content;
-            }
-            if (model.TriggerApi != null)
-            {
-                sendAPIStatusTxt.Text = model.TriggerApi.SendStatus;
-            }
-            if (model.TriggerSendMail != null)
-            {
-                sendStatusTxt.Text = model.TriggerSendMail.SendStatus;
-                toMailsTxt.Text = model.TriggerSendMail.ToMails;
-                ccTxt.Text = model.TriggerSendMail.CC;
-            }
+            ShowScriptTexts(model);
 
             // Lets the model push text into controls that are not bound. Code 0 is the body, 1 the
             // recipients, 2 the mail status, 5 the web-call status and 6 CC. Any other code is
@@ -153,6 +143,81 @@ namespace ObdeNix.CrossSync.Views.Query
             // Dialog must be set by now, or these subscriptions throw.
             Dialog.Closing += Dialog_Closing;
             Dialog.SizeChanged += TriggerInfoUserControl_SizeChanged;
+            AssistantContextRegistry.RegisterWhileOpen(Dialog, this);
+        }
+
+        /// <summary>
+        /// Fills the script and mail texts that are not bound from the model.
+        /// </summary>
+        private void ShowScriptTexts(TriggerInfoModel model)
+        {
+            if (model.TriggerCSharpScript != null)
+            {
+                functionContentTxt.Text = model.TriggerCSharpScript.Content;
+            }
+            if (model.TriggerApi != null)
+            {
+                sendAPIStatusTxt.Text = model.TriggerApi.SendStatus;
+            }
+            if (model.TriggerSendMail != null)
+            {
+                sendStatusTxt.Text = model.TriggerSendMail.SendStatus;
+                toMailsTxt.Text = model.TriggerSendMail.ToMails;
+                ccTxt.Text = model.TriggerSendMail.CC;
+            }
+        }
+
+        /// <summary>
+        /// The trigger list this editor was opened from: the content of its dialog's owner.
+        /// </summary>
+        private TriggerUserControl TriggerList
+        {
+            get
+            {
+                var owner = Dialog == null ? null : Dialog.Owner as SQLServer2MongoDb.Windows.DialogWindow;
+                return owner == null ? null : owner.DialogContent as TriggerUserControl;
+            }
+        }
+
+        public AssistantContextInfo GetAssistantContext()
+        {
+            var list = TriggerList;
+            return new AssistantContextInfo
+            {
+                Query = list == null ? null : list.Query,
+                Module = "Trigger editor",
+                Target = CurrentTrigger.Name,
+                TriggerType = CurrentTrigger.TriggerType.ToString(),
+                TriggerTime = ((TriggerTimeEnum)CurrentTrigger.TriggerTime).ToString(),
+                TriggerEditorTarget = this,
+                TriggerCollectionTarget = list
+            };
+        }
+
+        public bool IsAvailable { get { return IsVisible; } }
+
+        /// <summary>
+        /// New and copied triggers; Setting edits an existing one.
+        /// </summary>
+        public bool IsNewTrigger { get { return _oldTriggerInfoModel == null || _isCopyTrigger; } }
+
+        /// <summary>
+        /// The edited model is a copy with an id of its own, so an existing trigger is named by the
+        /// id of the one it was opened on.
+        /// </summary>
+        public Guid CurrentTriggerId { get { return IsNewTrigger ? CurrentTrigger.Id : _oldTriggerInfoModel.Id; } }
+
+        public TriggerInfoModel CurrentTrigger { get { return this.DataContext as TriggerInfoModel; } }
+
+        public string CurrentFingerprint { get { return JsonConvert.SerializeObject(CurrentTrigger); } }
+
+        /// <summary>
+        /// Shows the trigger in the editor, unsaved, as if typed in.
+        /// </summary>
+        public void ApplyTrigger(TriggerInfoModel trigger)
+        {
+            CurrentTrigger.CopyFrom(trigger);
+            ShowScriptTexts(CurrentTrigger);
         }
 
         private void Dialog_Closing(object sender, CancelEventArgs e)
