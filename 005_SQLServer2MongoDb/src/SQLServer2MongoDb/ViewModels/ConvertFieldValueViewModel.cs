@@ -988,6 +988,15 @@ namespace SQLServer2MongoDb.ViewModels
         private MappingColumnInfo _columnInfo;
         private MappingModelUI _mappingModel;
         private bool _isInsertChecker = false;
+
+        /// <summary>
+        /// The column edited and the query of its mapping, for the assistant (null for the check
+        /// before update, which has no column).
+        /// </summary>
+        public MappingColumnInfo ColumnInfo { get { return _columnInfo; } }
+        public QueryViewModel Query { get { return _mappingModel == null ? null : _mappingModel.Query; } }
+        public bool IsInsertChecker { get { return _isInsertChecker; } }
+
         private bool _isFormatStringData;
         public bool IsFormatStringData
         {

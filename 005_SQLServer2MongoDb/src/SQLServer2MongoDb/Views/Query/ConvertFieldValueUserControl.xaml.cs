@@ -1,4 +1,5 @@
 using ICSharpCode.AvalonEdit.CodeCompletion;
+using ObdeNix.CrossSync.AI.Context;
 using ObdeNix.CrossSync.Windows;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
@@ -14,9 +15,10 @@ using System.Windows.Media;
 namespace SQLServer2MongoDb.Views.Query
 {
     /// <summary>
-    /// Interaction logic for ConvertFieldValueUserControl.xaml
+    /// Interaction logic for ConvertFieldValueUserControl.xaml. While its window is open, a
+    /// converter is the assistant's code editor; a check function is shown to it as text.
     /// </summary>
-    public partial class ConvertFieldValueUserControl : UserControl
+    public partial class ConvertFieldValueUserControl : UserControl, IAssistantCodeEditorTarget, IAssistantContextProvider
     {
         private CompletionWindow completionWindow;
         public ConvertFieldValueUserControl(ConvertFieldValueViewModel viewModel)
@@ -46,6 +48,44 @@ namespace SQLServer2MongoDb.Views.Query
             };
             functionContentTxt.TextArea.TextEntering += TextArea_TextEntering;
             functionContentTxt.TextArea.TextEntered += TextArea_TextEntered;
+            AssistantContextRegistry.RegisterWhileOpen(Window.GetWindow(this), this);
+        }
+
+        public AssistantContextInfo GetAssistantContext()
+        {
+            var viewModel = this.DataContext as ConvertFieldValueViewModel;
+            var column = viewModel.ColumnInfo;
+            var context = new AssistantContextInfo
+            {
+                Query = viewModel.Query,
+                Target = column == null ? null : column.SelectedFieldItemText,
+                DestinationDataType = column == null ? null : column.SelectedFieldDataTypeName,
+                IsCustomColumn = column == null ? (bool?)null : column.IsCustomColumn
+            };
+            if (!viewModel.IsChecker)
+            {
+                context.Module = "Converter function";
+                context.CodeEditorTarget = this;
+            }
+            else
+            {
+                context.Module = viewModel.IsInsertChecker ? "Check insert function" : "Check update function";
+                context.EditorContext = "ACTIVE CHECK FUNCTION EDITOR (unsaved UI snapshot):" + Environment.NewLine
+                    + RequiredHeader + Environment.NewLine + "{" + Environment.NewLine + CurrentContent + Environment.NewLine + "}";
+            }
+            return context;
+        }
+
+        public string RequiredHeader { get { return (this.DataContext as ConvertFieldValueViewModel).FunctionHeader; } }
+
+        public string CurrentContent { get { return functionContentTxt.Text; } }
+
+        /// <summary>
+        /// Replaces the code as if typed in; it is kept only when the editor is saved.
+        /// </summary>
+        public void ApplyContent(string content)
+        {
+            functionContentTxt.Text = content;
         }
 
         /// <summary>
