@@ -1,3 +1,5 @@
+using ObdeNix.CrossSync.AI.Apply;
+using ObdeNix.CrossSync.AI.Context;
 using ObdeNix.CrossSync.AI.Models;
 using ObdeNix.CrossSync.AI.Security;
 using ObdeNix.CrossSync.Models;
@@ -23,7 +25,7 @@ namespace SQLServer2MongoDb.ViewModels
     /// general.release.conf), the connections the jobs use (changed for many jobs at once by the
     /// control), the global functions and the AI provider profiles.
     /// </summary>
-    public class SettingViewModel : BaseViewModel, IDialogContent
+    public class SettingViewModel : BaseViewModel, IDialogContent, IAssistantGlobalFunctionCollectionTarget
     {
         private string _searchText = "";
 
@@ -120,6 +122,7 @@ namespace SQLServer2MongoDb.ViewModels
         public void SearchGlobalFunction(string text)
         {
             _searchText = text ?? "";
+            CurrentFingerprint = GlobalFunctionApplyCoordinator.Fingerprint(SettingData.GlobalFunctions);
             GlobalFunctions.Clear();
             foreach (var item in SettingData.GlobalFunctions)
             {
@@ -131,6 +134,21 @@ namespace SQLServer2MongoDb.ViewModels
                 }
             }
         }
+
+        // The global function list as the assistant's collection. The assistant saves a change
+        // first (GlobalFunctionApplyCoordinator.ApplyPersistent) and then hands it here, so
+        // these show the saved list again; the fingerprint is the saved list's as last shown.
+        public bool IsAvailable { get { return Dialog != null && Dialog.IsVisible; } }
+
+        public string CurrentFingerprint { get; private set; }
+
+        public List<GlobalFunctionModel> CurrentFunctions { get { return SettingData.GlobalFunctions; } }
+
+        public void AddFunction(GlobalFunctionModel function) { SearchGlobalFunction(_searchText); }
+
+        public void UpdateFunction(string functionId, GlobalFunctionModel function) { SearchGlobalFunction(_searchText); }
+
+        public void DeleteFunction(string functionId) { SearchGlobalFunction(_searchText); }
 
         private void HandleAddGlobalFunction()
         {

@@ -1,6 +1,8 @@
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using ICSharpCode.AvalonEdit.Highlighting;
 using Microsoft.Win32;
+using ObdeNix.CrossSync.AI.Apply;
+using ObdeNix.CrossSync.AI.Context;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Views.Query;
@@ -13,9 +15,10 @@ using System.Windows.Input;
 namespace ObdeNix.CrossSync.Windows
 {
     /// <summary>
-    /// Interaction logic for GlobalFunctionWindow.xaml
+    /// Interaction logic for GlobalFunctionWindow.xaml. The assistant's global function editor
+    /// while open.
     /// </summary>
-    public partial class GlobalFunctionWindow : Window
+    public partial class GlobalFunctionWindow : Window, IAssistantGlobalFunctionEditorTarget, IAssistantContextProvider
     {
         /// <summary>
         /// Caller must assign this before Save is clicked. It receives the trimmed name, the
@@ -236,6 +239,43 @@ namespace ObdeNix.CrossSync.Windows
             // The handlers are attached once, when the window loads.
             functionContentTxt.TextArea.TextEntering += TextArea_TextEntering;
             functionContentTxt.TextArea.TextEntered += TextArea_TextEntered;
+            AssistantContextRegistry.RegisterWhileOpen(this, this);
+        }
+
+        /// <summary>
+        /// With the settings' list it was opened from (the owner's content).
+        /// </summary>
+        public AssistantContextInfo GetAssistantContext()
+        {
+            var owner = Owner as SQLServer2MongoDb.Windows.DialogWindow;
+            return new AssistantContextInfo
+            {
+                Module = "Global function editor",
+                Target = CurrentName,
+                GlobalFunctionEditorTarget = this,
+                GlobalFunctionCollectionTarget = owner == null ? null : owner.DialogContent.DataContext as IAssistantGlobalFunctionCollectionTarget
+            };
+        }
+
+        public bool IsAvailable { get { return IsVisible; } }
+
+        public bool IsNewFunction { get { return _globalFunction == null; } }
+
+        public string CurrentFunctionId { get { return _globalFunction == null ? null : _globalFunction.Id; } }
+
+        public string CurrentName { get { return nameTxt.Text; } }
+
+        public string CurrentCode { get { return functionContentTxt.Text; } }
+
+        public string CurrentFingerprint { get { return GlobalFunctionApplyCoordinator.EditorFingerprint(CurrentFunctionId, CurrentName, CurrentCode); } }
+
+        /// <summary>
+        /// Shows the name and code as if typed in; Save keeps them.
+        /// </summary>
+        public void ApplyFunction(string name, string code)
+        {
+            nameTxt.Text = name;
+            functionContentTxt.Text = code;
         }
     }
 }

@@ -1,3 +1,4 @@
+using ObdeNix.CrossSync.AI.Context;
 using ObdeNix.CrossSync.Models;
 using SQLServer2MongoDb.Base;
 using SQLServer2MongoDb.Models;
@@ -15,7 +16,7 @@ namespace SQLServer2MongoDb.Views.Setting
     /// <summary>
     /// Interaction logic for SettingUserControl.xaml
     /// </summary>
-    public partial class SettingUserControl : UserControl
+    public partial class SettingUserControl : UserControl, IAssistantContextProvider
     {
 
         /// <summary>
@@ -55,6 +56,15 @@ namespace SQLServer2MongoDb.Views.Setting
                 this.databaseSettingTab.IsSelected = true;
                 this.mongoDbTab.IsSelected = true;
             }
+            AssistantContextRegistry.RegisterWhileOpen(Window.GetWindow(this), this);
+        }
+
+        /// <summary>
+        /// The global function list is the assistant's collection while the settings are open.
+        /// </summary>
+        public AssistantContextInfo GetAssistantContext()
+        {
+            return new AssistantContextInfo { Module = "Global functions", GlobalFunctionCollectionTarget = this.DataContext as SettingViewModel };
         }
 
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
