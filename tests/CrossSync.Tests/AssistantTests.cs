@@ -74,6 +74,12 @@ namespace CrossSync.Tests
             found = await service.SearchAsync("mail trigger", null, null, 1, CancellationToken.None);
             Assert.Equal("Keyword-only", service.Status);
             Assert.Equal("trigger.md", found.Single().Source);
+            // The chat builds the index for its embedding profile when a search with it comes back
+            // plain "Keyword-only" (none built with that model), not when the question can't be embedded.
+            await service.SearchAsync("mail trigger", _host.Profile("Embedding", "chat-model"), ModelHost.Key, 1, CancellationToken.None);
+            Assert.Equal("Keyword-only", service.Status);
+            await service.SearchAsync("mail trigger", embedding, "wrong", 1, CancellationToken.None);
+            Assert.Equal("Keyword-only (semantic index unavailable)", service.Status);
         }
 
         [Fact]

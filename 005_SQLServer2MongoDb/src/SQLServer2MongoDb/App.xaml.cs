@@ -21,6 +21,8 @@ namespace SQLServer2MongoDb
                 var mainWindow = new MainWindow();
                 mainWindow.Show();
                 Global.StartAutoUpdate(mainWindow);
+                // The assistant's documentation corpus, fetched in the background; it never throws.
+                System.Threading.Tasks.Task.Run(new Action(ObdeNix.CrossSync.AI.Rag.KnowledgeAutoUpdater.Run));
             }));
         }
 

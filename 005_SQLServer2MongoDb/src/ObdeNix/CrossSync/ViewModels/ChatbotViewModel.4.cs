@@ -593,6 +593,21 @@ namespace ObdeNix.CrossSync.ViewModels
                     var apiKey = AiSecretStore.Instance.GetSecret(profile.CredentialId);
                     result = await AiKnowledgeService.Instance.SearchAsync(
                         retrievalQuestion, profile, apiKey, topK, cancellationToken);
+                    // A plain "Keyword-only" means no semantic index was built with this profile
+                    // (unlike "Keyword-only (semantic index unavailable)", a failed embedding of
+                    // the question): it is built now and searched again. A failed build leaves the
+                    // keyword result.
+                    if (AiKnowledgeService.Instance.Status == "Keyword-only")
+                    {
+                        try
+                        {
+                            await AiKnowledgeService.Instance.BuildSemanticIndexAsync(profile, apiKey, cancellationToken);
+                            result = await AiKnowledgeService.Instance.SearchAsync(
+                                retrievalQuestion, profile, apiKey, topK, cancellationToken);
+                        }
+                        catch (OperationCanceledException) { throw; }
+                        catch (Exception ex) { ChatbotLogWriter.Write("SemanticIndex", ex.ToString()); }
+                    }
                     // Stop at the first profile that yields a semantic search.
                     if (AiKnowledgeService.Instance.Status.StartsWith(
                         "Semantic"))
