@@ -313,15 +313,19 @@ namespace SQLServer2MongoDb.Models
         }
 
         /// <summary>
-        /// The output folder (ConnectionString), made when it is missing.
+        /// The output folder (ConnectionString), made when it is missing. A file sent on to FTP or
+        /// another program's API (SendFileToNet, into ConnectionString there) is written to a
+        /// local temp folder first.
         /// </summary>
         public string CreateExportPath()
         {
-            if (!string.IsNullOrWhiteSpace(ConnectionString) && !Directory.Exists(ConnectionString))
+            string folder = ExportLocation == (int)ExportLocationTypeEnum.LocalComputer ? ConnectionString
+                : Path.Combine(Path.GetTempPath(), "ObdeNix.CrossSync", "Export");
+            if (!string.IsNullOrWhiteSpace(folder) && !Directory.Exists(folder))
             {
-                Directory.CreateDirectory(ConnectionString);
+                Directory.CreateDirectory(folder);
             }
-            return ConnectionString;
+            return folder;
         }
 
         /// <summary>
