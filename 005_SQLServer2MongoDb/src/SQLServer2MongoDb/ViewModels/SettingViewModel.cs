@@ -161,7 +161,7 @@ namespace SQLServer2MongoDb.ViewModels
                 SaveGlobalFunctions();
                 close();
             };
-            window.ShowDialog();
+            window.Show();
         }
 
         public void HandleEditGlobalFunction(GlobalFunctionModel model)
@@ -175,7 +175,7 @@ namespace SQLServer2MongoDb.ViewModels
                 SaveGlobalFunctions();
                 close();
             };
-            window.ShowDialog();
+            window.Show();
         }
 
         public void HandleDeleteGlobalFunction(GlobalFunctionModel model)

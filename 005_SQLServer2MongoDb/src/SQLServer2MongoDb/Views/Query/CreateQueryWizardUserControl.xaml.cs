@@ -8,13 +8,14 @@ using SQLServer2MongoDb.Database;
 using MessageBox = System.Windows.MessageBox;
 using UserControl = System.Windows.Controls.UserControl;
 using SQLServer2MongoDb.Windows;
+using ObdeNix.CrossSync.AI.Context;
 
 namespace SQLServer2MongoDb.Views.Query
 {
     /// <summary>
     /// Interaction logic for CreateQueryWizardUserControl.xaml
     /// </summary>
-    public partial class CreateQueryWizardUserControl : UserControl
+    public partial class CreateQueryWizardUserControl : UserControl, IAssistantContextProvider
     {
         /// <summary>
         /// Registry of open wizard dialogs keyed by query Id; entries are added or replaced when
@@ -120,9 +121,20 @@ namespace SQLServer2MongoDb.Views.Query
                     {
                         OpenedQueryDialog[_query.Query.Id] = grid.Parent as DialogWindow;
                     }
+                    // While an existing query is edited, the assistant's changes go to this copy.
+                    if (_query.IsUpdateMode)
+                    {
+                        AssistantContextRegistry.RegisterWhileOpen(grid.Parent as DialogWindow, this);
+                    }
                 }
             }
         }
+
+        public AssistantContextInfo GetAssistantContext()
+        {
+            return new AssistantContextInfo { Query = _query, Module = "Query setting" };
+        }
+
         private void SQLServer_Enter(object sender, RoutedEventArgs e)
         {
             var wizardViewModel = DataContext as ViewModels.QueryViewModel;
