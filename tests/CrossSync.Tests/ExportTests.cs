@@ -12,8 +12,9 @@ namespace CrossSync.Tests
     /// <summary>
     /// The Excel export of groups a "before export" trigger asked for BySheet, as
     /// QueryServiceInfomation.ExportDestinationFile writes them: each group after the first takes
-    /// the file written as its template. Not here, as Mono can't load them: ExportDestinationFile
-    /// itself and DestDataServer.SendFileToNet (both work on QueryViewModel, whose fields are WPF types).
+    /// the file written as its template, and one whose key is empty gets a sheet of its own. Not
+    /// here, as Mono can't load them: ExportDestinationFile itself and DestDataServer.SendFileToNet
+    /// (both work on QueryViewModel, whose fields are WPF types).
     /// </summary>
     public class ExportTests
     {
@@ -29,12 +30,14 @@ namespace CrossSync.Tests
             Action<SQLServer2MongoDb.Base.Enum.LogTypeEnum, string> log = (type, msg) => { };
             string path = ExcelHelper.ExportFile(dir, "staff", "*.xlsx", null, "Sales", 1, true, Rows("Ann"), log);
             Assert.Equal(path, ExcelHelper.ExportFile(null, path, "*.xlsx", path, "Support", 1, true, Rows("Bob"), log));
+            ExcelHelper.ExportFile(null, path, "*.xlsx", path, "", 1, true, Rows("Cid"), log);
             using (var package = new ExcelPackage(new FileInfo(path)))
             {
                 var sheets = package.Workbook.Worksheets;
-                Assert.Equal(new[] { "Sales", "Support" }, sheets.Select(x => x.Name).ToArray());
+                Assert.Equal(new[] { "Sales", "Support", "Sheet3" }, sheets.Select(x => x.Name).ToArray());
                 Assert.Equal("Name|Ann", sheets["Sales"].Cells[1, 1].Text + "|" + sheets["Sales"].Cells[2, 1].Text);
                 Assert.Equal("Name|Bob", sheets["Support"].Cells[1, 1].Text + "|" + sheets["Support"].Cells[2, 1].Text);
+                Assert.Equal("Name|Cid", sheets["Sheet3"].Cells[1, 1].Text + "|" + sheets["Sheet3"].Cells[2, 1].Text);
             }
             Directory.Delete(dir, true);
         }

@@ -243,7 +243,8 @@ namespace SQLServer2MongoDb.Database
         /// them) to an .xlsx file. With a template the template is copied and its header row
         /// (startRowIndex) places each field under the cell of the same name; without one the
         /// fields follow the first row's order, under a header when exportHeader is set. The sheet
-        /// is sheetName, else the first. Returns the saved path, or "" when nothing was written.
+        /// is sheetName, else the first, or a new one when the template is the export file itself
+        /// (a group without a name). Returns the saved path, or "" when nothing was written.
         /// </summary>
         public static string ExportFile(string root, string fileName, string extFile, string templatePath, string sheetName, int startRowIndex, bool exportHeader, List<Dictionary<string, object>> data, Action<LogTypeEnum, string> log)
         {
@@ -263,8 +264,8 @@ namespace SQLServer2MongoDb.Database
             using (var package = new ExcelPackage(new FileInfo(exportFilePath)))
             {
                 var sheets = package.Workbook.Worksheets;
-                var sheet = (!string.IsNullOrEmpty(sheetName) ? sheets.FirstOrDefault(x => x.Name == sheetName) : sheets.FirstOrDefault())
-                    ?? sheets.Add(string.IsNullOrEmpty(sheetName) ? "Sheet1" : sheetName);
+                var sheet = (!string.IsNullOrEmpty(sheetName) ? sheets.FirstOrDefault(x => x.Name == sheetName) : templatePath == exportFilePath ? null : sheets.FirstOrDefault())
+                    ?? sheets.Add(string.IsNullOrEmpty(sheetName) ? "Sheet" + (sheets.Count + 1) : sheetName);
                 int row = startRowIndex > 0 ? startRowIndex : 1;
                 var columns = new Dictionary<string, int>();
                 if (hasTemplate && sheet.Dimension != null)

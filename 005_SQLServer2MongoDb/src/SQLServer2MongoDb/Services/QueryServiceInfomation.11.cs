@@ -141,7 +141,7 @@ namespace SQLServer2MongoDb.Services
                         syncFolderInfo = new CustomQueryFilter();                        
                         syncFolderInfo.Files = customFilter.Files;
                         syncFolderInfo.AddFileNameField = customFilter.AddFileNameField;
-                        syncFolderInfo.LimitFile = customFilter.LimitFile;
+                        syncFolderInfo.LimitFile = customFilter.LimitFile > 0 ? customFilter.LimitFile : customFilter.Files.Count;
                         _query.AddLog(LogItem.Info("Group {0} json files", syncFolderInfo.LimitFile));
                     }
 
@@ -237,19 +237,19 @@ namespace SQLServer2MongoDb.Services
                     {
                         // isNeedGetAll ignores the persisted synced list. The in-memory
                         // _syncedFiles set then makes sure each file is returned only once per
-                        // run.
+                        // run; it also holds the files that failed, not read again in this run.
                         if (!isNeedGetAll && _query.SQLConnectionInfo.ContainsFileSynced(file, _query.Query.Id))
                         {
                             continue;
                         }
 
                         //Record isNeedGetAll file synced
-                        if (isNeedGetAll && _syncedFiles == null)
+                        if (_syncedFiles == null)
                         {
                             _syncedFiles = new HashSet<string>();
                         }
 
-                        if (isNeedGetAll && _syncedFiles.Contains(file))
+                        if (_syncedFiles.Contains(file))
                         {
                             continue;
                         }
@@ -318,6 +318,7 @@ namespace SQLServer2MongoDb.Services
                         {
                             this.HandleTriggerCatchDataErr(ex, "GET_SYNC_DATA");
                         }
+                        _syncedFiles.Add(file);
                         continue;
                     }
                     finally
@@ -662,7 +663,7 @@ namespace SQLServer2MongoDb.Services
                         syncFolderInfo = new CustomQueryFilter();
                         syncFolderInfo.Files = customFilter.Files;
                         syncFolderInfo.AddFileNameField = customFilter.AddFileNameField;
-                        syncFolderInfo.LimitFile = customFilter.LimitFile;
+                        syncFolderInfo.LimitFile = customFilter.LimitFile > 0 ? customFilter.LimitFile : customFilter.Files.Count;
                         _query.AddLog(LogItem.Info("Group {0} csv files", syncFolderInfo.LimitFile));
                     }
 
@@ -752,12 +753,12 @@ namespace SQLServer2MongoDb.Services
                         }
 
                         //Record isNeedGetAll file synced
-                        if (isNeedGetAll && _syncedFiles == null)
+                        if (_syncedFiles == null)
                         {
                             _syncedFiles = new HashSet<string>();
                         }
 
-                        if (isNeedGetAll && _syncedFiles.Contains(file))
+                        if (_syncedFiles.Contains(file))
                         {
                             continue;
                         }
@@ -821,6 +822,7 @@ namespace SQLServer2MongoDb.Services
                         {
                             this.HandleTriggerCatchDataErr(ex, "GET_SYNC_DATA");
                         }
+                        _syncedFiles.Add(file);
                         continue;
                     }
                     finally

@@ -20,6 +20,7 @@ namespace SQLServer2MongoDb.Services
 		{
 						public void RunSubQuery(QueryServiceInfomation parentQuery, SQLServer2MongoDb.Models.MappingColumnInfo columnInfo, System.Guid sessionId, System.Collections.Generic.SortedSet<string> _selectColumnNames)
 						{
+								DestDataServer destDataServer = null;
 								try
 								{
 										this._query.AddLog(SQLServer2MongoDb.Util.LogItem.Info("Start run sub query..."));
@@ -80,7 +81,7 @@ namespace SQLServer2MongoDb.Services
 										{
 												if (this._query.Query.QueryType != SQLServer2MongoDb.Base.Enum.QueryTypeEnum.Data)
 												{
-														DestDataServer destDataServer = new DestDataServer(this._query);
+														destDataServer = new DestDataServer(this._query);
 														// Saves go through the sub query's own destination,
 														// which replaces the parent's collection set above.
 														this._mongoDbCollection = destDataServer._mongoDbCollection;
@@ -144,6 +145,8 @@ namespace SQLServer2MongoDb.Services
 												this._isRunning = false;
 										}
 										this._mongoDbCollection = null;
+										// The row's own destination connections are closed when it is done.
+										if (destDataServer != null) destDataServer.Close();
 										this._query.AddLog(SQLServer2MongoDb.Util.LogItem.Info("End run sub query..."));
 								}
 						}

@@ -462,8 +462,8 @@ namespace SQLServer2MongoDb.Services
 
                 // Each call reads at most one file and returns its rows. A file without rows is
                 // marked as synced in the finally block, one with rows by Run once they are saved,
-                // and one that fails to read is read again. Once every file is skipped, the method
-                // returns null and clears hasDataSync.
+                // and one that fails to read is read again by a later run. Once every file is
+                // skipped, the method returns null and clears hasDataSync.
                 foreach (var syncingFile in _syncingFiles)
                 {
                     var isSuccessed = false;
@@ -475,10 +475,10 @@ namespace SQLServer2MongoDb.Services
 
                         // When everything is requested, the persisted synced list is ignored. The
                         // in-memory _syncedFiles set then stops a file from being returned on two
-                        // calls.
-                        if (isNeedGetAll && _syncedFiles == null) _syncedFiles = new HashSet<string>();
+                        // calls; it also holds the files that failed, not read again in this run.
+                        if (_syncedFiles == null) _syncedFiles = new HashSet<string>();
 
-                        if (isNeedGetAll && _syncedFiles.Contains(syncingFile)) continue;
+                        if (_syncedFiles.Contains(syncingFile)) continue;
 
                         if (isNeedGetAll)
                         {
@@ -540,6 +540,7 @@ namespace SQLServer2MongoDb.Services
 
                         // A failing file is logged and reported to the trigger handlers, and the
                         // loop goes on to the next file.
+                        _syncedFiles.Add(syncingFile);
                         continue;
                     }
                     finally

@@ -356,26 +356,6 @@ namespace SQLServer2MongoDb.Services
                     SyncRows(customFilter, hasTriggerBeforeSyncing);
                 }
 
-                // What a MongoDB destination still holds in its blocks.
-                if (_saveBatchs.Count > 0)
-                {
-                    SaveToMultiDataToMongoSync(_destDataServer);
-                }
-                if (_saveRows.Count > 0)
-                {
-                    if (_lastOrderMultipleValue != null)
-                    {
-                        var beforeOrderValue = _query.LastOrderValue;
-                        _query.LastOrderValue = _lastOrderMultipleValue;
-                        FixLastOrderDateValue(beforeOrderValue);
-                        _lastOrderMultipleValue = null;
-                    }
-                    _destDataServer._mongoDbCollection.SaveMultiple(_saveRows, _query);
-                    insertSuccessCount += _saveRows.Count;
-                    _query.AddLog(LogItem.Success("Save success " + _saveRows.Count + " items"));
-                    _saveRows.Clear();
-                }
-
                 if (hasTriggerAfterSyncing && _isRunning)
                 {
                     _query.Query.Trigger.ExecuteAfterSyncing(_query, this, _triggerData, storageTriggerAllData, customFilter);
@@ -559,8 +539,8 @@ namespace SQLServer2MongoDb.Services
                             else SyncRow(row, false);
                         });
                         // The saves on several threads leave the order value to this point: the
-                        // last row read.
-                        if (_isRunning && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
+                        // last row read (a page "before syncing" emptied moves nothing).
+                        if (_isRunning && rows.Count > 0 && _query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn)
                         {
                             var beforeOrderValue = _query.LastOrderValue;
                             _query.LastOrderValue = rows[rows.Count - 1].GetSQLColumnValue(_query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName);
@@ -580,8 +560,28 @@ namespace SQLServer2MongoDb.Services
                         if (row.ColumnDatas != null) ReleaseRowInfo(row);
                     }
                 }
+                // What a MongoDB destination still holds in its blocks is saved before the next
+                // page is read from the order value that this moves.
+                if (_saveBatchs.Count > 0)
+                {
+                    SaveToMultiDataToMongoSync(_destDataServer);
+                }
+                if (_saveRows.Count > 0)
+                {
+                    if (_lastOrderMultipleValue != null)
+                    {
+                        var beforeOrderValue = _query.LastOrderValue;
+                        _query.LastOrderValue = _lastOrderMultipleValue;
+                        FixLastOrderDateValue(beforeOrderValue);
+                        _lastOrderMultipleValue = null;
+                    }
+                    _destDataServer._mongoDbCollection.SaveMultiple(_saveRows, _query);
+                    insertSuccessCount += _saveRows.Count;
+                    _query.AddLog(LogItem.Success("Save success " + _saveRows.Count + " items"));
+                    _saveRows.Clear();
+                }
                 // Without rows the file named here failed to read (the readers record the empty
-                // ones): it is left to be read again.
+                // ones): it is left to a later run.
                 if (_isRunning && rows != null && _syncingFilePath != null && source.IsFolderSync)
                 {
                     source.AddFileSynced(_syncingFilePath, _query.Query.Id);
@@ -700,6 +700,8 @@ namespace SQLServer2MongoDb.Services
             foreach (var path in paths.Where(x => !string.IsNullOrEmpty(x)))
             {
                 _triggerData.ExportFilePath = DestDataServer.SendFileToNet(_query, path) ?? path;
+                // The synchronous /api/query/run answers the last of these lines: where the file went.
+                if (_triggerData.ExportFilePath != path) _query.AddLog(LogItem.Success("Export successful file: {0}", _triggerData.ExportFilePath));
             }
         }
 
