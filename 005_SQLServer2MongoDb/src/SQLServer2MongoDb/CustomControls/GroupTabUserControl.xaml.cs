@@ -92,7 +92,6 @@ namespace SQLServer2MongoDb.CustomControls
                 var item = group.Children.FirstOrDefault(x => x.Query == query);
                 if (item != null)
                 {
-                    group.IsExpanded = true;
                     item.IsSelected = true;
                     return;
                 }

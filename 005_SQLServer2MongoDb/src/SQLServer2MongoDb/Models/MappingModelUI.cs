@@ -641,13 +641,16 @@ namespace SQLServer2MongoDb.Models
         }
 
         /// <summary>
-        /// Fire-and-forget load. StartNew wraps an async lambda, so the returned task finishes as
-        /// soon as the inner task starts and does not wait for the assignment.
+        /// The load of a job with no mapping page (a Data job's Finish): the snapshot is the source
+        /// as saved (as it is now for a new job), and there are no target fields. The task ends
+        /// when the columns are set.
         /// </summary>
-        public Task LoadSQLTableColumnInfos()
+        public Task LoadSQLTableColumnInfos(SQLConnectionModelUI lastSqlConnectionInfo)
         {
-            return Task.Factory.StartNew(async () =>
+            return Task.Factory.StartNew(() =>
             {
+                _lastSqlConnectionInfo = lastSqlConnectionInfo;
+                MongoDbCollectionFields = new List<MongoDBFieldInfo>();
                 MappingColumnInfos = LoadSQLTableColumnInfosProc();
             });
         }

@@ -86,7 +86,7 @@ namespace SQLServer2MongoDb.Models
         private string _tableName;
         public string TableName
         {
-            get { return _tableName; }
+            get { return _tableName ?? ""; }
             set { SetProperty(ref _tableName, value); ValidateChanged(); }
         }
 

@@ -539,10 +539,16 @@ namespace SQLServer2MongoDb.ViewModels
             }
 
             // Column information is loaded before SetDefault, which reads the mapping and the
-            // order column.
+            // order column. The saved job's source (none for a new job) tells whether it changed.
             if (Query.QueryType == QueryTypeEnum.Data)
             {
-                await MappingInfo.LoadSQLTableColumnInfos();
+                await MappingInfo.LoadSQLTableColumnInfos((Global.LayoutViewModel.FindQueryById(Query.Id)?.SQLConnectionInfo ?? SQLConnectionInfo).Clone());
+            }
+
+            // A job run after another job or a group has no schedule of its own.
+            if (Query.RunAfterQueryId != Guid.Empty)
+            {
+                Query.Schedule.Enable = false;
             }
 
             //reset integrity query
