@@ -64,6 +64,12 @@ namespace SQLServer2MongoDb.Models
             {
                 node.IsChecked = true;
             }
+            if (ServerType == (int)ServerTypeEnum.MongoDB)
+            {
+                // A new collection: the name typed in the first node is the CollectionName while it is ticked.
+                var newNode = new CustomTreeViewNode(OnCollectionChecked, x => { if (x.IsChecked) CollectionName = x.Name; }) { VisibleTextBox = true, VisibleTextBlock = false };
+                CollectionList = new[] { newNode }.Concat(CollectionList).ToList();
+            }
             return null;
         }
 

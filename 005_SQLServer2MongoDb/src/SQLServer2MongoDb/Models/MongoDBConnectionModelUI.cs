@@ -102,6 +102,7 @@ namespace SQLServer2MongoDb.Models
         /// The collection or table to keep selected when the connection is replaced and the list is
         /// read again.
         /// </summary>
+        [JsonIgnore]
         public string ForceCollectionName { get; set; }
 
         private string _userName;
@@ -521,15 +522,26 @@ namespace SQLServer2MongoDb.Models
 
         /// <summary>
         /// Changing a connection shared by several queries: only the server, database and account
-        /// change, each query keeps its own collection or table and export settings.
+        /// change (an export's output folder and where it goes; the API's token login), each query
+        /// keeps its own collection or table, file name and export settings.
         /// </summary>
         public void CopyFromForChangeMultiConnection(MongoDBConnectionModelUI src)
         {
             ConnectionString = src.ConnectionString;
             DatabaseName = src.DatabaseName;
-            UserName = src.UserName;
-            PassWord = src.PassWord;
+            if (ServerType != (int)ServerTypeEnum.CSV && ServerType != (int)ServerTypeEnum.Excel && ServerType != (int)ServerTypeEnum.JSON)
+            {
+                UserName = src.UserName;
+                PassWord = src.PassWord;
+            }
             Authentication = src.Authentication;
+            ExportLocation = src.ExportLocation;
+            APIAddress = src.APIAddress;
+            FTPUserName = src.FTPUserName;
+            FTPPassWord = src.FTPPassWord;
+            TokenAddress = src.TokenAddress;
+            ApiUserNameField = src.ApiUserNameField;
+            ApiPasswordField = src.ApiPasswordField;
         }
 
         /// <summary>

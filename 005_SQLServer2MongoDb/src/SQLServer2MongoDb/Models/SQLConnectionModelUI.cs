@@ -101,6 +101,7 @@ namespace SQLServer2MongoDb.Models
         /// The table to keep selected when the server details are replaced and the tables are
         /// listed again.
         /// </summary>
+        [JsonIgnore]
         public string ForceTableName { get; set; }
 
         private bool _isTable;
@@ -577,7 +578,7 @@ namespace SQLServer2MongoDb.Models
 
         /// <summary>
         /// Changing a connection shared by several queries: only where the data is read from
-        /// changes, each query keeps its own table and read settings.
+        /// changes, each query keeps its own table, request body and read settings.
         /// </summary>
         public void CopyFromForChangeMultiConnection(SQLConnectionModelUI src)
         {
@@ -588,10 +589,17 @@ namespace SQLServer2MongoDb.Models
         {
             ServerName = src.ServerName;
             DatabaseName = src.DatabaseName;
-            ServiceName = src.ServiceName;
+            if (ServerType != (int)ServerTypeEnum.API) ServiceName = src.ServiceName;
             EnableAccount = src.EnableAccount;
             UserName = src.UserName;
             PassWord = src.PassWord;
+            IsFTPSource = src.IsFTPSource;
+            FTPAddress = src.FTPAddress;
+            FTPUserName = src.FTPUserName;
+            FTPPassWord = src.FTPPassWord;
+            ApiGetTokenAddress = src.ApiGetTokenAddress;
+            ApiUserNameField = src.ApiUserNameField;
+            ApiPasswordField = src.ApiPasswordField;
             SQLServerTimeZone = src.SQLServerTimeZone ?? SQLServerTimeZone;
         }
 

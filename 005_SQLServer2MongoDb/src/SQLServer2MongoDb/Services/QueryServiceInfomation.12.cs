@@ -957,7 +957,7 @@ namespace SQLServer2MongoDb.Services
                    _query.SQLConnectionInfo.FileEncoding,
                    _query.SQLConnectionInfo.Delimiter,
                    _query.SQLConnectionInfo.DatabaseName,
-                   _query.SQLConnectionInfo.FormatApiResponseDataFunction,
+                   _query.SQLConnectionInfo.HasFormatAPIResponseConverter ? _query.SQLConnectionInfo.FormatApiResponseDataFunction : null,
                    ParseAPIData, (msg, logType) => { _query.AddLog(LogItem.Log(msg, logType)); },
                    false,
                    _isNeedGetTriggerData ? _triggerData : null);

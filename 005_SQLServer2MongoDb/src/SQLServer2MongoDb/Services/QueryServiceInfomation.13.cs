@@ -742,7 +742,7 @@ namespace SQLServer2MongoDb.Services
                                                     , customColummList, apiUserName, apiPassword
                                                     , _query.SQLConnectionInfo.ApiUserNameField, _query.SQLConnectionInfo.ApiPasswordField
                                                     , _query.SQLConnectionInfo.SortFileBy, _query.SQLConnectionInfo.FileEncoding, _query.SQLConnectionInfo.Delimiter, _query.SQLConnectionInfo.DatabaseName
-                                                    , _query.SQLConnectionInfo.FormatApiResponseDataFunction
+                                                    , _query.SQLConnectionInfo.HasFormatAPIResponseConverter ? _query.SQLConnectionInfo.FormatApiResponseDataFunction : null
                                                     , ParseAPIData
                                                     , (msg, logType) =>
                                                     {
