@@ -1057,7 +1057,7 @@ namespace SQLServer2MongoDb.Models
                         return ApiHelper.ReadFields(null, _sqlConnectionInfo.ServerName, _sqlConnectionInfo.ApiGetTokenAddress, _sqlConnectionInfo.CustomApiHeaderList,
                                     _sqlConnectionInfo.ServiceName, _sqlConnectionInfo.UserName, _sqlConnectionInfo.PassWord, _sqlConnectionInfo.ApiUserNameField, _sqlConnectionInfo.ApiPasswordField,
                                     _sqlConnectionInfo.SortFileBy, _sqlConnectionInfo.FileEncoding, _sqlConnectionInfo.Delimiter,
-                                    _sqlConnectionInfo.DatabaseName, _sqlConnectionInfo.FormatApiResponseDataFunction,
+                                    _sqlConnectionInfo.DatabaseName, _sqlConnectionInfo.HasFormatAPIResponseConverter ? _sqlConnectionInfo.FormatApiResponseDataFunction : null,
                                     true);
                     case (int)ServerTypeEnum.MongoDB:
                         if (_query.IsUpdateMode)
