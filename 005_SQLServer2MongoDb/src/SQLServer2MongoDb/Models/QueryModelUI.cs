@@ -6,6 +6,7 @@ using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Util;
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 
@@ -27,7 +28,7 @@ namespace SQLServer2MongoDb.Models
             _onErrorValueChanged = onErrorValueChanged;
             Id = Guid.NewGuid();
             Schedule = new QueryScheduleModelUI(onErrorValueChanged);
-            Trigger = new TriggerModel();
+            Trigger = new TriggerModel { Triggers = new ObservableCollection<TriggerModel.TriggerInfoModel>() };
             DataIntegrity = new DataIntegrityModel();
             ExecuteScript = new ExecuteScriptModel();
         }

@@ -968,15 +968,17 @@ namespace SQLServer2MongoDb.ViewModels
                 }
             }
            
-            // The result is the last "Export successful file" line in the editor, or else the last
-            // line. If no editor is attached, the result is an empty string.
+            // The result is the last "Export successful file" line of this job's log, or else the
+            // last line; the editor may show another job's. If no editor is attached, the result is
+            // an empty string.
             string lastLog = string.Empty;
 
             Util.Util.DispatcherInvoke(() =>
             {
                 if (LogEditor != null)
                 {
-                    var doc = LogEditor.Document;
+                    TextDocument doc;
+                    lock (_lockThread) doc = new TextDocument(_backupLogText.ToString() + _logText);
                     if (doc != null)
                     {
                         if (doc.LineCount > 0)
@@ -1570,10 +1572,14 @@ namespace SQLServer2MongoDb.ViewModels
                                             TrimLogIfNeeded();
                                         }
 
-                                        LogEditor.AppendText(logTxt);
-                                        if (AutoScrollLog)
+                                        // The editor is shared by the tabs: only the job it shows writes into it.
+                                        if (LogEditor.DataContext == this)
                                         {
-                                            LogEditor.ScrollToEnd();
+                                            LogEditor.AppendText(logTxt);
+                                            if (AutoScrollLog)
+                                            {
+                                                LogEditor.ScrollToEnd();
+                                            }
                                         }
                                         ErrorLogText = string.Format("Error ({0})", _numErrorLog);
                                     }));

@@ -226,6 +226,9 @@ namespace ObdeNix.CrossSync.Models
             bool isForceStopQuery = false;
             try
             {
+                // The filter is created before the Completed handler runs, because the handler
+                // writes into it without a null check.
+                if (customQueryFilter == null) customQueryFilter = new CustomQueryFilter();
 
                 if (zipUnzip.Unzip)
                 {
@@ -246,9 +249,6 @@ namespace ObdeNix.CrossSync.Models
                         var exs = CSharpScriptEngine.ExecuteTrigger(Guid.NewGuid(), trigger, queryService, zipUnzip.OutputFolder, par, "UnZip Output Folder");
                         if (exs != null) outputFolder = exs.ToString();
                     }
-                    // The filter is created before the Completed handler runs, because the handler
-                    // writes into it without a null check.
-                    if (customQueryFilter == null) customQueryFilter = new CustomQueryFilter();
 
                     Directory.CreateDirectory(outputFolder);
                     var unzipFiles = ObdeNix.CrossSync.Helpers.ZipFileHelper.Instance.UnzipFile(filePath, outputFolder);

@@ -36,6 +36,7 @@ namespace ObdeNix.CrossSync.Models
 
                 triggerSendMail.Prepoprocess(data as ExecTriggerData, query.LastOrderValue, rowInfo,
                     out title, out body, out toMail, out outputFilePath, out ccMail);
+                if (body == null) body = string.Empty;
 
                 // prepoDatas is built once and shared by every script in this method. It stays
                 // null when there is no data and no attachment script.

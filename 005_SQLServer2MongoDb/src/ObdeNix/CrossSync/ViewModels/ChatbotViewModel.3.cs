@@ -481,7 +481,7 @@ namespace ObdeNix.CrossSync.ViewModels
                             _pendingCreateTriggerChangeSet,
                             CreateQueryApplyDecision.Confirm);
                         AddAssistant(UiText(
-                            _pendingCreateTriggerDraft.IsUpdate ? "TriggerUpdated" : "TriggerCreated",
+                            _pendingCreateTriggerTarget.IsUpdateMode ? "QuerySettingDraftUpdated" : _pendingCreateTriggerDraft.IsUpdate ? "TriggerUpdated" : "TriggerCreated",
                             _pendingCreateTriggerTarget.Query.Name));
                     }
                     else

@@ -54,6 +54,8 @@ namespace SQLServer2MongoDb.Views.Query
 				// The view model writes to this editor directly, so it has to be handed over again
 				// whenever the DataContext changes.
 				queryVm.LogEditor = LogEditor;
+				// The tabs share this control: the editor is refilled with this job's log.
+				queryVm.AddLog(Util.LogItem.TriggerLoadLog());
 			}
 		}
 

@@ -40,6 +40,12 @@ namespace ObdeNix.CrossSync.AI.Apply
         {
             if (decision != CreateQueryApplyDecision.Confirm) return new CreateQueryApplyResult { Mutated = false, Message = "No changes were applied." };
             ValidateConfirmedPreview(target, draft, changeSet, null);
+            // An open edit wizard's copy is changed in memory only; its Finish saves it.
+            if (target.IsUpdateMode)
+            {
+                ApplyToQuery(target, draft, BuildTrigger(draft, false));
+                return Success(draft, "The open Query Setting was updated in memory and was not saved.");
+            }
             // Work on a deep clone so the live target is untouched if building or persisting
             // throws; the trigger list is copied back only after Persist returns.
             var draftQuery = Util.DeepClone(target);
