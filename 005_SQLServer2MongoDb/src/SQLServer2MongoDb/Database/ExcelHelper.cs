@@ -26,7 +26,7 @@ namespace SQLServer2MongoDb.Database
         /// Reads one sheet (sheetName, or the first) into rows. fileEncoding is not used by Excel
         /// files; it is taken for the same call shape as the CSV reader. With a header (totalColumn
         /// -1) the header is the first row from startRowIndex, or with autoFindColumn the first row
-        /// from there that names every source column, whose positions are then taken from it;
+        /// from there that names every required source column, where each mapped column is then found;
         /// otherwise a column is read at its DataIndex. Blank rows are skipped. As with
         /// CSVHelper.ReadData, a callback gets beforeSync once before the first row ((false, false)
         /// when there is none), syncItem/releaseItem per row and afterSync with the count, and the
@@ -41,7 +41,8 @@ namespace SQLServer2MongoDb.Database
             queryService.QueryV.UpdateQueryStatusText("Read excel data...");
             var rows = ReadSheet(filePath, sheetName, useOleDB, out string sheet);
             int first = startRowIndex > 0 ? startRowIndex - 1 : 0;
-            var positions = sourceIndexColumns.ToDictionary(x => x.Key, x => x.Key - 1);
+            // Every mapped column is read; the required ones find the header row.
+            var positions = destinationIndexColumns.ToDictionary(x => x.Key, x => x.Key - 1);
             if (totalColumn == -1)
             {
                 int header = first;
@@ -50,8 +51,8 @@ namespace SQLServer2MongoDb.Database
                     header = first >= rows.Count ? -1 : rows.FindIndex(first, row => sourceIndexColumns.Values.All(c => FindHeaderCell(row, c.Key) >= 0));
                     if (header < 0)
                         throw new Exception("Not found the header row of the columns " + string.Join(", ", sourceIndexColumns.Values.Select(c => c.Name)));
-                    foreach (var c in sourceIndexColumns)
-                        positions[c.Key] = FindHeaderCell(rows[header], c.Value.Key);
+                    foreach (var c in destinationIndexColumns)
+                        positions[c.Key] = FindHeaderCell(rows[header], c.Value.EqualsColumnNames[0]);
                 }
                 first = header + 1;
             }

@@ -284,7 +284,8 @@ namespace SQLServer2MongoDb.Models
         public string ExcelTemplate
         {
             get { return _excelTemplate; }
-            set { SetProperty(ref _excelTemplate, value); }
+            // Another template drops the copy of the one before, so the mapping page copies it again.
+            set { if (_excelTemplate != null && _excelTemplate != value) ExcelTemplatePath = null; SetProperty(ref _excelTemplate, value); }
         }
 
         /// <summary>

@@ -397,7 +397,10 @@ namespace SQLServer2MongoDb.Services
           {
             _saveRows = new List<UpdateOneModel<BsonDocument>>();
           }
-          _saveRows.Add(destDataServer._mongoDbCollection.CreateUpdateOnModel(row, keys, QueryV));
+          // A row the model can't be built for is an error of its own, not a null in the block.
+          var updateModel = destDataServer._mongoDbCollection.CreateUpdateOnModel(row, keys, QueryV);
+          if (updateModel == null) throw new Exception(row.ErrorMsg);
+          _saveRows.Add(updateModel);
           //Luu thong tin last order column:
           if (_query.Query.QueryType == QueryTypeEnum.Main && !_query.InsertAndUpdateInfo.IsNoneOrderColumn && !destDataServer.IsMultiThread)
           {

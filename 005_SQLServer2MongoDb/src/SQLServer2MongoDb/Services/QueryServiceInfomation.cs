@@ -585,6 +585,8 @@ namespace SQLServer2MongoDb.Services
                 if (_isRunning && rows != null && _syncingFilePath != null && source.IsFolderSync)
                 {
                     source.AddFileSynced(_syncingFilePath, _query.Query.Id);
+                    // Not read again in this run, even when synced files are not saved.
+                    _syncedFiles?.Add(_syncingFilePath);
                     if (!_triggerData.ResponseDatas.ContainsKey("syncedFiles")) _triggerData.ResponseDatas.Add("syncedFiles", new List<string>());
                     ((List<string>)_triggerData.ResponseDatas["syncedFiles"]).Add(_syncingFilePath);
                     _syncingFilePath = null;
