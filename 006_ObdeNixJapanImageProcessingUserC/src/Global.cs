@@ -87,7 +87,7 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls
                 string tempPath = Path.Combine(tempDir, GetWebServerPort() + "_" + model.Name);
                 using (WebClient client = new WebClient())
                 {
-                    client.Proxy = ProxySetting.Instance.CreateProxy();
+                    client.Proxy = ProxySetting.Instance.CreateProxy() ?? WebRequest.DefaultWebProxy;
                     client.DownloadFile(model.DownloadUrl, tempPath);
                 }
                 File.Copy(tempPath, path, true);

@@ -87,7 +87,7 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
                                 var line2Values = results[j + 1].Split('|');
                                 if (line2Values.Length >= 3)
                                 {
-                                    line1 = results[j] + "\n";
+                                    line1 += results[j] + "\n";
                                     line1 = line1 + line2Values[0] + " => " + line2Values[2] + "\n";
                                     line2 = line2Values[1];
 
