@@ -1575,6 +1575,8 @@ namespace SQLServer2MongoDb.Models
                 }
             }
             this.NumOfItemChecked = string.Format("Select {0}/{1} column", checkedItemCount, this.MappingColumnInfos.Count);
+            // Rows added or removed decide too whether the page may go on (CanNextStep4).
+            ErrorValueChanged(true);
         }
 
         /// <summary>

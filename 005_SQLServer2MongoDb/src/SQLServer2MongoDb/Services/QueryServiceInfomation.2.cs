@@ -333,6 +333,8 @@ namespace SQLServer2MongoDb.Services
 												return;
 											}
 											sqlDataValues = new List<Dictionary<string, object>>();
+											// Every file is read again, those synced in this run too.
+											this._syncedFiles = null;
 											while (true)
 											{
 												List<Dictionary<string, object>> deleteSQLDataValue = this.GetDeleteSQLDataValue(list[0].MongoValues, customFilter);

@@ -520,6 +520,8 @@ namespace SQLServer2MongoDb.Services
                 if (callback != null) callback.hasDataSync = false;
                 _query.UpdateQueryStatusText("Check sync data...");
                 var rows = GetDataNotYetSync(customFilter, hasDataIntegrity, isNeedStorageAllData, callback);
+                // The file just read is not read again in this run, even when synced files are not saved.
+                if (source.IsFolderSync && _currentSyncingFilePath != null) _syncedFiles?.Add(_currentSyncingFilePath);
                 UpdateExtParam(customFilter);
                 if (rows != null && rows.Count > 0)
                 {
@@ -585,8 +587,6 @@ namespace SQLServer2MongoDb.Services
                 if (_isRunning && rows != null && _syncingFilePath != null && source.IsFolderSync)
                 {
                     source.AddFileSynced(_syncingFilePath, _query.Query.Id);
-                    // Not read again in this run, even when synced files are not saved.
-                    _syncedFiles?.Add(_syncingFilePath);
                     if (!_triggerData.ResponseDatas.ContainsKey("syncedFiles")) _triggerData.ResponseDatas.Add("syncedFiles", new List<string>());
                     ((List<string>)_triggerData.ResponseDatas["syncedFiles"]).Add(_syncingFilePath);
                     _syncingFilePath = null;
