@@ -642,8 +642,8 @@ namespace SQLServer2MongoDb.Models
 
         /// <summary>
         /// The load of a job with no mapping page (a Data job's Finish): the snapshot is the source
-        /// as saved (as it is now for a new job), and there are no target fields. The task ends
-        /// when the columns are set.
+        /// as saved (as it is now for a new job), and there are no target fields. With no page to
+        /// reload on, a changed source is read afresh. The task ends when the columns are set.
         /// </summary>
         public Task LoadSQLTableColumnInfos(SQLConnectionModelUI lastSqlConnectionInfo)
         {
@@ -651,7 +651,7 @@ namespace SQLServer2MongoDb.Models
             {
                 _lastSqlConnectionInfo = lastSqlConnectionInfo;
                 MongoDbCollectionFields = new List<MongoDBFieldInfo>();
-                MappingColumnInfos = LoadSQLTableColumnInfosProc();
+                MappingColumnInfos = _query.IsUpdateMode && lastSqlConnectionInfo.IsChange(_sqlConnectionInfo) ? LoadSQLServerColumn() : LoadSQLTableColumnInfosProc();
             });
         }
 
@@ -1049,8 +1049,8 @@ namespace SQLServer2MongoDb.Models
                             true);
                     case (int)ServerTypeEnum.API:
                         // In update mode API and MongoDB sources are never read again, so the
-                        // saved mapping stands.
-                        if (_query.IsUpdateMode)
+                        // saved mapping stands; a Data job, which has no mapping page, reads them.
+                        if (_query.IsUpdateMode && _query.Query.QueryType != QueryTypeEnum.Data)
                         {
                             return null;
                         }
@@ -1060,7 +1060,7 @@ namespace SQLServer2MongoDb.Models
                                     _sqlConnectionInfo.DatabaseName, _sqlConnectionInfo.HasFormatAPIResponseConverter ? _sqlConnectionInfo.FormatApiResponseDataFunction : null,
                                     true);
                     case (int)ServerTypeEnum.MongoDB:
-                        if (_query.IsUpdateMode)
+                        if (_query.IsUpdateMode && _query.Query.QueryType != QueryTypeEnum.Data)
                         {
                             return null;
                         }

@@ -968,37 +968,33 @@ namespace SQLServer2MongoDb.ViewModels
                 }
             }
            
-            // The result is the last "Export successful file" line of this job's log, or else the
-            // last line; the editor may show another job's. If no editor is attached, the result is
-            // an empty string.
+            // The result is the last "Export successful file" line of this job's own log, or else
+            // its last line; the editor may show another job's, or none.
             string lastLog = string.Empty;
 
             Util.Util.DispatcherInvoke(() =>
             {
-                if (LogEditor != null)
+                TextDocument doc;
+                lock (_lockThread) doc = new TextDocument(_backupLogText.ToString() + _logText);
+                if (doc != null)
                 {
-                    TextDocument doc;
-                    lock (_lockThread) doc = new TextDocument(_backupLogText.ToString() + _logText);
-                    if (doc != null)
+                    if (doc.LineCount > 0)
                     {
-                        if (doc.LineCount > 0)
+                        for (int i = doc.LineCount; i >= 1; i--)
                         {
-                            for (int i = doc.LineCount; i >= 1; i--)
+                            var line = doc.GetLineByNumber(i);
+                            var lineContent = doc.GetText(line);
+                            // Every line starts "[S] <time>", so the text is found within it.
+                            int exportIndex = lineContent.IndexOf("Export successful file");
+                            if(exportIndex >= 0)
                             {
-                                var line = doc.GetLineByNumber(i);
-                                var lineContent = doc.GetText(line);
-                                // Every line starts "[S] <time>", so the text is found within it.
-                                int exportIndex = lineContent.IndexOf("Export successful file");
-                                if(exportIndex >= 0)
-                                {
-                                    lastLog = lineContent.Substring(exportIndex);
-                                    break;
-                                }
+                                lastLog = lineContent.Substring(exportIndex);
+                                break;
                             }
-                            if(lastLog.Length == 0)
-                            {
-                                lastLog = doc.GetText(doc.GetLineByNumber(doc.LineCount - 1));
-                            }
+                        }
+                        if(lastLog.Length == 0)
+                        {
+                            lastLog = doc.GetText(doc.GetLineByNumber(doc.LineCount - 1));
                         }
                     }
                 }
