@@ -319,6 +319,8 @@ namespace SQLServer2MongoDb.Database
         private static List<object[]> ReadSheet(string filePath, string sheetName, bool useOleDB, out string sheet)
         {
             var rows = new List<object[]>();
+            // A sheet may be named as OLE DB lists it, with a trailing "$" (the assistant's jobs).
+            sheetName = sheetName?.TrimEnd('$');
             if (useOleDB)
             {
                 using (var conn = new OleDbConnection(GetOleDbConnectionString(filePath)))
