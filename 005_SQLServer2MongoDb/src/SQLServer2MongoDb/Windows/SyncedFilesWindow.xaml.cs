@@ -224,8 +224,8 @@ namespace SQLServer2MongoDb.Windows
         }
 
         /// <summary>
-        /// Clears the synced-file lists stored in the query settings and saves them, leaving the
-        /// lists in this window as they are.
+        /// Clears the synced-file lists stored in the query settings, those kept in memory and
+        /// this window's, and saves them, so closing the window doesn't write them back.
         /// </summary>
         private void Button_Click_2(object sender, RoutedEventArgs e)
         {
@@ -246,6 +246,9 @@ namespace SQLServer2MongoDb.Windows
 
                         if (hasFilesTimeSynced)
                             setting.FilesTimeSynced.Clear();
+                        setting.RuntimeSyncedFiles.Clear();
+                        _viewModel.SyncedFiles.Clear();
+                        _viewModel.DisplaySyncedFiles.Clear();
 
                         // Marks the setting changed before saving so SaveDetailQuery writes it.
                         setting.HasChanged = true;
