@@ -319,14 +319,13 @@ namespace SQLServer2MongoDb.Database
         private static List<object[]> ReadSheet(string filePath, string sheetName, bool useOleDB, out string sheet)
         {
             var rows = new List<object[]>();
-            // A sheet may be named as OLE DB lists it, with a trailing "$" (the assistant's jobs).
-            sheetName = sheetName?.TrimEnd('$');
             if (useOleDB)
             {
                 using (var conn = new OleDbConnection(GetOleDbConnectionString(filePath)))
                 {
                     conn.Open();
-                    sheet = sheetName;
+                    // A sheet may be named as OLE DB lists it, with a trailing "$" (the assistant's jobs).
+                    sheet = sheetName?.TrimEnd('$');
                     if (string.IsNullOrEmpty(sheet))
                         sheet = conn.GetOleDbSchemaTable(OleDbSchemaGuid.Tables, null).Rows[0]["TABLE_NAME"].ToString().Trim('\'').TrimEnd('$');
                     var table = new DataTable();
@@ -340,7 +339,7 @@ namespace SQLServer2MongoDb.Database
             using (var package = new ExcelPackage(new FileInfo(filePath)))
             {
                 var worksheets = package.Workbook.Worksheets;
-                var worksheet = string.IsNullOrEmpty(sheetName) ? worksheets.FirstOrDefault() : worksheets.FirstOrDefault(x => x.Name == sheetName);
+                var worksheet = string.IsNullOrEmpty(sheetName) ? worksheets.FirstOrDefault() : worksheets.FirstOrDefault(x => x.Name == sheetName) ?? worksheets.FirstOrDefault(x => x.Name == sheetName.TrimEnd('$'));
                 if (worksheet == null)
                     throw new Exception("Sheet " + sheetName + " not found");
                 sheet = worksheet.Name;

@@ -999,8 +999,8 @@ namespace SQLServer2MongoDb.Models
                             _sqlConnectionInfo.NoFileHeader ? _sqlConnectionInfo.TotalColumn : -1, _sqlConnectionInfo.UseOleDB, true);
                     case (int)ServerTypeEnum.CSV:
                         // In update mode, a CSV file with identical read settings is not read
-                        // again.
-                        if (_query.IsUpdateMode
+                        // again (a Data job's, which has no mapping page, is).
+                        if (_query.IsUpdateMode && _query.Query.QueryType != QueryTypeEnum.Data
                             && _lastSqlConnectionInfo.DatabaseName == _sqlConnectionInfo.DatabaseName
                             && _lastSqlConnectionInfo.Delimiter == _sqlConnectionInfo.Delimiter
                             && _lastSqlConnectionInfo.StartRowIndex == _sqlConnectionInfo.StartRowIndex
@@ -1014,7 +1014,7 @@ namespace SQLServer2MongoDb.Models
                         // A changed TotalColumn on an existing mapping also skips the read. The
                         // column count is then driven by the mapping itself through the add-field
                         // paths.
-                        if (_lastSqlConnectionInfo.TotalColumn != _sqlConnectionInfo.TotalColumn 
+                        if (_query.Query.QueryType != QueryTypeEnum.Data && _lastSqlConnectionInfo.TotalColumn != _sqlConnectionInfo.TotalColumn 
                             && MappingColumnInfos != null && MappingColumnInfos.Count > 0)
                         {
                             return null;
@@ -1027,7 +1027,7 @@ namespace SQLServer2MongoDb.Models
                             true
                             );
                     case (int)ServerTypeEnum.JSON:
-                        if (_query.IsUpdateMode
+                        if (_query.IsUpdateMode && _query.Query.QueryType != QueryTypeEnum.Data
                             && _lastSqlConnectionInfo.DatabaseName == _sqlConnectionInfo.DatabaseName
                             && _lastSqlConnectionInfo.StartRowIndex == _sqlConnectionInfo.StartRowIndex
                             && _lastSqlConnectionInfo.TotalColumn == _sqlConnectionInfo.TotalColumn
@@ -1037,7 +1037,7 @@ namespace SQLServer2MongoDb.Models
                         {
                             return null;
                         }
-                        if (_lastSqlConnectionInfo.TotalColumn != _sqlConnectionInfo.TotalColumn
+                        if (_query.Query.QueryType != QueryTypeEnum.Data && _lastSqlConnectionInfo.TotalColumn != _sqlConnectionInfo.TotalColumn
                             && MappingColumnInfos != null && MappingColumnInfos.Count > 0)
                         {
                             return null;

@@ -235,9 +235,9 @@ namespace SQLServer2MongoDb.Windows
                 bool hasFileSynced = setting != null && setting.FilesSynced != null;
                 bool hasFilesTimeSynced = setting != null && setting.FilesTimeSynced != null;
 
-                // Asks for confirmation only when at least one stored list has entries; with
+                // Asks for confirmation only when at least one stored or in-memory list has entries; with
                 // nothing to clear it does nothing.
-                if ((hasFileSynced && setting.FilesSynced.Count > 0) || (hasFilesTimeSynced && setting.FilesTimeSynced.Count > 0))
+                if ((hasFileSynced && setting.FilesSynced.Count > 0) || (hasFilesTimeSynced && setting.FilesTimeSynced.Count > 0) || (setting != null && setting.RuntimeSyncedFiles.Count > 0))
                 {
                     if (MessageBox.Show("Are you sure you want to clear all synced files?", "Message", MessageBoxButton.YesNo, MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes)
                     {
