@@ -381,7 +381,7 @@ namespace SQLServer2MongoDb.Models
 
         private void HandleBrowseExcelTemplate()
         {
-            var dialog = new System.Windows.Forms.OpenFileDialog { Filter = "Excel files (*.xlsx;*.xls)|*.xlsx;*.xls" };
+            var dialog = new System.Windows.Forms.OpenFileDialog { Filter = "Excel files (*.xlsx)|*.xlsx" };
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK) ExcelTemplate = dialog.FileName;
         }
 

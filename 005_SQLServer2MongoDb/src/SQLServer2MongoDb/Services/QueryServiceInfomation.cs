@@ -498,8 +498,9 @@ namespace SQLServer2MongoDb.Services
                     callback.HasCallBeforeSync = true;
                     return _isRunning;
                 };
-                callback.syncItem = row => SyncRow(row, useMongoMultiple);
-                callback.releaseItem = row => ReleaseRowInfo(row);
+                // The folder readers may call these from several threads at once.
+                callback.syncItem = row => { lock (callback) SyncRow(row, useMongoMultiple); };
+                callback.releaseItem = row => { lock (callback) ReleaseRowInfo(row); };
                 callback.afterSync = count =>
                 {
                     totalRowNeedSync += count;
