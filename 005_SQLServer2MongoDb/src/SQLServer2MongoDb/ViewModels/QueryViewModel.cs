@@ -976,26 +976,23 @@ namespace SQLServer2MongoDb.ViewModels
             {
                 TextDocument doc;
                 lock (_lockThread) doc = new TextDocument(_backupLogText.ToString() + _logText);
-                if (doc != null)
+                if (doc.LineCount > 0)
                 {
-                    if (doc.LineCount > 0)
+                    for (int i = doc.LineCount; i >= 1; i--)
                     {
-                        for (int i = doc.LineCount; i >= 1; i--)
+                        var line = doc.GetLineByNumber(i);
+                        var lineContent = doc.GetText(line);
+                        // Every line starts "[S] <time>", so the text is found within it.
+                        int exportIndex = lineContent.IndexOf("Export successful file");
+                        if(exportIndex >= 0)
                         {
-                            var line = doc.GetLineByNumber(i);
-                            var lineContent = doc.GetText(line);
-                            // Every line starts "[S] <time>", so the text is found within it.
-                            int exportIndex = lineContent.IndexOf("Export successful file");
-                            if(exportIndex >= 0)
-                            {
-                                lastLog = lineContent.Substring(exportIndex);
-                                break;
-                            }
+                            lastLog = lineContent.Substring(exportIndex);
+                            break;
                         }
-                        if(lastLog.Length == 0)
-                        {
-                            lastLog = doc.GetText(doc.GetLineByNumber(doc.LineCount - 1));
-                        }
+                    }
+                    if(lastLog.Length == 0)
+                    {
+                        lastLog = doc.GetText(doc.GetLineByNumber(doc.LineCount - 1));
                     }
                 }
             });
