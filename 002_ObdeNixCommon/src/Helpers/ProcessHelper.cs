@@ -34,10 +34,16 @@ namespace ObdeNix.Common.Helpers
             {
                 foreach (Process proc in processAll)
                 {
-                    if (proc.MainModule != null && proc.MainModule.FileName != null 
-                        && ProcessHelper.GetDirPath(proc.MainModule.FileName) == workingPath)
+                    try
                     {
-                        return true;
+                        if (proc.MainModule != null && proc.MainModule.FileName != null 
+                            && ProcessHelper.GetDirPath(proc.MainModule.FileName) == workingPath)
+                        {
+                            return true;
+                        }
+                    }
+                    catch
+                    {
                     }
                 }
             }
@@ -100,7 +106,7 @@ namespace ObdeNix.Common.Helpers
 
                 if (useShellExecute)
                 {
-                    proc.StartInfo.UseShellExecute = runAsAdmin;
+                    proc.StartInfo.UseShellExecute = true;
                 }
 
                 proc.StartInfo.CreateNoWindow = !runAsAdmin;

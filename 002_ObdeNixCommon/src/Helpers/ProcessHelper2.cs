@@ -13,8 +13,8 @@ namespace ObdeNix.Common.Helpers
     {
         public static void RunApplication(string appNamePath, string workingPath, string args, bool killIfAppExist = false, bool checkAppRunning = true)
         {
-            // When checkAppRunning is true, errors reading a process's module propagate. When it
-            // is false, such processes are skipped.
+            // Processes whose module cannot be read are skipped, whether checkAppRunning is true
+            // or false.
             if (checkAppRunning && IsProcessRunning(appNamePath, workingPath))
             {
                 if (killIfAppExist)
