@@ -30,8 +30,7 @@ namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
         /// </summary>
         public static bool IsProcessRunning(string processName, string workingPath)
         {
-            // Reading MainModule of another process can throw, and this overload does not catch
-            // that.
+            // Reading MainModule of another process can throw. Such a process is skipped.
             var processes = Process.GetProcessesByName(processName.Replace(".exe", "").Replace(".EXE", ""));
             if (processes != null && processes.Length > 0)
             {
@@ -39,10 +38,14 @@ namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
                 {
                     // GetDirPath returns the folder with a trailing separator, so workingPath must
                     // end with one to match. The comparison is case-sensitive.
-                    if (p.MainModule != null && p.MainModule.FileName != null && GetDirPath(p.MainModule.FileName) == workingPath)
+                    try
                     {
-                        return true;
+                        if (p.MainModule != null && p.MainModule.FileName != null && GetDirPath(p.MainModule.FileName) == workingPath)
+                        {
+                            return true;
+                        }
                     }
+                    catch { }
                 }
             }
 
@@ -113,7 +116,7 @@ namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
                 // effect. The "runas" verb only takes effect with shell execute.
                 if (useShellExecute)
                 {
-                    process.StartInfo.UseShellExecute = runAsAdmin;
+                    process.StartInfo.UseShellExecute = true;
                 }
                 // CreateNoWindow is ignored when shell execute is on.
                 process.StartInfo.CreateNoWindow = !runAsAdmin;
