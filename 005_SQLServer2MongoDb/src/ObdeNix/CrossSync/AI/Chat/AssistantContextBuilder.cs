@@ -160,9 +160,9 @@ namespace ObdeNix.CrossSync.AI.Chat
             AppendAvailableGlobalFunctions(result, route);
             AppendTargetedGlobalFunction(result, context, route, question);
             var query = context == null ? null : context.Query;
-            // Without a query the header is returned unredacted; only the query sections below
-            // pass through AiRedactor.
-            if (query == null || query.Query == null) return result.ToString();
+            // Without a query only the header is returned; like the query sections below, it
+            // passes through AiRedactor.
+            if (query == null || query.Query == null) return AiRedactor.Redact(result.ToString());
             result.AppendLine("Query name: " + query.Query.Name);
             result.AppendLine("Query type: " + query.Query.QueryType.ToString());
             result.AppendLine("Group: " + (query.Query.GroupName ?? query.Query.GroupId ?? ""));
