@@ -117,6 +117,13 @@ namespace ObdeNix.CrossSync.AI.Chat
             // file-location keys at once.
             if (IsFileType(GetFact("DestinationType")) && (!string.IsNullOrWhiteSpace(GetFact("DestinationFilePath")) || (!string.IsNullOrWhiteSpace(GetFact("DestinationFileName")) && !string.IsNullOrWhiteSpace(GetFact("DestinationDirectory")))))
             {
+                string destinationFilePath = GetFact("DestinationFilePath");
+                string destinationFolder = string.IsNullOrWhiteSpace(destinationFilePath) ? null : Path.GetDirectoryName(destinationFilePath);
+                if (!string.IsNullOrWhiteSpace(destinationFolder) && string.IsNullOrWhiteSpace(GetFact("DestinationDirectory")))
+                {
+                    _facts["DestinationDirectory"] = destinationFolder;
+                    _facts["DestinationFileName"] = Path.GetFileName(destinationFilePath);
+                }
                 MissingInformation.RemoveAll(x => x == "DestinationFilePath" || x == "DestinationFileName" || x == "DestinationDirectory");
             }
             // Adds back required keys the route did not list, so completeness does not depend on
