@@ -49,9 +49,9 @@ namespace ObdeNix.CrossSync.Helpers
             }
 
             // Tagged lines skip their first 24 characters, which stay uncolored. A tagged line
-            // shorter than 24 characters would give a start past EndOffset.
+            // shorter than 24 characters has its start held at EndOffset.
             ChangeLinePart(
-                exists ? line.Offset + 24 : line.Offset,
+                exists ? Math.Min(line.Offset + 24, line.EndOffset) : line.Offset,
                 line.EndOffset,
                 element =>
                 {
