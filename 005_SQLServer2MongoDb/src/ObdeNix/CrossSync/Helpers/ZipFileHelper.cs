@@ -20,6 +20,10 @@ namespace ObdeNix.CrossSync.Helpers
             Directory.CreateDirectory(destinationDirectoryName);
 
             string fullDestRoot = Path.GetFullPath(destinationDirectoryName);
+            if (!fullDestRoot.EndsWith(Path.DirectorySeparatorChar.ToString()))
+            {
+                fullDestRoot += Path.DirectorySeparatorChar.ToString();
+            }
 
             using (ZipArchive archive = System.IO.Compression.ZipFile.OpenRead(zipFilePath))
             {
@@ -176,9 +180,10 @@ namespace ObdeNix.CrossSync.Helpers
         {
             for (int i = 0; i < excludePaths.Count; i++)
             {
-                string excludedPath = excludePaths[i];
-                // check if the path is started with the same string
-                if (path.StartsWith(excludedPath, StringComparison.OrdinalIgnoreCase))
+                string excludedPath = excludePaths[i].TrimEnd(Path.DirectorySeparatorChar);
+                // check if the path is the excluded path or lies under it
+                if (string.Equals(path, excludedPath, StringComparison.OrdinalIgnoreCase)
+                    || path.StartsWith(excludedPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                     return true;
             }
             return false;
