@@ -313,7 +313,7 @@ namespace ObdeNix.CrossSync.Models
                 // The Completed script also runs on failure, with success set to false and the
                 // innermost available error message. That lets it react to the error before any
                 // rethrow.
-                if (!string.IsNullOrWhiteSpace(zipUnzip.Completed))
+                if (!isForceStopQuery && !string.IsNullOrWhiteSpace(zipUnzip.Completed))
                 {
                     wummary data = par[0] as wummary;
 
