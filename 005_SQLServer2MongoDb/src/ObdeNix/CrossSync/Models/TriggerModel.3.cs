@@ -217,6 +217,8 @@ namespace ObdeNix.CrossSync.Models
                         }
                         else if (res != null && !(res is IList) && res.ToString().Contains("syddfdg345g"))
                         {
+                            if (customQueryFilter == null)
+                                customQueryFilter = new CustomQueryFilter();
                             var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                             customQueryFilter.Files = d.Files;
                             customQueryFilter.AddFileNameField = d.AddFileNameField;
@@ -225,6 +227,8 @@ namespace ObdeNix.CrossSync.Models
                         }
                         else if (res != null && !(res is IList) && res.ToString().Contains("aabbccttg"))
                         {
+                            if (customQueryFilter == null)
+                                customQueryFilter = new CustomQueryFilter();
                             var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                             customQueryFilter.Key = d.Key;
                             customQueryFilter.NameFormat = d.NameFormat;
@@ -471,6 +475,8 @@ namespace ObdeNix.CrossSync.Models
                                         }
                                         else if (res != null && !(res is IList) && res.ToString().Contains("syddfdg345g"))
                                         {
+                                            if (customQueryFilter == null)
+                                                customQueryFilter = new CustomQueryFilter();
                                             var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                             customQueryFilter.Files = d.Files;
                                             customQueryFilter.AddFileNameField = d.AddFileNameField;
@@ -479,6 +485,8 @@ namespace ObdeNix.CrossSync.Models
                                         }
                                         else if (res != null && !(res is IList) && res.ToString().Contains("aabbccttg"))
                                         {
+                                            if (customQueryFilter == null)
+                                                customQueryFilter = new CustomQueryFilter();
                                             var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                             customQueryFilter.Key = d.Key;
                                             customQueryFilter.NameFormat = d.NameFormat;
@@ -491,7 +499,7 @@ namespace ObdeNix.CrossSync.Models
                                     }
                             }
                         }
-                        catch (Exception ex)
+                        catch (Exception ex) when (!isNeedStopQuery)
                         {
                             query.AddLog(LogItem.Error($"Download GCP file {gcpf} failed: {(ex.InnerException == null ? ex.Message : ex.InnerException.Message)}"));
 
@@ -669,6 +677,8 @@ namespace ObdeNix.CrossSync.Models
                                     }
                                     else if (res != null && !(res is IList) && res.ToString().Contains("syddfdg345g"))
                                     {
+                                        if (customQueryFilter == null)
+                                            customQueryFilter = new CustomQueryFilter();
                                         var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                         customQueryFilter.Files = d.Files;
                                         customQueryFilter.AddFileNameField = d.AddFileNameField;
@@ -677,6 +687,8 @@ namespace ObdeNix.CrossSync.Models
                                     }
                                     else if (res != null && !(res is IList) && res.ToString().Contains("aabbccttg"))
                                     {
+                                        if (customQueryFilter == null)
+                                            customQueryFilter = new CustomQueryFilter();
                                         var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                         customQueryFilter.Key = d.Key;
                                         customQueryFilter.NameFormat = d.NameFormat;
@@ -919,6 +931,8 @@ namespace ObdeNix.CrossSync.Models
                             }
                             else if (res != null && !(res is IList) && res.ToString().Contains("syddfdg345g"))
                             {
+                                if (customQueryFilter == null)
+                                    customQueryFilter = new CustomQueryFilter();
                                 var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                 customQueryFilter.Files = d.Files;
                                 customQueryFilter.AddFileNameField = d.AddFileNameField;
@@ -927,6 +941,8 @@ namespace ObdeNix.CrossSync.Models
                             }
                             else if (res != null && !(res is IList) && res.ToString().Contains("aabbccttg"))
                             {
+                                if (customQueryFilter == null)
+                                    customQueryFilter = new CustomQueryFilter();
                                 var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                 customQueryFilter.Key = d.Key;
                                 customQueryFilter.NameFormat = d.NameFormat;
@@ -961,6 +977,7 @@ namespace ObdeNix.CrossSync.Models
                 else
                 {
                     string phyFileName = "";
+                    bool errorActionsHandled = false;
                     try
                     {
                         if (string.IsNullOrWhiteSpace(fileName))
@@ -1203,6 +1220,8 @@ namespace ObdeNix.CrossSync.Models
                                     }
                                     else if (res != null && !(res is IList) && res.ToString().Contains("syddfdg345g"))
                                     {
+                                        if (customQueryFilter == null)
+                                            customQueryFilter = new CustomQueryFilter();
                                         var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                         customQueryFilter.Files = d.Files;
                                         customQueryFilter.AddFileNameField = d.AddFileNameField;
@@ -1211,6 +1230,8 @@ namespace ObdeNix.CrossSync.Models
                                     }
                                     else if (res != null && !(res is IList) && res.ToString().Contains("aabbccttg"))
                                     {
+                                        if (customQueryFilter == null)
+                                            customQueryFilter = new CustomQueryFilter();
                                         var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                         customQueryFilter.Key = d.Key;
                                         customQueryFilter.NameFormat = d.NameFormat;
@@ -1241,6 +1262,7 @@ namespace ObdeNix.CrossSync.Models
                         }
                         else
                         {
+                            errorActionsHandled = true;
                             if (trigDownload.ActionList != null)
                                 foreach (var acSetting in trigDownload.ActionList)
                                 {
@@ -1415,6 +1437,8 @@ namespace ObdeNix.CrossSync.Models
                                     }
                                     else if (res != null && !(res is IList) && res.ToString().Contains("syddfdg345g"))
                                     {
+                                        if (customQueryFilter == null)
+                                            customQueryFilter = new CustomQueryFilter();
                                         var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                         customQueryFilter.Files = d.Files;
                                         customQueryFilter.AddFileNameField = d.AddFileNameField;
@@ -1423,6 +1447,8 @@ namespace ObdeNix.CrossSync.Models
                                     }
                                     else if (res != null && !(res is IList) && res.ToString().Contains("aabbccttg"))
                                     {
+                                        if (customQueryFilter == null)
+                                            customQueryFilter = new CustomQueryFilter();
                                         var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                         customQueryFilter.Key = d.Key;
                                         customQueryFilter.NameFormat = d.NameFormat;
@@ -1440,7 +1466,7 @@ namespace ObdeNix.CrossSync.Models
                     }
                     catch (Exception ex)
                     {
-                        if (trigDownload.ActionList != null)
+                        if (!errorActionsHandled && trigDownload.ActionList != null)
                             foreach (var acSetting in trigDownload.ActionList)
                             {
                                 if (!acSetting.IsEnabled || acSetting.Mode != 2 || string.IsNullOrWhiteSpace(acSetting.Content))
@@ -1614,6 +1640,8 @@ namespace ObdeNix.CrossSync.Models
                                 }
                                 else if (res != null && !(res is IList) && res.ToString().Contains("syddfdg345g"))
                                 {
+                                    if (customQueryFilter == null)
+                                        customQueryFilter = new CustomQueryFilter();
                                     var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                     customQueryFilter.Files = d.Files;
                                     customQueryFilter.AddFileNameField = d.AddFileNameField;
@@ -1622,6 +1650,8 @@ namespace ObdeNix.CrossSync.Models
                                 }
                                 else if (res != null && !(res is IList) && res.ToString().Contains("aabbccttg"))
                                 {
+                                    if (customQueryFilter == null)
+                                        customQueryFilter = new CustomQueryFilter();
                                     var d = JsonConvert.DeserializeObject<CustomQueryFilter>(res.ToString());
                                     customQueryFilter.Key = d.Key;
                                     customQueryFilter.NameFormat = d.NameFormat;
