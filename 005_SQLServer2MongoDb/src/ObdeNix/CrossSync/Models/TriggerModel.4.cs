@@ -278,6 +278,10 @@ namespace ObdeNix.CrossSync.Models
                             }
                             else if (result != null && (!(result is System.Collections.IList)) && result.ToString().Contains("syddfdg345g"))
                             {
+                                if (customQueryFilter == null)
+                                {
+                                    customQueryFilter = new CustomQueryFilter();
+                                }
                                 var setting = JsonConvert.DeserializeObject<CustomQueryFilter>(result.ToString());
                                 // Unlike the branch above, these fields are copied as they are,
                                 // including nulls. SyncToFiles is always reset to 0.
@@ -288,6 +292,10 @@ namespace ObdeNix.CrossSync.Models
                             }
                             else if (result != null && (!(result is System.Collections.IList)) && result.ToString().Contains("aabbccttg"))
                             {
+                                if (customQueryFilter == null)
+                                {
+                                    customQueryFilter = new CustomQueryFilter();
+                                }
                                 var setting = JsonConvert.DeserializeObject<CustomQueryFilter>(result.ToString());
                                 // The three fields are copied as they are, so a field missing from
                                 // the result clears the earlier value.
@@ -605,6 +613,10 @@ namespace ObdeNix.CrossSync.Models
                                 }
                                 else if (result != null && (!(result is System.Collections.IList)) && result.ToString().Contains("syddfdg345g"))
                                 {
+                                    if (customQueryFilter == null)
+                                    {
+                                        customQueryFilter = new CustomQueryFilter();
+                                    }
                                     var setting = JsonConvert.DeserializeObject<CustomQueryFilter>(result.ToString());
                                     customQueryFilter.Files = setting.Files;
                                     customQueryFilter.AddFileNameField = setting.AddFileNameField;
@@ -613,6 +625,10 @@ namespace ObdeNix.CrossSync.Models
                                 }
                                 else if (result != null && (!(result is System.Collections.IList)) && result.ToString().Contains("aabbccttg"))
                                 {
+                                    if (customQueryFilter == null)
+                                    {
+                                        customQueryFilter = new CustomQueryFilter();
+                                    }
                                     var setting = JsonConvert.DeserializeObject<CustomQueryFilter>(result.ToString());
                                     customQueryFilter.Key = setting.Key;
                                     customQueryFilter.NameFormat = setting.NameFormat;
@@ -854,6 +870,10 @@ namespace ObdeNix.CrossSync.Models
                             }
                             else if (result != null && (!(result is System.Collections.IList)) && result.ToString().Contains("syddfdg345g"))
                             {
+                                if (customQueryFilter == null)
+                                {
+                                    customQueryFilter = new CustomQueryFilter();
+                                }
                                 var setting = JsonConvert.DeserializeObject<CustomQueryFilter>(result.ToString());
                                 customQueryFilter.Files = setting.Files;
                                 customQueryFilter.AddFileNameField = setting.AddFileNameField;
@@ -862,6 +882,10 @@ namespace ObdeNix.CrossSync.Models
                             }
                             else if (result != null && (!(result is System.Collections.IList)) && result.ToString().Contains("aabbccttg"))
                             {
+                                if (customQueryFilter == null)
+                                {
+                                    customQueryFilter = new CustomQueryFilter();
+                                }
                                 var setting = JsonConvert.DeserializeObject<CustomQueryFilter>(result.ToString());
                                 customQueryFilter.Key = setting.Key;
                                 customQueryFilter.NameFormat = setting.NameFormat;
