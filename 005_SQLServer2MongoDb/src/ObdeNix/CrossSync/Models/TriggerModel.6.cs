@@ -331,6 +331,7 @@ namespace ObdeNix.CrossSync.Models
                 if (trigger.TriggerFile.RunAsAdministrator)
                 {
                     info.Verb = "runas";
+                    info.UseShellExecute = string.IsNullOrWhiteSpace(trigger.TriggerFile.UserName) || string.IsNullOrWhiteSpace(trigger.TriggerFile.PassWord);
                 }
                 // Credentials are applied only when both a user name and a password are non-blank.
                 // Domain is optional.
