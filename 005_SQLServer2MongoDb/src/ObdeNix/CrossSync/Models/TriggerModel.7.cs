@@ -503,7 +503,7 @@ namespace ObdeNix.CrossSync.Models
                 var emails = new List<string>();
                 foreach (var queryTab in Global.LayoutViewModel.QueryTabs)
                 {
-                    if (queryTab.Query.Trigger != null)
+                    if (queryTab.Query.Trigger != null && queryTab.Query.Trigger.Triggers != null)
                     {
                         foreach (var trigger in queryTab.Query.Trigger.Triggers)
                         {
@@ -527,7 +527,7 @@ namespace ObdeNix.CrossSync.Models
                 {
                     foreach (var queryTab in Global.LayoutViewModel.QueryTabs)
                     {
-                        if (queryTab.Query.Trigger != null)
+                        if (queryTab.Query.Trigger != null && queryTab.Query.Trigger.Triggers != null)
                         {
                             foreach (var trigger in queryTab.Query.Trigger.Triggers)
                             {
@@ -594,14 +594,14 @@ namespace ObdeNix.CrossSync.Models
                     TriggerType = this.TriggerType,
                     StopIfError = this.StopIfError,
                     Order = this.Order,
-                    TriggerFile = _isUI ? (TriggerFile == null ? null : TriggerFile.Clone(this.HandleWhenValidChanged)) : (TriggerFile == null ? null : TriggerFile.Clone(null)),
-                    TriggerApi = _isUI ? (TriggerApi == null ? null : TriggerApi.Clone(this.HandleWhenValidChanged)) : (TriggerApi == null ? null : TriggerApi.Clone(null)),
-                    TriggerCSharpScript = _isUI ? (TriggerCSharpScript == null ? null : TriggerCSharpScript.Clone(this.HandleWhenValidChanged)) : (TriggerCSharpScript == null ? null : TriggerCSharpScript.Clone(null)),
-                    TriggerSendMail = _isUI ? (TriggerSendMail == null ? null : TriggerSendMail.Clone(this.HandleWhenValidChanged)) : (TriggerSendMail == null ? null : TriggerSendMail.Clone((Action)null)),
-                    TriggerDownloadGCP = _isUI ? (TriggerDownloadGCP == null ? null : TriggerDownloadGCP.Clone(this.HandleWhenValidChanged)) : (TriggerDownloadGCP == null ? null : TriggerDownloadGCP.Clone(null)),
-                    TriggerUploadGCP = _isUI ? (TriggerUploadGCP == null ? null : TriggerUploadGCP.Clone(this.HandleWhenValidChanged)) : (TriggerUploadGCP == null ? null : TriggerUploadGCP.Clone(null)),
-                    TriggerZipUnZip = _isUI ? (TriggerZipUnZip == null ? null : TriggerZipUnZip.Clone(this.HandleWhenValidChanged)) : (TriggerZipUnZip == null ? null : TriggerZipUnZip.Clone(null)),
                 };
+                newObj.TriggerFile = _isUI ? (TriggerFile == null ? null : TriggerFile.Clone(newObj.HandleWhenValidChanged)) : (TriggerFile == null ? null : TriggerFile.Clone(null));
+                newObj.TriggerApi = _isUI ? (TriggerApi == null ? null : TriggerApi.Clone(newObj.HandleWhenValidChanged)) : (TriggerApi == null ? null : TriggerApi.Clone(null));
+                newObj.TriggerCSharpScript = _isUI ? (TriggerCSharpScript == null ? null : TriggerCSharpScript.Clone(newObj.HandleWhenValidChanged)) : (TriggerCSharpScript == null ? null : TriggerCSharpScript.Clone(null));
+                newObj.TriggerSendMail = _isUI ? (TriggerSendMail == null ? null : TriggerSendMail.Clone(newObj.HandleWhenValidChanged)) : (TriggerSendMail == null ? null : TriggerSendMail.Clone((Action)null));
+                newObj.TriggerDownloadGCP = _isUI ? (TriggerDownloadGCP == null ? null : TriggerDownloadGCP.Clone(newObj.HandleWhenValidChanged)) : (TriggerDownloadGCP == null ? null : TriggerDownloadGCP.Clone(null));
+                newObj.TriggerUploadGCP = _isUI ? (TriggerUploadGCP == null ? null : TriggerUploadGCP.Clone(newObj.HandleWhenValidChanged)) : (TriggerUploadGCP == null ? null : TriggerUploadGCP.Clone(null));
+                newObj.TriggerZipUnZip = _isUI ? (TriggerZipUnZip == null ? null : TriggerZipUnZip.Clone(newObj.HandleWhenValidChanged)) : (TriggerZipUnZip == null ? null : TriggerZipUnZip.Clone(null));
                 return newObj;
             }
 
