@@ -278,7 +278,8 @@ namespace ObdeNix.CrossSync.Models
                     RunAsAdministrator = RunAsAdministrator,
                     Asynchronous = Asynchronous,
                     UserName = UserName,
-                    PassWord = PassWord
+                    PassWord = PassWord,
+                    Domain = Domain
                 };
             }
 
@@ -291,7 +292,8 @@ namespace ObdeNix.CrossSync.Models
                     src.RunAsAdministrator != this.RunAsAdministrator ||
                     src.Asynchronous != this.Asynchronous ||
                     src.UserName != this.UserName ||
-                    src.PassWord != this.PassWord;
+                    src.PassWord != this.PassWord ||
+                    src.Domain != this.Domain;
             }
 
             public bool IsValid()
