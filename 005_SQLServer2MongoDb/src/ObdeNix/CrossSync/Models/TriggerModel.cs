@@ -196,7 +196,7 @@ namespace ObdeNix.CrossSync.Models
                     {
                         var info = Triggers[j];
                         Triggers.RemoveAt(j);
-                        Triggers.Insert(i, info);
+                        Triggers.Insert(j, info);
                     }
                 }
             }
