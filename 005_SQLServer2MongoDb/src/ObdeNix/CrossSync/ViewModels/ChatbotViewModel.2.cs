@@ -183,7 +183,7 @@ namespace ObdeNix.CrossSync.ViewModels
                         _createTriggerTarget = triggerTarget;
                         _createTriggerContext = _context;
                     }
-                    _createTriggerState.BeginOrContinue(question, triggerTarget.Query.Name, route);
+                    _createTriggerState.BeginOrContinue(mutationQuestion, triggerTarget.Query.Name, route);
                     route.MissingInformation = new List<string>(_createTriggerState.MissingInformation);
                     route.AnswerMode = route.MissingInformation.Count > 0 ? "Clarification" : "Procedure";
                     if (_createTriggerState.IsComplete)
