@@ -419,6 +419,7 @@ namespace ObdeNix.CrossSync.ViewModels
             // The path is recorded before discovery runs, so a failed or exceptional attempt is
             // not retried for the same path until another path is seen.
             _lastDiscoveredPath = path;
+            _lastDiscoveryEvidence = null;
             LocalSchemaDiscoveryResult discovery;
             // Each expected read failure becomes a redacted text the model can relay; any other
             // exception type still propagates. These failure texts are returned without being
