@@ -553,7 +553,7 @@ namespace ObdeNix.CrossSync.ViewModels
         }
 
         /// <summary>
-        /// Turns an accepted diagnosis remedy into an edit of the diagnosed area. Mapping takes
+        /// Turns an accepted diagnosis remedy into a new trigger or an edit of the diagnosed area. Mapping takes
         /// priority over Trigger when both apply, and Converter takes priority over Mapping. The
         /// sources are replaced outright, and missing information is cleared so that no further
         /// question is asked.
@@ -562,6 +562,21 @@ namespace ObdeNix.CrossSync.ViewModels
         {
             if (route == null || !route.ContinuesActiveWorkflow)
             {
+                return route;
+            }
+            if (route.DiagnosisRemedy == "CreateTrigger")
+            {
+                route.Intent = "ModifyQuery";
+                route.Module = "Trigger";
+                route.Operation = "Add";
+                route.IsDiagnostic = false;
+                route.RequiresQueryContext = true;
+                if (!string.IsNullOrWhiteSpace(route.DiagnosisRemedyTriggerTime))
+                {
+                    route.CollectedInformation["TriggerTime"] = route.DiagnosisRemedyTriggerTime;
+                    route.MissingInformation.Remove("TriggerTime");
+                }
+                ApplyCreateTriggerPolicy(route);
                 return route;
             }
             bool touchesMapping = route.Module == "Converter" || route.Module == "Mapping"
