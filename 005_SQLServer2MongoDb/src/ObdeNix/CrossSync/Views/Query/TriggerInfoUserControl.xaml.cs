@@ -69,7 +69,7 @@ namespace ObdeNix.CrossSync.Views.Query
         {
             // Keeps the script area 350 units shorter than the dialog. For example, a
             // 900-unit-high dialog gives a 550 maximum.
-            scriptScrollViewer.MaxHeight = e.NewSize.Height - 350;
+            scriptScrollViewer.MaxHeight = Math.Max(0, e.NewSize.Height - 350);
         }
 
         public TriggerInfoUserControl(TriggerInfoModel triggerInfoModel, bool isCopyTrigger = false)
@@ -264,6 +264,10 @@ namespace ObdeNix.CrossSync.Views.Query
         /// </summary>
         void TextArea_TextEntered(object sender, TextCompositionEventArgs e)
         {
+            if (completionWindow != null)
+            {
+                completionWindow.Close();
+            }
             if (e.Text == "d")
             {
                 completionWindow = new CompletionWindow(functionContentTxt.TextArea);
