@@ -168,7 +168,7 @@ namespace ObdeNix.CrossSync.Windows
                         // drives are left out.
                         if (drive.DriveType == DriveType.Removable || drive.DriveType == DriveType.Fixed || drive.DriveType == DriveType.Ram)
                         {
-                            var name = drive.VolumeLabel != null ? drive.VolumeLabel : "-";
+                            var name = drive.IsReady && drive.VolumeLabel != null ? drive.VolumeLabel : "-";
                             // The root path and the volume label are packed into one string with
                             // the separator, and the BrowserTreeViewItem(string) constructor
                             // splits them. A missing label is sent as "-".
@@ -352,12 +352,15 @@ namespace ObdeNix.CrossSync.Windows
 
                     var dateString = props[5] + " " + props[6] + " " + props[7];
                     // Some FTPs do not return year so this will ensure that it is in there
-                    dateString = dateString + " " + DateTime.Now.Year.ToString();
-                    // The current year is appended, so "Jan 05 12:30" becomes "Jan 05 12:30
-                    // <current year>", parsed with invariant month names.
-                    ModifiedDate = DateTime.ParseExact(dateString, "MMM dd HH:mm yyyy", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces);
+                    if (props[7].Contains(":"))
+                    {
+                        dateString = dateString + " " + DateTime.Now.Year.ToString();
+                    }
+                    // When a time is given, the current year is appended, so "Jan 05 12:30" becomes
+                    // "Jan 05 12:30 <current year>", parsed with invariant month names.
+                    ModifiedDate = DateTime.ParseExact(dateString, new[] { "MMM d HH:mm yyyy", "MMM d yyyy" }, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AllowWhiteSpaces);
 
-                    Name = props[8];
+                    Name = props[8] + string.Concat(props.Skip(9).Select(p => " " + p));
 
                     ParsingError = false;
                 }
