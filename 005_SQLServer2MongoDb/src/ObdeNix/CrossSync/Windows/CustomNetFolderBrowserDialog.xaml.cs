@@ -206,7 +206,7 @@ namespace ObdeNix.CrossSync.Windows
                         // A line that fails to parse leaves IsDirectory false unless the failure
                         // happened after the first character was checked.
                         ListDirectoryDetailsOutput content = new ListDirectoryDetailsOutput(line);
-                        if (content.IsDirectory)
+                        if (content.IsDirectory && !content.ParsingError)
                         {
                             roots.Add(content.Name);
                         }
@@ -315,7 +315,7 @@ namespace ObdeNix.CrossSync.Windows
                             while (!string.IsNullOrEmpty(line))
                             {
                                 ListDirectoryDetailsOutput content = new ListDirectoryDetailsOutput(line);
-                                if (content.IsDirectory)
+                                if (content.IsDirectory && !content.ParsingError)
                                 {
                                     roots.Add(content.Name);
                                 }
@@ -546,11 +546,11 @@ namespace ObdeNix.CrossSync.Windows
                                         + " " + parts[7]; //HH:mm
 
                     //add this year
-                    stringDateTime += " " + DateTime.Now.Year.ToString();
+                    if (parts[7].Contains(":")) stringDateTime += " " + DateTime.Now.Year.ToString();
 
                     // The listing gives no year, so the current year is assumed. For example, "Jan
                     // 29 03:26" becomes 29 January of this year at 03:26.
-                    this.ModifiedDate = DateTime.ParseExact(s: stringDateTime, format: "MMM d H:mm yyyy", provider: CultureInfo.InvariantCulture, style: DateTimeStyles.AllowWhiteSpaces);
+                    this.ModifiedDate = DateTime.ParseExact(s: stringDateTime, formats: new[] { "MMM d H:mm yyyy", "MMM d yyyy" }, provider: CultureInfo.InvariantCulture, style: DateTimeStyles.AllowWhiteSpaces);
 
                     //file name, may contain space
                     //concat the file name parts with space
