@@ -202,8 +202,12 @@ namespace ObdeNix.CrossSync.Windows
         /// </summary>
         void TextArea_TextEntered(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
-            // The old window is not closed before it is replaced. An earlier popup's Closed
-            // handler can later set the field to null even though a newer popup is still showing.
+            // The old window is closed before it is replaced, so its Closed handler runs now
+            // and cannot later clear the field while a newer popup is showing.
+            if (completionWindow != null)
+            {
+                completionWindow.Close();
+            }
             if (e.Text == ("D") || e.Text == ("d"))
             {
                 completionWindow = new ICSharpCode.AvalonEdit.CodeCompletion.CompletionWindow(contentTxt.TextArea);
