@@ -40,7 +40,7 @@ namespace ObdeNix.CrossSync.Windows
 
         private void SelectAllCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            foreach (var item in queryListView.ItemsSource as ObservableCollection<QueryInfo>)
+            foreach (var item in (queryListView.ItemsSource as ObservableCollection<QueryInfo>) ?? Enumerable.Empty<QueryInfo>())
             {
                 item.IsChecked = false;
             }
@@ -48,7 +48,7 @@ namespace ObdeNix.CrossSync.Windows
 
         private void SelectAllCheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            foreach (var item in queryListView.ItemsSource as ObservableCollection<QueryInfo>)
+            foreach (var item in (queryListView.ItemsSource as ObservableCollection<QueryInfo>) ?? Enumerable.Empty<QueryInfo>())
             {
                 item.IsChecked = true;
             }
