@@ -102,6 +102,12 @@ namespace ObdeNix.CrossSync.Windows
         {
             // Triggers are single, case-sensitive characters. "c" and "C" both open the connection
             // list, while "s" opens nothing.
+            // A list that is still open is closed before another one can take its place.
+            if (completionWindow != null)
+            {
+                completionWindow.Close();
+                completionWindow = null;
+            }
             if (e.Text == "S")
             {
                 completionWindow = new CompletionWindow(this.functionContentTxt.TextArea);
