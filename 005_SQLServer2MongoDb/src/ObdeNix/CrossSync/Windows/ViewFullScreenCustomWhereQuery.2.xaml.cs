@@ -162,7 +162,7 @@ namespace ObdeNix.CrossSync.Windows
                     completionWindow = null;
                 };
             }
-            else if (completionWindow != null && completionWindow.IsVisible)
+            else if (completionWindow != null && completionWindow.IsVisible && e.Text.Length > 0 && !char.IsLetterOrDigit(e.Text[0]))
             {
                 completionWindow.Close();
             }
