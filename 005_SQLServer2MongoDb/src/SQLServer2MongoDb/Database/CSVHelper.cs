@@ -83,10 +83,10 @@ namespace SQLServer2MongoDb.Database
 		{
 			if (isShowMsgBox)
 			{
-				MessageBox.Show(FormatFileName(fileName) + ": " + string.Format(msg, list), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show(FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list)), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
 				return;
 			}
-			throw new Exception(FormatFileName(fileName) + ": " + string.Format(msg, list));
+			throw new Exception(FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list)));
 		}
 
 		public static FileStream GetConnection(FileInfo file)
@@ -348,8 +348,8 @@ namespace SQLServer2MongoDb.Database
 					queryService.QueryV.UpdateQueryStatusText("Read csv data...", false, false);
 				}
 				bool flag2 = false;
-				// Fixed-width mode reads byte by byte. Single bytes are decoded on their own, so a
-				// multi-byte character in a UTF-8 or UTF-16 file is split across decode calls.
+				// Fixed-width mode reads byte by byte. With a byte cap, each column's bytes are
+				// decoded together, so a multi-byte character inside a column stays whole.
 				if (columnByteSizes != null)
 				{
 					int num2 = 0;
@@ -411,19 +411,19 @@ namespace SQLServer2MongoDb.Database
 								{
 									num2 = 0;
 									StringBuilder stringBuilder = new StringBuilder("");
-									// stringBuilder is not cleared between columns, so each
-									// column's cell holds all bytes read so far on this record,
-									// not only its own slice.
+									// stringBuilder is cleared for each column, so each column's
+									// cell holds only its own slice of the record.
 									foreach (KeyValuePair<int, int> item in columnByteSizes)
 									{
 										int num4 = 0;
+										List<byte> columnBytes = new List<byte>();
 										while (num4 < item.Value)
 										{
 											byte[] array2 = new byte[1];
 											int num5 = fileStream.Read(array2, 0, array2.Length);
 											if (num5 == 1)
 											{
-												stringBuilder.Append(encoding.GetString(array2));
+												columnBytes.Add(array2[0]);
 												num2 += num5;
 												num4 += num5;
 											}
@@ -447,6 +447,8 @@ namespace SQLServer2MongoDb.Database
 										{
 											myDataRow = new MyDataRow(num);
 										}
+										stringBuilder.Clear();
+										stringBuilder.Append(encoding.GetString(columnBytes.ToArray()));
 										myDataRow.ItemArray[item.Key - 1] = stringBuilder.ToString();
 										if (num2 >= totalByteInLine)
 										{
@@ -1297,7 +1299,7 @@ namespace SQLServer2MongoDb.Database
 					{
 						// When quotes is false every header and string value is wrapped in quotes.
 						// When true they are quoted only if they contain the delimiter. Embedded
-						// quotes are never escaped.
+						// quotes of a wrapped value are doubled.
 						if (!quotes)
 						{
 							stringBuilder2.Append("\"");
@@ -1334,7 +1336,7 @@ namespace SQLServer2MongoDb.Database
 							if (!quotes)
 							{
 								stringBuilder3.Append("\"");
-								stringBuilder3.Append(item.Value.ToString());
+								stringBuilder3.Append(item.Value.ToString().Replace("\"", "\"\""));
 								stringBuilder3.Append("\"");
 							}
 							else
@@ -1399,15 +1401,14 @@ namespace SQLServer2MongoDb.Database
 			}
 			if (text.Contains(delimiterStr))
 			{
-				return "\"" + text + "\"";
+				return "\"" + text.Replace("\"", "\"\"") + "\"";
 			}
 			return text;
 		}
 
 		/// <summary>
 		/// Formats a value as an SQL literal. Strings have their quotes doubled, and null becomes
-		/// ''. Doubles use "N2", which rounds to two places and adds the current culture's group
-		/// separators.
+		/// ''. Doubles use the invariant culture, with no rounding or group separators.
 		/// </summary>
 		public static string ParseParam(object var)
 		{
@@ -1434,7 +1435,7 @@ namespace SQLServer2MongoDb.Database
 					}
 					else if (var.GetType() == typeof(double))
 					{
-						text = ((double)var).ToString("N2");
+						text = ((double)var).ToString("R", CultureInfo.InvariantCulture);
 					}
 					else
 					{
