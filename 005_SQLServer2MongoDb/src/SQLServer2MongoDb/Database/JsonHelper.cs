@@ -624,11 +624,11 @@ namespace SQLServer2MongoDb.Database
         {
             if (isShowMsgBox)
             {
-                MessageBox.Show(FormatFileName(fileName) + ": " + string.Format(msg, list), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list)), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
             {
-                throw new Exception(FormatFileName(fileName) + ": " + string.Format(msg, list));
+                throw new Exception(FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list)));
             }
         }
 
@@ -1198,7 +1198,7 @@ namespace SQLServer2MongoDb.Database
                 return long.Parse(obj["$numberLong"].ToString());
 
             if (obj["$numberDecimal"] != null)
-                return decimal.Parse(obj["$numberDecimal"].ToString());
+                return decimal.Parse(obj["$numberDecimal"].ToString(), CultureInfo.InvariantCulture);
 
             // $binary is expected to be an object holding a "base64" field.
             if (obj["$binary"] != null)
