@@ -98,9 +98,8 @@ namespace SQLServer2MongoDb.Database
             {
                 projectionJson = projectionJson + $"'{selectField}': 1, ";
             }
-            // selectFields must hold at least one name. With none, the string is just "{", the
-            // Substring length becomes -1 and the call throws.
-            projectionJson = projectionJson.Substring(0, projectionJson.Length - 2);
+            // With no selected fields the lone "{" is kept, so the projection is empty.
+            if (selectFields.Count > 0) projectionJson = projectionJson.Substring(0, projectionJson.Length - 2);
             FindOptions<T> options = new FindOptions<T>();
             options.Projection = projectionJson + "}";
             if (queryFilter.Count > 0)
@@ -287,14 +286,12 @@ namespace SQLServer2MongoDb.Database
                 }
                 if (isCurrentView && kvp.Value != null && kvp.Value is DateTime)
                 {
-                    // Operators group left to right in dictionary order. Here the result is ((all
-                    // earlier tests) OR lower bound) AND upper bound, so the upper bound also
-                    // applies to the earlier tests. Reordering the entries changes which documents
-                    // match.
+                    // Operators group left to right in dictionary order. Here the result is (all
+                    // earlier tests) OR (lower bound AND upper bound). Reordering the entries
+                    // changes which documents match.
                     if (tmpKey.StartsWith("or__12_"))
                     {
-                        filterDefinition = filterDefinition | filter.Gte(kKey, ((DateTime)kvp.Value).Date);
-                        filterDefinition = filterDefinition & filter.Lte(kKey, ((DateTime)kvp.Value).Date.AddDays(1).AddSeconds(-1));
+                        filterDefinition = filterDefinition | (filter.Gte(kKey, ((DateTime)kvp.Value).Date) & filter.Lte(kKey, ((DateTime)kvp.Value).Date.AddDays(1).AddSeconds(-1)));
                     }
                     else 
                     {
@@ -386,8 +383,7 @@ namespace SQLServer2MongoDb.Database
                 {
                     if (tmpKey.StartsWith("or__12_"))
                     {
-                        filterDefinition = filterDefinition | filter.Gte(kKey, ((DateTime)kvp.Value).Date);
-                        filterDefinition = filterDefinition & filter.Lte(kKey, ((DateTime)kvp.Value).Date.AddDays(1).AddSeconds(-1));
+                        filterDefinition = filterDefinition | (filter.Gte(kKey, ((DateTime)kvp.Value).Date) & filter.Lte(kKey, ((DateTime)kvp.Value).Date.AddDays(1).AddSeconds(-1)));
                     }
                     else
                     {
@@ -621,8 +617,7 @@ namespace SQLServer2MongoDb.Database
                     {
                         if (tmpKey.StartsWith("or__12_"))
                         {
-                            filterDefinition = filterDefinition | filter.Gte(kKey, ((DateTime)kvp.Value).Date);
-                            filterDefinition = filterDefinition & filter.Lte(kKey, ((DateTime)kvp.Value).Date.AddDays(1).AddSeconds(-1));
+                            filterDefinition = filterDefinition | (filter.Gte(kKey, ((DateTime)kvp.Value).Date) & filter.Lte(kKey, ((DateTime)kvp.Value).Date.AddDays(1).AddSeconds(-1)));
                         }
                         else 
                         {
