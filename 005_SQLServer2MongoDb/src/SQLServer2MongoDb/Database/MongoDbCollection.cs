@@ -90,9 +90,9 @@ namespace SQLServer2MongoDb.Database
             {
                 projectionString += string.Format("'{0}': 1, ", item);
             }
-            // Removes the trailing ", ". With no selected fields this cuts the lone "{" and
-            // Substring throws.
-            projectionString = projectionString.Substring(0, projectionString.Length - 2);
+            // Removes the trailing ", ". With no selected fields the lone "{" is kept, so the
+            // projection is empty.
+            if (selectFields.Count > 0) projectionString = projectionString.Substring(0, projectionString.Length - 2);
             var fieldOption = new FindOptions<BsonDocument>()
             {
                 Projection = projectionString + "}"
@@ -270,11 +270,10 @@ namespace SQLServer2MongoDb.Database
                 {
                     if (originalKey.StartsWith("or__12_"))
                     {
-                        // An "or__12_" day range is added as (previous OR lower bound) AND upper
-                        // bound, not as OR of the whole range. The upper bound is therefore
-                        // applied to every earlier condition as well.
-                        filter = filter | builder.Gte(key, ((DateTime)kvPair.Value).Date);
-                        filter = filter & builder.Lte(key, ((DateTime)kvPair.Value).Date.AddDays(1).AddSeconds(-1));
+                        // An "or__12_" day range is added as previous OR (lower bound AND upper
+                        // bound), so the upper bound applies only to this alternative.
+                        filter = filter | (builder.Gte(key, ((DateTime)kvPair.Value).Date)
+                            & builder.Lte(key, ((DateTime)kvPair.Value).Date.AddDays(1).AddSeconds(-1)));
                     }
                     else
                     {
@@ -358,8 +357,8 @@ namespace SQLServer2MongoDb.Database
                 {
                     if (originalKey.StartsWith("or__12_"))
                     {
-                        filter = filter | builder.Gte(key, ((DateTime)kvPair.Value).Date);
-                        filter = filter & builder.Lte(key, ((DateTime)kvPair.Value).Date.AddDays(1).AddSeconds(-1));
+                        filter = filter | (builder.Gte(key, ((DateTime)kvPair.Value).Date)
+                            & builder.Lte(key, ((DateTime)kvPair.Value).Date.AddDays(1).AddSeconds(-1)));
                     }
                     else
                     {
@@ -576,8 +575,8 @@ namespace SQLServer2MongoDb.Database
                 {
                     if (originalKey.StartsWith("or__12_"))
                     {
-                        filter = filter | builder.Gte(key, ((DateTime)kvPair.Value).Date);
-                        filter = filter & builder.Lte(key, ((DateTime)kvPair.Value).Date.AddDays(1).AddSeconds(-1));
+                        filter = filter | (builder.Gte(key, ((DateTime)kvPair.Value).Date)
+                            & builder.Lte(key, ((DateTime)kvPair.Value).Date.AddDays(1).AddSeconds(-1)));
                     }
                     else
                     {
