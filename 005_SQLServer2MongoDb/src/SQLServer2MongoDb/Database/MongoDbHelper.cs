@@ -65,7 +65,7 @@ namespace SQLServer2MongoDb.Database
         }
 
         /// <summary>
-        /// Same caching as the overload above, but with no lock around the dictionary. This
+        /// Same caching as the overload above, under the same lock. This
         /// overload reads ServerName as the connection string template.
         /// </summary>
         public static MongoDb ConnectMongoDb(SQLConnectionModelUI mongoDBConnectionInfo, QueryViewModel query)
@@ -78,16 +78,19 @@ namespace SQLServer2MongoDb.Database
                 return mongoDb1;
             }
 
-            string keyName = $"{connectionString}_{mongoDBConnectionInfo.DatabaseName}_{query.Query.Id}";
-            if (_dbDict.ContainsKey(keyName))
+            lock (_lock)
             {
-                return _dbDict[keyName];
-            }
+                string keyName = $"{connectionString}_{mongoDBConnectionInfo.DatabaseName}_{query.Query.Id}";
+                if (_dbDict.ContainsKey(keyName))
+                {
+                    return _dbDict[keyName];
+                }
 
-            MongoDb mongoDb = new MongoDb();
-            mongoDb.Connect(connectionString, mongoDBConnectionInfo.DatabaseName);
-            _dbDict.Add(keyName, mongoDb);
-            return mongoDb;
+                MongoDb mongoDb = new MongoDb();
+                mongoDb.Connect(connectionString, mongoDBConnectionInfo.DatabaseName);
+                _dbDict.Add(keyName, mongoDb);
+                return mongoDb;
+            }
         }
 
         public static Task<TestConnectResult> TestConnection(MongoDBConnectionModelUI mongoDBConnectionInfo)
