@@ -167,7 +167,7 @@ namespace SQLServer2MongoDb.Database
         /// </summary>
         private static string TestConnectionProc(SettingModel setting)
         {
-            if (string.IsNullOrWhiteSpace(setting.SQLServerName))
+            if (string.IsNullOrWhiteSpace(setting.MySQLAddress))
             {
                 return "Server name is empty";
             }
@@ -651,15 +651,15 @@ namespace SQLServer2MongoDb.Database
             // Dates before year 1000 map to null instead of being converted.
             if (time.Year < 1000)///mongo can not save unix time very old
                 return null;
-            var converted = TimeZoneInfo.ConvertTime(time, sqlServerConnectionInfo.SQLServerTimeZone);
-            return converted.ToUniversalTime();
+            var converted = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), sqlServerConnectionInfo.SQLServerTimeZone);
+            return converted;
         }
         public static DateTime ConvertToUnitTime(DateTime time, SQLConnectionModelUI sqlServerConnectionInfo)
         {
             if (sqlServerConnectionInfo.SQLServerTimeZone == null)
                 throw new Exception("SQL server time zone is null");
-            var converted = TimeZoneInfo.ConvertTime(time, sqlServerConnectionInfo.SQLServerTimeZone);
-            return converted.ToUniversalTime();
+            var converted = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), sqlServerConnectionInfo.SQLServerTimeZone);
+            return converted;
         }
 
 
