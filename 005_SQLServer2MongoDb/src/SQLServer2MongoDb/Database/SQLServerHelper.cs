@@ -672,13 +672,12 @@ namespace SQLServer2MongoDb.Database
                 DataTable tableDate = GetDataTable(sqlServerConnectionInfo, " SELECT SYSDATETIMEOFFSET()");
                 if (tableDate.Rows.Count > 0)
                 {
-                    DateTime tiemeDate;
-                    if (DateTime.TryParse(tableDate.Rows[0][0].ToString(), out tiemeDate))
+                    DateTimeOffset tiemeDate;
+                    if (DateTimeOffset.TryParse(tableDate.Rows[0][0].ToString(), out tiemeDate))
                     {
-                        DateTime localTime = tiemeDate.ToLocalTime();
-                        // For a local DateTime, "%K" writes the offset as sign, two-digit hours, a
-                        // colon and minutes, e.g. "+07:00".
-                        return localTime.ToString("%K");
+                        // For a DateTimeOffset, "%K" writes the server's offset as sign, two-digit
+                        // hours, a colon and minutes, e.g. "+07:00".
+                        return tiemeDate.ToString("%K");
                     }
                 }
             }
@@ -709,7 +708,7 @@ namespace SQLServer2MongoDb.Database
                 return null;
             }
 
-            DateTime newTime = TimeZoneInfo.ConvertTime(time, sqlServerConnectionInfo.SQLServerTimeZone);
+            DateTime newTime = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), sqlServerConnectionInfo.SQLServerTimeZone);
             return newTime.ToUniversalTime();
         }
 
@@ -720,7 +719,7 @@ namespace SQLServer2MongoDb.Database
                 throw new Exception("SQL server time zone is null");
             }
 
-            DateTime newTime = TimeZoneInfo.ConvertTime(time, sqlServerConnectionInfo.SQLServerTimeZone);
+            DateTime newTime = TimeZoneInfo.ConvertTimeToUtc(DateTime.SpecifyKind(time, DateTimeKind.Unspecified), sqlServerConnectionInfo.SQLServerTimeZone);
             return newTime.ToUniversalTime();
         }
 
