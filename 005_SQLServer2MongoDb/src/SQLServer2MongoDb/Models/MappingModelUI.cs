@@ -327,7 +327,7 @@ namespace SQLServer2MongoDb.Models
             if (values == null)
             {
                 values = new Dictionary<string, object>();
-                var names = txt.Split('\n');
+                var names = txt.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var name in names)
                 {
                     if (!values.ContainsKey(name))
@@ -443,7 +443,7 @@ namespace SQLServer2MongoDb.Models
                         // MongoDbFieldDataTypes list, so the selection points to an item from the
                         // list bound to this column and not the source query's. If the type is
                         // missing from that list the result is null.
-                        existColumn.SelectedFieldDataTypeItem = existColumn.MongoDbFieldDataTypes.Find(x => x.MongoFieldDataType == column.SelectedFieldDataTypeItem.MongoFieldDataType);
+                        existColumn.SelectedFieldDataTypeItem = column.SelectedFieldDataTypeItem != null ? existColumn.MongoDbFieldDataTypes.Find(x => x.MongoFieldDataType == column.SelectedFieldDataTypeItem.MongoFieldDataType) : null;
                         existColumn.PreventRaiseEvent = false;
                     }
                     else
@@ -459,11 +459,15 @@ namespace SQLServer2MongoDb.Models
                         MappingColumnInfos.Add(col);
                     }
                 }
-                // Unlike the add-field paths, only the live connection is updated here, not the
-                // _lastSqlConnectionInfo snapshot.
+                // As in the add-field paths, both the live connection and the
+                // _lastSqlConnectionInfo snapshot are updated.
                 if (isAllowSortField && _sqlConnectionInfo.NoFileHeader)
                 {
                     _sqlConnectionInfo.TotalColumn = MappingColumnInfos.Count;
+                    if (_lastSqlConnectionInfo != null)
+                    {
+                        _lastSqlConnectionInfo.TotalColumn = MappingColumnInfos.Count;
+                    }
                 }
 
                 // The display list is cleared so that SearchColumn cannot take its early return
@@ -786,16 +790,19 @@ namespace SQLServer2MongoDb.Models
 
         /// <summary>
         /// Builds a fresh column list from the source's column table. The forced-reload flag is
-        /// cleared first, so a failed read still counts as done. A null or empty table gives an
-        /// empty list. Clearing the current mapping that way is expected when GetSQLServerColumn
-        /// returns null to mean "keep".
+        /// cleared first, so a failed read still counts as done. A null table keeps the current
+        /// mapping, and an empty table gives an empty list.
         /// </summary>
         List<MappingColumnInfo> LoadSQLServerColumn()
         {
             _query.SQLConnectionInfo.IsForceReloadMapping = false;
             DataTable dataTable = GetSQLServerColumn();
 
-            if (dataTable == null || dataTable.Rows.Count == 0)
+            if (dataTable == null)
+            {
+                return MappingColumnInfos ?? new List<MappingColumnInfo>();
+            }
+            if (dataTable.Rows.Count == 0)
             {
                 return new List<MappingColumnInfo>();
             }
@@ -940,8 +947,8 @@ namespace SQLServer2MongoDb.Models
         /// <summary>
         /// Reads the source's column list as a table with at least COLUMN_NAME and DATA_TYPE. It
         /// also sets the UI flags that depend on the source type. Null means either "keep the
-        /// current mapping" or that an error was shown. LoadSQLServerColumn turns null into an
-        /// empty list.
+        /// current mapping" or that an error was shown. LoadSQLServerColumn then keeps the current
+        /// mapping.
         /// </summary>
         DataTable GetSQLServerColumn()
         {
