@@ -492,8 +492,8 @@ namespace SQLServer2MongoDb.Models
 
                     case FrequencyTypeEnum.Monthly:
                         {
-                            // Same clamping as daily on first run, but only when the current month
-                            // passes the month filter. Otherwise the loop searches forward and
+                            // Same clamping as daily on first run, but only when the current date
+                            // passes the month, year and day filters. Otherwise the loop searches forward and
                             // pins the starting time.
                             if (this.GetNextProcessTime(queryId) == null)
                             {
@@ -505,7 +505,11 @@ namespace SQLServer2MongoDb.Models
 
                                 int dow = (int)this.ConvertMonthToMonthly(this.GetNextProcessTime(queryId).Value.Month);
 
-                                if ((this.FrequencyMonthlyDays & dow) != dow)
+                                int first_day = is_check_day_31 && dateTime.Day == DateTime.DaysInMonth(dateTime.Year, dateTime.Month) ? 31 : dateTime.Day;
+
+                                if ((this.FrequencyMonthlyDays & dow) != dow
+                                    || (c_selected_x && !this.FrequencyMonthlySelectedYears.Contains(dateTime.Year))
+                                    || (c_selected_day && !this.FrequencyMonthlySelectedDays.Contains(first_day)))
                                 {
                                     while (true)
                                     {
@@ -556,14 +560,15 @@ namespace SQLServer2MongoDb.Models
                             {
                                 DateTime modify_date_time = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, dateTime.Hour, dateTime.Minute, dateTime.Second);
                                 // The run advances by the interval from dateTime. Past the window
-                                // end it moves one calendar month ahead at the starting time.
+                                // end it moves to the next day at the starting time when days are
+                                // selected, otherwise one calendar month ahead.
                                 // AddMonths clamps the day, for example Jan 31 to Feb 28.
                                 this.SetNextProcessTime(modify_date_time.AddMinutes(this.OccursEveryMinute.Value), queryId);
 
                                 if (this.GetNextProcessTime(queryId).Value.TimeOfDay > this.OccursEveryEndingTime.Value.TimeOfDay)
                                 {
                                     modify_date_time = new DateTime(dateTime.Year, dateTime.Month, dateTime.Day, this.OccursEveryStartingTime.Value.Hour, this.OccursEveryStartingTime.Value.Minute, this.OccursEveryStartingTime.Value.Second);
-                                    this.SetNextProcessTime(modify_date_time.AddMonths(1), queryId);
+                                    this.SetNextProcessTime(this.FrequencyMonthlySelectedDays.Count > 0 ? modify_date_time.AddDays(1) : modify_date_time.AddMonths(1), queryId);
                                 }                                
 
                                 bool c_selected_x = this.FrequencyMonthlySelectedYears.Count > 0;
