@@ -613,7 +613,7 @@ namespace SQLServer2MongoDb.Services
                     try
                     {
                         dataSelect = JsonHelper.ReadData(queryService, _columnDataManager, null,
-                        null, _query.SQLConnectionInfo.FileEncoding, _query.InsertAndUpdateInfo.SyncThread, sourceFilePaths, customFilter.AddFileNameField, callback,
+                        null, _query.SQLConnectionInfo.FileEncoding, _query.InsertAndUpdateInfo.SyncThread, sourceFilePaths, syncFolderInfo.AddFileNameField, callback,
                         ParseJSONData, _query.SQLConnectionInfo.StartRowIndex,
                         _query.SQLConnectionInfo.EndRowIndex,
                         _query.SQLConnectionInfo.JPath);
