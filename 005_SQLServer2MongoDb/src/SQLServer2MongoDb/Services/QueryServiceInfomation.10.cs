@@ -14,6 +14,7 @@ using System.Net.Http.Headers;
 using ObdeNix.CrossSync.Models;
 using System.Windows;
 using System.Data;
+using System.Text.RegularExpressions;
 
 namespace SQLServer2MongoDb.Services {
     public partial class QueryServiceInfomation {
@@ -356,10 +357,10 @@ namespace SQLServer2MongoDb.Services {
                             orderColumnValue = _query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName;
                             lastOrderValue = boundLimitDate.ToString("o");
                         } else {
-                            // A value that is not an integer leaves the order condition, sort
+                            // A value that is not a number leaves the order condition, sort
                             // column and last value unset, so no order condition is applied.
-                            int intLastValue;
-                            if (int.TryParse(_query.LastOrderValue.ToString(), out intLastValue)) {
+                            if (decimal.TryParse(Convert.ToString(_query.LastOrderValue, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var lastNumber)) {
+                                string intLastValue = lastNumber.ToString(CultureInfo.InvariantCulture);
                                 if (_query.InsertAndUpdateInfo.AutoAddToQuery) {
                                     if (_query.InsertAndUpdateInfo.OrderOperatorSelectedIndex == 1) {
                                         queryCustom = string.Format("{0}: {{$gte: {1}}}", _query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName, intLastValue);
@@ -409,8 +410,8 @@ namespace SQLServer2MongoDb.Services {
                         } else if (_query.InsertAndUpdateInfo.AutoAddToQuery && trimCustomQuery.Contains("$match")) {
                             // Braces are counted from the first "$match". The condition goes in
                             // when the brace that closes that object is reached. It is inserted
-                            // before the character just ahead of that brace, so "{$match: {a: 1
-                            // }}" becomes "{$match: {a: 1, <order condition> }}".
+                            // directly before that brace, so "{$match: {a: 1}}" becomes
+                            // "{$match: {a: 1, <order condition>}}".
                             int indexMatchBegin = trimCustomQuery.IndexOf("$match") + "$match".Length;
                             int countTag = 0;
                             for (int i = indexMatchBegin; i < trimCustomQuery.Length; i++) {
@@ -419,7 +420,7 @@ namespace SQLServer2MongoDb.Services {
                                 } else if (trimCustomQuery[i] == '}') {
                                     countTag--;
                                     if (countTag == 0) {
-                                        trimCustomQuery = trimCustomQuery.Insert(i - 1, ", " + queryCustom);
+                                        trimCustomQuery = trimCustomQuery.Insert(i, ", " + queryCustom);
                                         queryCustom = trimCustomQuery;
                                         break;
                                     }
@@ -439,12 +440,16 @@ namespace SQLServer2MongoDb.Services {
                             queryCustom = trimCustomQuery + "]";
                         } else if (_query.InsertAndUpdateInfo.AutoAddToQuery) {
                             throw new Exception("Error custom query: " + trimCustomQuery);
+                        } else {
+                            queryCustom = trimCustomQuery;
                         }
                     } else {
                         queryCustom = trimCustomQuery;
                     }
-                } else if (queryCustom.Length > 0) {
+                } else if (_query.InsertAndUpdateInfo.AutoAddToQuery && queryCustom.Length > 0) {
                     queryCustom = "{" + queryCustom + "}";
+                } else {
+                    queryCustom = "";
                 }
 
                 queryCustom = FormatCustomQueryFilter(queryCustom);
@@ -582,7 +587,7 @@ namespace SQLServer2MongoDb.Services {
                             query = query.Insert(indexWhere - 7, customWhereQuery);
                         } else {
                             string strJoinCustomPart = customWhereQuery.Substring(0, indexWhereCustom);
-                            string strWhereQuery = customWhereQuery.Substring(indexWhereCustom).Replace("WHERE ", " ").Trim();
+                            string strWhereQuery = Regex.Replace(customWhereQuery.Substring(indexWhereCustom), "WHERE ", " ", RegexOptions.IgnoreCase).Trim();
                             query = query.Insert(indexWhere - 7, strJoinCustomPart);
                             // The insert shifts every position, so the WHERE index is found again.
                             indexWhere = query.LastIndexOf(" WHERE ") + 7;
@@ -598,7 +603,7 @@ namespace SQLServer2MongoDb.Services {
                             }
                         }
                     } else if (customWhereQuery.ToUpper().Contains("WHERE ")) {
-                        query = query.Insert(indexWhere, customWhereQuery.Replace("WHERE ", " ") + " AND ");
+                        query = query.Insert(indexWhere, Regex.Replace(customWhereQuery, "WHERE ", " ", RegexOptions.IgnoreCase) + " AND ");
                     } else if (customWhereQuery.ToUpper().StartsWith("OR ")) {
                         int indexOrderBy = query.IndexOf("ORDER BY", indexWhere);
                         if (indexOrderBy == -1) {
@@ -607,6 +612,9 @@ namespace SQLServer2MongoDb.Services {
                             query = query.Insert(indexOrderBy - 1, " " + customWhereQuery);
                         }
                     } else {
+                        if (customWhereQuery.ToUpper().StartsWith("AND ")) {
+                            customWhereQuery = customWhereQuery.Substring(4);
+                        }
                         query = query.Insert(indexWhere, customWhereQuery + " AND ");
                     }
                 }
