@@ -18,6 +18,7 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Globalization;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace SQLServer2MongoDb.Services
 {
@@ -159,7 +160,7 @@ namespace SQLServer2MongoDb.Services
                         }
                         else
                         {
-                            return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData, ref queryText);
+                            return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData.FindAll(x => { object v = x.GetSQLColumnValue(leftClName2.SQLColumnName); return v != null && v.Equals(leftColData.OldMongoDataValue); }), ref queryText);
                         }
 
 
@@ -184,7 +185,7 @@ namespace SQLServer2MongoDb.Services
                         }
                         else
                         {
-                            return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData, ref queryText);
+                            return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData.FindAll(x => { object v = x.GetSQLColumnValue(leftClName2.SQLColumnName); return v != null && v.Equals(leftColData.SQLDataValue); }), ref queryText);
                         }
 
 
@@ -615,7 +616,7 @@ namespace SQLServer2MongoDb.Services
                         {
                             if (customWhereQuery.ToUpper().Contains("WHERE "))
                             {
-                                sqlQuery = sqlQuery.Insert(posIndex, customWhereQuery.Replace("WHERE ", " ") + " AND ");
+                                sqlQuery = sqlQuery.Insert(posIndex, Regex.Replace(customWhereQuery, "WHERE ", " ", RegexOptions.IgnoreCase) + " AND ");
                             }
                             else if (customWhereQuery.ToUpper().StartsWith("OR "))
                             {
@@ -631,6 +632,10 @@ namespace SQLServer2MongoDb.Services
                             }
                             else
                             {
+                                if (customWhereQuery.ToUpper().StartsWith("AND "))
+                                {
+                                    customWhereQuery = customWhereQuery.Substring(4);
+                                }
                                 sqlQuery = sqlQuery.Insert(posIndex, customWhereQuery + " AND ");
                             }
                         }
