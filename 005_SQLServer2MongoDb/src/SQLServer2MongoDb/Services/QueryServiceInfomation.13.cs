@@ -404,9 +404,9 @@ namespace SQLServer2MongoDb.Services
                             return sqlData;
                         }
 
-                        // Otherwise the next filter is checked by a fresh scan of allSqlData. Its
-                        // result, including null, is returned as is.
-                        return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData, ref queryText);
+                        // Otherwise the next filter is checked against the rows matching this one.
+                        // Its result, including null, is returned as is.
+                        return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData.FindAll(x => { var v = x.GetSQLColumnValue(rightClName.SQLColumnName); return v != null && v.Equals(leftDataCl.OldMongoDataValue); }), ref queryText);
                     }
                 }
             }
@@ -427,7 +427,7 @@ namespace SQLServer2MongoDb.Services
                             return sqlData;
                         }
 
-                        return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData, ref queryText);
+                        return GetCFromAllSQLData(conditionFilterIndex + 1, parentQuery, columnInfo, allSqlData.FindAll(x => { var v = x.GetSQLColumnValue(rightClName.SQLColumnName); return v != null && v.Equals(leftDataCl.SQLDataValue); }), ref queryText);
                     }
                 }
             }
