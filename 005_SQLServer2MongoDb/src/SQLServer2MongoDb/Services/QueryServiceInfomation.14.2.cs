@@ -64,7 +64,7 @@ namespace SQLServer2MongoDb.Services
                     {
                         // The other row's value is looked up with this column's target field text
                         // as the key.
-                        var valueSrc = src.GetSQLColumnValueOrDefault(data.D.SelectedFieldItemText);
+                        var valueSrc = src.GetMongoField(data.D.SelectedFieldItemText)?.SQLDataValue;
 
 
                         if (valueSrc != null || data.SQLDataValue != null)
