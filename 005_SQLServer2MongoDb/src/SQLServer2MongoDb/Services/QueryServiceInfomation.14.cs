@@ -211,7 +211,7 @@ namespace SQLServer2MongoDb.Services
                         {
                             if (customWhereQuery.ToUpper().Contains("WHERE "))
                             {
-                                sql = sql.Insert(whereIndex, customWhereQuery.Replace("WHERE ", " ") + " AND ");
+                                sql = sql.Insert(whereIndex, System.Text.RegularExpressions.Regex.Replace(customWhereQuery, "WHERE ", " ", System.Text.RegularExpressions.RegexOptions.IgnoreCase) + " AND ");
                             }
                             else if (customWhereQuery.ToUpper().StartsWith("OR "))
                             {
@@ -224,7 +224,7 @@ namespace SQLServer2MongoDb.Services
                                 else
                                     sql = sql.Insert(orderByIndex - 1, " " + customWhereQuery);
                             }
-                            else sql = sql.Insert(whereIndex, customWhereQuery + " AND ");
+                            else sql = sql.Insert(whereIndex, (customWhereQuery.ToUpper().StartsWith("AND ") ? customWhereQuery.Substring(4) : customWhereQuery) + " AND ");
                         }
                     }
                     else
@@ -362,7 +362,7 @@ namespace SQLServer2MongoDb.Services
                         // A null second key matches on the first key alone.
                         if (isMainForeign && foreignValue2 != null)
                         {
-                            lastRowInfoMatch = groupedSqlRowDatas.Find(x => x.GroupValue.Equals(foreignValue1) && x.GroupValue2.Equals(foreignValue2));
+                            lastRowInfoMatch = groupedSqlRowDatas.Find(x => x.GroupValue.Equals(foreignValue1) && object.Equals(x.GroupValue2, foreignValue2));
                         }
                         else
                         {
