@@ -210,7 +210,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     if (this.ColumnDatas[i].D.IsChecked)
                     {
-                        object chkValue = src.GetSQLColumnValueOrDefault(this.ColumnDatas[i].D.SelectedFieldItemText);
+                        object chkValue = src.GetSQLColumnValueOrDefault(this.ColumnDatas[i].D.SQLColumnName);
                         // A column that is null on both sides counts as equal. Only checked
                         // columns are compared.
                         if (chkValue != null
