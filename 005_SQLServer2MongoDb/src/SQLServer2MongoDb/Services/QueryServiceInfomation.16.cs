@@ -12,6 +12,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Dynamic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Remoting.Contexts;
 using System.Threading.Tasks;
@@ -494,7 +495,7 @@ namespace SQLServer2MongoDb.Services
                         }
                         else if (element.Value.BsonType == BsonType.Decimal128)
                         {
-                            if (Double.TryParse(element.Value.AsDecimal128.ToString(), out double validated))
+                            if (Double.TryParse(element.Value.AsDecimal128.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out double validated))
                             {
                                 return validated;
                             }
@@ -526,7 +527,7 @@ namespace SQLServer2MongoDb.Services
                         }
                         else if (element.Value.BsonType == BsonType.Decimal128)
                         {
-                            if (Decimal.TryParse(element.Value.AsDecimal128.ToString(), out decimal validated))
+                            if (Decimal.TryParse(element.Value.AsDecimal128.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out decimal validated))
                             {
                                 return validated;
                             }
