@@ -221,13 +221,13 @@ namespace SQLServer2MongoDb.Services
             lock (_lockCS)
             {
                 _isStartRunThread = true;
+                _runThread = new System.Threading.Thread(() =>
+                {
+                    Proc(runOnStart);
+                });
               
             }
 
-            _runThread = new System.Threading.Thread(() =>
-            {
-                Proc(runOnStart);
-            });
             // A background thread does not keep the process alive when the app closes.
             _runThread.IsBackground = true;
             _runThread.Start();
@@ -342,10 +342,10 @@ namespace SQLServer2MongoDb.Services
                 if (!Sleep()) break;
             }
 
-            // Cleared on exit so a later AutoRun(false) can start a new thread.
+            // Cleared on exit, unless a newer thread has taken over, so a later AutoRun(false) can start a new thread.
             lock (_lockCS)
             {
-                _isStartRunThread = false;
+                if (_runThread == Thread.CurrentThread) _isStartRunThread = false;
             }
 
             _query.UpdateQueryStatusText(string.Empty, false, false);
@@ -386,7 +386,7 @@ namespace SQLServer2MongoDb.Services
                         if (current >= next_processing_time)
                         {
                             //break while
-                            return _isStartRunThread;
+                            return _isStartRunThread && _runThread == Thread.CurrentThread;
                         }
                         else
                         {
@@ -400,7 +400,7 @@ namespace SQLServer2MongoDb.Services
 
                     Thread.Sleep(500);
 
-                    if (!_isStartRunThread)
+                    if (!_isStartRunThread || _runThread != Thread.CurrentThread)
                     {
                         //query has been deleted or disabled
                         return false;
