@@ -62,8 +62,9 @@ namespace SQLServer2MongoDb.Services
         }
         else
           this.ExecuteRowBefore(rowInfo);
-        // For one-to-many results, only the first sub row is used as the cache key.
-        RowInfo rowSubQueryData = rowInfo.SubRowInfos != null && rowInfo.SubRowInfos.Count > 0 ? rowInfo.SubRowInfos[0] : rowInfo;
+        // For one-to-many results, a single sub row is used as the cache key. Results with several
+        // sub rows are not cached.
+        RowInfo rowSubQueryData = rowInfo.SubRowInfos != null && rowInfo.SubRowInfos.Count > 0 ? (rowInfo.SubRowInfos.Count == 1 ? rowInfo.SubRowInfos[0] : null) : rowInfo;
         // For a sub query, if the current row has the same values as the last row that saved
         // without error, the cached result is reused and marked as Update instead of saving again.
         if (this._query.Query.QueryType == QueryTypeEnum.Sub && this._lastRunSubQueryData != null && rowSubQueryData != null && this._lastRunSubQueryDyData != null)
