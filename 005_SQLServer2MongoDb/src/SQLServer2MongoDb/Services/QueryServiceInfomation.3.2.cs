@@ -74,32 +74,32 @@ namespace SQLServer2MongoDb.Services
                     foreach (var fct in filterCtx)
                     {
                         // Each filter key is an operator prefix followed by the column name. The
-                        // prefix is stripped, and the value is bound as the parameter @column.
+                        // prefix is stripped, and the value is bound as a numbered parameter @pN.
                         if (fct.Key.StartsWith("_gt__3"))
                         {
                             var fname = fct.Key.Substring("_gt__3".Length);
                             // Each condition ends in a comma that later becomes the separator
                             // between conditions; only the trailing one is cut off further down.
-                            whereFilter += " [" + fname + "] > @" + fname + ",";
-                            sqlParams.Add("@" + fname, fct.Value);
+                            whereFilter += " [" + fname + "] > @p" + sqlParams.Count + ",";
+                            sqlParams.Add("@p" + sqlParams.Count, fct.Value);
                         }
                         else if (fct.Key.StartsWith("_lt__3"))
                         {
                             var fname = fct.Key.Substring("_lt__3".Length);
-                            whereFilter += " [" + fname + "] < @" + fname + ",";
-                            sqlParams.Add("@" + fname, fct.Value);
+                            whereFilter += " [" + fname + "] < @p" + sqlParams.Count + ",";
+                            sqlParams.Add("@p" + sqlParams.Count, fct.Value);
                         }
                         else if (fct.Key.StartsWith("_gte__3"))
                         {
                             var fname = fct.Key.Substring("_gte__3".Length);
-                            whereFilter += " [" + fname + "] >= @" + fname + ",";
-                            sqlParams.Add("@" + fname, fct.Value);
+                            whereFilter += " [" + fname + "] >= @p" + sqlParams.Count + ",";
+                            sqlParams.Add("@p" + sqlParams.Count, fct.Value);
                         }
                         else if (fct.Key.StartsWith("_lte__3"))
                         {
                             var fname = fct.Key.Substring("_lte__3".Length);
-                            whereFilter += " [" + fname + "] <= @" + fname + ",";
-                            sqlParams.Add("@" + fname, fct.Value);
+                            whereFilter += " [" + fname + "] <= @p" + sqlParams.Count + ",";
+                            sqlParams.Add("@p" + sqlParams.Count, fct.Value);
                         }
                         else if (fct.Key.StartsWith("_ne__3"))
                         {
@@ -110,14 +110,14 @@ namespace SQLServer2MongoDb.Services
                             // this, rows that were never flagged would be left out.
                             if (_query.Query.DataIntegrity.AddFieldToCollection && !mongoDb.NotNullColumns.Contains(_query.Query.DataIntegrity.DeletedField))
                             {
-                                whereFilter += " ([" + fname + "] <> @" + fname + " OR [" + fname + "] is NULL),";
+                                whereFilter += " ([" + fname + "] <> @p" + sqlParams.Count + " OR [" + fname + "] is NULL),";
                             }
                             else
                             {
-                                whereFilter += " [" + fname + "] <> @" + fname + ",";
+                                whereFilter += " [" + fname + "] <> @p" + sqlParams.Count + ",";
                             }
 
-                            sqlParams.Add("@" + fname, fct.Value);
+                            sqlParams.Add("@p" + sqlParams.Count, fct.Value);
                         }
                     }
 
@@ -140,7 +140,7 @@ namespace SQLServer2MongoDb.Services
 
                     if (whereFilter.Length > 0)
                     {
-                        whereFilter = whereFilter.Substring(0, whereFilter.Length - 1);
+                        whereFilter = whereFilter.Substring(0, whereFilter.Length - 1).Replace(",", " AND");
                     }
 
                     // The WHERE keyword is added only when at least one condition exists. No
@@ -175,40 +175,40 @@ namespace SQLServer2MongoDb.Services
                         if (fct.Key.StartsWith("_gt__3"))
                         {
                             var fname = fct.Key.Substring("_gt__3".Length);
-                            whereFilterMySql += " `" + fname + "` > @" + fname + ",";
-                            mySqlParams.Add("@" + fname, fct.Value);
+                            whereFilterMySql += " `" + fname + "` > @p" + mySqlParams.Count + ",";
+                            mySqlParams.Add("@p" + mySqlParams.Count, fct.Value);
                         }
                         else if (fct.Key.StartsWith("_lt__3"))
                         {
                             var fname = fct.Key.Substring("_lt__3".Length);
-                            whereFilterMySql += " `" + fname + "` < @" + fname + ",";
-                            mySqlParams.Add("@" + fname, fct.Value);
+                            whereFilterMySql += " `" + fname + "` < @p" + mySqlParams.Count + ",";
+                            mySqlParams.Add("@p" + mySqlParams.Count, fct.Value);
                         }
                         else if (fct.Key.StartsWith("_gte__3"))
                         {
                             var fname = fct.Key.Substring("_gte__3".Length);
-                            whereFilterMySql += " `" + fname + "` >= @" + fname + ",";
-                            mySqlParams.Add("@" + fname, fct.Value);
+                            whereFilterMySql += " `" + fname + "` >= @p" + mySqlParams.Count + ",";
+                            mySqlParams.Add("@p" + mySqlParams.Count, fct.Value);
                         }
                         else if (fct.Key.StartsWith("_lte__3"))
                         {
                             var fname = fct.Key.Substring("_lte__3".Length);
-                            whereFilterMySql += " `" + fname + "` <= @" + fname + ",";
-                            mySqlParams.Add("@" + fname, fct.Value);
+                            whereFilterMySql += " `" + fname + "` <= @p" + mySqlParams.Count + ",";
+                            mySqlParams.Add("@p" + mySqlParams.Count, fct.Value);
                         }
                         else if (fct.Key.StartsWith("_ne__3"))
                         {
                             var fname = fct.Key.Substring("_ne__3".Length);
                             if (_query.Query.DataIntegrity.AddFieldToCollection && !mongoDb.NotNullColumns.Contains(_query.Query.DataIntegrity.DeletedField))
                             {
-                                whereFilterMySql += " (`" + fname + "` <> @" + fname + " OR `" + fname + "` is NULL),";
+                                whereFilterMySql += " (`" + fname + "` <> @p" + mySqlParams.Count + " OR `" + fname + "` is NULL),";
                             }
                             else
                             {
-                                whereFilterMySql += " `" + fname + "` <> @" + fname + ",";
+                                whereFilterMySql += " `" + fname + "` <> @p" + mySqlParams.Count + ",";
                             }
 
-                            mySqlParams.Add("@" + fname, fct.Value);
+                            mySqlParams.Add("@p" + mySqlParams.Count, fct.Value);
                         }
                     }
                     var fieldsMySql = "";
@@ -228,7 +228,7 @@ namespace SQLServer2MongoDb.Services
 
                     if (whereFilterMySql.Length > 0)
                     {
-                        whereFilterMySql = whereFilterMySql.Substring(0, whereFilterMySql.Length - 1);
+                        whereFilterMySql = whereFilterMySql.Substring(0, whereFilterMySql.Length - 1).Replace(",", " AND");
                     }
 
                     var sqlMySqlQuery = string.Format("SELECT {0} from `{1}` {2}", fieldsMySql, _query.MongoDBConnectionInfo.CollectionName, whereFilterMySql.Length > 0 ? ("WHERE " + whereFilterMySql) : "");
