@@ -64,32 +64,31 @@ namespace SQLServer2MongoDb.Services
                         foreach (KeyValuePair<string, object> keyValuePair in queryFilter)
                         {
                             // The filter key's prefix picks the comparison operator and the rest
-                            // of the key is the column name. That same name is used as the
-                            // parameter name, so a second filter on the same column makes
-                            // Dictionary.Add throw ArgumentException.
+                            // of the key is the column name. Each value gets its own numbered
+                            // parameter.
                             if (keyValuePair.Key.StartsWith("_gt__3"))
                             {
                                 string field = keyValuePair.Key.Substring("_gt__3".Length);
-                                whereFilters += string.Format(" [{0}] > @{0},", field);
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                whereFilters += string.Format(" [{0}] > @p{1} AND", field, _paramApis.Count);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                             else if (keyValuePair.Key.StartsWith("_lt__3"))
                             {
                                 string field = keyValuePair.Key.Substring("_lt__3".Length);
-                                whereFilters += string.Format(" [{0}] < @{0},", field);
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                whereFilters += string.Format(" [{0}] < @p{1} AND", field, _paramApis.Count);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                             else if (keyValuePair.Key.StartsWith("_gte__3"))
                             {
                                 string field = keyValuePair.Key.Substring("_gte__3".Length);
-                                whereFilters += string.Format(" [{0}] >= @{0},", field);
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                whereFilters += string.Format(" [{0}] >= @p{1} AND", field, _paramApis.Count);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                             else if (keyValuePair.Key.StartsWith("_lte__3"))
                             {
                                 string field = keyValuePair.Key.Substring("_lte__3".Length);
-                                whereFilters += string.Format(" [{0}] <= @{0},", field);
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                whereFilters += string.Format(" [{0}] <= @p{1} AND", field, _paramApis.Count);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                             else if (keyValuePair.Key.StartsWith("_ne__3"))
                             {
@@ -99,13 +98,13 @@ namespace SQLServer2MongoDb.Services
                                 // NULL is unknown and `<>` alone would leave those rows out.
                                 if (_query.Query.DataIntegrity.AddFieldToCollection && !mongoDb.NotNullColumns.Contains(_query.Query.DataIntegrity.DeletedField))
                                 {
-                                    whereFilters += string.Format(" ([{0}] <> @{0} OR [{0}] is NULL),", field);
+                                    whereFilters += string.Format(" ([{0}] <> @p{1} OR [{0}] is NULL) AND", field, _paramApis.Count);
                                 }
                                 else
                                 {
-                                    whereFilters += string.Format(" [{0}] <> @{0},", field);
+                                    whereFilters += string.Format(" [{0}] <> @p{1} AND", field, _paramApis.Count);
                                 }
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                         }
 
@@ -118,8 +117,8 @@ namespace SQLServer2MongoDb.Services
                         if (_fields.Length > 0) _fields = _fields.Substring(0, _fields.Length - 1);
                         else _fields = "*";
 
-                        // Drops the trailing comma left by the loop above.
-                        if (whereFilters.Length > 0) whereFilters = whereFilters.Substring(0, whereFilters.Length - 1);
+                        // Drops the trailing AND left by the loop above.
+                        if (whereFilters.Length > 0) whereFilters = whereFilters.Substring(0, whereFilters.Length - 4);
                         string queryData = string.Format("SELECT {0} from {1} {2}", _fields, _query.MongoDBConnectionInfo.CollectionName,
                             whereFilters.Length > 0 ? "WHERE " + whereFilters : "");
                         // Passes null rather than an empty dictionary when there are no filters,
@@ -145,26 +144,26 @@ namespace SQLServer2MongoDb.Services
                             if (keyValuePair.Key.StartsWith("_gt__3"))
                             {
                                 string field = keyValuePair.Key.Substring("_gt__3".Length);
-                                whereFilters += string.Format(" `{0}` > @{0},", field);
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                whereFilters += string.Format(" `{0}` > @p{1} AND", field, _paramApis.Count);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                             else if (keyValuePair.Key.StartsWith("_lt__3"))
                             {
                                 string field = keyValuePair.Key.Substring("_lt__3".Length);
-                                whereFilters += string.Format(" `{0}` < @{0},", field);
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                whereFilters += string.Format(" `{0}` < @p{1} AND", field, _paramApis.Count);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                             else if (keyValuePair.Key.StartsWith("_gte__3"))
                             {
                                 string field = keyValuePair.Key.Substring("_gte__3".Length);
-                                whereFilters += string.Format(" `{0}` >= @{0},", field);
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                whereFilters += string.Format(" `{0}` >= @p{1} AND", field, _paramApis.Count);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                             else if (keyValuePair.Key.StartsWith("_lte__3"))
                             {
                                 string field = keyValuePair.Key.Substring("_lte__3".Length);
-                                whereFilters += string.Format(" `{0}` <= @{0},", field);
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                whereFilters += string.Format(" `{0}` <= @p{1} AND", field, _paramApis.Count);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                             else if (keyValuePair.Key.StartsWith("_ne__3"))
                             {
@@ -173,13 +172,13 @@ namespace SQLServer2MongoDb.Services
                                 // the "not equal" case when the deleted-flag column allows NULL.
                                 if (_query.Query.DataIntegrity.AddFieldToCollection && !mongoDb.NotNullColumns.Contains(_query.Query.DataIntegrity.DeletedField))
                                 {
-                                    whereFilters += string.Format(" (`{0}` <> @{0} OR `{0}` is NULL),", field);
+                                    whereFilters += string.Format(" (`{0}` <> @p{1} OR `{0}` is NULL) AND", field, _paramApis.Count);
                                 }
                                 else
                                 {
-                                    whereFilters += string.Format(" `{0}` <> @{0},", field);
+                                    whereFilters += string.Format(" `{0}` <> @p{1} AND", field, _paramApis.Count);
                                 }
-                                _paramApis.Add("@" + field, keyValuePair.Value);
+                                _paramApis.Add("@p" + _paramApis.Count, keyValuePair.Value);
                             }
                         }
 
@@ -191,7 +190,7 @@ namespace SQLServer2MongoDb.Services
                         if (_fields.Length > 0) _fields = _fields.Substring(0, _fields.Length - 1);
                         else _fields = "*";
 
-                        if (whereFilters.Length > 0) whereFilters = whereFilters.Substring(0, whereFilters.Length - 1);
+                        if (whereFilters.Length > 0) whereFilters = whereFilters.Substring(0, whereFilters.Length - 4);
                         string queryData = string.Format("SELECT {0} from `{1}` {2}", _fields, _query.MongoDBConnectionInfo.CollectionName,
                             whereFilters.Length > 0 ? "WHERE " + whereFilters : "");
                         DataTable dataTable = MySQLHelper.GetDataTable(this, mongoDb._mysqlConnection, queryData, _paramApis.Count > 0 ? _paramApis : null);
