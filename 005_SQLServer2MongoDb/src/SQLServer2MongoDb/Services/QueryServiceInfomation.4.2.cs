@@ -167,15 +167,19 @@ namespace SQLServer2MongoDb.Services
                                                            _query.MongoDBConnectionInfo.FileEncoding, 
                                                            _query.MongoDBConnectionInfo.Delimiter,
                                                            (msg, logType) => _query.AddLog(LogItem.Log(msg, logType)));
-                    // A failed send is not thrown. Only success is logged here, and the send
-                    // itself reports failures through the log callback.
+                    // A failed send is thrown so the row is counted as an error. The send itself
+                    // reports failure details through the log callback.
                     if (sentSuccess)
                     {
                         _query.AddLog(LogItem.Success($"Save successfully, {keyColumnName} = {keyColumnValue}", Array.Empty<object>()));
                     }
+                    else
+                    {
+                        throw new Exception($"SaveToApi: send failed, {keyColumnName} = {keyColumnValue}");
+                    }
                 }
 
-                // The resume point advances even when sentSuccess is false.
+                // The resume point advances only when the send did not fail.
                 if (_query.Query.QueryType == (int)QueryTypeEnum.SelectQuery && !_query.InsertAndUpdateInfo.IsNoneOrderColumn 
                     && !destDataServer.IsMultiThread)
                 {
