@@ -117,8 +117,8 @@ namespace SQLServer2MongoDb.Services
           object value;
           object apiBody = GetAPIBody(row, out key, out value);
 
-          // A custom key forces the authentication argument to 0. A false return from Send is not
-          // treated as an error: nothing is logged here and the order value below still advances.
+          // A custom key forces the authentication argument to 0. A false return from Send is
+          // treated as an error, so the order value below does not advance.
           if (ApiHelper.Send(
             _query.MongoDBConnectionInfo.ConnectionString,
             _query.MongoDBConnectionInfo.TokenAddress,
@@ -138,6 +138,10 @@ namespace SQLServer2MongoDb.Services
           )
           {
             _query.AddLog(SQLServer2MongoDb.Util.LogItem.Success(_query.InsertAndUpdateInfo.UseCustomKey ? "Save successfully" : $"Save successfully, {key} = {value}"));
+          }
+          else
+          {
+            throw new Exception(_query.InsertAndUpdateInfo.UseCustomKey ? "SaveToApi: save failed" : $"SaveToApi: save failed, {key} = {value}");
           }
         }
         //Luu thong tin last order column:
