@@ -70,15 +70,14 @@ namespace SQLServer2MongoDb.Services
                         // work on the same list, so MultiRowData ends up in the sorted order.
                         sqlDataRow.MultiRowData = documents;
                     }
-                    // Each descending column (index 6) re-sorts the whole list, so when several
-                    // descending columns are chosen the last one has the final say on the order.
-                    // Ascending columns (index 7) get no in-memory sort in this path.
+                    // Each sort column (index 6 desc, index 7 asc) re-sorts the whole list, so when
+                    // several sort columns are chosen the last one has the final say on the order.
                     foreach (var priorityKey in _query.InsertAndUpdateInfo.PriorityColumnSelecteds)
                     {
-                        if (priorityKey.SelectedIndex == 6) //column desc
+                        if (priorityKey.SelectedIndex == 6 || priorityKey.SelectedIndex == 7) //column desc or asc
                         {
-                            // A selection-style swap sort that puts the larger value first. It is
-                            // O(n²) in the number of matches.
+                            // A selection-style swap sort that puts the larger value first, or the
+                            // smaller one for ascending. It is O(n²) in the number of matches.
                             for (int i = 0; i < documents.Count; i++)
                             {
                                 
@@ -96,6 +95,12 @@ namespace SQLServer2MongoDb.Services
                                         && next.TryGetValue(priorityKey.Text, out fieldValue2))
                                     {
                                         bool bChange = false;
+                                        if (priorityKey.SelectedIndex == 7) //column asc
+                                        {
+                                            BsonValue tempValue = fieldValue;
+                                            fieldValue = fieldValue2;
+                                            fieldValue2 = tempValue;
+                                        }
                                         if (fieldValue.BsonType == BsonType.DateTime && fieldValue2.BsonType == BsonType.DateTime)
                                         {
                                             // The comparison casts on both sides are checked
@@ -399,21 +404,22 @@ namespace SQLServer2MongoDb.Services
                 }
 
                 // ORDER BY is appended after all the filter conditions so the SQL stays valid.
-                // Each sort column adds another ORDER BY clause, so more than one sort column
-                // produces repeated clauses.
+                // All sort columns are joined into a single ORDER BY clause.
+                String orderBy = "";
                 foreach (var p in _query.InsertAndUpdateInfo.PriorityColumnSelecteds)
                 {
                     if (p.SelectedIndex == 6)//column desc
                     {
-                        strSQL += $" ORDER BY [{p.Text}] DESC";
+                        orderBy += (orderBy.Length > 0 ? ", " : " ORDER BY ") + $"[{p.Text}] DESC";
                         continue;
                     }
                     if (p.SelectedIndex == 7)//column asc
                     {
-                        strSQL += $" ORDER BY [{p.Text}] ASC";
+                        orderBy += (orderBy.Length > 0 ? ", " : " ORDER BY ") + $"[{p.Text}] ASC";
                         continue;
                     }
                 }
+                strSQL += orderBy;
 
             }
 
@@ -537,19 +543,21 @@ namespace SQLServer2MongoDb.Services
                     }
                 }
 
+                String orderBy = "";
                 foreach (var p in _query.InsertAndUpdateInfo.PriorityColumnSelecteds)
                 {
                     if (p.SelectedIndex == 6)//column desc
                     {
-                        strSQL += $" ORDER BY `{p.Text}` DESC";
+                        orderBy += (orderBy.Length > 0 ? ", " : " ORDER BY ") + $"`{p.Text}` DESC";
                         continue;
                     }
                     if (p.SelectedIndex == 7)//column asc
                     {
-                        strSQL += $" ORDER BY `{p.Text}` ASC";
+                        orderBy += (orderBy.Length > 0 ? ", " : " ORDER BY ") + $"`{p.Text}` ASC";
                         continue;
                     }
                 }
+                strSQL += orderBy;
 
             }
             DataTable resultsData = MySQLHelper.GetDataTable(null, dbCollection._mysqlConnection, strSQL, parameters);
