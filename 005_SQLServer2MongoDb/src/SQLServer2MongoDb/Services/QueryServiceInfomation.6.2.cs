@@ -144,7 +144,7 @@ namespace SQLServer2MongoDb.Services
                                     if (IsValidUpdate(columnData, sqlDataRow)) {
                                         strFields += $"[{columnData.D.SelectedFieldItemText}] = @{columnData.D.SelectedFieldItemText},";
                                         if (destDataServer.DateTimeZoneColumns.Contains(columnData.D.SelectedFieldItemText)) {
-                                            dataValues.Add("@" + columnData.D.SelectedFieldItemText, ((DateTime)columnData.MongoDataValue).ToUniversalTime());
+                                            dataValues.Add("@" + columnData.D.SelectedFieldItemText, columnData.MongoDataValue == null ? null : (object)((DateTime)columnData.MongoDataValue).ToUniversalTime());
                                         } else {
                                             dataValues.Add("@" + columnData.D.SelectedFieldItemText, columnData.MongoDataValue);
                                         }
@@ -236,7 +236,7 @@ namespace SQLServer2MongoDb.Services
                                     if (IsValidUpdate(columnData, sqlDataRow)) {
                                         strFields += $"`{columnData.D.SelectedFieldItemText}` = @{columnData.D.SelectedFieldItemText},";
                                         if (destDataServer.DateTimeZoneColumns.Contains(columnData.D.SelectedFieldItemText)) {
-                                            dataValues.Add("@" + columnData.D.SelectedFieldItemText, ((DateTime)columnData.MongoDataValue).ToUniversalTime());
+                                            dataValues.Add("@" + columnData.D.SelectedFieldItemText, columnData.MongoDataValue == null ? null : (object)((DateTime)columnData.MongoDataValue).ToUniversalTime());
                                         } else {
                                             dataValues.Add("@" + columnData.D.SelectedFieldItemText, columnData.MongoDataValue);
                                         }
