@@ -435,9 +435,9 @@ namespace SQLServer2MongoDb.Services
 						}
 						else
 						{
-							int oValue;
-							if (int.TryParse(_query.LastOrderValue.ToString(), out oValue))
+							if (decimal.TryParse(Convert.ToString(_query.LastOrderValue, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal oNumber))
 							{
+								string oValue = oNumber.ToString(System.Globalization.CultureInfo.InvariantCulture);
 								if (_query.InsertAndUpdateInfo.AutoAddToQuery)
 								{
 									if (_query.InsertAndUpdateInfo.OrderOperatorSelectedIndex == 1)
@@ -501,7 +501,7 @@ namespace SQLServer2MongoDb.Services
 									nCount--;
 									if (nCount == 0)
 									{
-										customQuery = customQuery.Insert(i - 1, ", " + query);
+										customQuery = customQuery.Insert(i, ", " + query);
 										query = customQuery;
 										break;
 									}
@@ -524,15 +524,23 @@ namespace SQLServer2MongoDb.Services
 						{
 							throw new Exception("Error custom query: " + customQuery);
 						}
+						else
+						{
+							query = customQuery;
+						}
 					}
 					else
 					{
 						query = customQuery;
 					}
 				}
-				else if (query.Length > 0)
+				else if (_query.InsertAndUpdateInfo.AutoAddToQuery && query.Length > 0)
 				{
 					query = "{" + query + "}";
+				}
+				else
+				{
+					query = "";
 				}
 				query = FormatCustomQueryFilter(query);
 				#endregion
