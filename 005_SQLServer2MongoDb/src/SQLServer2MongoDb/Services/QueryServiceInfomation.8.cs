@@ -71,7 +71,7 @@ namespace SQLServer2MongoDb.Services
                             if (IsValidUpdate(columnData, sqlDataRow))
                             {
                                 updateColumns += string.Format("[{0}] = @{1},", columnData.D.SelectedFieldItemText, columnData.D.SelectedFieldItemText);
-                                if (destDataServer.DateTimeZoneColumns.Contains(columnData.D.SelectedFieldItemText))
+                                if (destDataServer.DateTimeZoneColumns.Contains(columnData.D.SelectedFieldItemText) && columnData.MongoDataValue != null)
                                 {
                                     dicSqlParams.Add("@" + columnData.D.SelectedFieldItemText, ((DateTime)columnData.MongoDataValue).ToUniversalTime());
                                 }
@@ -192,7 +192,7 @@ namespace SQLServer2MongoDb.Services
                             if (IsValidUpdate(columnData, sqlDataRow))
                             {
                                 updateColumns += string.Format("`{0}` = @{1},", columnData.D.SelectedFieldItemText, columnData.D.SelectedFieldItemText);
-                                if (destDataServer.DateTimeZoneColumns.Contains(columnData.D.SelectedFieldItemText))
+                                if (destDataServer.DateTimeZoneColumns.Contains(columnData.D.SelectedFieldItemText) && columnData.MongoDataValue != null)
                                 {
                                     dicSqlParams.Add("@" + columnData.D.SelectedFieldItemText, ((DateTime)columnData.MongoDataValue).ToUniversalTime());
                                 }
