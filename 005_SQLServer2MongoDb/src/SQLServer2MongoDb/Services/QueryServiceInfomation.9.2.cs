@@ -170,9 +170,9 @@ namespace SQLServer2MongoDb.Services
                         }
                         else
                         {
-                            int n_Val;
-                            if (int.TryParse(_query.LastOrderValue.ToString(), out n_Val))
+                            if (decimal.TryParse(Convert.ToString(_query.LastOrderValue, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out decimal n_Num))
                             {
+                                string n_Val = n_Num.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 if (_query.InsertAndUpdateInfo.AutoAddToQuery)
                                 {
                                     if (_query.InsertAndUpdateInfo.OrderOperatorSelectedIndex == 1)
@@ -260,15 +260,23 @@ namespace SQLServer2MongoDb.Services
                         {
                             throw new Exception("Error custom query: " + newQuery);
                         }
+                        else
+                        {
+                            filterValue = newQuery;
+                        }
                     }
                     else
                     {
                         filterValue = newQuery;
                     }
                 }
-                else if (filterValue.Length > 0)
+                else if (_query.InsertAndUpdateInfo.AutoAddToQuery && filterValue.Length > 0)
                 {
                     filterValue = "{" + filterValue + "}";
+                }
+                else
+                {
+                    filterValue = "";
                 }
                 filterValue = FormatCustomQueryFilter(filterValue);
 
@@ -432,8 +440,8 @@ namespace SQLServer2MongoDb.Services
                         else
                         {
                             string joinStr = customWhereQuery.Substring(0, indexGroupBy);
-                            string whereStr = customWhereQuery.Substring(indexGroupBy)
-                                .Replace("WHERE ", " ").Trim();
+                            string whereStr = customWhereQuery.Substring(indexGroupBy + 6)
+                                .Trim();
 
                             query = query.Insert(lastIndexWhere - 7, joinStr);
 
@@ -460,7 +468,7 @@ namespace SQLServer2MongoDb.Services
                     {
                         if (customWhereQuery.ToUpper().Contains("WHERE "))
                         {
-                            query = query.Insert(lastIndexWhere, customWhereQuery.Replace("WHERE ", " ") + " AND ");
+                            query = query.Insert(lastIndexWhere, System.Text.RegularExpressions.Regex.Replace(customWhereQuery, "WHERE ", " ", System.Text.RegularExpressions.RegexOptions.IgnoreCase) + " AND ");
                         }
                         else if (customWhereQuery.ToUpper().StartsWith("OR "))
                         {
@@ -476,6 +484,10 @@ namespace SQLServer2MongoDb.Services
                         }
                         else
                         {
+                            if (customWhereQuery.ToUpper().StartsWith("AND "))
+                            {
+                                customWhereQuery = customWhereQuery.Substring(4);
+                            }
                             query = query.Insert(lastIndexWhere, customWhereQuery + " AND ");
                         }
                     }
@@ -574,6 +586,7 @@ namespace SQLServer2MongoDb.Services
                 return;
             }
 
+            List<string> childFolders = new List<string>();
             FtpWebRequest request = CreateFtpSourceRequest(BuildFtpSourceUrl(normalizedFolder), WebRequestMethods.Ftp.ListDirectoryDetails);
             using (FtpWebResponse response = (FtpWebResponse)request.GetResponse())
             using (StreamReader reader = new StreamReader(response.GetResponseStream()))
@@ -591,7 +604,7 @@ namespace SQLServer2MongoDb.Services
                     {
                         if (recursive)
                         {
-                            GetFtpSourceFiles(childPath, true, files, visitedFolders);
+                            childFolders.Add(childPath);
                         }
                         continue;
                     }
@@ -602,6 +615,11 @@ namespace SQLServer2MongoDb.Services
                         Url = BuildFtpSourceUrl(childPath)
                     });
                 }
+            }
+
+            foreach (string childFolder in childFolders)
+            {
+                GetFtpSourceFiles(childFolder, true, files, visitedFolders);
             }
         }
 
