@@ -50,6 +50,26 @@ namespace SQLServer2MongoDb.Services
             _query.Query.Trigger.ExecuteWhenDataError(_query, this, _triggerData, rowInfo);
         }
 
+        private static string FormatOracleScriptLiteral(object value)
+        {
+            if (value == null)
+            {
+                return "NULL";
+            }
+
+            if (value is DateTime dt)
+            {
+                return "TO_DATE('" + dt.ToString("yyyy-MM-dd HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) + "', 'YYYY-MM-DD HH24:MI:SS')";
+            }
+
+            if (value is string s)
+            {
+                return "'" + s.Replace("'", "''") + "'";
+            }
+
+            return Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         private void SetErrorKeyToTriggerData(string key)
         {
             if (_triggerData == null || _triggerData.ResponseDatas == null)
@@ -200,8 +220,9 @@ namespace SQLServer2MongoDb.Services
                         }
                         else
                         {
-                            if (int.TryParse(_query.LastOrderValue.ToString(), out var odV))
+                            if (decimal.TryParse(Convert.ToString(_query.LastOrderValue, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var odN))
                             {
+                                string odV = odN.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 if (_query.InsertAndUpdateInfo.AutoAddToQuery)
                                 {
                                     if (_query.InsertAndUpdateInfo.OrderOperatorSelectedIndex == 1)
@@ -293,15 +314,23 @@ namespace SQLServer2MongoDb.Services
                         {
                             throw new Exception("Error custom query: " + strCustomQueryWhere);
                         }
+                        else
+                        {
+                            query = strCustomQueryWhere;
+                        }
                     }
                     else
                     {
                         query = strCustomQueryWhere;
                     }
                 }
-                else if (query.Length > 0)
+                else if (_query.InsertAndUpdateInfo.AutoAddToQuery && query.Length > 0)
                 {
                     query = "{" + query + "}";
+                }
+                else
+                {
+                    query = "";
                 }
 
                 query = FormatCustomQueryFilter(query);
@@ -533,7 +562,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     foreach (var p in parameters)
                     {
-                        strSqlForLog = strSqlForLog.Replace(p.Key, p.Value.ToString());
+                        strSqlForLog = strSqlForLog.Replace(p.Key, FormatOracleScriptLiteral(p.Value));
                     }
                 }
 
