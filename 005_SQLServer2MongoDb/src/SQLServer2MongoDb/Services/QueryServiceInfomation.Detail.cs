@@ -104,6 +104,7 @@ namespace SQLServer2MongoDb.Services
             // folder reached twice by another route is listed only once and a cycle ends.
             if (!visitedFolders.Add(normalizedFolder)) return;
 
+            var childFolders = new List<string>();
             var request = CreateFtpSourceRequest(BuildFtpSourceUrl(normalizedFolder), WebRequestMethods.Ftp.ListDirectoryDetails);
             using (var response = (FtpWebResponse)request.GetResponse())
             using (var reader = new StreamReader(response.GetResponseStream()))
@@ -119,7 +120,7 @@ namespace SQLServer2MongoDb.Services
                     var childPath = CombineFtpSourcePath(normalizedFolder, name);
                     if (isDirectory)
                     {
-                        if (recursive) GetFtpSourceFiles(childPath, true, files, visitedFolders);
+                        if (recursive) childFolders.Add(childPath);
                         continue;
                     }
 
@@ -130,6 +131,9 @@ namespace SQLServer2MongoDb.Services
                     });
                 }
             }
+
+            foreach (var childFolder in childFolders)
+                GetFtpSourceFiles(childFolder, true, files, visitedFolders);
         }
 
         private static bool TryParseFtpSourceListItem(string line, out bool isDirectory, out string name)
