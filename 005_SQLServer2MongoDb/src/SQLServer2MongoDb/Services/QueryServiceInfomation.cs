@@ -162,7 +162,7 @@ namespace SQLServer2MongoDb.Services
                 return;
             }
 
-            if (_isStartRunThread && _runThread != null && _runThread.IsAlive)
+            if (_runThread != null && _runThread.IsAlive)
             {
                 _runThread.Abort();
             }
