@@ -1009,6 +1009,10 @@ namespace SQLServer2MongoDb.Services
         public static object GetSQLDataValueRow(DataRow reader, MappingColumnInfo columnInfo, QueryViewModel __query, DestDataServer destDataServer)
         {
             var sqlValue = reader[columnInfo.SelectedFieldItemText];
+            if (sqlValue == DBNull.Value)
+            {
+                sqlValue = null;
+            }
             var isNullable = !destDataServer.NotNullColumns.Contains(columnInfo.SelectedFieldItemText);
             if(sqlValue == null && !isNullable)
             {
