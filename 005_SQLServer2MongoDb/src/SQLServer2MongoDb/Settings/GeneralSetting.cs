@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using ObdeNix.Common.Controllers;
 using SQLServer2MongoDb.Models;
 using System;
+using System.Collections.Generic;
 using System.IO;
 
 namespace SQLServer2MongoDb.Settings
@@ -40,8 +41,8 @@ namespace SQLServer2MongoDb.Settings
             finally
             {
                 // When a file has no server lists, a "Default" entry is built from the older
-                // single-server fields so older settings keep their connection. Add is called on
-                // the list, so the list itself must already exist.
+                // single-server fields so older settings keep their connection. A missing list is
+                // created before Add is called on it.
                 if (SettingData == null)
                 {
                     SettingData = new SettingModel();
@@ -49,6 +50,10 @@ namespace SQLServer2MongoDb.Settings
 
                 if (SettingData.SqlServers == null || SettingData.SqlServers.Count == 0)
                 {
+                    if (SettingData.SqlServers == null)
+                    {
+                        SettingData.SqlServers = new List<SQLServerSettingInfoModel>();
+                    }
                     SettingData.SqlServers.Add(new SQLServerSettingInfoModel()
                     {
                         SqlServerConnectionName = "Default",
@@ -63,6 +68,10 @@ namespace SQLServer2MongoDb.Settings
 
                 if (SettingData.OracleServers == null || SettingData.OracleServers.Count == 0)
                 {
+                    if (SettingData.OracleServers == null)
+                    {
+                        SettingData.OracleServers = new List<OracleServerSettingInfoModel>();
+                    }
                     SettingData.OracleServers.Add(new OracleServerSettingInfoModel()
                     {
                         OracleServerConnectionName = "Default",
