@@ -70,11 +70,10 @@ public static class Util
                 // expanded.
                 if (format.Length > 4)
                 {
-                    // Note that HH becomes hh, which gives a 12-hour clock.
+                    // Note that HH stays HH, which gives a 24-hour clock.
                     var dotNetFormat = format
                         .Replace("YYYY", "yyyy")
                         .Replace("YY", "yy")
-                        .Replace("HH", "hh")
                         .Replace("DD", "dd")
                         .Replace("SS", "ss");
                     // If the formatted result holds any letter or other character, the token is
