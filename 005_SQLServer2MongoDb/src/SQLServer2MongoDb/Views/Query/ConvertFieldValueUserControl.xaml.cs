@@ -111,6 +111,9 @@ namespace SQLServer2MongoDb.Views.Query
         void TextArea_TextEntered(object sender, TextCompositionEventArgs e)
         {
             var viewModel = this.DataContext as ConvertFieldValueViewModel;
+            // An open list is closed before any new list opens, so only one list exists at a time.
+            if (completionWindow != null && completionWindow.IsVisible)
+                completionWindow.Close();
             // Format-string scripts offer only responseData. All other scripts get the wider set
             // of suggestions below.
             if (viewModel.IsFormatStringData)
