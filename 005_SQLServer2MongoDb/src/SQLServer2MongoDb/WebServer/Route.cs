@@ -455,7 +455,7 @@ namespace SQLServer2MongoDb.WebServer
                 }
                 if (!string.IsNullOrWhiteSpace(text))
                 {
-                    if (context.Request.ContentType.ToLower() == "application/json")
+                    if (context.Request.ContentType != null && context.Request.ContentType.ToLower().StartsWith("application/json"))
                     {
                         foreach (var item in JsonConvert.DeserializeObject<Dictionary<string, string>>(text))
                         {
@@ -611,7 +611,8 @@ namespace SQLServer2MongoDb.WebServer
                 var idx2 = headers.IndexOf("\"", idx);
                 if (idx2 > idx)
                 {
-                    lastIndex = headers.IndexOf("\r\n\r\n", idx2) + 4;
+                    var headerEnd = headers.IndexOf("\r\n\r\n", idx2);
+                    lastIndex = headerEnd < 0 ? 3 : Encoding.UTF8.GetByteCount(headers.Substring(0, headerEnd)) + 4;
                     fieldName = headers.Substring(idx, idx2 - idx);
                 }
             }
