@@ -53,6 +53,7 @@ namespace SQLServer2MongoDb.WebServer
         {
             _port = port;
             Stop();
+            isStop = false;
             StartWebServer();
         }
 
@@ -78,13 +79,10 @@ namespace SQLServer2MongoDb.WebServer
                 {
                     new Thread(() =>
                     {
-                        while (!isStop)
+                        Thread.Sleep(5000);
+                        if (!isStop)
                         {
-                            Thread.Sleep(5000);
-                            if (StartWebServer())
-                            {
-                                break;
-                            }
+                            StartWebServer();
                         }
                     })
                     {
@@ -190,6 +188,15 @@ namespace SQLServer2MongoDb.WebServer
                     context.Response.StatusCode = (int)response.StatusCode;
                     context.Response.StatusDescription = response.StatusDesc == null ? response.StatusCode.ToString() : response.StatusDesc;
                     context.Response.ContentEncoding = Encoding.UTF8;
+                    if (response.LastModifier != null)
+                    {
+                        context.Response.AddHeader("Date", DateTime.Now.ToString("r"));
+                        context.Response.AddHeader("Last-Modified", response.LastModifier);
+                    }
+                    if (response.AcceptRanges != null)
+                    {
+                        context.Response.AddHeader("Accept-Ranges", response.AcceptRanges);
+                    }
                     if (response.Data != null && response.Data.Length > 0)
                     {
                         try
@@ -222,15 +229,6 @@ namespace SQLServer2MongoDb.WebServer
                         {
                             context.Response.StatusCode = (int)HttpStatusCode.BadRequest;
                         }
-                    }
-                    if (response.LastModifier != null)
-                    {
-                        context.Response.AddHeader("Date", DateTime.Now.ToString("r"));
-                        context.Response.AddHeader("Last-Modified", response.LastModifier);
-                    }
-                    if (response.AcceptRanges != null)
-                    {
-                        context.Response.AddHeader("Accept-Ranges", response.AcceptRanges);
                     }
                 }
                 else
