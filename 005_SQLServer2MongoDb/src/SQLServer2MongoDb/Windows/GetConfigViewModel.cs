@@ -179,6 +179,8 @@ namespace SQLServer2MongoDb.Windows
                 if (dConfig.Cfg.id == config.id)
                 {
                     dConfig.CopyFrom(config);
+                    // Re-setting the row raises a Replace notification so the list redraws it.
+                    DisplayConfigs[DisplayConfigs.IndexOf(dConfig)] = dConfig;
                     break;
                 }
             }
