@@ -79,9 +79,13 @@ namespace SQLServer2MongoDb.Windows
 
         void GetConfigWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            // Close here does not return, so the view model is still created and the load still
-            // starts after a refused sign-in.
-            if (_isNeedClose) Close();
+            // Close here does not return on its own, so the handler returns right after it and
+            // no view model or load is started after a refused sign-in.
+            if (_isNeedClose)
+            {
+                Close();
+                return;
+            }
 
             _viewModel = new GetConfigViewModel();
             DataContext = _viewModel;
