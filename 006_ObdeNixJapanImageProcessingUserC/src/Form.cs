@@ -81,8 +81,9 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls
                     {
                         Bitmap tmpByteImage;
                         using (var ms = new MemoryStream(byteArray))
+                        using (var streamImage = new Bitmap(ms))
                         {
-                            tmpByteImage = new Bitmap(ms);
+                            tmpByteImage = new Bitmap(streamImage);
                         }
                         prevImagePic.Image = tmpByteImage;
                         ShowDetectResult(plateResult);
@@ -138,9 +139,9 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls
             plateImagePath = Path.Combine(plateImagePath, Guid.NewGuid().ToString() + ".jpg");
             var fileByteArray = File.ReadAllBytes(filePath);
             using (var ms = new MemoryStream(fileByteArray))
+            using (Bitmap tmpByteImage = new Bitmap(ms))
             {
-                Bitmap tmpByteImage = new Bitmap(ms);
-                prevImagePic.Image = tmpByteImage;
+                prevImagePic.Image = new Bitmap(tmpByteImage);
             }
 
             JPPlateRecognitionResultList plateResult = null;
