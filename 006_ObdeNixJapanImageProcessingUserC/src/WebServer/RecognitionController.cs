@@ -121,7 +121,7 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
                                 sb.Append("<td>" + DateTime.ParseExact(fWithoutExt, "dd_MM_yyyy__HH_mm_ss_fff", System.Globalization.CultureInfo.CurrentCulture).ToString() + "</td>");
                                 sb.Append("<td><img src='/plate-img?d=1&f=debug_img" + "----" + port + "----" + folder + "----" + fWithoutExt +  "' /></td>");
                                 sb.Append("<td>" + line1.Replace("\n", "<br />") + line3 + "</td>");
-                                sb.Append("<td>" + line2 + "</td>");
+                                sb.Append("<td>" + WebUtility.HtmlEncode(line2) + "</td>");
                                 sb.Append("</tr>");
                                 i++; 
                             }
