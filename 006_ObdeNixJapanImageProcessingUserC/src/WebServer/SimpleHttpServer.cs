@@ -204,6 +204,15 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
                     context.Response.StatusDescription = response.StatusDesc == null ? response.StatusCode.ToString() : response.StatusDesc;
                     context.Response.ContentEncoding = System.Text.Encoding.UTF8;
 
+                    if (response.LastModifier != null)
+                    {
+                        context.Response.AddHeader("Date", DateTime.Now.ToString("r"));
+                        context.Response.AddHeader("Last-Modified", response.LastModifier);
+                    }
+
+                    if (response.AcceptRanges != null)
+                        context.Response.AddHeader("Accept-Ranges", response.AcceptRanges);
+
                     if (response.Data != null && response.Data.Length > 0)
                     {
                         try
@@ -239,15 +248,6 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
                             context.Response.StatusCode = 400;
                         }
                     }
-
-                    if (response.LastModifier != null)
-                    {
-                        context.Response.AddHeader("Date", DateTime.Now.ToString("r"));
-                        context.Response.AddHeader("Last-Modified", response.LastModifier);
-                    }
-
-                    if (response.AcceptRanges != null)
-                        context.Response.AddHeader("Accept-Ranges", response.AcceptRanges);
                 }
                 else
                 {
