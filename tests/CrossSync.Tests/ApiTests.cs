@@ -157,5 +157,19 @@ namespace CrossSync.Tests
             var dirs = _server.Send(HttpMethod.Post, "/upload?action=GET_DIR&username=api&password=secret&path=" + Uri.EscapeDataString(_server.Folder));
             Assert.Contains(folder, JsonConvert.DeserializeObject<string[]>(dirs.Text));
         }
+
+        [Fact]
+        public void ServerStartsOnceItsBusyPortIsFreed()
+        {
+            var busy = new TcpListener(IPAddress.Any, 0);
+            busy.Start();
+            var server = new SimpleHttpServer();
+            server.Start(((IPEndPoint)busy.LocalEndpoint).Port);
+            Assert.False(server.isRunning);
+            busy.Stop();
+            for (int i = 0; i < 40 && !server.isRunning; i++) System.Threading.Thread.Sleep(250);
+            Assert.True(server.isRunning);
+            server.Stop();
+        }
     }
 }

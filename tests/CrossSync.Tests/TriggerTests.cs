@@ -126,5 +126,24 @@ namespace CrossSync.Tests
             Assert.Equal(config.configData, WebUtility.HtmlDecode((string)JObject.Parse(full.data.ToString())["config"]));
             Assert.Equal(401, ApiResponse.Parse(HttpController.SendGetRequest((object)null, "/app/sync/sconfig", null, "nope", 5000).Data).statusCode);
         }
+
+        [Fact]
+        public void SettingsFileWithNullServerListsGetsTheDefaultEntries()
+        {
+            if (Environment.GetEnvironmentVariable("appdata") == null)
+                Environment.SetEnvironmentVariable("appdata", Path.Combine(Path.GetTempPath(), "crosssync-cfg-" + Guid.NewGuid().ToString("N")));
+            string file = Path.Combine(Environment.GetEnvironmentVariable("appdata"), "SQL2Mongo", "general.release.conf");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            string kept = File.Exists(file) ? File.ReadAllText(file) : null;
+            var nullLists = new JObject { ["SQLServerName"] = "db1", ["SqlServers"] = null, ["OracleServers"] = null, ["ConfigServerAddress"] = GeneralSetting.Instance.SettingData.ConfigServerAddress };
+            File.WriteAllText(file, nullLists.ToString());
+            try
+            {
+                var setting = new GeneralSetting();
+                Assert.Equal("db1", setting.SettingData.SqlServers.Single().SQLServerName);
+                Assert.Equal("Default", setting.SettingData.OracleServers.Single().OracleServerConnectionName);
+            }
+            finally { if (kept == null) File.Delete(file); else File.WriteAllText(file, kept); }
+        }
     }
 }

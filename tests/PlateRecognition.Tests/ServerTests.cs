@@ -89,6 +89,18 @@ namespace PlateRecognition.Tests
         }
 
         [Fact]
+        public void PlateImageCarriesLastModified()
+        {
+            JObject json = JObject.Parse(_app.Post("/api/recognition", new { base64Data = Convert.ToBase64String(App.Plate(255)), save = "1" }).Text);
+            var req = (System.Net.HttpWebRequest)System.Net.WebRequest.Create("http://127.0.0.1:" + _app.Port + "/plate-img?f=" + json["plateImgId"]);
+            req.Proxy = null;
+            using (var rsp = req.GetResponse())
+            {
+                Assert.NotNull(rsp.Headers["Last-Modified"]);
+            }
+        }
+
+        [Fact]
         public void JpLprRecognizesUploadedFile()
         {
             Assert.Contains("enctype=\"multipart/form-data\"", _app.Send("GET", "/jp-lpr").Text);
