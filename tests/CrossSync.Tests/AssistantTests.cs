@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ObdeNix.CrossSync.AI.Chat;
+using ObdeNix.CrossSync.AI.Contracts;
 using ObdeNix.CrossSync.AI.Providers;
 using ObdeNix.CrossSync.AI.Rag;
 using ObdeNix.CrossSync.AI.Security;
@@ -91,6 +92,22 @@ namespace CrossSync.Tests
             Assert.Equal("[CONNECTION_1]User Id=sa;Password=[REDACTED];Database=x Authorization: Bearer [REDACTED] api_key=[REDACTED] "
                 + "mongodb://[REDACTED]@host:27017/db https://h/x?token=[REDACTED] [LOCAL_PATH]", redacted);
             Assert.Equal("see [LOCAL_PATH] now", AiRedactor.Redact("see D:\\My Files\\x now", "D:\\My Files\\x"));
+        }
+
+        [Fact]
+        public void CreateQueryWithAFullDestinationFilePathCompletes()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "out");
+            var route = new AssistantQuestionRoute();
+            route.CollectedInformation["SourceType"] = "CSV";
+            route.CollectedInformation["SourceFilePath"] = Path.Combine(Path.GetTempPath(), "sales.csv");
+            route.CollectedInformation["Columns"] = "Id, Name";
+            route.CollectedInformation["DestinationType"] = "JSON";
+            route.CollectedInformation["DestinationFilePath"] = Path.Combine(folder, "sales.json");
+            var state = new CreateQueryConversationState();
+            state.BeginOrContinue("Export sales.csv to JSON", null, null, route);
+            Assert.True(state.IsComplete);
+            Assert.Equal(folder, state.GetFact("DestinationDirectory"));
         }
 
         [Fact]

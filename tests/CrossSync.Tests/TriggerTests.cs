@@ -61,6 +61,20 @@ namespace CrossSync.Tests
         }
 
         [Fact]
+        public void ZipLeavesOutOnlyTheExcludedFolder()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "crosssync-zip-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "src", "cache"));
+            File.WriteAllText(Path.Combine(dir, "src", "cache", "a.tmp"), "old");
+            File.WriteAllText(Path.Combine(dir, "src", "cache.json"), "kept");
+            string zipFile = Path.Combine(dir, "out.zip");
+            ZipFileHelper.Instance.ZipFile(new[] { Path.Combine(dir, "src"), "-" + Path.Combine(dir, "src", "cache") }, zipFile);
+            var unzipped = ZipFileHelper.Instance.UnzipFile(zipFile, Path.Combine(dir, "x"));
+            Assert.Equal(new[] { Path.Combine(dir, "x", "cache.json") }, unzipped);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void ApiTriggerPostsItsBody_UnreachableApiThrows()
         {
             int port = FreePort();
