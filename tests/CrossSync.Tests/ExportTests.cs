@@ -41,5 +41,18 @@ namespace CrossSync.Tests
             }
             Directory.Delete(dir, true);
         }
+
+        [Fact]
+        public void CsvValueWithTheDelimiterAndAQuoteHasTheQuoteDoubled()
+        {
+            string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            Action<SQLServer2MongoDb.Base.Enum.LogTypeEnum, string> log = (type, msg) => { };
+            var rows = new List<Dictionary<string, object>> { new Dictionary<string, object> { { "Name", "12\" screen, black" } } };
+            string path = CSVHelper.ExportFile(dir, "items", "*.csv", 4, 0, 1, true, true, false, rows, log);
+            Assert.Equal("Name\n\"12\"\" screen, black\"\n", File.ReadAllText(path));
+            path = CSVHelper.ExportFile(dir, "all", "*.csv", 4, 0, 1, true, false, false, rows, log);
+            Assert.Equal("\"Name\"\n\"12\"\" screen, black\"\n", File.ReadAllText(path));
+            Directory.Delete(dir, true);
+        }
     }
 }

@@ -69,5 +69,17 @@ namespace CrossSync.Tests
             Assert.Equal(Day.AddHours(12.5), After(s, Day.AddHours(12), id));
             Assert.Equal(Day.AddDays(1).AddHours(8), After(s, Day.AddHours(17.75), id));
         }
+
+        [Fact]
+        public void MonthlyEveryNMinutesOnTheChosenDaysOnly()
+        {
+            var s = new QueryScheduleModelUI(null) { FrequencyType = FrequencyTypeEnum.Monthly, OccursFrequencyType = OccursFrequencyTypeEnum.OccursEvery,
+                OccursEveryMinute = 30, OccursEveryStartingTime = Day.AddHours(8), OccursEveryEndingTime = Day.AddHours(18),
+                FrequencyMonthlyDays = (int)(FrequencyMonthlyEnum.January | FrequencyMonthlyEnum.February) };
+            s.FrequencyMonthlySelectedDays.Add(1);
+            s.FrequencyMonthlySelectedDays.Add(15);
+            Assert.Equal(new DateTime(2024, 1, 15, 8, 0, 0), First(s, Day.AddHours(12), out var id));
+            Assert.Equal(new DateTime(2024, 1, 15, 8, 0, 0), After(s, new DateTime(2024, 1, 1, 17, 45, 0), id));
+        }
     }
 }
