@@ -60,11 +60,11 @@ namespace SQLServer2MongoDb.Services
 										{
 												this.ExecuteRowBefore(sourceRowInfo);
 										}
-										QueryServiceInfomation.RowInfo rowInfo = (sourceRowInfo.SubRowInfos != null && sourceRowInfo.SubRowInfos.Count > 0) ? sourceRowInfo.SubRowInfos[0] : sourceRowInfo;
+										QueryServiceInfomation.RowInfo rowInfo = (sourceRowInfo.SubRowInfos != null && sourceRowInfo.SubRowInfos.Count > 0) ? (sourceRowInfo.SubRowInfos.Count == 1 ? sourceRowInfo.SubRowInfos[0] : null) : sourceRowInfo;
 										// A cached result is reused only for Sub queries, and only
-										// when the first row (the first sub row if there are
-										// several) has the same values as the row that built the
-										// cache. The other sub rows are not compared.
+										// when the row (the sub row if there is just one) has the
+										// same values as the row that built the cache. Results with
+										// several sub rows are not cached.
 										if (this._query.Query.QueryType == SQLServer2MongoDb.Base.Enum.QueryTypeEnum.Sub && this._lastRunSubQueryData != null && rowInfo != null && this._lastRunSubQueryDyData != null && rowInfo.EqualValues(this._lastRunSubQueryData))
 										{
 												System.Collections.Generic.IDictionary<string, object> iDictionary = this._lastRunSubQueryDyData as System.Collections.Generic.IDictionary<string, object>;
