@@ -2,6 +2,7 @@ using MongoDB.Bson;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
 using System;
+using System.Globalization;
 
 namespace SQLServer2MongoDb.Services
 {
@@ -103,7 +104,7 @@ namespace SQLServer2MongoDb.Services
                             if (element.Value.BsonType == BsonType.Decimal128)
                             {
                                 var decValue = element.Value.AsDecimal128;
-                                if (Double.TryParse(decValue.ToString(), out var result)) return result;
+                                if (Double.TryParse(decValue.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var result)) return result;
                             }
                             if (element.Value.BsonType == BsonType.String && Double.TryParse(element.Value.AsString.ToString(), out var result1)) return result1;
 
@@ -119,7 +120,7 @@ namespace SQLServer2MongoDb.Services
                             if (element.Value.BsonType == BsonType.Decimal128)
                             {
                                 var decValue = element.Value.AsDecimal128;
-                                if (Decimal.TryParse(decValue.ToString(), out var result)) return result;
+                                if (Decimal.TryParse(decValue.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var result)) return result;
                             }
                             if (element.Value.BsonType == BsonType.String && Decimal.TryParse(element.Value.AsString.ToString(), out var result1)) return result1;
 
