@@ -28,6 +28,17 @@ namespace SQLServer2MongoDb.Services
 {
     public partial class QueryServiceInfomation
     {
+        private static string FormatOracleScriptLiteral(object value)
+        {
+            if (value == null)
+                return "NULL";
+            if (value is DateTime dt)
+                return "TO_DATE('" + dt.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + "', 'YYYY-MM-DD HH24:MI:SS')";
+            if (value is string s)
+                return "'" + s.Replace("'", "''") + "'";
+            return Convert.ToString(value, CultureInfo.InvariantCulture);
+        }
+
         private void FastExportOracle(ObdeNix.CrossSync.Models.CustomQueryFilter customFilter)
         {
             if (_query.InsertAndUpdateInfo.IsNoneOrderColumn == false && _query.LastOrderValue == null)
@@ -157,7 +168,7 @@ namespace SQLServer2MongoDb.Services
                 {
                     foreach (var p in parameters)
                     {
-                        sqlQueryLog = sqlQueryLog.Replace(p.Key, p.Value.ToString());
+                        sqlQueryLog = sqlQueryLog.Replace(p.Key, FormatOracleScriptLiteral(p.Value));
                     }
                 }
                 if (_isNeedGetTriggerData == true)
