@@ -18,8 +18,8 @@ namespace SQLServer2MongoDb.Services
 	{
 		/// <summary>
 		/// Returns the destination document for a source row, or null. With several candidates and
-		/// priority columns, it sorts by index-6 columns and then returns the first document that
-		/// passes the filters.
+		/// priority columns, it sorts by index-6 and index-7 columns and then returns the first
+		/// document that passes the filters.
 		/// </summary>
 		private BsonDocument FindMongoDataByKey(QueryServiceInfomation.RowInfo sqlDataRow, MongoDbCollection dbCollection, out bool keyIsNullOrEmpty)
 		{
@@ -69,13 +69,14 @@ namespace SQLServer2MongoDb.Services
 					}
 					foreach (ComboboxItemMT<Guid> priorityKey in _query.InsertAndUpdateInfo.PriorityColumnSelecteds)
 					{
-						if (priorityKey.SelectedIndex == 6)
+						if (priorityKey.SelectedIndex == 6 || priorityKey.SelectedIndex == 7)
 						{
-							// Pairwise swap sort that puts larger values first. For example, [3,
-							// 9, 5] becomes [9, 3, 5] and then [9, 5, 3]. Pairs with different
-							// BSON types, apart from Int32 against Int64, or with the field
-							// missing, are never swapped. Each index-6 column re-sorts the whole
-							// list, so the last one decides the order.
+							// Pairwise swap sort that puts larger values first, or smaller ones
+							// for index 7. For example, [3, 9, 5] becomes [9, 3, 5] and then [9,
+							// 5, 3]. Pairs with different BSON types, apart from Int32 against
+							// Int64, or with the field missing, are never swapped. Each index-6
+							// or index-7 column re-sorts the whole list, so the last one decides
+							// the order.
 							for (int i = 0; i < destinations.Count; i++)
 							{
 								for (int j = i + 1; j < destinations.Count; j++)
@@ -86,6 +87,12 @@ namespace SQLServer2MongoDb.Services
 									if (itemi.TryGetValue(priorityKey.Text, out value1) && itemj.TryGetValue(priorityKey.Text, out value2))
 									{
 										bool swap = false;
+										if (priorityKey.SelectedIndex == 7)
+										{
+											BsonValue temp2 = value1;
+											value1 = value2;
+											value2 = temp2;
+										}
 										if (value1.BsonType == BsonType.DateTime && value2.BsonType == BsonType.DateTime)
 										{
 											swap = value1.AsBsonDateTime < value2.AsBsonDateTime;
@@ -367,17 +374,19 @@ namespace SQLServer2MongoDb.Services
 				}
 				// Ordering is appended in a separate pass so that ORDER BY follows every filter
 				// condition.
+				string orderBy = "";
 				foreach (ComboboxItemMT<Guid> current2 in _query.InsertAndUpdateInfo.PriorityColumnSelecteds)
 				{
 					if (current2.SelectedIndex == 6)
 					{
-						sLTSQLQuery += string.Format(" ORDER BY [{0}] DESC", current2.Text);
+						orderBy += string.Format((orderBy.Length > 0 ? ", " : " ORDER BY ") + "[{0}] DESC", current2.Text);
 					}
 					else if (current2.SelectedIndex == 7)
 					{
-						sLTSQLQuery += string.Format(" ORDER BY [{0}] ASC", current2.Text);
+						orderBy += string.Format((orderBy.Length > 0 ? ", " : " ORDER BY ") + "[{0}] ASC", current2.Text);
 					}
 				}
+				sLTSQLQuery += orderBy;
 			}
 			DataTable dataTable2 = SQLServerHelper.GetDataTable(null, dbCollection._sqlConnection, sLTSQLQuery, dictionary);
 			if (dataTable2 == null || dataTable2.Rows.Count == 0)
@@ -489,17 +498,19 @@ namespace SQLServer2MongoDb.Services
 						}
 					}
 				}
+				string orderBy = "";
 				foreach (ComboboxItemMT<Guid> current2 in _query.InsertAndUpdateInfo.PriorityColumnSelecteds)
 				{
 					if (current2.SelectedIndex == 6)
 					{
-						sLTSQLQuery += string.Format(" ORDER BY `{0}` DESC", current2.Text);
+						orderBy += string.Format((orderBy.Length > 0 ? ", " : " ORDER BY ") + "`{0}` DESC", current2.Text);
 					}
 					else if (current2.SelectedIndex == 7)
 					{
-						sLTSQLQuery += string.Format(" ORDER BY `{0}` ASC", current2.Text);
+						orderBy += string.Format((orderBy.Length > 0 ? ", " : " ORDER BY ") + "`{0}` ASC", current2.Text);
 					}
 				}
+				sLTSQLQuery += orderBy;
 			}
 			DataTable dataTable2 = MySQLHelper.GetDataTable(null, dbCollection._mysqlConnection, sLTSQLQuery, dictionary);
 			if (dataTable2 == null || dataTable2.Rows.Count == 0)
