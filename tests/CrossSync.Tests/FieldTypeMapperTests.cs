@@ -1,7 +1,12 @@
 using MongoDB.Bson;
 using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
+using SQLServer2MongoDb.Models;
+using SQLServer2MongoDb.Services;
 using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Runtime.Serialization;
 using Xunit;
 
 namespace CrossSync.Tests
@@ -53,6 +58,21 @@ namespace CrossSync.Tests
         public void TimestampIsNotTakenForADate()
         {
             Assert.Equal(FieldDataType.Timestamp, MongoFieldTypeMapper.Map(new BsonTimestamp(100, 1)));
+        }
+
+        [Fact]
+        public void NullCellOfADestinationRowIsReadAsNull()
+        {
+            var dest = (DestDataServer)FormatterServices.GetUninitializedObject(typeof(DestDataServer));
+            dest.NotNullColumns = new HashSet<string>();
+            var column = new MappingColumnInfo { SelectedFieldItemText = "qty" };
+            column.SelectedFieldDataTypeItem = column.MongoDbFieldDataTypes.Find(x => x.MongoFieldDataType == FieldDataType.Int32);
+            var table = new DataTable();
+            table.Columns.Add("qty", typeof(int));
+            table.Rows.Add(DBNull.Value);
+            table.Rows.Add(7);
+            Assert.Null(RowInfoHelper.GetSQLDataValueRow(table.Rows[0], column, null, dest));
+            Assert.Equal(7, RowInfoHelper.GetSQLDataValueRow(table.Rows[1], column, null, dest));
         }
     }
 }
