@@ -577,8 +577,10 @@ namespace ObdeNix.CrossSync.Models
                     else if (str.Contains("syddfdg345g"))
                     {
                         var customFilter = JsonConvert.DeserializeObject<CustomQueryFilter>(result.ToString());
-                        // The other branches dereference customQueryFilter without a null check,
-                        // so the caller must supply one.
+                        if (customQueryFilter == null)
+                        {
+                            customQueryFilter = new CustomQueryFilter();
+                        }
                         customQueryFilter.Files = customFilter.Files;
                         customQueryFilter.AddFileNameField = customFilter.AddFileNameField;
                         customQueryFilter.LimitFile = customFilter.LimitFile;
@@ -592,6 +594,10 @@ namespace ObdeNix.CrossSync.Models
                     else if (str.Contains("aabbccttg"))
                     {
                         var customFilter = JsonConvert.DeserializeObject<CustomQueryFilter>(result.ToString());
+                        if (customQueryFilter == null)
+                        {
+                            customQueryFilter = new CustomQueryFilter();
+                        }
                         customQueryFilter.Key = customFilter.Key;
                         customQueryFilter.NameFormat = customFilter.NameFormat;
                         customQueryFilter.BySheet = customFilter.BySheet;
