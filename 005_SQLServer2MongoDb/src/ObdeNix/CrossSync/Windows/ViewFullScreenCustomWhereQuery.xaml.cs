@@ -185,7 +185,7 @@ namespace ObdeNix.CrossSync.Windows
                 // Clearing the field stops TextEntering from forwarding keys to a closed window.
                 completionWindow.Closed += (c, d) => { completionWindow = null; };
             }
-            else if (completionWindow != null && completionWindow.IsVisible)
+            else if (completionWindow != null && completionWindow.IsVisible && e.Text.Length > 0 && !char.IsLetterOrDigit(e.Text[0]))
             {
                 completionWindow.Close();
             }
