@@ -75,6 +75,17 @@ namespace CrossSync.Tests
         }
 
         [Fact]
+        public void FileTriggerCloneKeepsDomain_DomainEditIsAChange()
+        {
+            var file = new TriggerFileModel(null) { FilePath = "run.bat", UserName = "ops", PassWord = "pw", Domain = "CORP" };
+            var copy = file.Clone(null);
+            Assert.Equal("CORP", copy.Domain);
+            Assert.False(copy.IsChanged(file));
+            copy.Domain = "LAB";
+            Assert.True(copy.IsChanged(file));
+        }
+
+        [Fact]
         public void ApiTriggerPostsItsBody_UnreachableApiThrows()
         {
             int port = FreePort();
