@@ -2,6 +2,7 @@ using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.ViewModels;
 using System;
@@ -461,12 +462,12 @@ namespace SQLServer2MongoDb.Services
         private List<Match> GetCustomSqlTokens(string condition) {
             // Quoted text, bracketed names and comments are matched first, so keywords inside them
             // are not counted.
-            string pattern = (_query.MongoDBConnectionInfo.ServerType == 6
+            string pattern = (_query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL
                 ? @"'(?:''|\\.|[^'\\])*'|""(?:""""|\\.|[^""\\])*"""
                 : @"'(?:''|[^'])*'|""(?:""""|[^""])*""")
                 + @"|`(?:``|[^`])*`|\[(?:\]\]|[^\]])*\]|--[^\r\n]*|/\*[\s\S]*?\*/|" +
                   @"\b(?:BETWEEN|AND|OR|CASE|END|IIF|IF|AS|CONVERT|TRY_CONVERT|SELECT|IN|LIKE|IS)\b|[(),=<>!]";
-            if (_query.MongoDBConnectionInfo.ServerType == 6) {
+            if (_query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL) {
                 pattern += @"|#[^\r\n]*";
             }
             return Regex.Matches(condition, pattern, RegexOptions.IgnoreCase).Cast<Match>().ToList();
@@ -508,7 +509,7 @@ namespace SQLServer2MongoDb.Services
                 } else if (word == "IIF" || word == "IF") {
                     pendingConditional = true;
                 } else if ((word == "CONVERT" || word == "TRY_CONVERT") &&
-                           _query.MongoDBConnectionInfo.ServerType == 0) {
+                           _query.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer) {
                     pendingConversion = true;
                 } else if (word == "(") {
                     // A parenthesis inherits the value state, except the arguments of CONVERT or

@@ -819,7 +819,7 @@ namespace SQLServer2MongoDb.Services
     {
       //Chuc nang lap lai dua theo ngay: them [toOrderDate]; them [toNowDate]; Ap dung cho query thoi gian (datetime)
       //Truong hop [toOrderDate]
-      if (beforeOrderValue != null && _query.SQLConnectionInfo.ServerType == 4 && _query.LastOrderValue.GetType() == typeof(DateTime) && beforeOrderValue.GetType() == typeof(DateTime))
+      if (beforeOrderValue != null && _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API && _query.LastOrderValue.GetType() == typeof(DateTime) && beforeOrderValue.GetType() == typeof(DateTime))
       {
         // When the new value falls on the same calendar day as the previous one, the resume point
         // jumps to the next midnight. For example, previous 14:20 and new 18:00 on the same day

@@ -158,7 +158,7 @@ namespace SQLServer2MongoDb.Services
             String selectColumNamesArray = "";
             // Types 0 and 6 are treated as MySQL. On them, join columns go into the list as
             // written, without quoting, because they hold expressions rather than plain names.
-            var isMysql = _query.SQLConnectionInfo.ServerType == 0 || _query.SQLConnectionInfo.ServerType == 6;
+            var isMysql = _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL;
 
             foreach (string columName in selectColumnNames)
             {
@@ -438,28 +438,28 @@ namespace SQLServer2MongoDb.Services
         private List<RowInfo> LoadAllSubQueryData(MappingColumnInfo columnInfo, Guid runSubQuerySessionId, QueryServiceInfomation parentQuery)
         {
             
-            if (_query.SQLConnectionInfo.ServerType == 0 
-                || _query.SQLConnectionInfo.ServerType == 1 
-                || _query.SQLConnectionInfo.ServerType == 6)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.SQLServer 
+                || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle 
+                || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
             {
                 return LoadAllSubQuerySQLData(columnInfo, runSubQuerySessionId, parentQuery);
             }
 
-            if (_query.SQLConnectionInfo.ServerType == 4)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 return LoadAllSubQueryApiData(columnInfo, runSubQuerySessionId, parentQuery);
             }
 
-            if (_query.SQLConnectionInfo.ServerType == 5)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 return LoadAllSubQueryMongoData(columnInfo, runSubQuerySessionId, parentQuery);
             }
 
-            if (_query.SQLConnectionInfo.ServerType == 3)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 return LoadAllSubQueryCSVData2(columnInfo, runSubQuerySessionId, parentQuery);
             }
-            if (_query.SQLConnectionInfo.ServerType == 7)
+            if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.JSON)
             {
                 return LoadAllSubQueryJSONData2(columnInfo, runSubQuerySessionId, parentQuery);
             }

@@ -410,7 +410,7 @@ namespace SQLServer2MongoDb.Services
 																				// For source types 3, 7 and 2 values are compared as
 																				// strings; for all other types they are compared as
 																				// objects.
-																				if (_query.SQLConnectionInfo.ServerType == 3 || this._query.SQLConnectionInfo.ServerType == 7 || _query.SQLConnectionInfo.ServerType == 2)
+																				if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV || this._query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.JSON || _query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
 																				{
 																						// In debug mode the first key pair is logged and the
 																						// loop stops with the row still counted as a match,

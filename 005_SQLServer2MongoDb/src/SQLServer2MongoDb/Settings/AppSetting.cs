@@ -278,9 +278,9 @@ namespace SQLServer2MongoDb.Settings
                     // server name or connection string that came back empty.
                     foreach (var item in QuerySetting.QueryList)
                     {
-                        if (item.SQLConnectionInfo.ServerType == 2 ||
-                            item.SQLConnectionInfo.ServerType == 3 ||
-                            item.SQLConnectionInfo.ServerType == 7)
+                        if (item.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel ||
+                            item.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV ||
+                            item.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.JSON)
                         {
                             if (string.IsNullOrEmpty(item.SQLConnectionInfo.DatabaseName))
                             {

@@ -941,7 +941,7 @@ namespace SQLServer2MongoDb.ViewModels
             {
                 if (item.Query.QueryType == QueryTypeEnum.Sub || item.Query.QueryType == QueryTypeEnum.Data)
                 {
-                    SubQueries.Add(ComboboxItem<Guid>.Make(item.Query.Id, item.Query.Name + " [" + ((item.SQLConnectionInfo.ServerType == 4) ? item.SQLConnectionInfo.TableName : item.SQLConnectionInfo.NaturalTableName) + "]"));
+                    SubQueries.Add(ComboboxItem<Guid>.Make(item.Query.Id, item.Query.Name + " [" + ((item.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API) ? item.SQLConnectionInfo.TableName : item.SQLConnectionInfo.NaturalTableName) + "]"));
                 }
             }
 

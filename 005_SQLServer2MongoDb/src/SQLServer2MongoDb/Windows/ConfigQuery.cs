@@ -1,4 +1,5 @@
 using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Settings;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.ViewModels;
@@ -141,7 +142,7 @@ namespace SQLServer2MongoDb.Windows
         private string GetSourceName(QueryViewModel query)
         {
             // Server types 3, 2 and 7 are shown without a database prefix.
-            if (query.SQLConnectionInfo.ServerType == 3 || query.SQLConnectionInfo.ServerType == 2 || query.SQLConnectionInfo.ServerType == 7)
+            if (query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV || query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel || query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.JSON)
                 return "";
             return query.SQLConnectionInfo.DatabaseName + ".";
         }

@@ -258,10 +258,10 @@ namespace ObdeNix.CrossSync.Models
                     // Each item is copied into a fresh dictionary, so renaming keys below does not
                     // alter the trigger's own objects.
                     Dictionary<string, Object> obj = new Dictionary<string, object>((dynamic)item);
-                    // For ServerType 3 and 7, raw values are stored. For all other types, each
+                    // For CSV and JSON destinations, raw values are stored. For all other types, each
                     // value is wrapped as an ExportDataValueInfo tagged "String".
-                    if (queryService.QueryV.MongoDBConnectionInfo.ServerType == 3 ||
-                           queryService.QueryV.MongoDBConnectionInfo.ServerType == 7)
+                    if (queryService.QueryV.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.CSV ||
+                           queryService.QueryV.MongoDBConnectionInfo.ServerType == (int)ServerTypeEnum.JSON)
                     {
                         Dictionary<string, Object> itemDict = new Dictionary<string, object>();
                         foreach (var i in firstData)

@@ -1,4 +1,5 @@
 using ObdeNix.CrossSync.Models;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -110,27 +111,27 @@ namespace ObdeNix.CrossSync.Windows
         /// </summary>
         private bool AllowCloneColumn(QueryViewModel query)
         {
-            if ((int)query.SQLConnectionInfo.ServerType == 3)
+            if (query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.CSV)
             {
                 return true;
             }
 
-            if ((int)query.SQLConnectionInfo.ServerType == 7)
+            if (query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.JSON)
             {
                 return true;
             }
 
-            if ((int)query.SQLConnectionInfo.ServerType == 2)
+            if (query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Excel)
             {
                 return true;
             }
             
-            if ((int)query.SQLConnectionInfo.ServerType == 4)
+            if (query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.API)
             {
                 return true;
             }
             
-            if ((int)query.SQLConnectionInfo.ServerType == 5)
+            if (query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MongoDB)
             {
                 return true;
             }
