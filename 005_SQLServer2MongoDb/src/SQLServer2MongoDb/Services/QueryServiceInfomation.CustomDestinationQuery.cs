@@ -29,8 +29,8 @@ namespace SQLServer2MongoDb.Services
             int serverType = _query.MongoDBConnectionInfo.ServerType;
             // Server types 0 and 6 get SQL, type 5 gets MongoDB, and any other type gets an API
             // JSON body.
-            bool isSql = serverType == 0 || serverType == 6;
-            bool isMongo = serverType == 5;
+            bool isSql = serverType == (int)ServerTypeEnum.SQLServer || serverType == (int)ServerTypeEnum.MySQL;
+            bool isMongo = serverType == (int)ServerTypeEnum.MongoDB;
             bool hasField = false, hasEmptyField = false;
             var emptyKeys = new HashSet<string>(StringComparer.Ordinal);
             var validKeys = new HashSet<string>(StringComparer.Ordinal);
@@ -155,7 +155,7 @@ namespace SQLServer2MongoDb.Services
                     ? wrapper.Substring(1, wrapper.Length - 2).Replace(
                         wrapper[0] == '\'' ? "''" : "\"\"", wrapper[0].ToString())
                     : JsonConvert.DeserializeObject<string>(match.Value);
-                if (serverType == 6) {
+                if (serverType == (int)ServerTypeEnum.MySQL) {
                     // Backslash escapes are resolved for server type 6. \% and \_ keep their
                     // backslash because they are LIKE pattern escapes.
                     content = Regex.Replace(content, "\\\\(.)", escape =>
@@ -285,11 +285,11 @@ namespace SQLServer2MongoDb.Services
         }
 
         private string GetCustomDestinationPattern(int serverType) {
-            bool isSql = serverType == 0 || serverType == 6;
+            bool isSql = serverType == (int)ServerTypeEnum.SQLServer || serverType == (int)ServerTypeEnum.MySQL;
             string pattern = isSql
                 ? @"(?<literal>[nN]?'(?:''|[^'])*'|""(?:""""|[^""])*"")"
                 : @"(?<literal>""(?:\\.|[^""\\])*""|'(?:\\.|[^'\\])*')";
-            if (serverType == 6) {
+            if (serverType == (int)ServerTypeEnum.MySQL) {
                 pattern = @"(?<literal>[nN]?'(?:''|\\.|[^'\\])*'|""(?:""""|\\.|[^""\\])*"")";
             }
             // Literals are tried before comments and fields, so brackets and comment marks inside
@@ -298,10 +298,10 @@ namespace SQLServer2MongoDb.Services
             if (isSql) {
                 pattern += @"|--[^\r\n]*|`(?:``|[^`])*`";
             }
-            if (serverType == 6) {
+            if (serverType == (int)ServerTypeEnum.MySQL) {
                 pattern += @"|#[^\r\n]*";
             }
-            if (serverType == 5) {
+            if (serverType == (int)ServerTypeEnum.MongoDB) {
                 pattern += @"|/(?:\\.|[^/\\\r\n])+/[a-z]*";
             }
             // Non-SQL field names exclude brackets, braces, quotes, commas, colons, parentheses
@@ -393,7 +393,7 @@ namespace SQLServer2MongoDb.Services
                     .ToList();
             }
             int serverType = _query.MongoDBConnectionInfo.ServerType;
-            bool isSql = serverType == 0 || serverType == 6;
+            bool isSql = serverType == (int)ServerTypeEnum.SQLServer || serverType == (int)ServerTypeEnum.MySQL;
             string query = _query.InsertAndUpdateInfo.CustomDestinationQuery ?? "";
             var result = new List<MappingColumnInfo>();
             foreach (Match wrapper in Regex.Matches(query, GetCustomDestinationPattern(serverType))) {

@@ -24,7 +24,7 @@ namespace SQLServer2MongoDb.Services
 		private BsonDocument FindMongoDataByKey(QueryServiceInfomation.RowInfo sqlDataRow, MongoDbCollection dbCollection, out bool keyIsNullOrEmpty)
 		{
 			keyIsNullOrEmpty = false;
-			if ((int)_query.Query.QueryType == 0 && !sqlDataRow.HasUpdateField && !_query.InsertAndUpdateInfo.UseCustomKey)
+			if (_query.Query.QueryType == QueryTypeEnum.Main && !sqlDataRow.HasUpdateField && !_query.InsertAndUpdateInfo.UseCustomKey)
 			{
 				return null;
 			}
@@ -40,7 +40,7 @@ namespace SQLServer2MongoDb.Services
 			string customQuery = _query.InsertAndUpdateInfo.UseCustomKey ? FormatCustomDestinationQuery(sqlDataRow, out param) : null;
 			// With a custom key the first check is skipped, so QueryType 0 rows without an update
 			// field stop here, after the custom query has been formatted.
-			if ((int)_query.Query.QueryType == 0 && !sqlDataRow.HasUpdateField)
+			if (_query.Query.QueryType == QueryTypeEnum.Main && !sqlDataRow.HasUpdateField)
 			{
 				return null;
 			}
@@ -262,7 +262,7 @@ namespace SQLServer2MongoDb.Services
 		private DataRow FindSQLDataByKey(QueryServiceInfomation.RowInfo sqlDataRow, DestDataServer dbCollection, out bool keyIsNullOrEmpty)
 		{
 			keyIsNullOrEmpty = false;
-			if ((int)_query.Query.QueryType == 0 && !sqlDataRow.HasUpdateField && !_query.InsertAndUpdateInfo.UseCustomKey)
+			if (_query.Query.QueryType == QueryTypeEnum.Main && !sqlDataRow.HasUpdateField && !_query.InsertAndUpdateInfo.UseCustomKey)
 			{
 				return null;
 			}
@@ -309,7 +309,7 @@ namespace SQLServer2MongoDb.Services
 				// A custom key replaces both the WHERE text and the whole parameter dictionary.
 				text = FormatCustomDestinationQuery(sqlDataRow, out dictionary);
 			}
-			if ((int)_query.Query.QueryType == 0 && !sqlDataRow.HasUpdateField)
+			if (_query.Query.QueryType == QueryTypeEnum.Main && !sqlDataRow.HasUpdateField)
 			{
 				return null;
 			}
@@ -402,7 +402,7 @@ namespace SQLServer2MongoDb.Services
 		private DataRow FindMySQLDataByKey(QueryServiceInfomation.RowInfo sqlDataRow, DestDataServer dbCollection, out bool keyIsNullOrEmpty)
 		{
 			keyIsNullOrEmpty = false;
-			if ((int)_query.Query.QueryType == 0 && !sqlDataRow.HasUpdateField && !_query.InsertAndUpdateInfo.UseCustomKey)
+			if (_query.Query.QueryType == QueryTypeEnum.Main && !sqlDataRow.HasUpdateField && !_query.InsertAndUpdateInfo.UseCustomKey)
 			{
 				return null;
 			}
@@ -443,7 +443,7 @@ namespace SQLServer2MongoDb.Services
 			{
 				text = FormatCustomDestinationQuery(sqlDataRow, out dictionary);
 			}
-			if ((int)_query.Query.QueryType == 0 && !sqlDataRow.HasUpdateField)
+			if (_query.Query.QueryType == QueryTypeEnum.Main && !sqlDataRow.HasUpdateField)
 			{
 				return null;
 			}

@@ -285,9 +285,9 @@ namespace SQLServer2MongoDb.Services
 
             var serverType = _query.SQLConnectionInfo.ServerType;
 
-            if(serverType == 0 
-                || serverType == 1 
-                || serverType == 6
+            if(serverType == (int)ServerTypeEnum.SQLServer 
+                || serverType == (int)ServerTypeEnum.Oracle 
+                || serverType == (int)ServerTypeEnum.MySQL
                 )
             {
                 var queryText = "";
@@ -305,7 +305,7 @@ namespace SQLServer2MongoDb.Services
                 }
                 return data;
             }
-            else if(serverType == 4)
+            else if(serverType == (int)ServerTypeEnum.API)
             {
                 var queryText = "";
                 var data = GetCFromAllSQLData(0, parentQuery, columnInfo, allSqlData, ref queryText);
@@ -319,9 +319,9 @@ namespace SQLServer2MongoDb.Services
                 }
                 return data;
             }
-            else if(serverType == 5
-                || serverType == 3
-                || serverType == 7)
+            else if(serverType == (int)ServerTypeEnum.MongoDB
+                || serverType == (int)ServerTypeEnum.CSV
+                || serverType == (int)ServerTypeEnum.JSON)
             {
                 var queryText = "";
                 var data = GetCFromAllSQLData(0, parentQuery, columnInfo, allSqlData, ref queryText);

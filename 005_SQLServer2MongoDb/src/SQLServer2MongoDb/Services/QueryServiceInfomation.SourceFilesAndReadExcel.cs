@@ -6,6 +6,7 @@ using System.Net;
 using System.Text.RegularExpressions;
 using MongoDB.Bson;
 using MongoDB.Driver;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Database;
 using SQLServer2MongoDb.Exceptions;
 using SQLServer2MongoDb.Models;
@@ -33,10 +34,10 @@ namespace SQLServer2MongoDb.Services
             if (_query.SQLConnectionInfo.IsFTPSource)
                 return GetAllFtpSourceFiles(rootFilePath, serverType, out folderPath);
 
-            if (serverType == 2)
+            if (serverType == (int)ServerTypeEnum.Excel)
                 return Database.ExcelHelper.GetAllFileOnFolder(rootFilePath, _query.SQLConnectionInfo.SortFileBy, _query.SQLConnectionInfo.SyncFolderLevel, _query.SQLConnectionInfo.EqualsFileName, _query.SQLConnectionInfo.EnableFilterFileName, _query.SQLConnectionInfo.FilterName, out folderPath);
 
-            if (serverType == 7)
+            if (serverType == (int)ServerTypeEnum.JSON)
                 return Database.JsonHelper.GetAllFileOnFolder(rootFilePath, _query.SQLConnectionInfo.SortFileBy, _query.SQLConnectionInfo.SyncFolderLevel, _query.SQLConnectionInfo.EqualsFileName, _query.SQLConnectionInfo.EnableFilterFileName, _query.SQLConnectionInfo.FilterName, out folderPath);
 
             return Database.CSVHelper.GetAllFileOnFolder(rootFilePath, _query.SQLConnectionInfo.SortFileBy, _query.SQLConnectionInfo.SyncFolderLevel, _query.SQLConnectionInfo.EqualsFileName, _query.SQLConnectionInfo.EnableFilterFileName, _query.SQLConnectionInfo.FilterName, out folderPath);
@@ -181,15 +182,15 @@ namespace SQLServer2MongoDb.Services
         private static bool IsSupportedFtpSourceFile(string fileName, int serverType)
         {
             var ext = Path.GetExtension(fileName);
-            if (serverType == 2)
+            if (serverType == (int)ServerTypeEnum.Excel)
                 return ext.Equals(".xls", StringComparison.OrdinalIgnoreCase) || ext.Equals(".xlsx", StringComparison.OrdinalIgnoreCase);
 
-            if (serverType == 3)
+            if (serverType == (int)ServerTypeEnum.CSV)
                 return string.IsNullOrEmpty(ext) || ext.Equals(".csv", StringComparison.OrdinalIgnoreCase) || ext.Equals(".txt", StringComparison.OrdinalIgnoreCase);
 
             // Any server type other than 2, 3 or 7 accepts no files. Types 3 and 7 also accept
             // names without an extension.
-            return serverType == 7 && (string.IsNullOrEmpty(ext) || ext.Equals(".json", StringComparison.OrdinalIgnoreCase) || ext.Equals(".txt", StringComparison.OrdinalIgnoreCase));
+            return serverType == (int)ServerTypeEnum.JSON && (string.IsNullOrEmpty(ext) || ext.Equals(".json", StringComparison.OrdinalIgnoreCase) || ext.Equals(".txt", StringComparison.OrdinalIgnoreCase));
         }
 
         private DateTime GetFtpSourceModifiedTime(string filePath)

@@ -153,7 +153,7 @@ namespace SQLServer2MongoDb.Services
         public void AutoRun(bool update, bool runOnStart = false)
         {
             // Only query type 0 with an enabled schedule is run on a schedule.
-            if (_query.Query.QueryType != 0 || !_query.Query.Schedule.Enable) return;
+            if (_query.Query.QueryType != QueryTypeEnum.Main || !_query.Query.Schedule.Enable) return;
 
             // Without update an existing run thread is left as is; with update it is aborted and
             // replaced.

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Util;
 using SQLServer2MongoDb.Settings;
 using Newtonsoft.Json;
@@ -162,7 +163,7 @@ namespace SQLServer2MongoDb.Windows
                         }
                         // Query type 0 is counted as a main query. For example, three queries with
                         // one sub query give a total of 2.
-                        if((int)queryModel.Query.QueryType == 0)
+                        if(queryModel.Query.QueryType == QueryTypeEnum.Main)
                         {
                             totalMainQuery += 1;
                         }

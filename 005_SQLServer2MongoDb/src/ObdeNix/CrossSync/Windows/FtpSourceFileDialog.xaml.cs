@@ -1,4 +1,5 @@
 using SQLServer2MongoDb.Base;
+using SQLServer2MongoDb.Base.Enum;
 using SQLServer2MongoDb.Models;
 using SQLServer2MongoDb.ViewModels;
 using System;
@@ -668,20 +669,20 @@ namespace ObdeNix.CrossSync.Windows
                 // and 7 accept such files and type 2 does not. Any other type accepts nothing,
                 // leaving only folders in the tree.
                 string extension = Path.GetExtension(filePath);
-                if (_serverType == 2)
+                if (_serverType == (int)ServerTypeEnum.Excel)
                 {
                     return extension.Equals(".xls", StringComparison.OrdinalIgnoreCase) ||
                         extension.Equals(".xlsx", StringComparison.OrdinalIgnoreCase);
                 }
 
-                if (_serverType == 3)
+                if (_serverType == (int)ServerTypeEnum.CSV)
                 {
                     return string.IsNullOrEmpty(extension) ||
                         extension.Equals(".csv", StringComparison.OrdinalIgnoreCase) ||
                         extension.Equals(".txt", StringComparison.OrdinalIgnoreCase);
                 }
 
-                if (_serverType == 7)
+                if (_serverType == (int)ServerTypeEnum.JSON)
                 {
                     return string.IsNullOrEmpty(extension) ||
                         extension.Equals(".json", StringComparison.OrdinalIgnoreCase) ||
