@@ -359,8 +359,7 @@ namespace SQLServer2MongoDb.Services {
                         } else {
                             // A value that is not a number leaves the order condition, sort
                             // column and last value unset, so no order condition is applied.
-                            if (decimal.TryParse(Convert.ToString(_query.LastOrderValue, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var lastNumber)) {
-                                string intLastValue = lastNumber.ToString(CultureInfo.InvariantCulture);
+                            if (TryGetNumericLastOrderValue(out var intLastValue)) {
                                 if (_query.InsertAndUpdateInfo.AutoAddToQuery) {
                                     if (_query.InsertAndUpdateInfo.OrderOperatorSelectedIndex == 1) {
                                         queryCustom = string.Format("{0}: {{$gte: {1}}}", _query.InsertAndUpdateInfo.OrderColumnSelected.SQLColumnName, intLastValue);
@@ -570,6 +569,16 @@ namespace SQLServer2MongoDb.Services {
                     mongoDb.CloseForce();
                 }
             }
+        }
+
+        /// <summary>
+        /// The last order value as invariant number text (any size, with decimals); false when
+        /// it is not a number.
+        /// </summary>
+        private bool TryGetNumericLastOrderValue(out string value) {
+            bool isNumber = decimal.TryParse(Convert.ToString(_query.LastOrderValue, CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var number);
+            value = isNumber ? number.ToString(CultureInfo.InvariantCulture) : null;
+            return isNumber;
         }
 
         private string AppendCustomWhereQuery(string query, string customWhereQuery, bool hasJoin = false) {

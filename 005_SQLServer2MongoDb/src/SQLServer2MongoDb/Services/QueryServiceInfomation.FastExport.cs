@@ -220,9 +220,8 @@ namespace SQLServer2MongoDb.Services
                         }
                         else
                         {
-                            if (decimal.TryParse(Convert.ToString(_query.LastOrderValue, System.Globalization.CultureInfo.InvariantCulture), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var odN))
+                            if (TryGetNumericLastOrderValue(out var odV))
                             {
-                                string odV = odN.ToString(System.Globalization.CultureInfo.InvariantCulture);
                                 if (_query.InsertAndUpdateInfo.AutoAddToQuery)
                                 {
                                     if (_query.InsertAndUpdateInfo.OrderOperatorSelectedIndex == 1)
