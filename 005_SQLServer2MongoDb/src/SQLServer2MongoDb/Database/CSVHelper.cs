@@ -81,12 +81,13 @@ namespace SQLServer2MongoDb.Database
 
 		private static void ShowErrorMessage(bool isShowMsgBox, string fileName, string msg, params object[] list)
 		{
+			string text = FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list));
 			if (isShowMsgBox)
 			{
-				MessageBox.Show(FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list)), "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
+				MessageBox.Show(text, "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
 				return;
 			}
-			throw new Exception(FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list)));
+			throw new Exception(text);
 		}
 
 		public static FileStream GetConnection(FileInfo file)
@@ -410,9 +411,8 @@ namespace SQLServer2MongoDb.Database
 								if (isFixMaxByteInLine)
 								{
 									num2 = 0;
-									StringBuilder stringBuilder = new StringBuilder("");
-									// stringBuilder is cleared for each column, so each column's
-									// cell holds only its own slice of the record.
+									// Each column's bytes are decoded on their own, so its cell
+									// holds only its own slice of the record.
 									foreach (KeyValuePair<int, int> item in columnByteSizes)
 									{
 										int num4 = 0;
@@ -447,9 +447,7 @@ namespace SQLServer2MongoDb.Database
 										{
 											myDataRow = new MyDataRow(num);
 										}
-										stringBuilder.Clear();
-										stringBuilder.Append(encoding.GetString(columnBytes.ToArray()));
-										myDataRow.ItemArray[item.Key - 1] = stringBuilder.ToString();
+										myDataRow.ItemArray[item.Key - 1] = encoding.GetString(columnBytes.ToArray());
 										if (num2 >= totalByteInLine)
 										{
 											break;

@@ -618,17 +618,18 @@ namespace SQLServer2MongoDb.Database
 
         /// <summary>
         /// Either shows a message box or throws, so a caller running with isShowMsgBox false gets
-        /// an exception. msg is used as a format string together with list.
+        /// an exception. msg is used as a format string only when list holds arguments.
         /// </summary>
         private static void ShowErrorMessage(bool isShowMsgBox, string fileName, string msg, params object[] list)
         {
+            string text = FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list));
             if (isShowMsgBox)
             {
-                MessageBox.Show(FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list)), "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                MessageBox.Show(text, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             else
             {
-                throw new Exception(FormatFileName(fileName) + ": " + (list == null || list.Length == 0 ? msg : string.Format(msg, list)));
+                throw new Exception(text);
             }
         }
 
