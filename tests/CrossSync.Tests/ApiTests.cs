@@ -142,16 +142,23 @@ namespace CrossSync.Tests
         public void UploadWritesTheFileForTheConfiguredUser()
         {
             // As a browser sends it: the boundary unquoted.
-            var form = new StringContent("--x7d1\r\nContent-Disposition: form-data; name=\"file\"; filename=\"items.csv\"\r\n\r\nid,name\n1,first\n\r\n--x7d1--\r\n");
-            form.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data; boundary=x7d1");
+            Func<HttpContent> form = () =>
+            {
+                var content = new StringContent("--x7d1\r\nContent-Disposition: form-data; name=\"file\"; filename=\"items.csv\"\r\n\r\nid,name\n1,first\n\r\n--x7d1--\r\n");
+                content.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/form-data; boundary=x7d1");
+                return content;
+            };
             string folder = Path.Combine(_server.Folder, "up");
             string query = "?action=UPLOAD&username=api&password=secret&fileName=items&outputFolder=" + Uri.EscapeDataString(folder);
-            var answer = _server.Send(HttpMethod.Post, "/upload" + query, form);
+            var answer = _server.Send(HttpMethod.Post, "/upload" + query, form());
             Assert.Equal(HttpStatusCode.OK, answer.Code);
             // Json(string) sends the path as it is.
             string path = answer.Text;
             Assert.Equal(Path.Combine(folder, "items.csv"), path);
             Assert.Equal("id,name\n1,first\n", File.ReadAllText(path));
+            // A file name with parent folders in it is saved in the output folder all the same.
+            answer = _server.Send(HttpMethod.Post, "/upload" + query.Replace("fileName=items", "fileName=" + Uri.EscapeDataString("../items2")), form());
+            Assert.Equal(Path.Combine(folder, "items2.csv"), answer.Text);
 
             Assert.Equal(HttpStatusCode.Unauthorized, _server.Send(HttpMethod.Post, "/upload?action=GET_ROOT&username=api&password=wrong").Code);
             var dirs = _server.Send(HttpMethod.Post, "/upload?action=GET_DIR&username=api&password=secret&path=" + Uri.EscapeDataString(_server.Folder));

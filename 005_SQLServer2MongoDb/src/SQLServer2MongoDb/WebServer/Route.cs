@@ -324,7 +324,8 @@ namespace SQLServer2MongoDb.WebServer
                     System.IO.Directory.CreateDirectory(strCheckPath);
                 }
             }
-            var fileName = GetExportFileName(requestData["fileName"].ToString());
+            // The file stays in the output folder: any folder part of its name is dropped.
+            var fileName = GetExportFileName(System.IO.Path.GetFileName(requestData["fileName"].ToString()));
             var fileExt = requestData.ContainsKey("fileExt") ? requestData["fileExt"].ToString() : "csv";
             var filePath = CSVHelper.GetExportFilePath(strCheckPath, fileName, "*."+ fileExt);
             File.WriteAllBytes(filePath, requestData["file"].Data as byte[]);
