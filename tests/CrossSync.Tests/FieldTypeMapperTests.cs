@@ -52,6 +52,8 @@ namespace CrossSync.Tests
             Assert.Equal(FieldDataType.Decimal128, MongoFieldTypeMapper.Map(new BsonDecimal128(1.5m)));
             Assert.Equal(FieldDataType.Double, MongoFieldTypeMapper.Map(new BsonDouble(1.5)));
             Assert.Equal(FieldDataType.String, MongoFieldTypeMapper.Map(new BsonString("x")));
+            Assert.Equal(FieldDataType.Guid, MongoFieldTypeMapper.Map(new BsonBinaryData(Guid.NewGuid(), GuidRepresentation.Standard)));
+            Assert.Equal(FieldDataType.Binary, MongoFieldTypeMapper.Map(new BsonBinaryData(new byte[] { 1, 2 })));
         }
 
         [Fact]

@@ -18,6 +18,8 @@ namespace SQLServer2MongoDb.Database
         {
             if (value.IsBoolean) return FieldDataType.Boolean;
             if (value.IsBsonArray) return FieldDataType.ObjectArray;
+            // A GUID is binary data with a UUID subtype, so it is checked before Binary.
+            if (value.IsGuid) return FieldDataType.Guid;
             if (value.IsBsonBinaryData) return FieldDataType.Binary;
             if (value.IsBsonDateTime) return FieldDataType.DateTime;
             if (value.IsBsonDocument) return FieldDataType.Document;
@@ -36,7 +38,6 @@ namespace SQLServer2MongoDb.Database
             if (value.IsInt32) return FieldDataType.Int32;
             if (value.IsInt64) return FieldDataType.Int64;
             if (value.IsObjectId) return FieldDataType.ObjectId;
-            if (value.IsGuid) return FieldDataType.Guid;
             if (value.IsDecimal128) return FieldDataType.Decimal128;
             if (value.IsDouble) return FieldDataType.Double;
             return FieldDataType.String;
