@@ -674,21 +674,21 @@ namespace SQLServer2MongoDb.Services
                 sqlData = SQLServerHelper.GetData(parentQuery, _query.SQLConnectionInfo, sqlQuery, null, (SqlDataReader reader, int rowIndex) =>
                 {
                     return RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager);
-                });
+                }, top, sqlParameter);
             }
             else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.MySQL)
             {
                 sqlData = MySQLHelper.GetData(parentQuery, _query.SQLConnectionInfo, sqlQuery, null, (MySqlDataReader reader, int rowIndex) =>
                 {
                     return RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager);
-                });
+                }, top, sqlParameter);
             }
             else if (_query.SQLConnectionInfo.ServerType == (int)ServerTypeEnum.Oracle)
             {
                 sqlData = OracleServerHelper.GetData(parentQuery, _query.SQLConnectionInfo, sqlQuery, null, (OracleDataReader reader, int rowIndex) =>
                 {
                     return RowInfoHelper.Create(reader, _query, rowIndex, _columnDataManager);
-                });
+                }, top, sqlParameter);
             }
             if (sqlData == null || sqlData.Count == 0)
             {
