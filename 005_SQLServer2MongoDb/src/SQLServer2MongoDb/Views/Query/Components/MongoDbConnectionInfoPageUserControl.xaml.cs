@@ -58,11 +58,11 @@ namespace SQLServer2MongoDb.Views.Query.Components
                 // MySQL uses tableTreeView.
                 TreeView treeView = mappingModel.ServerType == (int)ServerTypeEnum.MongoDB ? collectionTreeView : mappingModel.ServerType == (int)ServerTypeEnum.MySQL ? mySQLTableTreeView : tableTreeView;
                 // ContainerFromItem returns null for items with no generated container, such as
-                // collapsed or virtualized ones; then nothing is selected and the position is not
-                // advanced.
+                // collapsed or virtualized ones; then nothing is selected, but the position still
+                // advances so the next Return moves past that match.
+                _oldSearchKey = keyValue;
                 if (treeView.ItemContainerGenerator.ContainerFromItem(keyValue) is TreeViewItem treeItem)
                 {
-                    _oldSearchKey = keyValue;
                     treeItem.IsSelected = true;
                     treeItem.BringIntoView();
                 }
