@@ -226,39 +226,30 @@ namespace SQLServer2MongoDb.Database
         }
 
         /// <summary>
-        /// Writes a batch file named after the query id and runs the script through mongo.exe
-        /// against the query's database. Output lines go to sucessMessage and error lines go to
-        /// errorMessage. "Done!" is always sent last, even after a failure.
+        /// Quotes one command-line argument: backslashes before a quote or the end are doubled and
+        /// each quote is escaped, so the program reads back the same text.
+        /// </summary>
+        private static string QuoteArgument(string value)
+        {
+            return "\"" + Regex.Replace(value, @"(\\*)(""|$)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
+        }
+
+        /// <summary>
+        /// Runs the script through mongo.exe against the query's database. Output lines go to
+        /// sucessMessage and error lines go to errorMessage. "Done!" is always sent last, even
+        /// after a failure.
         /// </summary>
         public static void ExecScript(string script, QueryViewModel query, Action<string> sucessMessage,
             Action<string> errorMessage)
         {
             try
             {
-                var tmpPath = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                    query.Query.Id.ToString() + ".bat");
-                try
-                {
-                    // One batch file per query id. It is reused and overwritten on each run, and
-                    // never deleted.
-                    if (!File.Exists(tmpPath))
-                    {
-                        File.Create(tmpPath).Close();
-                    }
+                var mongoPath = Path.Combine(GeneralSetting.Instance.SettingData.MongoDbBinPath, "mongo.exe");
 
-                    var mongoPath = Path.Combine(GeneralSetting.Instance.SettingData.MongoDbBinPath, "mongo.exe");
-
-                    // Newlines are flattened to spaces so the whole script fits on one --eval
-                    // line. Double quotes inside the script are not escaped, so they end the
-                    // quoted argument early.
-                    var batContent =
-                        $"\"{mongoPath}\" {query.MongoDBConnectionInfo.DatabaseName} --eval \"{script.Replace("\n", " ")}\"";
-                    File.WriteAllText(tmpPath, batContent);
-                }
-                catch (Exception ex)
-                {
-                    throw ex;
-                }
+                // mongo.exe is started directly, not through a batch file, and the script is one
+                // quoted --eval argument, so its quotes and shell characters stay in the script.
+                // Newlines are flattened to spaces.
+                var arguments = $"{query.MongoDBConnectionInfo.DatabaseName} --eval {QuoteArgument(script.Replace("\n", " "))}";
 
                 var p = new Process()
                 {
@@ -272,8 +263,9 @@ namespace SQLServer2MongoDb.Database
                         RedirectStandardOutput = true,
                         //not error stream to shell window
                         RedirectStandardError = true,
-                        //file command is mongo.exe script
-                        FileName = tmpPath,
+                        //file command is mongo.exe, the script its argument
+                        FileName = mongoPath,
+                        Arguments = arguments,
                     }
                 };
                 p.OutputDataReceived += (s, e) =>
