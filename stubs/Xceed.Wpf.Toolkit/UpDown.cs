@@ -1,4 +1,4 @@
-// Stand-in for the Extended WPF Toolkit's IntegerUpDown and DateTimePicker (Xceed.Wpf.Toolkit),
+// Stand-in for the Extended WPF Toolkit's IntegerUpDown, LongUpDown and DateTimePicker (Xceed.Wpf.Toolkit),
 // which no NuGet source here serves: a text box that shows Value and takes typed text back into it
 // (text that does not parse is dropped), with up/down buttons and the Up/Down keys stepping the
 // value; the date picker also drops down a calendar that sets the day and keeps the time.
@@ -121,6 +121,37 @@ namespace Xceed.Wpf.Toolkit
         /// Steps by 1 from the value (0 when there is none), stopping at the ends of int.
         /// </summary>
         protected override int? Step(int? value, int direction) => (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, (long)(value ?? 0) + direction));
+    }
+
+    public class LongUpDown : UpDownBase<long?>
+    {
+        static LongUpDown()
+        {
+            // Drawn with the IntegerUpDown style.
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(LongUpDown), new FrameworkPropertyMetadata(typeof(IntegerUpDown)));
+        }
+
+        protected override string Format(long? value) => value?.ToString(CultureInfo.CurrentCulture) ?? string.Empty;
+
+        /// <summary>
+        /// An empty box is no value.
+        /// </summary>
+        protected override bool TryParse(string text, out long? value)
+        {
+            value = null;
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return true;
+            }
+            bool parsed = long.TryParse(text, NumberStyles.Integer, CultureInfo.CurrentCulture, out long number);
+            value = number;
+            return parsed;
+        }
+
+        /// <summary>
+        /// Steps by 1 from the value (0 when there is none), stopping at the ends of long.
+        /// </summary>
+        protected override long? Step(long? value, int direction) => (long)Math.Max(long.MinValue, Math.Min(long.MaxValue, (decimal)(value ?? 0) + direction));
     }
 
     [TemplatePart(Name = "PART_DropDown", Type = typeof(ButtonBase))]

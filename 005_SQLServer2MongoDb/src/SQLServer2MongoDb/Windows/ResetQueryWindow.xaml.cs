@@ -27,7 +27,7 @@ namespace SQLServer2MongoDb.Windows
             if (type == typeof(int) || type == typeof(long) || type == typeof(int) || query.InsertAndUpdateInfo.OrderColumnSelected.IsMongoIntegerField)
             {
                 // A value that does not parse shows as 0.
-                intValueTxt.Value = (int)Util.Util.ParseInt(_query.LastOrderValue.ToString(), 0);
+                intValueTxt.Value = long.TryParse(_query.LastOrderValue.ToString(), out long number) ? number : 0;
             }else
             {
                 object dateValue;
