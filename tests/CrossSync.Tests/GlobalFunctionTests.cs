@@ -12,12 +12,13 @@ namespace CrossSync.Tests
             {
                 Code = "public static int Add(int a, int b) { return a + b; }\n" +
                        "static string Trim2(string s) { return s; }\n" +
-                       "bool IsEmpty(string s) { return s == null; }\n"
+                       "bool IsEmpty(string s) { return s == null; }\n" +
+                       "int Twice(int a)\n{\n    return Add(a, a);\n}\n"
             };
 
             model.UpdateFunctions();
 
-            Assert.Equal(new[] { "Add", "Trim2", "IsEmpty" }, model.Functions);
+            Assert.Equal(new[] { "Add", "Trim2", "IsEmpty", "Twice" }, model.Functions);
             Assert.Equal("public static int Add(int a, int b)", model.DisplayFunctions[0]);
         }
     }

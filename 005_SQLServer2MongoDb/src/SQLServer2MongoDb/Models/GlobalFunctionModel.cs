@@ -69,9 +69,9 @@ namespace SQLServer2MongoDb.Models
             Functions.Clear();
 
             // Multiline makes ^ match at each line start. The optional access modifier, optional
-            // static, a return type and then the captured name are followed by a parameter list
-            // with no nested parentheses.
-            string pattern = @"^(?:\s*)?(?:public|private|protected|internal)?\s*(?:static\s+)?(?:string|void|int|float|double|bool|char|decimal|[A-Za-z_][A-Za-z0-9_<>]*)\s+([A-Za-z_][A-Za-z0-9_]*)\s*\([^)]*\)";
+            // static, a return type (not a statement keyword such as return) and then the captured
+            // name are followed by a parameter list with no nested parentheses.
+            string pattern = @"^(?:\s*)?(?:public|private|protected|internal)?\s*(?:static\s+)?(?!(?:return|await|else|throw|new)\s)(?:string|void|int|float|double|bool|char|decimal|[A-Za-z_][A-Za-z0-9_<>]*)\s+([A-Za-z_][A-Za-z0-9_]*)\s*\([^)]*\)";
             var matches = Regex.Matches(this.Code, pattern, RegexOptions.Multiline);
             foreach (Match match in matches)
             {
