@@ -1408,10 +1408,12 @@ namespace SQLServer2MongoDb.ViewModels
                     {
                         try
                         {
-                            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                            // BeginInvoke, not Invoke: waiting on the UI thread while holding the
+                            // lock would deadlock with a UI-thread AddLog waiting for the lock.
+                            System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                             {
                                 LogEditor.Document = new TextDocument();
-                            });
+                            }));
                         }
                         catch { }
                         return;
@@ -1482,10 +1484,11 @@ namespace SQLServer2MongoDb.ViewModels
                     {
                         try
                         {
-                            System.Windows.Application.Current.Dispatcher.Invoke(() =>
+                            var backupText = _backupLogText.ToString();
+                            System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                             {
-                                LogEditor.Text = _backupLogText.ToString();
-                            });
+                                LogEditor.Text = backupText;
+                            }));
                         }
                         catch { }
                     }
@@ -1533,7 +1536,7 @@ namespace SQLServer2MongoDb.ViewModels
                                 }
                             }
                             //biến countLoop được thêm vào để tránh đóng thread ngay sau khi log
-                            else if (countLoop > 100)
+                            else if (countLoop++ > 100)
                             {
                                 _startUpdateLogThread = false;
                                 break;
