@@ -181,10 +181,9 @@ namespace SQLServer2MongoDb.Services
                                 }
                                 if (p.SelectedIndex == 1)//column check by less than
                                 {
-                                    // These comparisons use ordinal string order on trimmed,
-                                    // lower-cased text, not numeric order. For example, "10"
-                                    // compares less than "9" because '1' sorts before '9'.
-                                    if (fieldValue.RawValue.ToString().Trim().ToLower().CompareTo(p.ExData.ToString().Trim().ToLower()) >= 0)
+                                    // Numbers compare as numbers, dates as dates and other
+                                    // values as trimmed, lower-cased text (ComparePriorityValue).
+                                    if (ComparePriorityValue(fieldValue, p.ExData) >= 0)
                                     {
                                         bCorrect = false;
                                     }
@@ -192,7 +191,7 @@ namespace SQLServer2MongoDb.Services
                                 }
                                 if (p.SelectedIndex == 2)//column check by greate than
                                 {
-                                    if (fieldValue.RawValue.ToString().Trim().ToLower().CompareTo(p.ExData.ToString().Trim().ToLower()) <= 0)
+                                    if (ComparePriorityValue(fieldValue, p.ExData) <= 0)
                                     {
                                         bCorrect = false;
                                     }
@@ -200,7 +199,7 @@ namespace SQLServer2MongoDb.Services
                                 }
                                 if (p.SelectedIndex == 3)//column check by greate or equal than
                                 {
-                                    if (fieldValue.RawValue.ToString().Trim().ToLower().CompareTo(p.ExData.ToString().Trim().ToLower()) < 0)
+                                    if (ComparePriorityValue(fieldValue, p.ExData) < 0)
                                     {
                                         bCorrect = false;
                                     }
@@ -208,7 +207,7 @@ namespace SQLServer2MongoDb.Services
                                 }
                                 if (p.SelectedIndex == 4)//column check by less or equal than
                                 {
-                                    if (fieldValue.RawValue.ToString().Trim().ToLower().CompareTo(p.ExData.ToString().Trim().ToLower()) > 0)
+                                    if (ComparePriorityValue(fieldValue, p.ExData) > 0)
                                     {
                                         bCorrect = false;
                                     }
@@ -253,16 +252,14 @@ namespace SQLServer2MongoDb.Services
                 if (_query.InsertAndUpdateInfo.AllowUpdateMulti)
                 {
                     List<BsonDocument> documents = dbCollection.FindAll(findQueryParms);
-                    // FindAll is not null-checked in this path, but it is in the priority path
-                    // above.
-                    if(documents.Count > 1)
+                    if(documents?.Count > 1)
                     {
                         sqlDataRow.MultiRowData = documents;
                         return documents[0];
                     }
                     else
                     {
-                        if(documents.Count > 0)
+                        if(documents?.Count > 0)
                         {
                             return documents[0];
                         }
@@ -332,7 +329,7 @@ namespace SQLServer2MongoDb.Services
             if (_query.InsertAndUpdateInfo.AllowUpdateMulti)
             {
                 DataTable updateData = SQLServerHelper.GetDataTable(null, dbCollection._sqlConnection, strSQL, parameters);
-                if (updateData.Rows.Count > 1)
+                if (updateData?.Rows.Count > 1)
                 {
                     sqlDataRow.MultiRowData = updateData;
                 }
@@ -479,7 +476,7 @@ namespace SQLServer2MongoDb.Services
             if (_query.InsertAndUpdateInfo.AllowUpdateMulti)
             {
                 DataTable updateData = MySQLHelper.GetDataTable(null, dbCollection._mysqlConnection, strSQL, parameters);
-                if (updateData.Rows.Count > 1)
+                if (updateData?.Rows.Count > 1)
                 {
                     sqlDataRow.MultiRowData = updateData;
                 }

@@ -153,15 +153,14 @@ namespace SQLServer2MongoDb.Services
 									{
 										case 1:
 										{
-											// Filters compare trimmed, lower-cased text with
-											// culture-sensitive CompareTo, not numbers or dates,
-											// so "10" sorts before "9" and a stored 10 passes a
-											// less-than filter of 9. Each case rejects the
+											// Filters compare numbers as numbers, dates as
+											// dates and other values as trimmed, lower-cased
+											// text (ComparePriorityValue). Each case rejects the
 											// opposite of what it keeps: 1 keeps less than, 2
 											// greater than, 3 greater or equal, 4 less or equal, 5
 											// not equal, and any other index keeps equal. These
 											// match the SQL operators used for the same indexes.
-											if (value.RawValue.ToString().Trim().ToLower().CompareTo(priorityKey.ExData.ToString().Trim().ToLower()) >= 0)
+											if (ComparePriorityValue(value, priorityKey.ExData) >= 0)
 											{
 												result = false;
 											}
@@ -169,7 +168,7 @@ namespace SQLServer2MongoDb.Services
 										}
 										case 2:
 										{
-											if (value.RawValue.ToString().Trim().ToLower().CompareTo(priorityKey.ExData.ToString().Trim().ToLower()) <= 0)
+											if (ComparePriorityValue(value, priorityKey.ExData) <= 0)
 											{
 												result = false;
 											}
@@ -177,7 +176,7 @@ namespace SQLServer2MongoDb.Services
 										}
 										case 3:
 										{
-											if (value.RawValue.ToString().Trim().ToLower().CompareTo(priorityKey.ExData.ToString().Trim().ToLower()) < 0)
+											if (ComparePriorityValue(value, priorityKey.ExData) < 0)
 											{
 												result = false;
 											}
@@ -185,7 +184,7 @@ namespace SQLServer2MongoDb.Services
 										}
 										case 4:
 										{
-											if (value.RawValue.ToString().Trim().ToLower().CompareTo(priorityKey.ExData.ToString().Trim().ToLower()) > 0)
+											if (ComparePriorityValue(value, priorityKey.ExData) > 0)
 											{
 												result = false;
 											}
@@ -233,12 +232,12 @@ namespace SQLServer2MongoDb.Services
 				List<BsonDocument> multiDestinations = findDestinations();
 				// Without priority columns, MultiRowData is set only when more than one document
 				// matches. The first match is still returned.
-				if (multiDestinations.Count > 1)
+				if (multiDestinations?.Count > 1)
 				{
 					sqlDataRow.MultiRowData = multiDestinations;
 					return multiDestinations[0];
 				}
-				if (multiDestinations.Count > 0)
+				if (multiDestinations?.Count > 0)
 				{
 					return multiDestinations[0];
 				}
@@ -322,7 +321,7 @@ namespace SQLServer2MongoDb.Services
 				// without the priority filters. It is set only when more than one row matches, and
 				// the final row is fetched by a second query.
 				DataTable dataTable = SQLServerHelper.GetDataTable(null, dbCollection._sqlConnection, sLTSQLQuery, dictionary);
-				if (dataTable.Rows.Count > 1)
+				if (dataTable?.Rows.Count > 1)
 				{
 					sqlDataRow.MultiRowData = dataTable;
 				}
@@ -451,7 +450,7 @@ namespace SQLServer2MongoDb.Services
 			if (_query.InsertAndUpdateInfo.AllowUpdateMulti)
 			{
 				DataTable dataTable = MySQLHelper.GetDataTable(null, dbCollection._mysqlConnection, sLTSQLQuery, dictionary);
-				if (dataTable.Rows.Count > 1)
+				if (dataTable?.Rows.Count > 1)
 				{
 					sqlDataRow.MultiRowData = dataTable;
 				}
@@ -518,6 +517,24 @@ namespace SQLServer2MongoDb.Services
 				return null;
 			}
 			return dataTable2.Rows[0];
+		}
+		/// <summary>
+		/// Compares a stored value with a priority filter value as the SQL filters do: numbers as
+		/// numbers, dates (yyyy-MM-dd HH:mm:ss or yyyy-MM-dd, local time) as dates, anything else
+		/// as trimmed, lower-cased text.
+		/// </summary>
+		private static int ComparePriorityValue(BsonValue value, object filterValue)
+		{
+			string text = filterValue.ToString().Trim();
+			if (value.IsNumeric && double.TryParse(text, out double number))
+			{
+				return value.ToDouble().CompareTo(number);
+			}
+			if (value.IsBsonDateTime && DateTime.TryParseExact(text, new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime date))
+			{
+				return value.ToLocalTime().CompareTo(date);
+			}
+			return value.RawValue.ToString().Trim().ToLower().CompareTo(text.ToLower());
 		}
 		/// <summary>
 		/// Converts a priority value entered as text into the type of its mapped column so it can
