@@ -586,10 +586,11 @@ namespace SQLServer2MongoDb.Database
 						};
 						using (CsvReader csvReader = new CsvReader(readerPropPath, configuration))
 						{
-							// Advances to startRowIndex. When the column count is unknown (-1),
-							// the record there sets it. That record itself is consumed and is not
-							// turned into a data row.
-							if (num == -1 || startRowIndex != -1)
+							// Skips the records before startRowIndex (counted from 1), as the
+							// reader below does. When the column count is unknown (-1), the record
+							// at startRowIndex sets it and is consumed as the header; with a fixed
+							// count it is left to be read as the first data row.
+							if (num == -1 || startRowIndex > 1)
 							{
 								while (csvReader.Read())
 								{
@@ -598,7 +599,7 @@ namespace SQLServer2MongoDb.Database
 										break;
 									}
 									num9++;
-									if (startRowIndex == -1 || num9 >= startRowIndex)
+									if (startRowIndex == -1 || num9 >= startRowIndex - (num == -1 ? 0 : 1))
 									{
 										if (num == -1)
 										{
