@@ -79,6 +79,18 @@ namespace ObdeNix.Common.Controllers
                                     }
                                 }
                                 break;
+                            case HTTP_CONTENT_TYPE.FORM_DATA:
+                                {
+                                    string boundary = "----" + Guid.NewGuid().ToString("N");
+                                    byte[] bytes = encoding.GetBytes(GetMultipartFormDataBody(body, boundary));
+                                    req.ContentLength = bytes.Length;
+                                    req.ContentType = "multipart/form-data; boundary=" + boundary;
+                                    using (Stream requestStream = req.GetRequestStream())
+                                    {
+                                        requestStream.Write(bytes, 0, bytes.Length);
+                                    }
+                                }
+                                break;
                         }
                     }
                     else
@@ -153,6 +165,21 @@ namespace ObdeNix.Common.Controllers
             }
 
             return m_StrDProps.ToString();
+        }
+
+        private static string GetMultipartFormDataBody(object body, string boundary)
+        {
+            StringBuilder multipart = new StringBuilder();
+
+            foreach (PropertyInfo prop in body.GetType().GetProperties())
+            {
+                multipart.Append("--" + boundary + "\r\n");
+                multipart.Append("Content-Disposition: form-data; name=\"" + prop.Name + "\"\r\n\r\n");
+                multipart.Append(prop.GetValue(body).ToString() + "\r\n");
+            }
+
+            multipart.Append("--" + boundary + "--\r\n");
+            return multipart.ToString();
         }
 
         public static FQResult SendPostRequest(string address, object body = null, string authHeader = null, int requestTimeout = 10000, bool addUserAgent = false)

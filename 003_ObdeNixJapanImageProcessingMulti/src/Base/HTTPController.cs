@@ -113,6 +113,18 @@ namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
                                     }
                                 }
                                 break;
+                            case HTTP_CONTENT_TYPE.FORM_DATA:
+                                {
+                                    string boundary = "----" + Guid.NewGuid().ToString("N");
+                                    var bytes = enc.GetBytes(GetMultipartFormDataBody(body, boundary));
+                                    request.ContentLength = bytes.Length;
+                                    request.ContentType = "multipart/form-data; boundary=" + boundary;
+                                    using (var newStream = request.GetRequestStream())
+                                    {
+                                        newStream.Write(bytes, 0, bytes.Length);
+                                    }
+                                }
+                                break;
                             default:
                                 break;
                         }
@@ -197,6 +209,26 @@ namespace ObdeNix.Japan.ImageProcessing.MultiServerManager.Base
                 sb.Append(prop.GetValue(body).ToString());
             }
 
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// Writes every public property as one multipart/form-data text part under boundary, e.g.
+        /// --boundary, Content-Disposition: form-data; name="a", a blank line and 1, then closes
+        /// with --boundary--.
+        /// </summary>
+        static string GetMultipartFormDataBody(object body, string boundary)
+        {
+            StringBuilder sb = new StringBuilder();
+
+            foreach (PropertyInfo prop in body.GetType().GetProperties())
+            {
+                sb.Append("--" + boundary + "\r\n");
+                sb.Append("Content-Disposition: form-data; name=\"" + prop.Name + "\"\r\n\r\n");
+                sb.Append(prop.GetValue(body).ToString() + "\r\n");
+            }
+
+            sb.Append("--" + boundary + "--\r\n");
             return sb.ToString();
         }
 

@@ -89,6 +89,17 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
                                     formReqStream.Write(formData, 0, formData.Length);
                                 }
                                 break;
+                            case HTTP_CONTENT_TYPE.FORM_DATA:
+                            case HTTP_CONTENT_TYPE.FILE_FORM_DATA:
+                                string boundary = "----" + Guid.NewGuid().ToString("N");
+                                byte[] multipartData = GetMultipartFormDataBody(body, boundary, encoding);
+                                req.ContentLength = multipartData.Length;
+                                req.ContentType = "multipart/form-data; boundary=" + boundary;
+                                using (Stream multipartReqStream = req.GetRequestStream())
+                                {
+                                    multipartReqStream.Write(multipartData, 0, multipartData.Length);
+                                }
+                                break;
                         }
                     }
                     else
@@ -167,6 +178,35 @@ namespace ObdeNix.Japan.ImageProcessing.UserControls.WebServer
                 builder.Append(prop.GetValue(body).ToString());
             }
             return builder.ToString();
+        }
+
+        /// <summary>
+        /// Turns the object into a multipart/form-data body, one part per property (a byte[] goes as a file)
+        /// </summary>
+        /// <param name="body"></param>
+        /// <param name="boundary"></param>
+        /// <param name="encoding"></param>
+        /// <returns></returns>
+        private static byte[] GetMultipartFormDataBody(object body, string boundary, Encoding encoding)
+        {
+            using (MemoryStream stream = new MemoryStream())
+            {
+                foreach (var prop in body.GetType().GetProperties())
+                {
+                    object value = prop.GetValue(body);
+                    byte[] file = value as byte[];
+                    byte[] header = encoding.GetBytes("--" + boundary + "\r\nContent-Disposition: form-data; name=\"" + prop.Name + "\""
+                        + (file != null ? "; filename=\"" + prop.Name + "\"\r\nContent-Type: application/octet-stream" : "") + "\r\n\r\n");
+                    byte[] content = file ?? encoding.GetBytes(value.ToString());
+                    byte[] newLine = encoding.GetBytes("\r\n");
+                    stream.Write(header, 0, header.Length);
+                    stream.Write(content, 0, content.Length);
+                    stream.Write(newLine, 0, newLine.Length);
+                }
+                byte[] footer = encoding.GetBytes("--" + boundary + "--\r\n");
+                stream.Write(footer, 0, footer.Length);
+                return stream.ToArray();
+            }
         }
 
         /// <summary>
