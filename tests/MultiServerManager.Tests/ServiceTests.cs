@@ -115,6 +115,12 @@ namespace MultiServerManager.Tests
                     HTTP_CONTENT_ENCODING.UTF8, new { a = 1, b = "x" });
                 Assert.Equal("POST /f application/x-www-form-urlencoded a=1&b=x", post.Data);
 
+                var multipart = (string)HTTPController.SendPostRequestWithContentType(url + "/m", HTTP_CONTENT_TYPE.FORM_DATA,
+                    HTTP_CONTENT_ENCODING.UTF8, new { a = 1, b = "x" }).Data;
+                Assert.StartsWith("POST /m multipart/form-data; boundary=", multipart);
+                Assert.Contains("Content-Disposition: form-data; name=\"a\"\r\n\r\n1\r\n", multipart);
+                Assert.Contains("Content-Disposition: form-data; name=\"b\"\r\n\r\nx\r\n", multipart);
+
                 var err = HTTPController.SendPostRequest(url + "/err", new { a = 1 });
                 Assert.Equal(RESULT_ENUM.RS_EXCEPTION, err.Result);
                 Assert.StartsWith("POST /err application/json {\"a\":1} ", (string)err.Data);
